@@ -1,0 +1,4 @@
+namespace SeldeTor
+{
+    public sealed class Parca { public string Metin, Tus; }
+}

@@ -13,6 +13,7 @@ namespace SeldeTor
         public const string BosKitaplik = "Henüz şablon yok. Yeni şablon ile başlayın ya da Taramalar'da bir kaydı "
             + "Yeni şablon olarak kaydet… ile kaydedin.";
         public const string Yukleniyor = "Şablonlar yükleniyor…";
+        internal const int AltYukseklik = 52;
         public const string SilSorusu = "Bu şablon silinsin mi?";
         public const string KullanilanSilSorusu = "Bu şablon silinsin mi? {n} liste kendiliğinden yerleşime döner.";
         public const string Silindi = "Şablon silindi.";

@@ -79,7 +79,7 @@ namespace SeldeTor
                     lock (kilit) { Denetle(ct); ilan = (durum != MotorDurumu.SunucuYok && durum != MotorDurumu.Baslatiliyor); if (ilan) durum = MotorDurumu.Baslatiliyor; }
                     if (ilan) DurumBildir(); // yeniden bağlanana kadar ekran eski durumda kalmasın
                     Baglanti bag = new Baglanti();
-                    int nihai = await AktariciOturumu(bag, adres0, jeton0, ct);
+                    int nihai = await BaglantiDongusu(bag, adres0, jeton0, ct);
                     lock (kilit) { telefonBagli = false; }
                     Olay("aktarici_koptu");
                     if (bag.HazirGeldi) { adim = 0; yeniAnahtarSayac = 0; sunucuHatasiUyarildi = false; }

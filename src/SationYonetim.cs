@@ -9,7 +9,7 @@ namespace SeldeTor
     interface IKayitDefteri
     {
         object Oku(string anahtar, string ad);
-        void Yaz(string anahtar, string ad, object deger, RegistryValueKind tur);
+        void Yaz(string anahtar, string ad, object deger, RegistryValueKind tur = RegistryValueKind.String);
         void DegerSil(string anahtar, string ad);
         void AnahtarSil(string anahtar);
         void BossaSil(string anahtar);
@@ -44,6 +44,7 @@ namespace SeldeTor
     delegate void SayfaFareIsleyici(int sayfa, PointF mm, MouseEventArgs e);
     delegate void SayfaSirasiIsleyici(int eski, int yeni);
     public enum MotorDurumu {
+        Baslangic,
         Baslatiliyor,
         QrBekliyor,
         TelefonOnayiBekleniyor,
@@ -54,7 +55,7 @@ namespace SeldeTor
         OturumKapandi
     }
     enum SigdirKipi { Yok, Sayfa, Genislik }
-    enum SigdirDuzen { Fotokopi, Siki, Toplu }
+    enum SigdirDuzen { Fotokopi, Siki, Toplu, Alt, Ayri, Otomatik, Serit }
     enum YerlesmeKarari { Yok, Kur, KaliciyiAc }
     delegate Image YerlesimGorseli(SigdirYerlesim y);
 }

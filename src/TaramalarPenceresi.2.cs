@@ -187,8 +187,8 @@ namespace SeldeTor
                     return;
                 }
                 // önizleme yüklendiğinde denetim alanları da çıkmış oluyor
-                var kagit = goruntuleyici.SecilenKagit;
-                Control ic = kagit != null ? kagit.SecilenIs : null;
+                var kagit = goruntuleyici.Kirp;
+                Control ic = kagit;
                 bool alanVar = false;
                 if (ic != null)
                 {
@@ -198,10 +198,10 @@ namespace SeldeTor
                 if (!alanVar) return;
                 zamanlayici.Stop();
                 zamanlayici.Dispose();
-                if (uygula) KirpmaUygula(goruntuleyici.KirpmaKutusu);
+                if (uygula) KirpmaUygula(goruntuleyici.Kirp);
                 if (yerinde && kagit != null)
                 {
-                    goruntuleyici.KirpBak();
+                    kagit.Focus();
                     StandartlariAc();
                 }
             };

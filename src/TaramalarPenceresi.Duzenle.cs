@@ -308,7 +308,7 @@ namespace SeldeTor
                 List<SigdirOge> ogeler = duzOgeler;
                 List<YerlesimKutusu> sirali = tam.OrderBy(
                     o => DuzSira(ogeler, o)).ToList();
-                Sablon s = YerlesimHesap.KayittanSablon(sirali, i.Ogeler, duzDuzen == 0 ? "ayri" : "alt");
+                Sablon s = YerlesimHesap.KayittanSablon(sirali, i.Ogeler, duzDuzen == SigdirDuzen.Ayri ? "ayri" : "alt");
                 string uyari = Sablon.Dogrula(s);
                 if (s.Yuzler.Count == 0 || uyari != null)
                 {

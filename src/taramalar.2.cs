@@ -159,7 +159,7 @@ namespace SeldeTor {
             bekle.Interval = 400;
             bekle.Tick += (s, e) => {
                 TaramaKaydi kayit = liste.SeciliKayit;
-                if (kayit != null && kayit.D != null) {
+                if (kayit != null && HazirMi(kayit)) {
                     bekle.Stop();
                     AktifAcTikle(kayit);
                 } else if (++hazir > 150) {

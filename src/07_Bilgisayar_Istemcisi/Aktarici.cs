@@ -123,7 +123,7 @@ namespace SeldeTor
                     Iz("Aktarıcıya bağlandı (telefon " + (karsiBagli ? "bağlı" : "bağlı değil") + ").");
                     Olay("aktarici_baglandi");
                     if (karsiBagli) Olay("telefon_baglandi");
-                    if (karsiBagli) await AcikIstekleriGonder(bag);
+                    if (karsiBagli) await CekYuklerYenile(bag);
                 }
                 else if (tur == "karsi")
                 {
@@ -136,7 +136,7 @@ namespace SeldeTor
                     DurumBildir();
                     Iz(baglandi ? "Telefon bağlandı." : "Telefon ayrıldı.");
                     Olay(baglandi ? "telefon_baglandi" : "telefon_ayrildi");
-                    if (baglandi) await AcikIstekleriGonder(bag);
+                    if (baglandi) await CekYuklerYenile(bag);
                 }
                 else if (tur == "hata")
                 {
@@ -225,7 +225,7 @@ namespace SeldeTor
                 if (istek != null && acikIstekler.Acildi(istek))
                 {
                     Iz("Telefonla çek: istek telefonda açıldı.");
-                    CekOlayi(aso, istek);
+                    CekOlayi(CekAcildi, istek);
                 }
                 return;
             }

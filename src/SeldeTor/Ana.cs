@@ -178,7 +178,7 @@ namespace SeldeTor
     }
 
     // Panel için tek kullanımlık bilet alır; alınamazsa düz giriş adresi verilir.
-    private async Task PanelAdresiAl(string hedef, Action<string> sonuc)
+    public async Task PanelAdresiAl(string hedef, Action<string> sonuc)
     {
       string adres = hedef != null ? SunucuKok() + "/panel/#" + hedef : SunucuKok() + "/giris/";
       try

@@ -127,7 +127,7 @@ namespace SeldeTor
             return Jpeg(png, 96.0 * ölçek);
         }
 
-        private static void AkisaYaz(InMemoryRandomAccessStream akis, byte[] veri)
+        internal static void AkisaYaz(InMemoryRandomAccessStream akis, byte[] veri)
         {
             using (var yazici = new DataWriter(akis))
             {
@@ -194,7 +194,7 @@ namespace SeldeTor
             throw new InvalidOperationException("JPEG kodlayıcı yok.");
         }
 
-        private static T Bekle<T>(IAsyncOperation<T> islem)
+        internal static T Bekle<T>(IAsyncOperation<T> islem)
         {
             if (islem.Status == AsyncStatus.Started)
             {

@@ -211,6 +211,7 @@ namespace SeldeTor
             }
             catch (ArgumentException) { return null; }
             catch (ExternalException) { return null; }
+            catch (NotImplementedException) { return null; }
         }
 
         private static ImageCodecInfo tiffKodlayici;

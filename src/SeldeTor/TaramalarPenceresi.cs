@@ -423,13 +423,12 @@ namespace SeldeTor
             TaramaIcerigi ic = baski != null ? baski.Icerik : null;
             Task.Run(delegate
             {
-                string metin = ""; List<List<OcrSatiri>> paragraflar = null; string hata = null;
+                string metin = ""; List<OcrParagrafi> paragraflar = null; string hata = null;
                 try
                 {
                     List<OkumaKirpigi> kirpiklar = KirpiklariHazirla(ic, istekler);
                     if (kirpiklar.Count == 0) return;
-                    MetinSonucu sonuc = Ocr.MetinOku(kirpiklar, yon, sira);
-                    metin = sonuc.Metin ?? ""; paragraflar = sonuc.Paragraflar;
+                    metin = KirpiklariOku(kirpiklar, yon, sira, out paragraflar) ?? "";
                 }
                 catch (Exception ex) { hata = ex.Message; }
                 finally { foreach (var ky in istekler) if (ky.Kirpik != null) ky.Kirpik.Dispose(); }

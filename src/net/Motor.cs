@@ -297,7 +297,7 @@ namespace SeldeTor
                     foreach (string reid in uid)
                     {
                         Iz("Telefonla çek: telefon 10 sn içinde yanıt vermedi.");
-                        CekOlayi(asp, reid);
+                        CekOlayi(CekYanitsiz, reid);
                     }
                 }
             }
@@ -318,7 +318,7 @@ namespace SeldeTor
                 {
                     continue;
                 }
-                await CekYukuGonder(bag, s.YukJson, "cek (yeniden)");
+                await YukGonder(bag, s.YukJson, "cek (yeniden)");
             }
         }
     }

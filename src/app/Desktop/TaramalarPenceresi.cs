@@ -430,7 +430,7 @@ namespace SeldeTor
                     int sayfaSayisi = Pdf2Jpg.Cozumle(veri).Sayfalar;
                     PdfSayisiBelli(is_, sayfaSayisi);
                     if (kapandi || is_.Secim == null) return;
-                    List<byte[]> sayfalar = Pdf2Jpg.DizeCoz(veri, PdfCozunurluk.Secili(), null, ilerleme);
+                    List<byte[]> sayfalar = Pdf2Jpg.DizeCoz(veri, PdfCozunurluk.Duzelt(ayarlar.PdfCozunurluk), null, ilerleme);
                     PdfOkumaBitti(is_, sayfalar, null);
                 }
                 catch (PdfParolaliHatasi) { if (!pdfVazgecildi) PdfOkumaBitti(is_, null, "Parolalı PDF içe aktarılamaz."); }

@@ -33,7 +33,7 @@ namespace SeldeTor
                 k = this.Bul(kimlik);
             }
             if (k == null) return false;
-            if (!this.SuzgecteMi(k, this.suzgec))
+            if (!SuzgecteMi(k, this.suzgec))
             {
                 this.suzgec = null;
                 this.suzgecler.Doldur(this.tum, null);
@@ -54,7 +54,7 @@ namespace SeldeTor
         private int Say(string tur)
         {
             int n = 0;
-            foreach (TaramaKaydi k in this.tum) if (this.SuzgecteMi(k, tur)) n++;
+            foreach (TaramaKaydi k in this.tum) if (SuzgecteMi(k, tur)) n++;
             return n;
         }
 
@@ -64,7 +64,7 @@ namespace SeldeTor
             List<TaramaKaydi> gorunen = new List<TaramaKaydi>();
             foreach (TaramaKaydi k in this.tum)
             {
-                if (this.SuzgecteMi(k, this.suzgec)) gorunen.Add(k);
+                if (SuzgecteMi(k, this.suzgec)) gorunen.Add(k);
             }
             this.liste.Doldur(this.AramaSuz(gorunen), korunacak);
             this.Dugmeler();
@@ -505,7 +505,7 @@ namespace SeldeTor
         {
             TaramaKaydi k = this.liste.SeciliKayit;
             KopyaBaskisi snp = this.baski;
-            PdfYer[] yerler;
+            List<List<PdfYer>> yerler;
             try { yerler = KopyaCikti.PdfYerleri(snp); }
             catch (Exception) { this.tahminHatali = imza; this.CozunurlukMetni(); return; }
             BaskiKatmani katman = null;
@@ -566,7 +566,7 @@ namespace SeldeTor
         {
             if (l == null || l.Count == 0 || this.kapandi) return;
             string mesaj = l.Count == 1
-                ? this.GorunenAd(l[0]) + " · " + l[0].SayfaSayisi.ToString(CultureInfo.InvariantCulture) + " sayfa: bütün tarama silinsin mi?"
+                ? GorunenAd(l[0]) + " · " + l[0].SayfaSayisi.ToString(CultureInfo.InvariantCulture) + " sayfa: bütün tarama silinsin mi?"
                 : l.Count.ToString(CultureInfo.InvariantCulture) + " tarama bütün sayfalarıyla silinsin mi?";
             if (!OnayPenceresi.Sor(this, l.Count == 1 ? "Taramayı sil" : "Taramaları sil", mesaj, "Sil", "Vazgeç")) return;
             this.SilVeyaSirala(l);

@@ -201,12 +201,12 @@ namespace SeldeTor
         }
         void DurumBildir()
         {
-            Bildir(() => { var h = asj; if (h != null) h(this, EventArgs.Empty); });
+            Bildir(() => { var h = DurumDegisti; if (h != null) h(this, EventArgs.Empty); });
         }
         void UyariVer(string mesaj)
         {
             Iz("UYARI " + mesaj);
-            Bildir(() => { var h = asm; if (h != null) h(this, mesaj); });
+            Bildir(() => { var h = Uyari; if (h != null) h(this, mesaj); });
         }
 
         void OkumaBildir(YazmaIsi isi, string sonuc, string cevirme = null)
@@ -214,12 +214,12 @@ namespace SeldeTor
             Dictionary<string, string> tn;
             lock (kilit) tn = tanimAdlari;
             var bilgi = new OkumaBilgisi { Tanim = TanimAdi(isi.Tanim, isi.Bicim, tn), Bicim = BicimAdi(isi.Bicim), Zaman = DateTime.Now, Sonuc = sonuc, Not = cevirme };
-            Bildir(() => { var h = ask; if (h != null) h(this, bilgi); });
+            Bildir(() => { var h = OkumaGeldi; if (h != null) h(this, bilgi); });
         }
 
         void Iz(string s)
         {
-            var h = asn;
+            var h = Gunluk;
             if (h == null) return;
             try { h(s); } catch (Exception) { }
         }

@@ -300,7 +300,7 @@ namespace SeldeTor
             formaYaziyor = false;
             if (kapandi) return;
             bFormaYaz.Enabled = kimlikBilgi != null && MetinAraclariVeri.BilgiSayisi(kimlikBilgi) > 0;
-            if (s == YazmaSonucu.Tamam) Durum("Forma yazıldı: " + n + " bilgi", Tasarim.OK);
+            if (s == YazmaSonucu.Yazildi) Durum("Forma yazıldı: " + n + " bilgi", Tasarim.OK);
             else if (s == YazmaSonucu.TusIzinsiz) Durum("Forma yazılamadı: Tab ya da Enter tuşuna izin verilmemiş.", Tasarim.ER);
             else Durum("Forma yazılamadı.", Tasarim.ER);
         }
@@ -398,25 +398,27 @@ namespace SeldeTor
 
         void MetinKaydet(bool word, KayitHedefi zorla)
         {
-            Kayit k = liste.SeciliKayit;
+            TaramaKaydi k = liste.SeciliKayit;
             if (k == null || isVar || !HazirMi(k) || baski == null || k.IsaretlenecekVar || baski.Isaretlenecek) { if (zorla != null) DonusumBitti(); return; }
             bool bolgeli = zorla == null && word && arac == "bolge" && aracKayit == k.Kimlik && bolgeler.Count > 0;
             if (bolgeli) foreach (MetinBolgesi bo in bolgeler) if (!bo.Okundu) { Durum("Okunuyor…", Tasarim.TX2); return; }
             List<DocxParagraf> bolgeParagraflari = bolgeli ? MetinAraclariVeri.BolgeParagraflari(bolgeler) : null;
             int bolgeSayisi = bolgeler.Count;
-            Dictionary<string, System.Drawing.Bitmap> katman = null;
+            BaskiKatmani katman = null;
             KayitHedefi hedef;
             try { hedef = zorla ?? KayitYolu(k, word ? "docx" : "pdf");
                 if (!word) katman = BaskiCizim.Duzen(EtkinBaski(k), DateTime.Now); }
             catch (Exception e) { Durum((word ? "Word belgesi kaydedilemedi: " : "PDF kaydedilemedi: ") + KisaNeden(e), Tasarim.ER); if (zorla != null) DonusumBitti(); return; }
-            PdfBaski b = baski;
-            double dpi = PdfCozunurluk.Duzelt(ayarlar.PdfCozunurluk);
+            KopyaBaskisi b = baski;
+            int dpi = PdfCozunurluk.Duzelt(ayarlar.PdfCozunurluk);
             long bayt = 0, pdfSinir = 0;
             List<Dictionary<string, System.Drawing.Bitmap>> sira = new List<Dictionary<string, System.Drawing.Bitmap>>(b.Gorseller.Values);
             Dictionary<System.Drawing.Bitmap, System.Drawing.Size> boylar = new Dictionary<System.Drawing.Bitmap, System.Drawing.Size>();
             foreach (Dictionary<string, System.Drawing.Bitmap> a in sira)
                 foreach (System.Drawing.Bitmap g in a.Values) if (!boylar.ContainsKey(g)) boylar[g] = g.Size;
-            string klasor = k.Klasor, cikarilan = MdBaskiDisi(k.Kimlik);
+            string klasor = k.Klasor; HashSet<int> cikarilan = MdBaskiDisi(k.Kimlik);
+            TaramaIcerigi ic = bolgeli ? aracIcerik : b.Icerik;
+            List<MetinSayfasi> sl = bolgeli ? aracSayfalar : MetinAraclariVeri.BaskiSayfalari(ic, cikarilan);
             isVar = true;
             Durum(bolgeli ? "" : "Okunuyor…", Tasarim.TX2);
             if (!bolgeli) Ilerleme("Okunuyor…");
@@ -424,36 +426,27 @@ namespace SeldeTor
             System.Threading.Tasks.Task.Run(delegate
             {
                 List<OkunanParca> parcalar;
-                try { parcalar = ParcalariOku(aracIcerik, aracSayfalar, bolgeli ? bolgeler : new List<MetinBolgesi>(),
+                try { parcalar = ParcalariOku(ic, sl, bolgeli ? bolgeler : new List<MetinBolgesi>(),
                         delegate (int g, int t) { Ilerleme("Okunuyor… " + g + " / " + t); }); }
                 catch (Exception e) { string nd = e is OcrDilYokHatasi ? "Windows'ta Türkçe yazı okuma paketi yüklü değil. Ayarlar › Zaman ve dil › Dil'den Türkçe'yi ekleyin." : "Okunamadı: " + KisaNeden(e);
-                    Don(delegate { DonusumBitti(); Durum(nd, Tasarim.ER); Dugmeler(); }, delegate { }); return; }
+                    Don(delegate { isVar = false; DonusumBitti(); Durum(nd, Tasarim.ER); Dugmeler(); }, delegate { }); return; }
                 if (!bolgeli) Don(delegate { Durum("", Tasarim.TX2); Ilerleme(""); }, delegate { });
                 if (word)
-                    DosyaYaz(hedef.Yol, true, delegate (string dn) { return Docx.Yaz(bolgeli ? bolgeParagraflari : ParcaParagraflari(parcalar)); });
+                    DosyaYaz(hedef.Yol(), true, delegate (string dn) { return DocxYazici.Yaz(bolgeli ? bolgeParagraflari : ParcaParagraflari(parcalar)); });
                 else
-                    DosyaYaz(hedef.Yol, true, delegate (string dn)
+                    DosyaYaz(hedef.Yol(), true, delegate (string dn)
                     {
-                        List<PdfSayfasi> sayfalar = new List<PdfSayfasi>();
-                        foreach (OkunanParca p in parcalar)
-                        {
-                            RgbaGoruntu g = p.Goruntu ?? RgbaGoruntu.BitmapDan((System.Drawing.Bitmap)p.Kaynak);
-                            PdfSayfasi s = MetinAraclariVeri.PdfSayfasiYap(g, p.Satirlar, dpi);
-                            if (p.Kaynak == null) g.Bosalt();
-                            long r = MetinAraclariVeri.PdfBoyutuEkle(bayt, s.Veri);
-                            if (r == -1) throw new FormatException("PDF en çok 2 GB olabilir.");
-                            if (!MetinAraclariVeri.PdfParcaUygun(pdfSinir, s.Veri, MetinAraclariVeri.BufferSinir, PdfUstAlan)) { pdfSinir = 0; GcBosalt(); s = MetinAraclariVeri.PdfSayfasiYap(g, p.Satirlar, dpi); if (p.Kaynak == null) g.Bosalt(); long r2 = MetinAraclariVeri.PdfBoyutuEkle(bayt, s.Veri); if (r2 == -1) throw new FormatException("PDF en çok 2 GB olabilir."); if (!MetinAraclariVeri.PdfParcaUygun(pdfSinir, s.Veri, MetinAraclariVeri.BufferSinir, PdfUstAlan)) { pdfSinir = 0; GcBosalt(); } bayt = r2; } else bayt = r;
-                            pdfSinir += s.Veri.Length; sayfalar.Add(s);
-                        }
-                        return Pdf.Yaz(sayfalar.ToArray(), delegate { return KatmanlarıPdf(sira, boylar, katman, DateTime.Now); });
+                        return KopyaCikti.Pdf(b, BaskiKelimeleri(ic, sl, parcalar, sira, boylar), katman, dpi);
                     });
                 Don(delegate
                 {
+                    isVar = false;
                     DonusumBitti();
                     if (word) Durum("Word belgesi kaydedildi: " + k.Ad + ".docx", Tasarim.OK);
                     else Durum("PDF kaydedildi: " + k.Ad + ".pdf", Tasarim.OK);
-                    if (ayarlar.ListeyityaAc && zorla == null) KlasoruAc(klasor);
-                }, delegate { bool sildik = hedef.Gecici && File.Exists(hedef.Yol); try { if (File.Exists(hedef.Yol)) File.Delete(hedef.Yol); } catch (Exception) { }
+                    if (ayarlar.KaydedinceAc && zorla == null) KlasoruAc(klasor);
+                    Dugmeler();
+                }, delegate { bool sildik = zorla != null && File.Exists(hedef.Yol()); try { if (File.Exists(hedef.Yol())) File.Delete(hedef.Yol()); } catch (Exception) { }
                         DonusumBitti(); Durum((sildik && !word ? "İkinci PDF kaydedilemedi." : word ? "Word belgesi kaydedilemedi." : "PDF kaydedilemedi.") + " Aynısı dosyanız açıksa kapatın, olmadıysa ayarlarda başka klasör seçin ya da Masaüstü'nü seçin.", Tasarim.ER); Dugmeler(); });
                 return;
             });

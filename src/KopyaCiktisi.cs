@@ -11,7 +11,7 @@ namespace SeldeTor
 {
     // kopyadan geçen belgeyi Sığdır akışına sokar: öbekler birer alan olarak
     // yerleştirilir, sonuç PDF olarak yazılır.
-    internal static partial class KopyaCikti
+    internal static class KopyaCikti
     {
         public const int Dpi = 200;
 

@@ -13,13 +13,10 @@ namespace SeldeTor
     public sealed partial class Motor : IDisposable
     {
         private const int ApiZamanAsimiMs = 20000;
-        private const int YanitEnCok = 8 * 1024 * 1024;
 
         private CancellationTokenSource esleme;
 
         public string SonPanelHatasi { get; private set; }
-
-        // ---------------------------------------------------------------- akış
 
         public void Baslat()
         {
@@ -160,15 +157,11 @@ namespace SeldeTor
             if (cekici.Equals(HazirListeler.Cekici)) HazirListeler.Cekici = null;
         }
 
-        // ---------------------------------------------------------------- karekod
-
         private Task<bool> QrGirisi(CancellationToken ct)
         {
             return QrDongusu("giris", ct);
         }
 
-        // Karekod oturumu açılır, telefonun onayı beklenir; her karekod sunucunun verdiği süre kadar yaşar,
-        // QrSureMs boyunca yenilenir. "giris" ana akışın içinde çalışır, "esle" oturum açıkken yalnız anahtarı kurar.
         private async Task<bool> QrDongusu(string amac, CancellationToken ct)
         {
             bool giris = amac == "giris";
@@ -327,7 +320,6 @@ namespace SeldeTor
             if (silindi) GizliKaydet();
         }
 
-        // 0: bir şey yapma, 1: eşleşik telefon görüldü, 2: görülen telefon gitti (eşleşme bırakıldı).
         private static int EslesikKarari(bool anahtarVar, bool ayniNesil, bool goruldu, bool telefonVar)
         {
             if (!anahtarVar || !ayniNesil) return 0;
@@ -358,8 +350,6 @@ namespace SeldeTor
             DurumBildir();
         }
 
-        // ---------------------------------------------------------------- sunucu
-
         private Task<ApiYaniti> Api(string uc, string yontem, Dictionary<string, object> govde, CancellationToken ct, bool belirtec)
         {
             return Task.Run(() => ApiEszamanli(uc, yontem, govde, belirtec, ct, null, null, ApiZamanAsimiMs), ct);
@@ -376,7 +366,6 @@ namespace SeldeTor
             r.Accept = "application/json";
             r.Timeout = zamanAsimiMs;
             r.ReadWriteTimeout = zamanAsimiMs;
-            r.AllowAutoRedirect = false;
             r.CookieContainer = new CookieContainer();
             if (cihazAdiBasligi != null) r.Headers["X-Cihaz-Adi"] = cihazAdiBasligi;
             lock (kilit)
@@ -419,18 +408,7 @@ namespace SeldeTor
                     sonuc.Durum = (int)yanit.StatusCode;
                     sonuc.Cerezler = yanit.Cookies;
                     string metin;
-                    using (Stream s = yanit.GetResponseStream())
-                    using (MemoryStream ms = new MemoryStream())
-                    {
-                        byte[] tampon = new byte[8192];
-                        int n;
-                        while ((n = s.Read(tampon, 0, tampon.Length)) > 0)
-                        {
-                            if (ms.Length + n > YanitEnCok) throw new IOException("Yanıt çok büyük.");
-                            ms.Write(tampon, 0, n);
-                        }
-                        metin = Utf8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
-                    }
+                    using (StreamReader s = new StreamReader(yanit.GetResponseStream(), Utf8)) metin = s.ReadToEnd();
                     try { sonuc.Veri = KatiJson.Coz(metin) as Dictionary<string, object>; }
                     catch (FormatException) { sonuc.Veri = null; }
                     CerezleriAl(yanit.Cookies);
@@ -511,8 +489,6 @@ namespace SeldeTor
                 }
             });
         }
-
-        // ---------------------------------------------------------------- duyurular, tanımlar, listeler
 
         private void DuyurulariSifirla()
         {
@@ -673,8 +649,6 @@ namespace SeldeTor
             Task.Run(() => ListeIstegiGonder("hazir-liste-oge-ekle.php", govde, onHata, ListeyeEklenemedi, null, sonuc));
         }
 
-        // ---------------------------------------------------------------- telefonla çek
-
         internal bool CekIstegiGonder(string hedef, long? listeId, string listeAd, CekOgesi oge, out string istek, out string neden)
         {
             istek = null;
@@ -790,8 +764,6 @@ namespace SeldeTor
             return k;
         }
 
-        // ---------------------------------------------------------------- okumalar
-
         private bool EkYukMu(Dictionary<string, object> yuk)
         {
             return DogrudanYuk.YukMu(yuk) || CekIstegi.AcildiMi(yuk);
@@ -889,8 +861,6 @@ namespace SeldeTor
             if (adres == null || adres.IndexOf(' ') >= 0 || !Uri.TryCreate(adres, UriKind.Absolute, out u)) return null;
             return u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps ? adres : null;
         }
-
-        // ---------------------------------------------------------------- ikili ve doğrudan kanal
 
         private async Task IkiliIsle(Baglanti bag, byte[] veri, CancellationToken ct)
         {

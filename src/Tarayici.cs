@@ -7,13 +7,10 @@ namespace SeldeTor
     {
         public static bool Ac(string adres)
         {
-            Uri u;
-            if (string.IsNullOrEmpty(adres) || !Uri.TryCreate(adres, UriKind.Absolute, out u)
-                || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps))
-                return false;
+            if (string.IsNullOrEmpty(adres)) return false;
             try
             {
-                using (Process p = Process.Start(new ProcessStartInfo(u.AbsoluteUri) { UseShellExecute = true })) { }
+                using (Process.Start(new ProcessStartInfo(adres) { UseShellExecute = true })) { }
                 return true;
             }
             catch (Exception)

@@ -59,9 +59,15 @@ namespace Windows.Media.Ocr
             using (var b = new Bitmap(bitmap.PixelWidth, bitmap.PixelHeight, PixelFormat.Format32bppArgb))
             {
                 BitmapData veri = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                for (int y = 0; y < b.Height; y++)
-                    Marshal.Copy(bitmap.Pikseller, y * b.Width * 4, new IntPtr(veri.Scan0.ToInt64() + (long)y * veri.Stride), b.Width * 4);
-                b.UnlockBits(veri);
+                try
+                {
+                    for (int y = 0; y < b.Height; y++)
+                        Marshal.Copy(bitmap.Pikseller, y * b.Width * 4, new IntPtr(veri.Scan0.ToInt64() + (long)y * veri.Stride), b.Width * 4);
+                }
+                finally
+                {
+                    b.UnlockBits(veri);
+                }
                 using (var ms = new MemoryStream())
                 {
                     b.Save(ms, ImageFormat.Png);

@@ -39,15 +39,28 @@ namespace SeldeTor.Tests
             return true;
         }
 
-        private static Motor Baslat(SahteSunucu s, Func<Ayarlar, IYazici> yazici)
+        private sealed class Kurulum : IDisposable
         {
-            Ayarlar.Klasor = Path.Combine(Path.GetTempPath(), "SeldeTorMotor" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Ayarlar.Klasor);
-            Ayarlar ayarlar = new Ayarlar();
-            ayarlar.SunucuAdresi = s.Kok;
-            Motor m = new Motor(ayarlar, yazici(ayarlar));
-            m.Baslat();
-            return m;
+            private readonly string eski = Ayarlar.Klasor;
+            public readonly string Klasor = Path.Combine(Path.GetTempPath(), "SeldeTorMotor" + Guid.NewGuid().ToString("N"));
+            public readonly Motor Motor;
+
+            public Kurulum(SahteSunucu s, Func<Ayarlar, IYazici> yazici)
+            {
+                Directory.CreateDirectory(Klasor);
+                Ayarlar.Klasor = Klasor;
+                Ayarlar ayarlar = new Ayarlar();
+                ayarlar.SunucuAdresi = s.Kok;
+                Motor = new Motor(ayarlar, yazici(ayarlar));
+                Motor.Baslat();
+            }
+
+            public void Dispose()
+            {
+                Motor.Dispose();
+                Ayarlar.Klasor = eski;
+                try { Directory.Delete(Klasor, true); } catch (Exception) { }
+            }
         }
 
         private static void Esle(Motor m, SahteTelefon t)
@@ -194,9 +207,9 @@ namespace SeldeTor.Tests
             using (SahteTelefon t = new SahteTelefon())
             {
                 s.AbonelikAc("barkod");
-                Motor m = Baslat(s, a => new Yazici(a));
-                try
+                using (Kurulum k = new Kurulum(s, a => new Yazici(a)))
                 {
+                    Motor m = k.Motor;
                     Esle(m, t);
                     Assert.True(t.BilgisayarBekle(15000));
                     Assert.True(Bekle(() => m.Durum == MotorDurumu.Bagli));
@@ -205,10 +218,6 @@ namespace SeldeTor.Tests
                     string yazilan = PencereYoneticisiyle(kutu => { son = t.SonucBekle(t.Yaz("Abc 123", "Enter"), 15000); });
                     Assert.Equal("yazildi", son["tur"]);
                     Assert.Equal("Abc 123\n", yazilan);
-                }
-                finally
-                {
-                    m.Dispose();
                 }
             }
         }
@@ -220,22 +229,18 @@ namespace SeldeTor.Tests
             using (SahteTelefon t = new SahteTelefon())
             {
                 s.AbonelikAc("kopya");
-                Motor m = Baslat(s, a => new KayitYazici());
-                try
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
                 {
+                    Motor m = k.Motor;
                     TaramaKaydi gelen = null;
-                    m.TaramaGeldi += (o, k) => gelen = k;
+                    m.TaramaGeldi += (o, r) => gelen = r;
                     Esle(m, t);
                     Assert.True(t.BilgisayarBekle(15000));
                     SkaOnayi onay = t.SkaBekle(t.BelgeGonder(SahteTelefon.BelgeYap("Fatura", SahteTelefon.OrnekJpeg("Fatura"))), 15000);
                     Assert.Equal(1, onay.Durum);
                     Assert.True(Bekle(() => gelen != null));
                     Assert.Equal("Fatura", gelen.Ad);
-                    Assert.Contains(TaramaDeposu.Liste(Ayarlar.Klasor), k => k.Kimlik == gelen.Kimlik);
-                }
-                finally
-                {
-                    m.Dispose();
+                    Assert.Contains(TaramaDeposu.Liste(k.Klasor), r => r.Kimlik == gelen.Kimlik);
                 }
             }
         }
@@ -247,9 +252,9 @@ namespace SeldeTor.Tests
             using (SahteTelefon t = new SahteTelefon())
             {
                 KayitYazici y = new KayitYazici();
-                Motor m = Baslat(s, a => y);
-                try
+                using (Kurulum k = new Kurulum(s, a => y))
                 {
+                    Motor m = k.Motor;
                     Esle(m, t);
                     Assert.True(Bekle(() => m.Durum == MotorDurumu.AbonelikKapali));
                     Assert.False(t.BilgisayarBagli);
@@ -259,10 +264,6 @@ namespace SeldeTor.Tests
                     Assert.True(t.Baglan() && t.BilgisayarBekle(15000));
                     Assert.Equal("yazildi", t.SonucBekle(t.Yaz("abc"), 15000)["tur"]);
                     Assert.Equal(new[] { "abc" }, y.Yazilan.ToArray());
-                }
-                finally
-                {
-                    m.Dispose();
                 }
             }
         }
@@ -275,9 +276,9 @@ namespace SeldeTor.Tests
             {
                 s.AbonelikAc();
                 KayitYazici y = new KayitYazici();
-                Motor m = Baslat(s, a => y);
-                try
+                using (Kurulum k = new Kurulum(s, a => y))
                 {
+                    Motor m = k.Motor;
                     Esle(m, t);
                     Assert.True(t.BilgisayarBekle(15000));
                     Dictionary<string, object> son = t.SonucBekle(t.Yaz("abc", "Enter"), 15000);
@@ -287,11 +288,7 @@ namespace SeldeTor.Tests
                     Assert.Equal(2, onay.Durum);
                     Assert.Equal(KopyaAlici.KodModulYok, onay.Kod);
                     Assert.Empty(y.Yazilan);
-                    Assert.Empty(TaramaDeposu.Liste(Ayarlar.Klasor));
-                }
-                finally
-                {
-                    m.Dispose();
+                    Assert.Empty(TaramaDeposu.Liste(k.Klasor));
                 }
             }
         }
@@ -304,9 +301,9 @@ namespace SeldeTor.Tests
             {
                 s.AbonelikAc("barkod");
                 KayitYazici y = new KayitYazici();
-                Motor m = Baslat(s, a => y);
-                try
+                using (Kurulum k = new Kurulum(s, a => y))
                 {
+                    Motor m = k.Motor;
                     Esle(m, t);
                     Assert.True(t.BilgisayarBekle(15000));
                     Assert.Equal("yazildi", t.SonucBekle(t.Yaz("abc"), 15000)["tur"]);
@@ -321,10 +318,6 @@ namespace SeldeTor.Tests
                     Assert.Equal(2, m.AcilamayanIleti);
                     Assert.Equal(new[] { "abc" }, y.Yazilan.ToArray());
                 }
-                finally
-                {
-                    m.Dispose();
-                }
             }
         }
 
@@ -335,17 +328,13 @@ namespace SeldeTor.Tests
             using (SahteTelefon t = new SahteTelefon())
             {
                 s.AbonelikAc("barkod");
-                Motor m = Baslat(s, a => new KayitYazici());
-                try
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
                 {
+                    Motor m = k.Motor;
                     Esle(m, t);
                     Assert.True(t.BilgisayarBekle(15000));
                     s.BaskaBilgisayardaAc();
                     Assert.True(Bekle(() => m.Durum == MotorDurumu.BaskaCihazdaAcildi));
-                }
-                finally
-                {
-                    m.Dispose();
                 }
             }
         }
@@ -355,9 +344,9 @@ namespace SeldeTor.Tests
         {
             using (SahteSunucu s = new SahteSunucu())
             {
-                Motor m = Baslat(s, a => new KayitYazici());
-                try
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
                 {
+                    Motor m = k.Motor;
                     string hata = null;
                     m.SifreyleGiris(SahteSunucu.Eposta, "yanlis", h => hata = h);
                     Assert.True(Bekle(() => hata != null));
@@ -366,10 +355,6 @@ namespace SeldeTor.Tests
                     m.SifreyleGiris(SahteSunucu.Eposta, SahteSunucu.Sifre, h => hata = h);
                     Assert.True(Bekle(() => m.OturumAcik));
                     Assert.False(m.Eslesmis);
-                }
-                finally
-                {
-                    m.Dispose();
                 }
             }
         }

@@ -156,16 +156,16 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
-        public void SablonYazilipOkununcaAyniKalir()
+        public void KitaplikSablonuSunucuYanitindanAyniOkunur()
         {
             Sablon s = KimlikVeBelgeSablonu();
             s.Yuvalar.Add(new SablonYuvasi { Tur = "kart", Arka = true, KartBoyut = new[] { 148.0, 105.5 } });
             s.Yuzler.Add(new SablonYuzu { Oge = 2, Yuz = "on", Sayfa = 2, X = 12.25, Y = -3, Olcek = 0.5, Aci = 90 });
+            object yanit = KatiJson.Coz("{\"id\":7,\"ad\":\"Kimlik ve belge\",\"sablon\":" + Sablon.Yaz(s) + "}");
 
-            string hata;
-            Sablon okunan = Sablon.Coz(Sablon.Yaz(s), out hata);
+            KitaplikSablonu k = HazirListeler.KitaplikOgesi((IDictionary<string, object>)yanit);
+            Sablon okunan = k.Sablon;
 
-            Assert.Null(hata);
             Assert.Equal(Sablon.Yaz(s), Sablon.Yaz(okunan));
             Assert.Equal(SigdirDuzen.Ayri, okunan.Duzen);
             Assert.Equal(3, Sablon.SayfaSayisi(okunan));

@@ -459,16 +459,17 @@ namespace SeldeTor
         private static bool TamSayi(object o, out long n)
         {
             n = 0;
-            if (!(o is int || o is long || o is short || o is byte))
+            double x;
+            if (!Sayi(o, out x) || x != Math.Floor(x) || Math.Abs(x) > int.MaxValue)
                 return false;
-            n = Convert.ToInt64(o, CultureInfo.InvariantCulture);
+            n = (long)x;
             return true;
         }
 
         private static bool Sayi(object o, out double x)
         {
             x = 0;
-            if (!(o is int || o is long || o is decimal || o is double || o is float))
+            if (!(o is int || o is long || o is short || o is byte || o is decimal || o is double || o is float))
                 return false;
             x = Convert.ToDouble(o, CultureInfo.InvariantCulture);
             return !double.IsNaN(x) && !double.IsInfinity(x);

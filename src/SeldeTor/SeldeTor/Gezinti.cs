@@ -36,7 +36,8 @@ namespace SeldeTor
         {
             this.basildi = basildi;
             var p = new CreateParams { Parent = new IntPtr(-3) };
-            CreateHandle(p);
+            try { CreateHandle(p); }
+            catch (Exception) { }
         }
 
         public bool Kayitli { get { return kayitli; } }

@@ -522,7 +522,7 @@ namespace SeldeTor
                     for (int i = 0; i < dpiler.Length; ++i)
                     {
                         if (this.kapandi || this.IsDisposed || this.isVar || this.yazdiriliyor) { this.Don(() => { this.tahminCalisiyor = false; }, () => { }); return; }
-                        boyutlar[i] = KopyaCikti.PdfBoyutu(snp, katman, dpiler[i]);
+                        boyutlar[i] = KopyaCikti.Tahmin(snp, katman, dpiler[i]);
                     }
                 }
                 catch (Exception) { this.Don(() => { this.tahminCalisiyor = false; this.tahminHatali = imza; this.CozunurlukMetni(); }, () => { }); return; }

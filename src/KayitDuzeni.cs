@@ -7,10 +7,6 @@ using System.Web.Script.Serialization;
 
 namespace SeldeTor
 {
-    /// <summary>
-    /// Bir kaydın klasöründe tutulan düzen: seçilen şablon, elle kurulan yerleşim,
-    /// baskı dışı öğeler, öğe filtreleri, yazılar ve temizleme tercihi.
-    /// </summary>
     internal sealed class KayitDuzeni
     {
         public const string DosyaAdi = "duzen.json";
@@ -24,7 +20,6 @@ namespace SeldeTor
         public List<BaskiYazisi> Yazilar;
         public bool TemizleKapali;
 
-        /// <summary>Klasördeki düzeni okur; dosya yoksa ya da okunamıyorsa null.</summary>
         public static KayitDuzeni Oku(string klasor)
         {
             string yol = Path.Combine(klasor, DosyaAdi);
@@ -86,7 +81,6 @@ namespace SeldeTor
             }
         }
 
-        /// <summary>Düzenin JSON biçimi; aynı düzen hep aynı metni verir.</summary>
         public static string Json(KayitDuzeni d)
         {
             JavaScriptSerializer json = new JavaScriptSerializer();
@@ -129,7 +123,6 @@ namespace SeldeTor
             return json.Serialize(s);
         }
 
-        /// <summary>Düzeni klasöre önce geçici dosyaya yazıp yerine koyarak kaydeder.</summary>
         public static void Yaz(string klasor, string json)
         {
             string yol = Path.Combine(klasor, DosyaAdi);

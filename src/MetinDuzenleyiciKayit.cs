@@ -7,7 +7,6 @@ using System.Web.Script.Serialization;
 
 namespace SeldeTor
 {
-    /// <summary>Metin düzenleyicide bir sayfanın kayıtlı alanları ve kaydedildiği görselin yönü ile boyu.</summary>
     internal sealed class MetinKayitSayfasi
     {
         public int Yon;
@@ -16,7 +15,6 @@ namespace SeldeTor
         public List<Dictionary<string, object>> Alanlar = new List<Dictionary<string, object>>();
     }
 
-    /// <summary>Metin düzenleyicideki düzeltmelerin kayıt klasöründeki dosyası.</summary>
     internal static class MetinDuzenleyiciKayit
     {
         public const string DosyaAdi = "metin.json";
@@ -27,7 +25,6 @@ namespace SeldeTor
             return string.Format(CultureInfo.InvariantCulture, "{0}/{1}/{2}", dosya, oge, sira);
         }
 
-        /// <summary>Kayıtlı sayfa bugünkü görsele uyar mı: yönü aynı, en-boy oranı %1 içinde.</summary>
         public static bool Uyar(MetinKayitSayfasi k, int yon, int g, int y)
         {
             if (k == null || k.Yon != yon || k.G <= 0 || k.Y <= 0 || g <= 0 || y <= 0)
@@ -35,7 +32,6 @@ namespace SeldeTor
             return Math.Abs((double)k.G / k.Y - (double)g / y) <= 0.01 * g / y;
         }
 
-        /// <summary>Klasördeki kaydı okur; dosya yoksa null, bozuksa hata fırlatır.</summary>
         public static Dictionary<string, MetinKayitSayfasi> Oku(string klasor)
         {
             string yol = Path.Combine(klasor, DosyaAdi);

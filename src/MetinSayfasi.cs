@@ -4,7 +4,6 @@ using System.Drawing;
 
 namespace SeldeTor
 {
-    /// <summary>Metin araçlarında bir tarama sayfası: öğesi, sırası, yönü ve baskı genişliği.</summary>
     internal sealed class MetinSayfasi
     {
         public int Oge;
@@ -18,7 +17,6 @@ namespace SeldeTor
         public double Mm;
     }
 
-    /// <summary>Sayfada seçilmiş ve okunan bir metin bölgesi.</summary>
     internal sealed class MetinBolgesi
     {
         public readonly string Kimlik = Guid.NewGuid().ToString("N");

@@ -409,8 +409,8 @@ namespace SeldeTor
                     sonuc.Cerezler = yanit.Cookies;
                     string metin;
                     using (StreamReader s = new StreamReader(yanit.GetResponseStream(), Utf8)) metin = s.ReadToEnd();
-                    try { sonuc.Veri = KatiJson.Coz(metin) as Dictionary<string, object>; }
-                    catch (FormatException) { sonuc.Veri = null; }
+                    try { sonuc.Veri = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(metin) as Dictionary<string, object>; }
+                    catch (Exception) { sonuc.Veri = null; }
                     CerezleriAl(yanit.Cookies);
                     return sonuc;
                 }

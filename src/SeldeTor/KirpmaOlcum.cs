@@ -4,16 +4,11 @@ using System.Drawing;
 
 namespace SeldeTor
 {
-    /// <summary>Yerinde kırpmanın geometrisi: benzerlik dönüşümü, dışbükeylik ve fotoğraftaki nesnenin köşeleri.</summary>
     internal static class KirpmaOlcum
     {
         private const int IzgaraEnCok = 400;
         private const double FarkEnAz = 30.0;
 
-        /// <summary>
-        /// a noktalarını b noktalarına en küçük kareler anlamında götüren benzerlik
-        /// dönüşümü (döndürme, tek ölçek, öteleme); { a, b, -b, a, tx, ty } biçiminde.
-        /// </summary>
         public static double[] Benzerlik(PointF[] a, PointF[] b)
         {
             int n = Math.Min(a.Length, b.Length);
@@ -38,7 +33,6 @@ namespace SeldeTor
             return new double[] { c, s, -s, c, bx - (c * ax - s * ay), by - (s * ax + c * ay) };
         }
 
-        /// <summary>Köşeler kesin dışbükey bir çokgen mi (çakışan ya da ters dönen köşe yok).</summary>
         public static bool Disbukey(PointF[] q)
         {
             if (q == null || q.Length < 3)
@@ -58,11 +52,6 @@ namespace SeldeTor
             return true;
         }
 
-        /// <summary>
-        /// Fotoğrafta verilen noktayı içeren nesneyi (zeminden ayrılan bölge) bulur ve
-        /// dört köşesini asıl görüntü pikselinde, sol üstten saat yönünde verir;
-        /// dikdortgen ise en küçük alanlı dikdörtgen, değilse uç noktalar. Bulamazsa null.
-        /// </summary>
         public static PointF[] Nesne(OlcumFotografi fo, PointF nokta, bool dikdortgen)
         {
             if (fo == null || fo.Rgba == null || fo.En < 8 || fo.Boy < 8)

@@ -153,5 +153,48 @@ namespace SeldeTor.Tests
                 Assert.Equal("%PDF", Encoding.ASCII.GetString(veri, 0, 4));
             }
         }
+
+        private static void Dok(StringBuilder sb, ToolStripItemCollection ogeler, string on)
+        {
+            foreach (ToolStripItem o in ogeler)
+            {
+                sb.AppendLine(on + "[" + o.GetType().Name + "] " + o.Text + " | " + (o as ToolStripMenuItem == null ? "" : ((ToolStripMenuItem)o).ShortcutKeyDisplayString) + " en=" + o.Enabled);
+                var m = o as ToolStripMenuItem;
+                if (m != null && m.DropDown != null) Dok(sb, m.DropDownItems, on + "  ");
+            }
+        }
+
+        private static void DokD(StringBuilder sb, Control c, string on)
+        {
+            foreach (Control a in c.Controls)
+            {
+                sb.AppendLine(on + a.GetType().Name + " '" + a.Text + "' an=" + a.AccessibleName + " vis=" + a.Visible + " " + a.Bounds);
+                DokD(sb, a, on + "  ");
+            }
+        }
+
+        [Fact]
+        public void ZDokum()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (var pencere = new TaramalarPenceresi(new Ayarlar(), kok))
+            {
+                pencere.Show();
+                pencere.KayitGoster(ayse.Kimlik);
+                for (int i = 0; i < 100; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                var sb = new StringBuilder();
+                foreach (ToolStripItem o in pencere.MainMenuStrip.Items)
+                {
+                    var m = (ToolStripMenuItem)o;
+                    m.ShowDropDown();
+                    Application.DoEvents();
+                    sb.AppendLine(m.Text);
+                    Dok(sb, m.DropDownItems, "  ");
+                    m.HideDropDown();
+                }
+                DokD(sb, pencere, "");
+                File.WriteAllText("/tmp/taramatest/dokum.txt", sb.ToString());
+            }
+        }
     }
 }

@@ -5,10 +5,6 @@ using System.Web.Script.Serialization;
 
 namespace SeldeTor
 {
-    /// <summary>
-    /// Sayfa şablonu: yuvalar (kimlik, kart, belge) ve yuvaların yüzlerinin A4
-    /// sayfalardaki yerleri (mm, derece).
-    /// </summary>
     internal sealed class Sablon
     {
         public const int Surum = 1;
@@ -30,7 +26,6 @@ namespace SeldeTor
             public SablonHatasi(string ileti) : base(ileti) { }
         }
 
-        /// <summary>Şablonu JSON metninden ya da çözülmüş nesneden okur ve denetler.</summary>
         public static Sablon Coz(object veri, out string hata)
         {
             hata = null;
@@ -116,7 +111,6 @@ namespace SeldeTor
             }
         }
 
-        /// <summary>Şablonun JSON biçimi; alan sırası sabittir.</summary>
         public static string Yaz(Sablon s)
         {
             Dictionary<string, object> d = new Dictionary<string, object>();
@@ -156,7 +150,6 @@ namespace SeldeTor
             return json.Serialize(d);
         }
 
-        /// <summary>Şablonu denetler; sorun varsa iletisi, yoksa null.</summary>
         public static string Dogrula(Sablon s)
         {
             if (s == null)
@@ -207,11 +200,6 @@ namespace SeldeTor
             return null;
         }
 
-        /// <summary>
-        /// Sığdırılmış yerleşimde şablonda yuvası olan öğeleri şablondaki yerlerine
-        /// taşır; belge yuvasının n. öğesi yuvanın n. sayfa yüzüne gider. Yeri
-        /// olmayan öğeler şablon sayfalarından sonra yeniden sığdırılır.
-        /// </summary>
         public static SigdirSonuc Uygula(SigdirSonuc sonuc, IList<SigdirOge> ogeler, Sablon s)
         {
             if (sonuc == null || ogeler == null || s == null || s.Yuvalar == null || s.Yuzler == null)
@@ -290,7 +278,6 @@ namespace SeldeTor
             return null;
         }
 
-        /// <summary>Kayıttaki öğe türlerini sırayla aynı türdeki boş yuvalara eşler; yuvası yoksa -1.</summary>
         public static int[] Esle(Sablon s, List<string> turler)
         {
             int[] esleme = new int[turler.Count];
@@ -311,7 +298,6 @@ namespace SeldeTor
             return esleme;
         }
 
-        /// <summary>Belge yuvaları birbirinin tekrarı mı: aynı boyda birden çok belge sayfası yeri.</summary>
         public static bool BelgeTekrari(Sablon s)
         {
             string boy = null;
@@ -329,7 +315,6 @@ namespace SeldeTor
             return yer > 1;
         }
 
-        /// <summary>Belge sayfalarını sırayla belge yuvalarının sayfa yüzlerine dağıtır; yer kalmayanın yuvası -1 olur.</summary>
         public static void BelgeleriDagit(Sablon s, List<SigdirOge> ogeler)
         {
             List<int> yerler = new List<int>();
@@ -346,16 +331,11 @@ namespace SeldeTor
                     o.SablonOge = i < yerler.Count ? yerler[i++] : -1;
         }
 
-        /// <summary>Şablondaki yer (yüz) sayısı.</summary>
         public static int YerSayisi(Sablon s)
         {
             return s != null && s.Yuzler != null ? s.Yuzler.Count : 0;
         }
 
-        /// <summary>
-        /// Türleri ve yüz sayıları verilen kaydın şablonda doldurduğu yer sayısı:
-        /// kimlik ve kartta ön ile arka, belgede sayfa başına bir yer.
-        /// </summary>
         public static int DolanYerSayisi(Sablon s, List<string> turler, List<int> yuzler)
         {
             if (s == null || s.Yuvalar == null || s.Yuzler == null)
@@ -392,7 +372,6 @@ namespace SeldeTor
             return dolu;
         }
 
-        /// <summary>Şablonun kullandığı sayfa sayısı (en az 1).</summary>
         public static int SayfaSayisi(Sablon s)
         {
             int n = 1;
@@ -403,7 +382,6 @@ namespace SeldeTor
             return n;
         }
 
-        /// <summary>Menüde gösterilen kısa özet: yuva türleri ve sayfa sayısı.</summary>
         public static string Ozet(Sablon s)
         {
             if (s == null || s.Yuvalar == null)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace SeldeTor
 {
-    /// <summary>Sığdırılacak öğe: kimlik, kart ya da belgenin bir sayfası.</summary>
     internal sealed class SigdirOge
     {
         public string Ad;
@@ -18,7 +17,6 @@ namespace SeldeTor
         public int KayitSayfasi = -1;
     }
 
-    /// <summary>Bir öğe yüzünün A4 yüzündeki yeri (mm, derece).</summary>
     internal sealed class SigdirYerlesim
     {
         public SigdirOge Oge;

@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using SeldeTor.Sunucu;
+using Xunit;
+
+namespace SeldeTor.Tests
+{
+    public class AnaFormTestleri : IDisposable
+    {
+        private readonly string eskiKlasor = Ayarlar.Klasor;
+        private readonly bool eskiKlasorVerildi = Program.KlasorVerildi;
+        private readonly SynchronizationContext eskiBaglam = SynchronizationContext.Current;
+        private readonly List<Form> acikFormlar = new List<Form>();
+        private readonly string klasor = Path.Combine(Path.GetTempPath(), "SeldeTorAnaForm" + Guid.NewGuid().ToString("N"));
+        private readonly SahteSunucu s = new SahteSunucu();
+        private readonly List<string> yazilan = new List<string>();
+        private Motor motor;
+        private AnaForm form;
+
+        public AnaFormTestleri()
+        {
+            foreach (Form f in Application.OpenForms) acikFormlar.Add(f);
+            Directory.CreateDirectory(klasor);
+            Ayarlar.Klasor = klasor;
+            Program.KlasorVerildi = true;
+        }
+
+        public void Dispose()
+        {
+            if (form != null)
+            {
+                form.Close();
+                form.Dispose();
+            }
+            List<Form> formlar = new List<Form>();
+            foreach (Form f in Application.OpenForms) formlar.Add(f);
+            foreach (Form f in formlar)
+                if (!acikFormlar.Contains(f)) f.Dispose();
+            if (motor != null) motor.Dispose();
+            s.Dispose();
+            SynchronizationContext.SetSynchronizationContext(eskiBaglam);
+            Ayarlar.Klasor = eskiKlasor;
+            Program.KlasorVerildi = eskiKlasorVerildi;
+            try { Directory.Delete(klasor, true); }
+            catch (Exception) { }
+        }
+
+        private void Ac()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Ayarlar ayarlar = new Ayarlar();
+            ayarlar.SunucuAdresi = s.Kok;
+            ayarlar.KapatincaTepsiye = false;
+            Yazici yazici = new Yazici(ayarlar);
+            yazici.Gonderici = metin => { lock (yazilan) yazilan.Add(metin); };
+            motor = new Motor(ayarlar, yazici);
+            form = new AnaForm(ayarlar, motor, yazici, false);
+            form.Show();
+            motor.Baslat();
+        }
+
+        private static bool Bekle(Func<bool> kosul)
+        {
+            Stopwatch sure = Stopwatch.StartNew();
+            while (!kosul())
+            {
+                if (sure.ElapsedMilliseconds > 30000) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        private static T Arkada<T>(Func<T> islem)
+        {
+            Task<T> g = Task.Run(islem);
+            Assert.True(Bekle(() => g.IsCompleted));
+            return g.Result;
+        }
+
+        private T Bul<T>(string metin) where T : Control
+        {
+            List<T> bulunan = Hepsi<T>(form, metin, new List<T>());
+            return bulunan.Count > 0 ? bulunan[0] : null;
+        }
+
+        private static List<T> Hepsi<T>(Control kok, string metin, List<T> bulunan) where T : Control
+        {
+            foreach (Control c in kok.Controls)
+            {
+                T t = c as T;
+                if (t != null && (metin == null || t.Text == metin) && t.Visible) bulunan.Add(t);
+                Hepsi(c, metin, bulunan);
+            }
+            return bulunan;
+        }
+
+        private void Esle(SahteTelefon t)
+        {
+            Assert.True(Bekle(() => motor.QrAdresi != null));
+            string qr = motor.QrAdresi;
+            Arkada(() => { t.Esle(qr); return true; });
+        }
+
+        [Fact]
+        public void Oturum_yokken_karekod_ekrani_gosterilir()
+        {
+            Ac();
+            Assert.True(Bekle(() =>
+            {
+                PictureBox karekod = Bul<PictureBox>(null);
+                return Bul<Label>("Telefonunuzun kamerasıyla okutun") != null && karekod != null && karekod.Image != null;
+            }));
+        }
+
+        [Fact]
+        public void Yanlis_sifrede_sunucunun_hatasi_gosterilir()
+        {
+            Ac();
+            Assert.True(Bekle(() => motor.Durum == MotorDurumu.QrBekliyor));
+            LinkButton sifreyle = Bul<LinkButton>("Kullanıcı adı ve şifreyle giriş");
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sifreyle, new object[] { EventArgs.Empty });
+            List<TextBox> kutular = Hepsi(form, null, new List<TextBox>());
+            kutular[0].Text = SahteSunucu.Eposta;
+            kutular[1].Text = "yanlis";
+            Bul<Button>("Giriş yap").PerformClick();
+            Assert.True(Bekle(() => Bul<Label>("E-posta ya da şifre yanlış.") != null));
+        }
+
+        [Fact]
+        public void Abonelik_yokken_abonelik_bitti_ekrani_gosterilir()
+        {
+            Ac();
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                Esle(t);
+                Assert.True(Bekle(() => Bul<Label>("Aboneliğiniz sona erdi") != null));
+            }
+        }
+
+        [Fact]
+        public void Okuma_yazilir_ve_son_okumalarda_listelenir()
+        {
+            s.AbonelikAc("barkod");
+            Ac();
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                Esle(t);
+                Assert.True(Arkada(() => t.BilgisayarBekle(15000)));
+                string id = t.Yaz("abc");
+                Assert.Equal("yazildi", Arkada(() => t.SonucBekle(id, 15000))["tur"]);
+                lock (yazilan) Assert.Equal(new[] { "abc" }, yazilan.ToArray());
+                FieldInfo satirlar = typeof(BilgiKarti).GetField("satirlar", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(Bekle(() =>
+                {
+                    BilgiKarti kart = Bul<BilgiKarti>(null);
+                    return kart != null && ((List<OkumaSatirVerisi>)satirlar.GetValue(kart)).Exists(v => v.Sonuc == "yazıldı");
+                }));
+            }
+        }
+
+        [Fact]
+        public void Gelen_klasorune_konan_pdf_kayit_olur()
+        {
+            s.AbonelikAc("kopya");
+            Ac();
+            motor.SifreyleGiris(SahteSunucu.Eposta, SahteSunucu.Sifre, delegate { });
+            string gelen = Path.Combine(klasor, GelenKlasoru.KlasorAdi);
+            Assert.True(Bekle(() => Directory.Exists(gelen)));
+            PdfSayfa sayfa = new PdfSayfa();
+            sayfa.Gorseller.Add(new PdfGorsel { Jpeg = SahteTelefon.OrnekJpeg("Gelen"), XMm = 10, YMm = 10, GenislikMm = 100, YukseklikMm = 140 });
+            File.WriteAllBytes(Path.Combine(gelen, "Fatura.pdf"), PdfYazici.Yaz(new List<PdfSayfa> { sayfa }, "Fatura"));
+            Assert.True(Bekle(() => TaramaDeposu.Liste(klasor).Count == 1));
+            TaramaKaydi k = TaramaDeposu.Liste(klasor)[0];
+            Assert.Equal("Fatura", k.Ad);
+            Assert.Equal(1, k.SayfaSayisi);
+            Assert.True(Bekle(() => File.Exists(Path.Combine(gelen, GelenKlasoru.AcilanlarAdi, "Fatura.pdf"))));
+        }
+
+        [Fact]
+        public void Ikinci_acilistaki_dosya_istegi_ilk_ornekte_acilir()
+        {
+            s.AbonelikAc("kopya");
+            Motor giris = new Motor(new Ayarlar { SunucuAdresi = s.Kok }, new Yazici(new Ayarlar()));
+            giris.SifreyleGiris(SahteSunucu.Eposta, SahteSunucu.Sifre, delegate { });
+            Assert.True(Bekle(() => giris.Durum == MotorDurumu.Bagli));
+            giris.Dispose();
+            int benIstekleri = 0;
+            s.Gunluk += satir => { if (satir.Contains("ben.php")) Interlocked.Increment(ref benIstekleri); };
+            string jpeg = Path.Combine(klasor, "Belge.jpg");
+            File.WriteAllBytes(jpeg, SahteTelefon.OrnekJpeg("Belge"));
+
+            StringBuilder cikti = new StringBuilder();
+            Process ilk = SeldeTorBaslat("--sunucu " + s.Kok, cikti);
+            try
+            {
+                Assert.True(Bekle(() => benIstekleri > 0), cikti.ToString());
+                using (Process ikinci = SeldeTorBaslat("--ac \"" + jpeg + "\"", cikti))
+                {
+                    Assert.True(ikinci.WaitForExit(20000), cikti.ToString());
+                    Assert.Equal(0, ikinci.ExitCode);
+                }
+                Assert.True(Bekle(() => TaramaDeposu.Liste(klasor).Count == 1), cikti.ToString() + "DEBUG " + string.Join("\n", Directory.GetFileSystemEntries(klasor, "*", SearchOption.AllDirectories)));
+                Assert.Equal("Belge", TaramaDeposu.Liste(klasor)[0].Ad);
+                Assert.Empty(Directory.GetFiles(DisIstek.SiraKlasoru(klasor)));
+                Assert.False(ilk.HasExited);
+            }
+            finally
+            {
+                if (!ilk.HasExited) ilk.Kill();
+                ilk.WaitForExit(5000);
+                ilk.Dispose();
+            }
+        }
+
+        private Process SeldeTorBaslat(string argumanlar, StringBuilder cikti)
+        {
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(AnaForm).Assembly.Location), "SeldeTor.exe");
+            ProcessStartInfo b = new ProcessStartInfo("mono", "\"" + exe + "\" --klasor \"" + klasor + "\" " + argumanlar);
+            b.UseShellExecute = false;
+            b.RedirectStandardOutput = true;
+            b.RedirectStandardError = true;
+            Process p = Process.Start(b);
+            DataReceivedEventHandler yaz = (o, e) => { if (e.Data != null) lock (cikti) cikti.AppendLine(e.Data); };
+            p.OutputDataReceived += yaz;
+            p.ErrorDataReceived += yaz;
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            return p;
+        }
+    }
+}

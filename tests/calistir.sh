@@ -5,7 +5,7 @@ cd "$(dirname "$0")/.."
 dotnet build tests/SeldeTor.Tests/SeldeTor.Tests.csproj -c Release -nologo -v q
 cd tests/SeldeTor.Tests/bin/Release/net48
 set +e
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" SeldeTor.Tests.dll -noshadow -xml sonuc.xml
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" SeldeTor.Tests.dll -noshadow -parallel none -xml sonuc.xml
 kod=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET

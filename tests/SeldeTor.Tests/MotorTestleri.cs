@@ -170,8 +170,10 @@ namespace SeldeTor.Tests
                 {
                     TextBox kutu = new TextBox { Multiline = true, Dock = DockStyle.Fill };
                     f.Controls.Add(kutu);
+                    f.TopMost = true;
                     f.Shown += delegate
                     {
+                        f.Activate();
                         kutu.Focus();
                         Thread t = new Thread(() =>
                         {

@@ -324,6 +324,41 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void Listeye_kaydedilen_baski_ayari_sunucudan_yeniden_okunur()
+        {
+            using (SahteSunucu s = new SahteSunucu())
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                s.AbonelikAc();
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
+                {
+                    Motor m = k.Motor;
+                    Esle(m, t);
+                    Assert.True(Bekle(() => m.Durum == MotorDurumu.Bagli));
+                    BaskiAyari b = new BaskiAyari();
+                    b.Nusha = 3;
+                    bool? kaydedildi = null;
+                    m.BaskiKaydet(1, b, (ok, hata) => kaydedildi = ok);
+                    Assert.True(Bekle(() => kaydedildi.HasValue));
+                    Assert.True(kaydedildi.Value);
+                    bool okundu = false;
+                    EventHandler h = (o, e) => okundu = true;
+                    HazirListeler.Degisti += h;
+                    try
+                    {
+                        HazirListeler.Cekici();
+                        Assert.True(Bekle(() => okundu && HazirListeler.Bul(1) != null));
+                    }
+                    finally
+                    {
+                        HazirListeler.Degisti -= h;
+                    }
+                    Assert.Equal(3, HazirListeler.Bul(1).Baski.Nusha);
+                }
+            }
+        }
+
+        [Fact]
         public void Hesap_baska_bilgisayarda_acilinca_durur()
         {
             using (SahteSunucu s = new SahteSunucu())

@@ -12,6 +12,12 @@ using Xunit;
 
 namespace SeldeTor.Tests
 {
+    [CollectionDefinition("AnaForm", DisableParallelization = true)]
+    public class AnaFormKumesi
+    {
+    }
+
+    [Collection("AnaForm")]
     public class AnaFormTestleri : IDisposable
     {
         private readonly string eskiKlasor = Ayarlar.Klasor;
@@ -23,6 +29,28 @@ namespace SeldeTor.Tests
         private readonly List<string> yazilan = new List<string>();
         private Motor motor;
         private AnaForm form;
+        private Control baglamDenetimi;
+
+        // Mono'nun WindowsFormsSynchronizationContext'i ilk kurulduğu iş parçacığına gönderir; Motor'un olayları bu testin iş parçacığına gelsin.
+        private sealed class DenetimBaglami : SynchronizationContext
+        {
+            private readonly Control hedef;
+
+            public DenetimBaglami(Control hedef)
+            {
+                this.hedef = hedef;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                hedef.BeginInvoke(d, state);
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                hedef.Invoke(d, state);
+            }
+        }
 
         public AnaFormTestleri()
         {
@@ -42,19 +70,25 @@ namespace SeldeTor.Tests
             List<Form> formlar = new List<Form>();
             foreach (Form f in Application.OpenForms) formlar.Add(f);
             foreach (Form f in formlar)
-                if (!acikFormlar.Contains(f)) f.Dispose();
+                if (!acikFormlar.Contains(f) && !f.InvokeRequired) f.Dispose();
             if (motor != null) motor.Dispose();
+            if (baglamDenetimi != null) baglamDenetimi.Dispose();
             s.Dispose();
             SynchronizationContext.SetSynchronizationContext(eskiBaglam);
             Ayarlar.Klasor = eskiKlasor;
             Program.KlasorVerildi = eskiKlasorVerildi;
-            try { Directory.Delete(klasor, true); }
-            catch (Exception) { }
+            for (int i = 0; i < 10 && Directory.Exists(klasor); i++)
+            {
+                try { Directory.Delete(klasor, true); }
+                catch (IOException) { Thread.Sleep(300); }
+            }
         }
 
         private void Ac()
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            baglamDenetimi = new Control();
+            baglamDenetimi.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new DenetimBaglami(baglamDenetimi));
             Ayarlar ayarlar = new Ayarlar();
             ayarlar.SunucuAdresi = s.Kok;
             ayarlar.KapatincaTepsiye = false;
@@ -113,21 +147,24 @@ namespace SeldeTor.Tests
         public void Oturum_yokken_karekod_ekrani_gosterilir()
         {
             Ac();
-            Assert.True(Bekle(() =>
-            {
-                PictureBox karekod = Bul<PictureBox>(null);
-                return Bul<Label>("Telefonunuzun kamerasıyla okutun") != null && karekod != null && karekod.Image != null;
-            }));
+            Assert.True(Bekle(KarekodGorunur));
+        }
+
+        private bool KarekodGorunur()
+        {
+            PictureBox karekod = Bul<PictureBox>(null);
+            return Bul<Label>("Telefonunuzun kamerasıyla okutun") != null && karekod != null && karekod.Image != null;
         }
 
         [Fact]
         public void Yanlis_sifrede_sunucunun_hatasi_gosterilir()
         {
             Ac();
-            Assert.True(Bekle(() => motor.Durum == MotorDurumu.QrBekliyor));
+            Assert.True(Bekle(KarekodGorunur));
             LinkButton sifreyle = Bul<LinkButton>("Kullanıcı adı ve şifreyle giriş");
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sifreyle, new object[] { EventArgs.Empty });
-            List<TextBox> kutular = Hepsi(form, null, new List<TextBox>());
+            List<TextBox> kutular = null;
+            Assert.True(Bekle(() => (kutular = Hepsi(form, null, new List<TextBox>())).Count == 2));
             kutular[0].Text = SahteSunucu.Eposta;
             kutular[1].Text = "yanlis";
             Bul<Button>("Giriş yap").PerformClick();
@@ -194,20 +231,20 @@ namespace SeldeTor.Tests
             giris.Dispose();
             int benIstekleri = 0;
             s.Gunluk += satir => { if (satir.Contains("ben.php")) Interlocked.Increment(ref benIstekleri); };
-            string jpeg = Path.Combine(klasor, "Belge.jpg");
+            string jpeg = Path.Combine(Directory.CreateDirectory(Path.Combine(klasor, "kaynak")).FullName, "Belge.jpg");
             File.WriteAllBytes(jpeg, SahteTelefon.OrnekJpeg("Belge"));
 
             StringBuilder cikti = new StringBuilder();
             Process ilk = SeldeTorBaslat("--sunucu " + s.Kok, cikti);
             try
             {
-                Assert.True(Bekle(() => benIstekleri > 0), cikti.ToString());
-                using (Process ikinci = SeldeTorBaslat("--ac \"" + jpeg + "\"", cikti))
+                Assert.True(Bekle(() => benIstekleri > 0 && File.Exists(Path.Combine(klasor, "calisiyor.kilit"))), cikti.ToString());
+                using (Process ikinci = SeldeTorBaslat("--aranabilir \"" + jpeg + "\"", cikti))
                 {
                     Assert.True(ikinci.WaitForExit(20000), cikti.ToString());
                     Assert.Equal(0, ikinci.ExitCode);
                 }
-                Assert.True(Bekle(() => TaramaDeposu.Liste(klasor).Count == 1), cikti.ToString() + "DEBUG " + string.Join("\n", Directory.GetFileSystemEntries(klasor, "*", SearchOption.AllDirectories)));
+                Assert.True(Bekle(() => TaramaDeposu.Liste(klasor).Count == 1), cikti.ToString());
                 Assert.Equal("Belge", TaramaDeposu.Liste(klasor)[0].Ad);
                 Assert.Empty(Directory.GetFiles(DisIstek.SiraKlasoru(klasor)));
                 Assert.False(ilk.HasExited);
@@ -222,7 +259,7 @@ namespace SeldeTor.Tests
 
         private Process SeldeTorBaslat(string argumanlar, StringBuilder cikti)
         {
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(AnaForm).Assembly.Location), "SeldeTor.exe");
+            string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AnaForm).Assembly.CodeBase).LocalPath), "SeldeTor.exe");
             ProcessStartInfo b = new ProcessStartInfo("mono", "\"" + exe + "\" --klasor \"" + klasor + "\" " + argumanlar);
             b.UseShellExecute = false;
             b.RedirectStandardOutput = true;

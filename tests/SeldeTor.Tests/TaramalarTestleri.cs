@@ -8,6 +8,8 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SeldeTor.Tests
 {
     public class TaramalarTestleri : IDisposable
@@ -36,11 +38,44 @@ namespace SeldeTor.Tests
             }
         }
 
+        private static byte[] Jpeg(params string[] satirlar)
+        {
+            using (var bmp = new Bitmap(856, 540))
+            using (var yazi = new Font(FontFamily.GenericSansSerif, 30f, FontStyle.Bold, GraphicsUnit.Pixel))
+            using (var ms = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.White);
+                    for (int i = 0; i < satirlar.Length; i++)
+                    {
+                        g.DrawString(satirlar[i], yazi, Brushes.Black, 40, 300 + i * 48);
+                    }
+                }
+                bmp.Save(ms, ImageFormat.Jpeg);
+                return ms.ToArray();
+            }
+        }
+
         private TaramaKaydi Kaydet(string ad, long zamanMs)
         {
-            byte[] on = Jpeg(Color.Red), arka = Jpeg(Color.Blue);
+            return Kaydet(ad, zamanMs, Jpeg(Color.Red), Jpeg(Color.Blue));
+        }
+
+        private static string Koseler(byte[] jpeg, int pay)
+        {
+            using (var img = Image.FromStream(new MemoryStream(jpeg)))
+            {
+                int w = img.Width - pay, h = img.Height - pay;
+                return "[" + pay + "," + pay + "," + w + "," + pay + "," + w + "," + h + "," + pay + "," + h + "]";
+            }
+        }
+
+        private TaramaKaydi Kaydet(string ad, long zamanMs, byte[] on, byte[] arka)
+        {
+            string koseler = Koseler(on, 1), arkaKoseler = Koseler(arka, 2);
             byte[] json = Encoding.UTF8.GetBytes("{\"tur\":\"kimlik\",\"ad\":\"" + ad + "\",\"ogeler\":[{\"ad\":\"Kimlik\",\"tur\":\"kimlik\",\"sayfalar\":["
-                + "{\"dosya\":0,\"rol\":\"on\",\"koseler\":[1,1,39,1,39,24,1,24]},{\"dosya\":1,\"rol\":\"arka\",\"koseler\":[2,2,38,2,38,23,2,23]}]}],"
+                + "{\"dosya\":0,\"rol\":\"on\",\"koseler\":" + koseler + "},{\"dosya\":1,\"rol\":\"arka\",\"koseler\":" + arkaKoseler + "}]}],"
                 + "\"dosyalar\":[" + on.Length + "," + arka.Length + "]}");
             var paket = new MemoryStream();
             paket.Write(new[] { (byte)(json.Length >> 24), (byte)(json.Length >> 16), (byte)(json.Length >> 8), (byte)json.Length }, 0, 4);
@@ -92,6 +127,64 @@ namespace SeldeTor.Tests
                 }
             }
             return null;
+        }
+
+        private static object Alan(object o, string ad)
+        {
+            return o.GetType().GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        private static object Cagir(object o, string ad, params object[] args)
+        {
+            return o.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+        }
+
+        private static bool Tus(Form f, Keys tus)
+        {
+            var m = new Message();
+            return (bool)typeof(TaramalarPenceresi).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(f, new object[] { m, tus });
+        }
+
+        private static SkButon Dugme(Control c, string ad)
+        {
+            foreach (Control alt in c.Controls)
+            {
+                var b = alt as SkButon;
+                if (b != null && (b.Text == ad || b.AccessibleName == ad))
+                {
+                    return b;
+                }
+                SkButon bulunan = Dugme(alt, ad);
+                if (bulunan != null)
+                {
+                    return bulunan;
+                }
+            }
+            return null;
+        }
+
+        private TaramalarPenceresi Ac(Ayarlar ayarlar, TaramaKaydi kayit)
+        {
+            var pencere = new TaramalarPenceresi(ayarlar, kok);
+            pencere.Show();
+            pencere.KayitGoster(kayit.Kimlik);
+            if (!Hazir(pencere))
+            {
+                pencere.Dispose();
+                throw new TimeoutException("Önizleme hazırlanmadı.");
+            }
+            return pencere;
+        }
+
+        private static bool Hazir(Form pencere)
+        {
+            return Bekle(() => Alan(pencere, "baski") != null && !(bool)Alan(pencere, "isVarDeger"));
+        }
+
+        private static Label DurumSatiri(Form f)
+        {
+            return (Label)Alan(f, "lDurum");
         }
 
         [Fact]
@@ -154,46 +247,269 @@ namespace SeldeTor.Tests
             }
         }
 
-        private static void Dok(StringBuilder sb, ToolStripItemCollection ogeler, string on)
+        [Fact]
+        public void SeciliKaydinSayfasiGoruntuleyicideCizilir()
         {
-            foreach (ToolStripItem o in ogeler)
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
             {
-                sb.AppendLine(on + "[" + o.GetType().Name + "] " + o.Text + " | " + (o as ToolStripMenuItem == null ? "" : ((ToolStripMenuItem)o).ShortcutKeyDisplayString) + " en=" + o.Enabled);
-                var m = o as ToolStripMenuItem;
-                if (m != null && m.DropDown != null) Dok(sb, m.DropDownItems, on + "  ");
-            }
-        }
-
-        private static void DokD(StringBuilder sb, Control c, string on)
-        {
-            foreach (Control a in c.Controls)
-            {
-                sb.AppendLine(on + a.GetType().Name + " '" + a.Text + "' an=" + a.AccessibleName + " vis=" + a.Visible + " " + a.Bounds);
-                DokD(sb, a, on + "  ");
+                BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
+                Assert.True(v.Visible);
+                Assert.Equal(1, v.SayfaSayisi);
+                using (var bmp = new Bitmap(v.Width, v.Height))
+                {
+                    v.DrawToBitmap(bmp, new Rectangle(0, 0, v.Width, v.Height));
+                    int kirmizi = 0, mavi = 0;
+                    for (int y = 0; y < bmp.Height; y += 2)
+                    {
+                        for (int x = 0; x < bmp.Width; x += 2)
+                        {
+                            Color c = bmp.GetPixel(x, y);
+                            if (c.R > 180 && c.G < 80 && c.B < 80) kirmizi++;
+                            if (c.B > 180 && c.R < 80 && c.G < 80) mavi++;
+                        }
+                    }
+                    Assert.True(kirmizi > 50 && mavi > 50, kirmizi + " / " + mavi);
+                }
             }
         }
 
         [Fact]
-        public void ZDokum()
+        public void KirpmaUygulanirVeGeriAlinir()
         {
             TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
+                MenuOgesi(pencere, "&Araçlar", "Kırp").PerformClick();
+                MakasPaneli makas = v.Kirp;
+                Assert.NotNull(makas);
+
+                makas.OnizlemeTikla(0, new PointF(20, 12));
+                Dugme(makas, "Bitti").PerformClick();
+
+                Assert.Null(v.Kirp);
+                Assert.Equal(2, TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count);
+                Assert.True(Hazir(pencere));
+
+                Assert.True(Tus(pencere, Keys.Control | Keys.Z));
+
+                Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 1));
+            }
+        }
+
+        [Fact]
+        public void BolgeSecilinceYazisiOkunur()
+        {
+            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), Jpeg(Color.Blue));
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), kayit))
+            {
+                BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
+                MenuOgesi(pencere, "&Araçlar", "Bölge seç").PerformClick();
+                Assert.Equal("bolge", Alan(pencere, "arac"));
+
+                PointF s0 = v.NoktaSayfaMm(0, Point.Empty), s1 = v.NoktaSayfaMm(0, new Point(1000, 1000));
+                Func<float, float, Point> nokta = (x, y) => new Point((int)((x - s0.X) * 1000 / (s1.X - s0.X)), (int)((y - s0.Y) * 1000 / (s1.Y - s0.Y)));
+                MethodInfo asagi = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo hareket = typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
+                MethodInfo yukari = typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
+                Point a = nokta(1, 1), b = nokta(209, 296);
+                asagi.Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, a.X, a.Y, 0) });
+                hareket.Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 0, b.X, b.Y, 0) });
+                yukari.Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, b.X, b.Y, 0) });
+
+                TextBox metin = (TextBox)Alan(pencere, "bMetin");
+                Assert.True(Bekle(() => metin.Text.Contains("12.03.2026")), metin.Text);
+            }
+        }
+
+        [Fact]
+        public void AramaKutusuListeyiSuzer()
+        {
+            Kaydet("Ayşe", 1700000000000L);
+            TaramaKaydi ali = Kaydet("Ali", 1700000100000L);
             using (var pencere = new TaramalarPenceresi(new Ayarlar(), kok))
             {
                 pencere.Show();
-                pencere.KayitGoster(ayse.Kimlik);
-                for (int i = 0; i < 100; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-                var sb = new StringBuilder();
-                foreach (ToolStripItem o in pencere.MainMenuStrip.Items)
+                TaramaListesi liste = Denetim<TaramaListesi>(pencere);
+                AramaKutusu arama = (AramaKutusu)Alan(pencere, "ustAramaKutusu");
+
+                arama.Kutu.Text = "Ali";
+
+                Assert.True(Bekle(() => liste.ListedekiKayitlar().Count == 1));
+                Assert.Equal(ali.Kimlik, liste.ListedekiKayitlar()[0].Kimlik);
+            }
+        }
+
+        [Fact]
+        public void KatmanPaneliSayfaninBelgeleriniListeler()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                KatmanPaneli panel = Denetim<KatmanPaneli>(pencere);
+                var gruplar = (List<KatmanGrubu>)Alan(panel, "gruplar");
+
+                Assert.True(panel.Visible);
+                Assert.Single(gruplar);
+                Assert.Single(gruplar[0].Satirlar);
+                Assert.Equal("Kimlik", gruplar[0].Satirlar[0].Ad);
+                Assert.Equal(2, gruplar[0].Satirlar[0].Yuzler.Count);
+            }
+        }
+
+        [Fact]
+        public void KimlikAraciArkaYuzdekiMrzyiOkur()
+        {
+            byte[] arka = Jpeg("I<TURA12B34567510000000146<<<<", "9001011M3001019TUR<<<<<<<<<<<4", "YILMAZ<<AYSE<GUL<<<<<<<<<<<<<<");
+            TaramaKaydi kayit = Kaydet("Ayşe", 1700000000000L, Jpeg(Color.Red), arka);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), kayit))
+            {
+                MenuOgesi(pencere, "&Araçlar", "Kimlik bilgisi").PerformClick();
+
+                var degerler = (Label[])Alan(pencere, "kDeger");
+                Assert.True(Bekle(() => degerler[2].Text != "—"), ((Label)Alan(pencere, "kDurum")).Text);
+                Assert.Equal("10000000146", degerler[2].Text);
+            }
+        }
+
+        [Fact]
+        public void SablonSecicidenSecilenSablonYerlesimiDegistirir()
+        {
+            var sablon = new Sablon { Yerlesim = "ayri" };
+            sablon.Yuvalar.Add(new SablonYuvasi { Tur = "kimlik", Arka = true });
+            sablon.Yuzler.Add(new SablonYuzu { Oge = 0, Yuz = "on", Sayfa = 0, X = 20, Y = 30, Olcek = 1 });
+            sablon.Yuzler.Add(new SablonYuzu { Oge = 0, Yuz = "arka", Sayfa = 1, X = 20, Y = 30, Olcek = 1 });
+            HazirListeler.KitaplikGuncelle(new KitaplikSablonu { Id = 987654, Ad = "Deneme şablonu", Sablon = sablon, Hazir = true });
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            try
+            {
+                using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
                 {
-                    var m = (ToolStripMenuItem)o;
-                    m.ShowDropDown();
-                    Application.DoEvents();
-                    sb.AppendLine(m.Text);
-                    Dok(sb, m.DropDownItems, "  ");
-                    m.HideDropDown();
+                    Assert.Single(((KopyaBaskisi)Alan(pencere, "baski")).Yerlesim.Yuzler);
+                    Dugme(pencere, "Kendiliğinden ▾").PerformClick();
+                    var menu = (ContextMenuStrip)Alan(pencere, "sablonMenusu");
+                    foreach (ToolStripItem o in menu.Items)
+                    {
+                        if (o.Text == "Deneme şablonu")
+                        {
+                            o.PerformClick();
+                        }
+                    }
+                    menu.Close();
+
+                    Assert.True(Bekle(() => Alan(pencere, "baski") != null && ((KopyaBaskisi)Alan(pencere, "baski")).Yerlesim.Yuzler.Count == 2));
+                    SigdirYerlesim on = ((KopyaBaskisi)Alan(pencere, "baski")).Yerlesim.Yuzler[0].Yerlesimler[0];
+                    Assert.Equal(20.0, on.XMm, 1);
+                    Assert.Equal(30.0, on.YMm, 1);
                 }
-                DokD(sb, pencere, "");
-                File.WriteAllText("/tmp/taramatest/dokum.txt", sb.ToString());
+            }
+            finally
+            {
+                HazirListeler.KitaplikSil(987654);
+            }
+        }
+
+        [Fact]
+        public void OkTusuSeciliBelgeyiBaskidaKaydirir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                Func<double> x = () => ((KopyaBaskisi)Alan(pencere, "baski")).Yerlesim.Yuzler[0].Yerlesimler[0].XMm;
+                double once = x();
+
+                Assert.True(Tus(pencere, Keys.Control | Keys.A));
+                Assert.True(Tus(pencere, Keys.Right));
+                Assert.True(Tus(pencere, Keys.Right));
+
+                Assert.Equal(once + 2, x(), 3);
+            }
+        }
+
+        [Fact]
+        public void WordeAktarOkunanMetniDocxOlarakKaydeder()
+        {
+            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), Jpeg(Color.Blue));
+            string hedef = Path.Combine(kok, "word");
+            var ayarlar = new Ayarlar();
+            ayarlar.KaydedinceAc = false;
+            ayarlar.KayitYeriAyarla(1, hedef);
+            ayarlar.KayitYeriSecili = 1;
+            using (TaramalarPenceresi pencere = Ac(ayarlar, kayit))
+            {
+                MenuOgesi(pencere, "&Dosya", "Word’e aktar").PerformClick();
+
+                Assert.True(Bekle(() => Directory.Exists(hedef) && Directory.GetFiles(hedef, "*.docx").Length == 1), DurumSatiri(pencere).Text);
+                using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(Directory.GetFiles(hedef, "*.docx")[0])))
+                using (var okuyucu = new StreamReader(zip.GetEntry("word/document.xml").Open()))
+                {
+                    Assert.Contains("12.03.2026", okuyucu.ReadToEnd());
+                }
+            }
+        }
+
+        [Fact]
+        public void YazdirKopyaSayisiylaYaziciIsiniBaslatir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                Dugme(pencere, "Kopya sayısını artır").PerformClick();
+
+                Assert.True(Tus(pencere, Keys.Control | Keys.P));
+
+                Assert.True((bool)Alan(pencere, "yazdiriliyor"));
+                Assert.Equal(2, Alan(pencere, "isNusha"));
+                Assert.True(Bekle(() => !(bool)Alan(pencere, "yazdiriliyor")));
+                Assert.Contains(DurumSatiri(pencere).Text, new[] { "Yazdırıldı: Ayşe · 1 sayfa · 2 kopya", "Yazdırılamadı: yazıcı bulunamadı" });
+            }
+        }
+
+        [Fact]
+        public void KopyalananSayfaBaskaKayidaYapistirilir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            TaramaKaydi ali = Kaydet("Ali", 1700000100000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                MenuOgesi(pencere, "Dü&zen", "Kopyala").PerformClick();
+                pencere.KayitGoster(ali.Kimlik);
+                Assert.True(Hazir(pencere));
+
+                MenuOgesi(pencere, "Dü&zen", "Yapıştır").PerformClick();
+
+                Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ali.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
+            }
+        }
+
+        [Fact]
+        public void BilgisayardanSecilenResimKayidaBelgeOlarakEklenir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            string resim = Path.Combine(kok, "ek.jpg");
+            File.WriteAllBytes(resim, Jpeg(Color.Green));
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            using (var zaman = new Timer())
+            {
+                zaman.Interval = 100;
+                zaman.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms)
+                    {
+                        if (f is BelgeEklePenceresi)
+                        {
+                            zaman.Stop();
+                            ((Button)f.AcceptButton).PerformClick();
+                            return;
+                        }
+                    }
+                };
+                zaman.Start();
+
+                Cagir(pencere, "DosyalariAl", new List<string> { resim }, null);
+
+                Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
             }
         }
     }

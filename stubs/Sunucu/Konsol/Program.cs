@@ -15,7 +15,7 @@ namespace SeldeTor.Sunucu
             {
                 sunucu.Gunluk += iz => Console.Error.WriteLine("  " + iz);
                 Console.WriteLine(sunucu.Kok);
-                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | moduller [barkod] [kopya] | cikis");
+                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cikis");
                 string satir;
                 while ((satir = Console.ReadLine()) != null)
                 {
@@ -41,10 +41,6 @@ namespace SeldeTor.Sunucu
                                     ? SahteTelefon.BelgeYap(Path.GetFileNameWithoutExtension(arg), File.ReadAllBytes(arg)) : File.ReadAllBytes(arg);
                                 SkaOnayi a = telefon.SkaBekle(telefon.BelgeGonder(belge), 30000);
                                 Console.WriteLine(a == null ? "Yanıt gelmedi." : a.Durum == 1 ? "Belge alındı." : "Belge reddedildi (kod " + a.Kod + ").");
-                                break;
-                            case "moduller":
-                                sunucu.AbonelikAc(arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-                                Console.WriteLine("Abonelik açık.");
                                 break;
                             case "cikis":
                                 return 0;

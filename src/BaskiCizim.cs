@@ -129,7 +129,7 @@ namespace SeldeTor
                         YaziCiz(g, yazi);
                     else if (cerceve != null)
                         using (Pen p = new Pen(Renk(cerceve.Renk, 1.0), (float)cerceve.KalinlikMm))
-                        using (GraphicsPath yol = Yuvarlak((float)cerceve.XMm, (float)cerceve.YMm, (float)cerceve.GenislikMm, (float)cerceve.YukseklikMm, (float)cerceve.YaricapMm))
+                        using (GraphicsPath yol = Tasarim.Yuvarlak(new RectangleF((float)cerceve.XMm, (float)cerceve.YMm, (float)cerceve.GenislikMm, (float)cerceve.YukseklikMm), (float)cerceve.YaricapMm))
                             g.DrawPath(p, yol);
                     else if (cizgi != null)
                         using (Pen p = new Pen(Renk(cizgi.Renk, 1.0), (float)cizgi.KalinlikMm))
@@ -177,23 +177,6 @@ namespace SeldeTor
         {
             int a = (int)Math.Round(255 * Math.Max(0.0, Math.Min(1.0, saydamlik)));
             return Color.FromArgb(a, (rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255);
-        }
-
-        static GraphicsPath Yuvarlak(float x, float y, float w, float h, float r)
-        {
-            GraphicsPath p = new GraphicsPath();
-            float d = Math.Min(2 * r, Math.Min(w, h));
-            if (d <= 0)
-            {
-                p.AddRectangle(new RectangleF(x, y, w, h));
-                return p;
-            }
-            p.AddArc(x, y, d, d, 180, 90);
-            p.AddArc(x + w - d, y, d, d, 270, 90);
-            p.AddArc(x + w - d, y + h - d, d, d, 0, 90);
-            p.AddArc(x, y + h - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
         }
     }
 }

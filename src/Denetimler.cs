@@ -98,8 +98,6 @@ namespace SeldeTor
                 this.a = a;
             }
 
-            public override AccessibleRole Role { get { return AccessibleRole.CheckButton; } }
-
             public override AccessibleStates State
             {
                 get
@@ -406,7 +404,7 @@ namespace SeldeTor
     internal sealed class BildirimKarti : Control
     {
         private const int Kose = 12;
-        private string baslik = "", alt, yol;
+        private string baslik = "", alt;
         private bool hata, ilerleme;
         private Action eylem;
         private readonly SkButon eylemDugmesi;
@@ -451,7 +449,6 @@ namespace SeldeTor
 
         public void Goster(string baslik, string alt, string yol, bool hata, bool ilerleme)
         {
-            this.yol = yol;
             eylem = null;
             if (!string.IsNullOrEmpty(yol))
             {
@@ -470,7 +467,6 @@ namespace SeldeTor
 
         public void GosterEylem(string baslik, string alt, string eylemMetni, Action eylem)
         {
-            yol = null;
             this.eylem = eylem;
             Kur(baslik, alt, eylemMetni, false, false);
         }
@@ -510,11 +506,8 @@ namespace SeldeTor
         {
             Graphics g = e.Graphics;
             BackColor = Tasarim.CARD;
-            g.Clear(Parent != null ? Tasarim.ArkaRenk(Parent) : Tasarim.BG);
+            Tasarim.KartZemini(g, this, Kose, Tasarim.KENAR);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            RectangleF r = new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f);
-            Tasarim.YuvarlakDoldur(g, r, Kose, Tasarim.CARD);
-            Tasarim.YuvarlakCiz(g, r, Kose, Tasarim.KENAR, 1f);
             Color renk = hata ? Tasarim.ER : ilerleme ? Tasarim.PR : Tasarim.OK;
             RectangleF sr = new RectangleF(16, 16, 22, 22);
             using (SolidBrush f = new SolidBrush(Tasarim.Kar(renk, Tasarim.CARD, .16f))) g.FillEllipse(f, sr);
@@ -805,11 +798,8 @@ namespace SeldeTor
         {
             Graphics g = e.Graphics;
             BackColor = Tasarim.CARD;
-            g.Clear(Parent != null ? Tasarim.ArkaRenk(Parent) : Tasarim.BG);
+            Tasarim.KartZemini(g, this, 10, Tasarim.KENAR);
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            RectangleF r = new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f);
-            Tasarim.YuvarlakDoldur(g, r, 10, Tasarim.CARD);
-            Tasarim.YuvarlakCiz(g, r, 10, Tasarim.KENAR, 1f);
             if (yazi.Length > 0)
                 TextRenderer.DrawText(g, yazi, Tasarim.Metin(9f), new Rectangle(Pay + 4, 0, YaziGenisligi - 8, Height), Tasarim.TX2,
                     TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
@@ -850,7 +840,7 @@ namespace SeldeTor
         protected override void OnPaintBackground(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(Parent != null ? Tasarim.ArkaRenk(Parent) : Tasarim.BG);
+            g.Clear(Tasarim.ArkaRenk(Parent));
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Tasarim.YuvarlakDoldur(g, new RectangleF(0, 0, Width, Height), 10, BackColor);
         }

@@ -125,12 +125,7 @@ namespace SeldeTor
 
         public static void Yaz(string klasor, string json)
         {
-            string yol = Path.Combine(klasor, DosyaAdi);
-            string gecici = yol + ".yeni";
-            File.WriteAllText(gecici, json, new UTF8Encoding(false));
-            if (File.Exists(yol))
-                File.Delete(yol);
-            File.Move(gecici, yol);
+            TaramaDeposu.AtomikYaz(Path.Combine(klasor, DosyaAdi), new UTF8Encoding(false).GetBytes(json));
         }
 
         private static object Al(IDictionary<string, object> d, string ad)

@@ -15,7 +15,6 @@ namespace SeldeTor
 
     internal static class KopyaYazdirma
     {
-        const float SayfaG = 210f, SayfaY = 297f;
         const float Inc100Mm = 0.254f;
 
         public static YazdirmaPlani Planla(SigdirSonuc s, bool yaziciCiftYuz, bool arkaliOnlu)
@@ -266,9 +265,9 @@ namespace SeldeTor
                     {
                         g.PageUnit = GraphicsUnit.Millimeter;
                         g.TranslateTransform(-solMm, -ustMm);
-                        g.TranslateTransform(SayfaG / 2, SayfaY / 2);
+                        g.TranslateTransform(Baski.SayfaGenisligi / 2f, Baski.SayfaYuksekligi / 2f);
                         g.ScaleTransform((float)olcek, (float)olcek);
-                        g.TranslateTransform(-SayfaG / 2, -SayfaY / 2);
+                        g.TranslateTransform(-Baski.SayfaGenisligi / 2f, -Baski.SayfaYuksekligi / 2f);
                         YuzCiz(g, sonuc.Yuzler[yuz], gorsel, 0f, 0f);
                         BaskiCizim.Ciz(g, katman, 0f, 0f);
                     }

@@ -63,26 +63,10 @@ namespace SeldeTor
             AccessibleRole = AccessibleRole.Graphic;
             AccessibleName = "Kesim";
 
-            vazgec = new SkButon();
-            vazgec.Text = "Vazgeç";
-            vazgec.Bicim = DugmeBicimi.Ikincil;
-            vazgec.Height = 32;
-            vazgec.TabStop = false;
-            vazgec.Sigdir();
-            vazgec.Width = Math.Max(vazgec.Width, 96);
+            vazgec = Dugme("Vazgeç", DugmeBicimi.Ikincil, null);
             vazgec.Click += delegate { Olay(Vazgecildi); };
-            Controls.Add(vazgec);
-
-            bitti = new SkButon();
-            bitti.Text = "Bitti";
-            bitti.Bicim = DugmeBicimi.Birincil;
-            bitti.SimgeAdi = "check";
-            bitti.Height = 32;
-            bitti.TabStop = false;
-            bitti.Sigdir();
-            bitti.Width = Math.Max(bitti.Width, 96);
+            bitti = Dugme("Bitti", DugmeBicimi.Birincil, "check");
             bitti.Click += delegate { UygulaIste(); };
-            Controls.Add(bitti);
 
             bildiriSaati.Interval = 5000;
             bildiriSaati.Tick += delegate
@@ -92,6 +76,20 @@ namespace SeldeTor
                 Invalidate();
                 Olay(Degisti);
             };
+        }
+
+        private SkButon Dugme(string metin, DugmeBicimi bicim, string simge)
+        {
+            SkButon b = new SkButon();
+            b.Text = metin;
+            b.Bicim = bicim;
+            b.SimgeAdi = simge;
+            b.Height = 32;
+            b.TabStop = false;
+            b.Sigdir();
+            b.Width = Math.Max(b.Width, 96);
+            Controls.Add(b);
+            return b;
         }
 
         public TaramaIcerigi Icerik { get { return icerik; } }

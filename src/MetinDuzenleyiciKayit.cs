@@ -96,12 +96,7 @@ namespace SeldeTor
 
         public static void Yaz(string klasor, string json)
         {
-            string yol = Path.Combine(klasor, DosyaAdi);
-            string gecici = yol + ".yeni";
-            File.WriteAllText(gecici, json, new UTF8Encoding(false));
-            if (File.Exists(yol))
-                File.Delete(yol);
-            File.Move(gecici, yol);
+            TaramaDeposu.AtomikYaz(Path.Combine(klasor, DosyaAdi), new UTF8Encoding(false).GetBytes(json));
         }
 
         private static object Al(Dictionary<string, object> d, string ad)

@@ -298,14 +298,9 @@ namespace SeldeTor
 
         private void OturumuDegistir(CookieCollection yeni)
         {
+            CerezleriAl(yeni);
             lock (kilit)
             {
-                if (yeni != null)
-                    foreach (Cookie c in yeni)
-                    {
-                        if (c.Expired || string.IsNullOrEmpty(c.Value)) cerezler.Remove(c.Name);
-                        else cerezler[c.Name] = c.Value;
-                    }
                 oturumAcik = true;
                 csrf = null;
                 sonKapanisMs = 0;

@@ -22,12 +22,11 @@ namespace SeldeTor
         private static readonly Regex IdKalibi = new Regex("^[A-Za-z0-9_-]{21}[AQgw]\\z", RegexOptions.CultureInvariant);
         private static readonly string[] ZarfAlanlari = { "t", "v", "id", "z", "iv", "c", "m" };
         private static readonly string[] YazAlanlari = { "tur", "zaman", "kaynak", "parcalar" };
-        private static readonly DateTime Sifir = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private static readonly UTF8Encoding Utf8Kati = new UTF8Encoding(false, true);
 
         public static long SimdiMs()
         {
-            return (long)(DateTime.UtcNow - Sifir).TotalMilliseconds;
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         public static string B64u(byte[] b)

@@ -8,7 +8,7 @@ namespace SeldeTor
     {
         public static void Ciz(Graphics g, string ad, RectangleF r, Color renk, float kalinlik, float izgara)
         {
-            if (g == null || string.IsNullOrEmpty(ad) || r.Width <= 0 || r.Height <= 0) return;
+            if (r.Width <= 0 || r.Height <= 0) return;
             using (GraphicsPath yol = new GraphicsPath())
             {
                 if (!Kur(yol, ad)) return;

@@ -127,7 +127,7 @@ namespace SeldeTor
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            Color arka = Parent != null ? Tasarim.ArkaRenk(Parent) : Tasarim.BG;
+            Color arka = Tasarim.ArkaRenk(Parent);
             g.Clear(arka);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             bool etkin = Enabled && !pasif;
@@ -203,7 +203,7 @@ namespace SeldeTor
                 TextRenderer.DrawText(g, Text, Font, new Rectangle(14, 0, sagx - 14, Height - ust * 2), yazi, Tek);
                 if (ust > 0)
                     TextRenderer.DrawText(g, altMetin, Tasarim.Metin(8.5f), new Rectangle(14, Height / 2 + 2, sagx - 14, 18), etkin ? Tasarim.MU : yazi, Tek);
-                Simge.Ciz(g, "chev", new RectangleF(Width - 14 - 14, (Height - 14) / 2f, 14, 14), Tasarim.MU, 2f, 24f);
+                Simge.Ciz(g, "chev", new RectangleF(sagx, (Height - 14) / 2f, 14, 14), Tasarim.MU, 2f, 24f);
                 return;
             }
 
@@ -246,7 +246,7 @@ namespace SeldeTor
             if (cipG > 0)
             {
                 Font cf = Tasarim.Metin(7.5f, true);
-                int cg = Tasarim.Olc(cip, cf) + 12;
+                int cg = cipG - 8;
                 RectangleF cr = new RectangleF(Width - Bosluk - cg, (Height - 18) / 2f, cg, 18);
                 Tasarim.YuvarlakDoldur(g, cr, 9, Tasarim.Kar(Tasarim.WA, zemin ?? arka, .18f));
                 TextRenderer.DrawText(g, cip, cf, Rectangle.Round(cr), Tasarim.Acik ? Tasarim.Kar(Tasarim.WA, Color.Black, .7f) : Tasarim.WA,

@@ -11,7 +11,6 @@ namespace SeldeTor
         public Action DestekAcIstegi;
         public Action ProgramAyariDegisti;
         internal static Motor SablonMotoru;
-        internal const int YkFotoEnCok = 2400;
 
         private const string AdKaldirildiMetni = "Verilen ad kaldırıldı.";
         private const string AdKaydedilemediMetni = "Ad kaydedilemedi: ";
@@ -31,7 +30,7 @@ namespace SeldeTor
         private const string BosBelgeBilgisi = "Sayfada belge yok.";
         private const string BosBelgeIpucu = "Boş bir kayıt açar; belgeleri sonra eklersiniz.";
         private const string BosBelgeMenuMetni = "Boş belge";
-        internal const string BosBelgeMetni = "Bu kayıtta yazdırılacak belge yok.";
+        private const string BosBelgeMetni = "Bu kayıtta yazdırılacak belge yok.";
         private const string BosSayfaMenuMetni = "Boş sayfa";
         private const string BosSayfaMetni = "Boş sayfa";
         private const string BosSekmeMetni = "Soldaki listeden bir tarama açın.";
@@ -166,6 +165,7 @@ namespace SeldeTor
         private const int SbKenar = 12;
         private const int SbLejantH = 28;
         private const int SeritY = 48;
+        private const int YkFotoEnCok = 2400;
 
         private AnahtarKutusu aArkaliOnlu;
         private AnahtarKutusu aFiligran;

@@ -222,7 +222,7 @@ namespace SeldeTor
 
         public static void KartZemini(Graphics g, Control c, float yaricap, Color kenar)
         {
-            g.Clear(c.Parent != null ? ArkaRenk(c.Parent) : BG);
+            g.Clear(ArkaRenk(c.Parent));
             SmoothingMode onceki = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             RectangleF r = new RectangleF(0.5f, 0.5f, c.Width - 1f, c.Height - 1f);

@@ -10,13 +10,6 @@ namespace SeldeTor
 {
     public sealed class Yazici : IYazici
     {
-        private static readonly Dictionary<string, string> TusKodlari = new Dictionary<string, string>(StringComparer.Ordinal)
-        {
-            { "Enter", "{ENTER}" }, { "Tab", "{TAB}" }, { "Esc", "{ESC}" }, { "Space", " " }, { "Backspace", "{BACKSPACE}" },
-            { "F1", "{F1}" }, { "F2", "{F2}" }, { "F3", "{F3}" }, { "F4", "{F4}" }, { "F5", "{F5}" }, { "F6", "{F6}" },
-            { "F7", "{F7}" }, { "F8", "{F8}" }, { "F9", "{F9}" }, { "F10", "{F10}" }, { "F11", "{F11}" }, { "F12", "{F12}" }
-        };
-
         private readonly Ayarlar ayarlar;
         private readonly object kilit = new object();
         private System.Threading.Timer takip;
@@ -78,10 +71,9 @@ namespace SeldeTor
                 if (baslik == null) baslik = Baslik();
                 string cevrilen = Cevir(tus, baslik);
                 if (cevrilen != tus) cevirmeler.Add(tus + " → " + cevrilen);
-                string kod;
-                if (!TusKodlari.TryGetValue(cevrilen, out kod)) return YazmaSonucu.Yazilamadi;
+                if (!SifreliIleti.Tuslar.Contains(cevrilen)) return YazmaSonucu.Yazilamadi;
                 if (ayarlar.IzinliTuslar == null || !ayarlar.IzinliTuslar.Contains(cevrilen)) return YazmaSonucu.TusIzinsiz;
-                dizi.Add(kod);
+                dizi.Add(cevrilen == "Space" ? " " : "{" + cevrilen.ToUpperInvariant() + "}");
             }
             if (cevirmeler.Count > 0) SonCevirme = string.Join(", ", cevirmeler.ToArray());
             if (Kuru) return YazmaSonucu.Yazildi;
@@ -131,7 +123,7 @@ namespace SeldeTor
             return tus;
         }
 
-        internal static string Kacir(char c)
+        private static string Kacir(char c)
         {
             switch (c)
             {

@@ -19,7 +19,7 @@ namespace SeldeTor
 
         public KayitTemizlePenceresi(List<TaramaKaydi> gosterilen, int toplam, DateTime simdi)
         {
-            this.gosterilen = gosterilen ?? new List<TaramaKaydi>();
+            this.gosterilen = gosterilen;
             this.simdi = simdi;
 
             Text = "Taramaları temizle";

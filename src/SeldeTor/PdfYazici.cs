@@ -10,7 +10,6 @@ namespace SeldeTor
     internal static class PdfYazici
     {
         const double Pt = 72.0 / 25.4;
-        const double SayfaG = 210.0, SayfaY = 297.0;
         static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
 
         public static byte[] Yaz(List<PdfSayfa> sayfalar, string baslik)
@@ -40,7 +39,7 @@ namespace SeldeTor
                 foreach (KeyValuePair<double, string> kv in saydamlar)
                     gs.Append('/').Append(kv.Value).Append(" << /ca ").Append(Sayi(kv.Key)).Append(" /CA ").Append(Sayi(kv.Key)).Append(" >> ");
                 int icerik = b.Akis("", Latin(ic.ToString()));
-                int sayfa = b.Nesne("<< /Type /Page /Parent " + agac + " 0 R /MediaBox [0 0 " + Sayi(SayfaG * Pt) + " " + Sayi(SayfaY * Pt) + "]"
+                int sayfa = b.Nesne("<< /Type /Page /Parent " + agac + " 0 R /MediaBox [0 0 " + Sayi(Baski.SayfaGenisligi * Pt) + " " + Sayi(Baski.SayfaYuksekligi * Pt) + "]"
                     + " /Resources << /Font << /F1 " + font + " 0 R >> /XObject << " + kaynak + ">>"
                     + (gs.Length > 0 ? " /ExtGState << " + gs + ">>" : "") + " >> /Contents " + icerik + " 0 R >>");
                 cocuklar.Add(sayfa);
@@ -60,7 +59,7 @@ namespace SeldeTor
         static void GorselYaz(PdfBelgesi b, StringBuilder ic, StringBuilder kaynak, JpegBilgisi j, PdfGorsel g, ref int no)
         {
             double w = g.GenislikMm * Pt, h = g.YukseklikMm * Pt;
-            double cx = (g.XMm + g.GenislikMm / 2) * Pt, cy = (SayfaY - g.YMm - g.YukseklikMm / 2) * Pt;
+            double cx = (g.XMm + g.GenislikMm / 2) * Pt, cy = (Baski.SayfaYuksekligi - g.YMm - g.YukseklikMm / 2) * Pt;
             double a = -g.Aci * Math.PI / 180.0, cos = Math.Cos(a), sin = Math.Sin(a);
             ic.Append("q 1 0 0 1 ").Append(Sayi(cx)).Append(' ').Append(Sayi(cy)).Append(" cm ")
                 .Append(Sayi(cos)).Append(' ').Append(Sayi(sin)).Append(' ').Append(Sayi(-sin)).Append(' ').Append(Sayi(cos)).Append(" 0 0 cm\n");
@@ -92,7 +91,7 @@ namespace SeldeTor
                     if (k == null || string.IsNullOrEmpty(k.Metin) || k.Genislik <= 0 || k.Yukseklik <= 0)
                         continue;
                     double boy = k.Yukseklik * sy;
-                    double olcu = BaskiCizim.Genislik(k.Metin.TrimEnd(), boy) / 1.0;
+                    double olcu = BaskiCizim.Genislik(k.Metin.TrimEnd(), boy);
                     double tz = olcu > 0 ? 100.0 * k.Genislik * sx / olcu : 100.0;
                     ic.Append("/F1 ").Append(Sayi(boy)).Append(" Tf ").Append(Sayi(tz)).Append(" Tz 1 0 0 1 ")
                         .Append(Sayi(-w / 2 + k.X * sx)).Append(' ').Append(Sayi(h / 2 - (k.Y + k.Yukseklik * 0.8) * sy))
@@ -158,7 +157,7 @@ namespace SeldeTor
                         ic.Append('/').Append(ad).Append(" gs ");
                     }
                     double r = y.Aci * Math.PI / 180.0;
-                    ic.Append(Renk(y.Renk)).Append(" rg 1 0 0 1 ").Append(Sayi(y.XMm * Pt)).Append(' ').Append(Sayi((SayfaY - y.YMm) * Pt)).Append(" cm ")
+                    ic.Append(Renk(y.Renk)).Append(" rg 1 0 0 1 ").Append(Sayi(y.XMm * Pt)).Append(' ').Append(Sayi((Baski.SayfaYuksekligi - y.YMm) * Pt)).Append(" cm ")
                         .Append(Sayi(Math.Cos(r))).Append(' ').Append(Sayi(Math.Sin(r))).Append(' ').Append(Sayi(-Math.Sin(r))).Append(' ').Append(Sayi(Math.Cos(r))).Append(" 0 0 cm ")
                         .Append("BT /F1 ").Append(Sayi(y.BoyMm * Pt)).Append(" Tf ")
                         .Append(Sayi(-BaskiCizim.Genislik(y.Metin, y.BoyMm) / 2 * Pt)).Append(' ').Append(Sayi(-BaskiCizim.TabanPayi(y.BoyMm) * Pt))
@@ -166,7 +165,7 @@ namespace SeldeTor
                 }
                 else if (c != null)
                 {
-                    double x = c.XMm * Pt, ust = (SayfaY - c.YMm) * Pt, w = c.GenislikMm * Pt, h = c.YukseklikMm * Pt;
+                    double x = c.XMm * Pt, ust = (Baski.SayfaYuksekligi - c.YMm) * Pt, w = c.GenislikMm * Pt, h = c.YukseklikMm * Pt;
                     double rr = Math.Min(c.YaricapMm * Pt, Math.Min(w, h) / 2), kk = rr * 0.5523;
                     double alt = ust - h;
                     ic.Append("q ").Append(Renk(c.Renk)).Append(" RG ").Append(Sayi(c.KalinlikMm * Pt)).Append(" w ")
@@ -183,8 +182,8 @@ namespace SeldeTor
                 else if (z != null)
                 {
                     ic.Append("q ").Append(Renk(z.Renk)).Append(" RG ").Append(Sayi(z.KalinlikMm * Pt)).Append(" w ")
-                        .Append(Sayi(z.X1Mm * Pt)).Append(' ').Append(Sayi((SayfaY - z.Y1Mm) * Pt)).Append(" m ")
-                        .Append(Sayi(z.X2Mm * Pt)).Append(' ').Append(Sayi((SayfaY - z.Y2Mm) * Pt)).Append(" l S Q\n");
+                        .Append(Sayi(z.X1Mm * Pt)).Append(' ').Append(Sayi((Baski.SayfaYuksekligi - z.Y1Mm) * Pt)).Append(" m ")
+                        .Append(Sayi(z.X2Mm * Pt)).Append(' ').Append(Sayi((Baski.SayfaYuksekligi - z.Y2Mm) * Pt)).Append(" l S Q\n");
                 }
             }
         }

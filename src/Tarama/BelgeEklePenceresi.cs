@@ -380,12 +380,12 @@ namespace SeldeTor
             return c;
         }
 
-        private static SkButon Secim(string metin)
+        public static SkButon Secim(string metin)
         {
             return new SkButon { Text = metin, Bicim = DugmeBicimi.Dolu, Font = Tasarim.Metin(9.25f, true), Height = 30, AccessibleName = metin };
         }
 
-        private static void SecimRengi(SkButon b, bool secili)
+        public static void SecimRengi(SkButon b, bool secili)
         {
             b.BackColor = secili ? Tasarim.PR : Tasarim.CARD;
             b.ForeColor = secili ? Color.White : Tasarim.TX2;

@@ -10,15 +10,12 @@ namespace SeldeTor
     {
         private const int SatirH = 46;
 
-        private readonly List<TaramaKaydi> kayitlar;
         private readonly ListBox liste;
         private readonly SkButon bSec;
         private TaramaKaydi secilen;
 
         public KayitSecPenceresi(List<TaramaKaydi> kayitlar, string not = null)
         {
-            this.kayitlar = kayitlar ?? new List<TaramaKaydi>();
-
             Text = "Taramalardan seç";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = ShowInTaskbar = ShowIcon = false;
@@ -39,7 +36,7 @@ namespace SeldeTor
             liste.ForeColor = Tasarim.TX;
             liste.AccessibleName = "Taramalar";
             liste.SetBounds(20, 42, 440, 300);
-            foreach (TaramaKaydi k in this.kayitlar) liste.Items.Add(k);
+            foreach (TaramaKaydi k in kayitlar) liste.Items.Add(k);
             liste.DrawItem += SatirCiz;
             liste.SelectedIndexChanged += delegate { bSec.Enabled = liste.SelectedIndex >= 0; };
             liste.DoubleClick += delegate { if (liste.SelectedIndex >= 0) Sec(); };

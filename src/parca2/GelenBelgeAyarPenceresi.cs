@@ -54,7 +54,7 @@ namespace SeldeTor
             for (int i = 0; i < 3; i++)
             {
                 string s = Sureler[i];
-                bSure[i] = new SkButon { Text = SureAdlari[i], Bicim = DugmeBicimi.Dolu, Font = Tasarim.Metin(9.25f, true), Height = 30, AccessibleName = SureAdlari[i] };
+                bSure[i] = BelgeEklePenceresi.Secim(SureAdlari[i]);
                 bSure[i].Click += delegate { sure = s; Guncelle(); };
                 Controls.Add(bSure[i]);
             }
@@ -113,14 +113,7 @@ namespace SeldeTor
         private void Guncelle()
         {
             for (int i = 0; i < 3; i++) secenekler[i].Secili = Kipler[i] == kip;
-            for (int i = 0; i < 3; i++)
-            {
-                bool secili = Sureler[i] == sure;
-                bSure[i].BackColor = secili ? Tasarim.PR : Tasarim.CARD;
-                bSure[i].ForeColor = secili ? Color.White : Tasarim.TX2;
-                bSure[i].AccessibleDescription = secili ? "seçili" : null;
-                bSure[i].Invalidate();
-            }
+            for (int i = 0; i < 3; i++) BelgeEklePenceresi.SecimRengi(bSure[i], Sureler[i] == sure);
             Yerlesim();
         }
 

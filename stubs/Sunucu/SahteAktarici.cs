@@ -111,11 +111,6 @@ namespace SeldeTor.Sunucu
                 else if (s.Cihaz == null) Kaydet(s, c);
                 return;
             }
-            if (s.Cihaz == null)
-            {
-                s.Kapat(4001, "jeton");
-                return;
-            }
             Ilet(s, Metin, veri);
         }
 

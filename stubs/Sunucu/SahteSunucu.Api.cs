@@ -41,14 +41,15 @@ namespace SeldeTor.Sunucu
             {
                 Istek i = new Istek();
                 i.Yol = yol;
+                byte[] ham;
                 using (MemoryStream ms = new MemoryStream())
                 {
                     b.Request.InputStream.CopyTo(ms);
-                    i.Ham = ms.ToArray();
+                    ham = ms.ToArray();
                 }
-                if (i.Ham.Length > 0 && (b.Request.ContentType ?? "").StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
+                if (ham.Length > 0 && (b.Request.ContentType ?? "").StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
                 {
-                    try { i.Govde = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(i.Ham)) as Dictionary<string, object>; }
+                    try { i.Govde = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(ham)) as Dictionary<string, object>; }
                     catch (ArgumentException) { i.Govde = null; }
                 }
                 i.Csrf = b.Request.Headers["X-CSRF-Token"];
@@ -354,7 +355,6 @@ namespace SeldeTor.Sunucu
         private sealed class Istek
         {
             public string Yol;
-            public byte[] Ham;
             public Dictionary<string, object> Govde;
             public string Csrf;
             public string CihazAdi;

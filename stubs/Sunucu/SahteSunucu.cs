@@ -31,10 +31,9 @@ namespace SeldeTor.Sunucu
 
         public SahteSunucu()
         {
-            int port;
             TcpListener bos = new TcpListener(IPAddress.Loopback, 0);
             bos.Start();
-            port = ((IPEndPoint)bos.LocalEndpoint).Port;
+            int port = ((IPEndPoint)bos.LocalEndpoint).Port;
             bos.Stop();
             dinleyici = new HttpListener();
             dinleyici.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -65,16 +64,6 @@ namespace SeldeTor.Sunucu
                 moduller = yeni;
             }
             Iz("Abonelik açık: " + string.Join(",", yeni));
-        }
-
-        public void AbonelikKapat()
-        {
-            lock (kilit)
-            {
-                odendi = false;
-                moduller = new List<string>();
-            }
-            Iz("Abonelik kapalı.");
         }
 
         public void BaskaBilgisayardaAc()

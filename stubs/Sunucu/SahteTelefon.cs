@@ -44,11 +44,6 @@ namespace SeldeTor.Sunucu
             get { lock (kilit) return bilgisayarBagli; }
         }
 
-        public List<Dictionary<string, object>> Gelenler
-        {
-            get { lock (kilit) return new List<Dictionary<string, object>>(gelenler); }
-        }
-
         public void Esle(string qrMetni)
         {
             int i = qrMetni != null ? qrMetni.IndexOf("/e/#", StringComparison.Ordinal) : -1;
@@ -186,20 +181,15 @@ namespace SeldeTor.Sunucu
             return gonderi;
         }
 
-        public Dictionary<string, object> IletiBekle(Func<Dictionary<string, object>, bool> kosul, int zamanAsimiMs)
+        public Dictionary<string, object> SonucBekle(string id, int zamanAsimiMs)
         {
             Dictionary<string, object> bulunan = null;
             Bekle(delegate
             {
-                bulunan = gelenler.Find(d => kosul(d));
+                bulunan = gelenler.Find(d => id.Equals(Metin(d, "id")) && !"alindi".Equals(Metin(d, "tur")));
                 return bulunan != null;
             }, zamanAsimiMs);
             return bulunan;
-        }
-
-        public Dictionary<string, object> SonucBekle(string id, int zamanAsimiMs)
-        {
-            return IletiBekle(d => id.Equals(Metin(d, "id")) && !"alindi".Equals(Metin(d, "tur")), zamanAsimiMs);
         }
 
         public SkaOnayi SkaBekle(byte[] gonderi, int zamanAsimiMs)
@@ -330,7 +320,6 @@ namespace SeldeTor.Sunucu
                 a.Gonderi = new byte[16];
                 Buffer.BlockCopy(c, 4, a.Gonderi, 0, 16);
                 a.Durum = c[20];
-                a.Deger = ((uint)c[21] << 24) | ((uint)c[22] << 16) | ((uint)c[23] << 8) | c[24];
                 a.Kod = c[25];
                 skalar.Add(a);
                 Monitor.PulseAll(kilit);
@@ -455,7 +444,6 @@ namespace SeldeTor.Sunucu
     {
         public byte[] Gonderi;
         public byte Durum;
-        public uint Deger;
         public byte Kod;
     }
 }

@@ -7,7 +7,6 @@ namespace Windows.Foundation
     {
         Started = 0,
         Completed = 1,
-        Canceled = 2,
         Error = 3
     }
 
@@ -18,7 +17,6 @@ namespace Windows.Foundation
     public interface IAsyncInfo
     {
         AsyncStatus Status { get; }
-        Exception ErrorCode { get; }
     }
 
     public interface IAsyncOperation<TResult> : IAsyncInfo
@@ -115,7 +113,6 @@ namespace Windows.Foundation
             }
 
             public AsyncStatus Status { get { return ic.Status; } }
-            public Exception ErrorCode { get { return ic.ErrorCode; } }
 
             public AsyncActionCompletedHandler Completed
             {

@@ -6,15 +6,12 @@ namespace Windows.Graphics.Imaging
 {
     public enum BitmapPixelFormat
     {
-        Unknown = 0,
         Bgra8 = 87
     }
 
     public enum BitmapAlphaMode
     {
-        Premultiplied = 0,
-        Straight = 1,
-        Ignore = 2
+        Premultiplied = 0
     }
 
     public sealed class BitmapEncoder

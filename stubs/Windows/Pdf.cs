@@ -26,11 +26,11 @@ namespace Windows.Data.Pdf
             get { return (uint)sayfalar.Count; }
         }
 
-        public static IAsyncOperation<PdfDocument> LoadFromStreamAsync(IRandomAccessStream inputStream)
+        public static IAsyncOperation<PdfDocument> LoadFromStreamAsync(InMemoryRandomAccessStream inputStream)
         {
             return Islem.Calistir(delegate
             {
-                byte[] pdf = ((InMemoryRandomAccessStream)inputStream).Akis.ToArray();
+                byte[] pdf = inputStream.Akis.ToArray();
                 string hata;
                 int kod;
                 string bilgi = Encoding.UTF8.GetString(Surec.Calistir("pdfinfo", "-f 1 -l " + int.MaxValue + " -", pdf, out hata, out kod));
@@ -76,7 +76,7 @@ namespace Windows.Data.Pdf
 
         public Size Size { get; }
 
-        public IAsyncAction RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options)
+        public IAsyncAction RenderToStreamAsync(InMemoryRandomAccessStream outputStream, PdfPageRenderOptions options)
         {
             return Islem.Calistir(delegate
             {
@@ -91,8 +91,7 @@ namespace Windows.Data.Pdf
                 int kod;
                 byte[] png = Surec.Calistir("pdftoppm", "-f " + no + " -l " + no + " -singlefile -png -cropbox " + olcek + " -", pdf, out hata, out kod);
                 if (kod != 0 || png.Length == 0) throw new InvalidDataException("pdftoppm: " + hata.Trim());
-                MemoryStream hedef = ((InMemoryRandomAccessStream)outputStream).Akis;
-                hedef.Write(png, 0, png.Length);
+                outputStream.Akis.Write(png, 0, png.Length);
             });
         }
 

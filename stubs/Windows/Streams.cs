@@ -7,19 +7,9 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
-        uint Length { get; }
     }
 
     public interface IInputStream : IDisposable
-    {
-    }
-
-    public interface IOutputStream : IDisposable
-    {
-    }
-
-    public interface IRandomAccessStream : IInputStream, IOutputStream
     {
     }
 
@@ -31,19 +21,9 @@ namespace Windows.Storage.Streams
         {
             Veri = veri;
         }
-
-        public uint Capacity
-        {
-            get { return (uint)Veri.Length; }
-        }
-
-        public uint Length
-        {
-            get { return (uint)Veri.Length; }
-        }
     }
 
-    public sealed class InMemoryRandomAccessStream : IRandomAccessStream
+    public sealed class InMemoryRandomAccessStream : IDisposable
     {
         internal readonly MemoryStream Akis = new MemoryStream();
 
@@ -86,10 +66,10 @@ namespace Windows.Storage.Streams
 
     public sealed class DataWriter : IDisposable
     {
-        private IOutputStream akis;
+        private InMemoryRandomAccessStream akis;
         private readonly MemoryStream bekleyen = new MemoryStream();
 
-        public DataWriter(IOutputStream outputStream)
+        public DataWriter(InMemoryRandomAccessStream outputStream)
         {
             akis = outputStream;
         }
@@ -104,7 +84,7 @@ namespace Windows.Storage.Streams
             return Islem.Calistir(delegate
             {
                 uint n = (uint)bekleyen.Length;
-                bekleyen.WriteTo(((InMemoryRandomAccessStream)akis).Akis);
+                bekleyen.WriteTo(akis.Akis);
                 bekleyen.SetLength(0);
                 return n;
             });
@@ -115,9 +95,9 @@ namespace Windows.Storage.Streams
             return Islem.Calistir(delegate { return true; });
         }
 
-        public IOutputStream DetachStream()
+        public InMemoryRandomAccessStream DetachStream()
         {
-            IOutputStream a = akis;
+            InMemoryRandomAccessStream a = akis;
             akis = null;
             return a;
         }

@@ -9,8 +9,6 @@ namespace SeldeTor
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IObjectArray
     {
-        void GetCount(out uint sayi);
-        void GetAt(uint sira, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out object nesne);
     }
 
     [ComImport]

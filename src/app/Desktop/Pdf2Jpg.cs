@@ -37,8 +37,6 @@ namespace SeldeTor
 
         public static List<byte[]> DizeCoz(byte[] veri, int dpi, Func<bool> iptal, object ilerleme)
         {
-            if (Parolali(veri))
-                throw new PdfParolaliHatasi();
             Action<string, int, int> bildir = ilerleme as Action<string, int, int>;
             string hata;
             List<byte[]> sayfalar = PdfOkuyucu.SayfalariJpeg(veri, PdfOkuyucu.EnCokSayfa, PdfCozunurluk.HedefPiksel(297, PdfCozunurluk.Etkin(dpi)),

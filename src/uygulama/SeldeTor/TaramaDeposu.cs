@@ -162,7 +162,7 @@ namespace SeldeTor
 
         public static TaramaKaydi Kaydet(string kok, TaramaIcerigi ic, byte[] gonderi)
         {
-            string ad = gonderi != null && gonderi.Length > 0 ? KayitOnEki + Hex(gonderi) : YeniAd();
+            string ad = gonderi != null && gonderi.Length > 0 ? KayitOnEki + GoruntuAktarim.Hex(gonderi, 0, gonderi.Length) : YeniAd();
             lock (kilit)
             {
                 string klasor = Path.Combine(kok, ad);
@@ -187,13 +187,7 @@ namespace SeldeTor
 
         public static TaramaKaydi BosBelge(string kok, string ad)
         {
-            var og = new TaramaOgesi { Ad = ad, Tur = "belge", BelgeBoyut = "tam", Sayfalar = new List<TaramaSayfasi>() };
-            og.Sayfalar.Add(new TaramaSayfasi { Dosya = 0, Rol = "sayfa", Isaretli = true });
-            TaramaIcerigi ic = YerelIcerik(ad, new List<TaramaOgesi> { og });
-            lock (kilit)
-            {
-                return YeniYaz(kok, YeniAd(), ic, new List<byte[]> { BosSayfa() });
-            }
+            return YerelKayit(kok, ad, new List<byte[]> { BosSayfa() });
         }
 
         public static TaramaKaydi YerelKayit(string kok, string ad, List<byte[]> sayfalar)
@@ -223,7 +217,7 @@ namespace SeldeTor
         {
             TaramaIcerigi ic = IcerikOku(kaynak);
             ic.Ad = ad;
-            ic.ZamanMs = SimdiMs();
+            ic.ZamanMs = SifreliIleti.SimdiMs();
             ic.EkIstek = null;
             lock (kilit)
             {
@@ -643,7 +637,7 @@ namespace SeldeTor
             ic.Ad = ad;
             ic.Ogeler = ogeler;
             ic.Tur = ogeler.Count == 1 && (ogeler[0].Tur == "kimlik" || ogeler[0].Tur == "belge") ? ogeler[0].Tur : "dosya";
-            ic.ZamanMs = SimdiMs();
+            ic.ZamanMs = SifreliIleti.SimdiMs();
             ic.IsaretlenecekVar = IsaretlenecekVar(ogeler);
             return ic;
         }
@@ -1123,7 +1117,7 @@ namespace SeldeTor
             File.WriteAllBytes(DosyaYolu(klasor, no), veri);
         }
 
-        private static void AtomikYaz(string yol, byte[] veri)
+        internal static void AtomikYaz(string yol, byte[] veri)
         {
             string gecici = yol + ".yeni";
             File.WriteAllBytes(gecici, veri);
@@ -1167,21 +1161,6 @@ namespace SeldeTor
         private static string YeniAd()
         {
             return KayitOnEki + Guid.NewGuid().ToString("N");
-        }
-
-        private static string Hex(byte[] b)
-        {
-            var sb = new StringBuilder(b.Length * 2);
-            foreach (byte x in b)
-            {
-                sb.Append(x.ToString("x2", CultureInfo.InvariantCulture));
-            }
-            return sb.ToString();
-        }
-
-        private static long SimdiMs()
-        {
-            return Ms(DateTime.UtcNow);
         }
 
         private static long Ms(DateTime utc)

@@ -20,7 +20,7 @@ namespace SeldeTor.Tests
             }
         }
 
-        private static byte[] Jpeg(Color renk)
+        internal static byte[] Jpeg(Color renk)
         {
             using (var bmp = new Bitmap(40, 25))
             using (var ms = new MemoryStream())

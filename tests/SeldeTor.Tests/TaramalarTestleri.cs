@@ -24,20 +24,6 @@ namespace SeldeTor.Tests
             }
         }
 
-        private static byte[] Jpeg(Color renk)
-        {
-            using (var bmp = new Bitmap(40, 25))
-            using (var ms = new MemoryStream())
-            {
-                using (Graphics g = Graphics.FromImage(bmp))
-                {
-                    g.Clear(renk);
-                }
-                bmp.Save(ms, ImageFormat.Jpeg);
-                return ms.ToArray();
-            }
-        }
-
         private static byte[] Jpeg(params string[] satirlar)
         {
             using (var bmp = new Bitmap(856, 540))
@@ -59,7 +45,7 @@ namespace SeldeTor.Tests
 
         private TaramaKaydi Kaydet(string ad, long zamanMs)
         {
-            return Kaydet(ad, zamanMs, Jpeg(Color.Red), Jpeg(Color.Blue));
+            return Kaydet(ad, zamanMs, DepoTestleri.Jpeg(Color.Red), DepoTestleri.Jpeg(Color.Blue));
         }
 
         private static string Koseler(byte[] jpeg, int pay)
@@ -301,7 +287,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void BolgeSecilinceYazisiOkunur()
         {
-            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), Jpeg(Color.Blue));
+            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), DepoTestleri.Jpeg(Color.Blue));
             using (TaramalarPenceresi pencere = Ac(new Ayarlar(), kayit))
             {
                 BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
@@ -362,7 +348,7 @@ namespace SeldeTor.Tests
         public void KimlikAraciArkaYuzdekiMrzyiOkur()
         {
             byte[] arka = Jpeg("I<TURA12B34567510000000146<<<<", "9001011M3001019TUR<<<<<<<<<<<4", "YILMAZ<<AYSE<GUL<<<<<<<<<<<<<<");
-            TaramaKaydi kayit = Kaydet("Ayşe", 1700000000000L, Jpeg(Color.Red), arka);
+            TaramaKaydi kayit = Kaydet("Ayşe", 1700000000000L, DepoTestleri.Jpeg(Color.Red), arka);
             using (TaramalarPenceresi pencere = Ac(new Ayarlar(), kayit))
             {
                 MenuOgesi(pencere, "&Araçlar", "Kimlik bilgisi").PerformClick();
@@ -430,7 +416,7 @@ namespace SeldeTor.Tests
         [Fact]
         public void WordeAktarOkunanMetniDocxOlarakKaydeder()
         {
-            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), Jpeg(Color.Blue));
+            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), DepoTestleri.Jpeg(Color.Blue));
             string hedef = Path.Combine(kok, "word");
             var ayarlar = new Ayarlar();
             ayarlar.KaydedinceAc = false;
@@ -488,7 +474,7 @@ namespace SeldeTor.Tests
         {
             TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
             string resim = Path.Combine(kok, "ek.jpg");
-            File.WriteAllBytes(resim, Jpeg(Color.Green));
+            File.WriteAllBytes(resim, DepoTestleri.Jpeg(Color.Green));
             using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
             using (var zaman = new Timer())
             {

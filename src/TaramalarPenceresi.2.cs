@@ -175,37 +175,16 @@ namespace SeldeTor
             foreach (TaramaKaydi aday in tum) if (aday.IsaretlenecekVar) { acilan = aday; break; }
             if (!SuzgecteMi(acilan, suzgec)) { suzgec = null; suzgecler.Doldur(tum, null); }
             KayitSec(acilan.Kimlik, false);
-            var zamanlayici = new Timer();
-            int kalan = 80;
-            zamanlayici.Interval = 150;
-            zamanlayici.Tick += delegate
-            {
-                if (kalan-- <= 0)
-                {
-                    zamanlayici.Stop();
-                    zamanlayici.Dispose();
-                    return;
-                }
-                // önizleme yüklendiğinde denetim alanları da çıkmış oluyor
-                var kagit = goruntuleyici.Kirp;
-                Control ic = kagit;
-                bool alanVar = false;
-                if (ic != null)
-                {
-                    foreach (Control y in ic.Controls)
-                        if (y is Label && ((Label)y).Text == "Yazı alanı") { alanVar = true; break; }
-                }
-                if (!alanVar) return;
-                zamanlayici.Stop();
-                zamanlayici.Dispose();
-                if (uygula) KirpmaUygula(goruntuleyici.Kirp);
-                if (yerinde && kagit != null)
-                {
-                    kagit.Focus();
-                    StandartlariAc();
-                }
-            };
-            zamanlayici.Start();
+            OnizlemeKirpmaZamani z = new OnizlemeKirpmaZamani();
+            z.uygula = uygula;
+            z.yerinde = yerinde;
+            z.kip = kip;
+            z.pencere = this;
+            z.kalan = 80;
+            z.zaman = new Timer();
+            z.zaman.Interval = 150;
+            z.zaman.Tick += z.Tik;
+            z.zaman.Start();
         }
 
         // Yerinde önizleme: en çok 120 × 150 ms boyunca denenir.

@@ -227,12 +227,6 @@ namespace SeldeTor
             return duzSecili != null ? duzSecili.Sayfa : duzSayfa >= 0 ? duzSayfa : goruntuleyici.GecerliSayfa;
         }
 
-        private void StandartlariAc()
-        {
-            if (duzSecili == null && duzKutular != null && duzKutular.Count > 0) duzSecili = duzKutular[0];
-            YerindeKirp("kimlik");
-        }
-
         public void OnizlemeAlanSec()
         {
             if (kapandi || tum.Count == 0) return;

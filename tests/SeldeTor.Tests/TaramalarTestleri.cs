@@ -285,6 +285,17 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void OnizlemedenKirpmaUygulanir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                pencere.OnizlemeKirpma("kirpma-uygula");
+                Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2));
+            }
+        }
+
+        [Fact]
         public void BolgeSecilinceYazisiOkunur()
         {
             TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026", "Tutar: 1.250,00 TL"), DepoTestleri.Jpeg(Color.Blue));

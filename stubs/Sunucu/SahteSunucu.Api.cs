@@ -288,6 +288,7 @@ namespace SeldeTor.Sunucu
             lock (kilit)
             {
                 if (!sablonlar.Remove(Sayi(i.Govde, "id"))) return Hata(404, "yok", "Şablon bulunamadı.");
+                if (Equals(liste["sablon_id"], Sayi(i.Govde, "id"))) liste["sablon_id"] = null;
             }
             return new Yanit(200, Sozluk("ok", true));
         }
@@ -297,9 +298,16 @@ namespace SeldeTor.Sunucu
             lock (kilit)
             {
                 Dictionary<string, object> s;
-                if (!sablonlar.TryGetValue(Sayi(i.Govde, "id"), out s)) return Hata(404, "yok", "Şablon bulunamadı.");
+                long id = Sayi(i.Govde, "id");
+                if (!sablonlar.TryGetValue(id, out s)) return Hata(404, "yok", "Şablon bulunamadı.");
                 object l;
-                s["listeler"] = i.Govde.TryGetValue("listeler", out l) && l is object[] ? new List<object>((object[])l) : new List<object>();
+                List<object> atanan = i.Govde.TryGetValue("listeler", out l) && l is object[] ? new List<object>((object[])l) : new List<object>();
+                s["listeler"] = atanan;
+                bool atandi = atanan.Exists(x => Convert.ToInt64(x) == 1);
+                foreach (Dictionary<string, object> d in sablonlar.Values)
+                    if (atandi && d != s) ((List<object>)d["listeler"]).RemoveAll(x => Convert.ToInt64(x) == 1);
+                if (atandi) liste["sablon_id"] = id;
+                else if (Equals(liste["sablon_id"], id)) liste["sablon_id"] = null;
             }
             return new Yanit(200, Sozluk("ok", true));
         }

@@ -359,6 +359,43 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void Listeye_atanan_sablon_listeler_yeniden_okununca_atanmis_kalir()
+        {
+            using (SahteSunucu s = new SahteSunucu())
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                s.AbonelikAc();
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
+                {
+                    Motor m = k.Motor;
+                    Esle(m, t);
+                    Assert.True(Bekle(() => m.Durum == MotorDurumu.Bagli));
+                    KitaplikSablonu sablon = null;
+                    m.SablonKaydet(0, "Kimlik düzeni", new Sablon { Yerlesim = "ayri" }, (ok, hata, y) => sablon = y);
+                    Assert.True(Bekle(() => sablon != null));
+                    bool? atandi = null;
+                    m.SablonAta(sablon.Id, new List<long> { 1 }, (ok, hata) => atandi = ok);
+                    Assert.True(Bekle(() => atandi.HasValue));
+                    Assert.True(atandi.Value);
+                    bool okundu = false;
+                    EventHandler h = (o, e) => okundu = true;
+                    HazirListeler.Degisti += h;
+                    try
+                    {
+                        HazirListeler.Cekici();
+                        Assert.True(Bekle(() => okundu && HazirListeler.Bul(1) != null));
+                    }
+                    finally
+                    {
+                        HazirListeler.Degisti -= h;
+                    }
+                    Assert.Equal(sablon.Id, HazirListeler.Bul(1).SablonId);
+                    Assert.Equal(new List<long> { 1 }, HazirListeler.SablonBul(sablon.Id).Listeler);
+                }
+            }
+        }
+
+        [Fact]
         public void Hesap_baska_bilgisayarda_acilinca_durur()
         {
             using (SahteSunucu s = new SahteSunucu())

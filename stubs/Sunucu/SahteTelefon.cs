@@ -1,4 +1,4 @@
-// Stands in for the SeldeTor phone app: pairs from the QR text, sends sealed reads and SKP1 documents, collects the PC's acks.
+// Stands in for the SeldeTor phone app: pairs from the QR text, sends sealed reads and SKP1 documents, answers the PC's capture requests, collects the PC's acks.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -24,6 +24,7 @@ namespace SeldeTor.Sunucu
         private readonly SemaphoreSlim gonderKilidi = new SemaphoreSlim(1, 1);
         private readonly List<Dictionary<string, object>> gelenler = new List<Dictionary<string, object>>();
         private readonly List<SkaOnayi> skalar = new List<SkaOnayi>();
+        private readonly List<Dictionary<string, object>> cekIstekleri = new List<Dictionary<string, object>>();
         private string kok;
         private bool oturum;
         private Anahtarlar anahtarlar;
@@ -203,17 +204,45 @@ namespace SeldeTor.Sunucu
             return bulunan;
         }
 
+        public byte[] Cek(byte[] foto, int zamanAsimiMs)
+        {
+            Dictionary<string, object> istek = null;
+            Bekle(delegate
+            {
+                istek = cekIstekleri.Count > 0 ? cekIstekleri[cekIstekleri.Count - 1] : null;
+                return istek != null;
+            }, zamanAsimiMs);
+            if (istek == null) return null;
+            lock (kilit) cekIstekleri.Remove(istek);
+            Dictionary<string, object> oge = istek["oge"] as Dictionary<string, object>;
+            string tur = Metin(oge, "tur"), ad = Metin(oge, "ad"), yuz = Metin(istek, "yuz");
+            string[] roller = yuz != null ? new[] { yuz } : tur == "belge" ? new[] { "sayfa" } : true.Equals(oge["arka"]) ? new[] { "on", "arka" } : new[] { "on" };
+            List<byte[]> dosyalar = new List<byte[]>();
+            List<object> sayfalar = new List<object>();
+            foreach (string rol in roller)
+            {
+                bool ornek = foto == null || dosyalar.Count > 0;
+                sayfalar.Add(Sozluk("dosya", dosyalar.Count, "rol", rol, "koseler", null, "dondur", 0, "isaretli", ornek || tur == "belge"));
+                dosyalar.Add(!ornek ? Jpeg(foto) : tur == "belge" ? OrnekJpeg(ad) : OrnekJpeg(ad + " (" + rol + ")", 856, 540));
+            }
+            object liste;
+            istek.TryGetValue("liste", out liste);
+            return BelgeGonder(Paketle(Sozluk("tur", tur == "kart" ? "dosya" : tur, "ad", ad, "filtre", null, "liste", liste, "istek", Metin(istek, "istek"),
+                "toplu", false, "ogeler", new List<object> { Sozluk("ad", ad, "tur", tur, "boyut", oge["boyut"], "sayfalar", sayfalar) }), dosyalar));
+        }
+
         public static byte[] BelgeYap(string ad, params byte[][] jpegler)
         {
             List<object> sayfalar = new List<object>();
-            List<object> boylar = new List<object>();
             for (int i = 0; i < jpegler.Length; i++)
-            {
                 sayfalar.Add(Sozluk("dosya", i, "rol", "sayfa", "koseler", null, "dondur", 0, "isaretli", true));
-                boylar.Add(jpegler[i].Length);
-            }
-            Dictionary<string, object> baslik = Sozluk("tur", "belge", "ad", ad, "filtre", null, "liste", null, "istek", null, "toplu", false,
-                "dosyalar", boylar, "ogeler", new List<object> { Sozluk("ad", ad, "tur", "belge", "boyut", "tam", "sayfalar", sayfalar) });
+            return Paketle(Sozluk("tur", "belge", "ad", ad, "filtre", null, "liste", null, "istek", null, "toplu", false,
+                "ogeler", new List<object> { Sozluk("ad", ad, "tur", "belge", "boyut", "tam", "sayfalar", sayfalar) }), new List<byte[]>(jpegler));
+        }
+
+        private static byte[] Paketle(Dictionary<string, object> baslik, List<byte[]> jpegler)
+        {
+            baslik["dosyalar"] = jpegler.ConvertAll(j => (object)j.Length);
             byte[] json = new UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(baslik));
             using (MemoryStream ms = new MemoryStream())
             {
@@ -226,16 +255,16 @@ namespace SeldeTor.Sunucu
             }
         }
 
-        public static byte[] OrnekJpeg(string yazi)
+        public static byte[] OrnekJpeg(string yazi, int en = 620, int boy = 877)
         {
-            using (Bitmap b = new Bitmap(620, 877))
+            using (Bitmap b = new Bitmap(en, boy))
             using (Graphics g = Graphics.FromImage(b))
             using (Font f = new Font(FontFamily.GenericSansSerif, 28f))
             using (MemoryStream ms = new MemoryStream())
             {
                 g.Clear(Color.White);
-                g.DrawRectangle(Pens.Black, 40, 40, 540, 797);
-                g.DrawString(yazi ?? "", f, Brushes.Black, new RectangleF(70, 80, 480, 700));
+                g.DrawRectangle(Pens.Black, 40, 40, en - 80, boy - 80);
+                g.DrawString(yazi ?? "", f, Brushes.Black, new RectangleF(70, 80, en - 140, boy - 177));
                 b.Save(ms, ImageFormat.Jpeg);
                 return ms.ToArray();
             }
@@ -301,11 +330,21 @@ namespace SeldeTor.Sunucu
                 else if (t == "karsi") bilgisayarBagli = Metin(d, "durum") == "baglandi";
                 else if (t == "ileti" && anahtarlar != null)
                 {
-                    try { gelenler.Add(SifreliIleti.Ac(anahtarlar, "bt", metin, defter, SifreliIleti.SimdiMs(), y => true).Yuk); }
+                    try { IstekGeldi(SifreliIleti.Ac(anahtarlar, "bt", metin, defter, SifreliIleti.SimdiMs(), y => true).Yuk); }
                     catch (SifreliIletiHatasi) { }
                 }
                 Monitor.PulseAll(kilit);
             }
+        }
+
+        private void IstekGeldi(Dictionary<string, object> yuk)
+        {
+            gelenler.Add(yuk);
+            string tur = Metin(yuk, "tur"), istek = Metin(yuk, "istek");
+            if (tur == "cek-iptal") cekIstekleri.RemoveAll(d => Metin(d, "istek") == istek);
+            if (tur != "cek" && tur != "yeniden-cek") return;
+            cekIstekleri.Add(yuk);
+            Task.Run(() => Gonder("{\"tur\":\"cek-acildi\",\"istek\":\"" + istek + "\"}"));
         }
 
         private void SkaGeldi(byte[] c)
@@ -408,6 +447,17 @@ namespace SeldeTor.Sunucu
                 if (ikinci >= 0) h.TransformBlock(c, ikinci, c.Length - ikinci, null, 0);
                 h.TransformFinalBlock(new byte[0], 0, 0);
                 return h.Hash;
+            }
+        }
+
+        private static byte[] Jpeg(byte[] foto)
+        {
+            using (MemoryStream g = new MemoryStream(foto))
+            using (Image r = Image.FromStream(g))
+            using (MemoryStream ms = new MemoryStream())
+            {
+                r.Save(ms, ImageFormat.Jpeg);
+                return ms.ToArray();
             }
         }
 

@@ -248,6 +248,38 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
+        public void Telefonla_cekim_istegi_yanitlaninca_isteyen_kayda_eklenir()
+        {
+            using (SahteSunucu s = new SahteSunucu())
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                s.AbonelikAc("kopya");
+                using (Kurulum k = new Kurulum(s, a => new KayitYazici()))
+                {
+                    Motor m = k.Motor;
+                    TaramaKaydi gelen = null;
+                    string acilan = null, eklenen = null;
+                    m.TaramaGeldi += (o, r) => gelen = r;
+                    m.CekAcildi += i => acilan = i;
+                    m.CekGeldi += (klasor, ad) => eklenen = klasor;
+                    Esle(m, t);
+                    Assert.True(t.BilgisayarBekle(15000));
+                    Assert.Equal(1, t.SkaBekle(t.BelgeGonder(SahteTelefon.BelgeYap("Fatura", SahteTelefon.OrnekJpeg("Fatura"))), 15000).Durum);
+                    Assert.True(Bekle(() => gelen != null && m.TelefonBagli));
+                    string istek, neden;
+                    Assert.True(m.CekIstegiGonder(gelen.Klasor, null, null, CekOgesi.Kimlik("Kimlik"), out istek, out neden));
+                    Assert.Equal(1, t.SkaBekle(t.Cek(null, 15000), 15000).Durum);
+                    Assert.True(Bekle(() => eklenen != null));
+                    Assert.Equal(istek, acilan);
+                    Assert.Equal(gelen.Klasor, eklenen);
+                    TaramaIcerigi ic = TaramaDeposu.BaslikOku(gelen.Klasor);
+                    Assert.Equal(new[] { "belge", "kimlik" }, ic.Ogeler.ConvertAll(o => o.Tur).ToArray());
+                    Assert.Single(TaramaDeposu.Liste(k.Klasor));
+                }
+            }
+        }
+
+        [Fact]
         public void Abonelik_odenmemisken_bekler_odenince_baglanip_yazar()
         {
             using (SahteSunucu s = new SahteSunucu())

@@ -15,7 +15,7 @@ namespace SeldeTor.Sunucu
             {
                 sunucu.Gunluk += iz => Console.Error.WriteLine("  " + iz);
                 Console.WriteLine(sunucu.Kok);
-                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cikis");
+                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cek [dosya] | cikis");
                 string satir;
                 while ((satir = Console.ReadLine()) != null)
                 {
@@ -41,6 +41,12 @@ namespace SeldeTor.Sunucu
                                     ? SahteTelefon.BelgeYap(Path.GetFileNameWithoutExtension(arg), File.ReadAllBytes(arg)) : File.ReadAllBytes(arg);
                                 SkaOnayi a = telefon.SkaBekle(telefon.BelgeGonder(belge), 30000);
                                 Console.WriteLine(a == null ? "Yanıt gelmedi." : a.Durum == 1 ? "Belge alındı." : "Belge reddedildi (kod " + a.Kod + ").");
+                                break;
+                            case "cek":
+                                if (!telefon.Bagli) telefon.Baglan();
+                                byte[] gonderi = telefon.Cek(arg.Length == 0 ? null : File.ReadAllBytes(arg), 0);
+                                SkaOnayi c = gonderi != null ? telefon.SkaBekle(gonderi, 30000) : null;
+                                Console.WriteLine(gonderi == null ? "Açık çekim isteği yok." : c == null ? "Yanıt gelmedi." : c.Durum == 1 ? "Çekim alındı." : "Çekim reddedildi (kod " + c.Kod + ").");
                                 break;
                             case "cikis":
                                 return 0;

@@ -82,12 +82,13 @@ namespace SeldeTor
             if (eski != null) eski.Cancel();
             DurumBildir();
             CancellationToken ct = yeni.Token;
-            Task.Run(async delegate
+            Task t = Task.Run(async delegate
             {
                 try { await QrDongusu("esle", ct); }
                 catch (OperationCanceledException) { }
                 catch (Exception e) { Iz("Telefon eşleme durdu: " + e.Message); }
             });
+            SpinWait.SpinUntil(() => QrAdresi != null || QrSuresiBitti || t.IsCompleted, ApiZamanAsimiMs);
         }
 
         public void CikisYap()

@@ -285,7 +285,7 @@ namespace SeldeTor
             int nesil;
             lock (kilit) { nesil = anahtarNesli; }
             ApiYaniti yanit = await Api("ben.php", "GET", null, ct, true);
-            if (yanit.Durum == 200 && Dogru(yanit.Veri, "ok"))
+            if ((yanit.Durum == 200 && Dogru(yanit.Veri, "ok")) || (yanit.Durum == 402 && Alt(yanit.Veri, "kullanici") != null))
             {
                 Dictionary<string, object> kullanici = Alt(yanit.Veri, "kullanici");
                 Dictionary<string, object> firma = Alt(yanit.Veri, "firma");

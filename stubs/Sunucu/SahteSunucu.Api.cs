@@ -19,8 +19,21 @@ namespace SeldeTor.Sunucu
             "ogeler", new List<object> { Sozluk("ad", "Kimlik", "tur", "kimlik", "arka", true, "zorunlu", true, "boyut", null) },
             "sablon_id", null, "baski", null);
         private readonly Dictionary<long, Dictionary<string, object>> sablonlar = new Dictionary<long, Dictionary<string, object>>();
+        private readonly List<Dictionary<string, object>> duyurular = new List<Dictionary<string, object>>();
+        private readonly HashSet<int> okunanDuyurular = new HashSet<int>();
         private long sonSablonId;
         private int sonDestekNo;
+
+        public int DuyuruEkle(string baslik, string metin)
+        {
+            lock (kilit)
+            {
+                int id = duyurular.Count + 1;
+                duyurular.Add(Sozluk("id", id, "baslik", baslik, "metin", metin, "tur", "bilgi",
+                    "tarih", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), "bitis", null));
+                return id;
+            }
+        }
 
         private async Task Dinle()
         {
@@ -94,7 +107,8 @@ namespace SeldeTor.Sunucu
             {
                 case "ben.php": return Ben(i);
                 case "node-jeton.php": return JetonVer(i);
-                case "duyurular.php": return new Yanit(200, Sozluk("ok", true, "duyurular", new List<object>()));
+                case "duyurular.php":
+                    lock (kilit) return new Yanit(200, Sozluk("ok", true, "duyurular", duyurular.FindAll(d => !okunanDuyurular.Contains((int)d["id"]))));
                 case "tanimlar.php": return new Yanit(200, Sozluk("ok", true, "tanimlar", Sozluk("urun", "Ürün barkodu", "fatura", "Fatura")));
                 case "hazir-listeler.php": return HazirListeler();
             }
@@ -103,7 +117,14 @@ namespace SeldeTor.Sunucu
             switch (i.Yol)
             {
                 case "cihaz-adi.php": return CihazAdi(i);
-                case "duyuru-okundu.php": return Hata(404, "yok", "Duyuru bulunamadı.");
+                case "duyuru-okundu.php":
+                    lock (kilit)
+                    {
+                        long id = Sayi(i.Govde, "id");
+                        if (id < 1 || id > duyurular.Count) return Hata(404, "yok", "Duyuru bulunamadı.");
+                        okunanDuyurular.Add((int)id);
+                    }
+                    return new Yanit(200, Sozluk("ok", true));
                 case "panel-bileti.php": return new Yanit(200, Sozluk("ok", true, "bilet", Rastgele(32)));
                 case "hazir-liste-baski-kaydet.php": return ListeDegistir(i, "baski");
                 case "hazir-liste-oge-ekle.php": return ListeDegistir(i, "ogeler");
@@ -197,8 +218,7 @@ namespace SeldeTor.Sunucu
         {
             lock (kilit)
             {
-                if (!odendi) return new Yanit(402, Sozluk("ok", false, "kod", "abonelik", "abonelik", AbonelikBilgisi()));
-                return new Yanit(200, Sozluk("ok", true, "csrf", i.Oturum.Csrf,
+                return new Yanit(odendi ? 200 : 402, Sozluk("ok", odendi, "kod", odendi ? null : "abonelik", "csrf", i.Oturum.Csrf,
                     "kullanici", Sozluk("ad", "Deneme Kullanıcı", "eposta", Eposta, "rol", "ana",
                         "cihaz", CihazBilgisi(i.Oturum.Cihaz), "eslesik_telefon", CihazBilgisi(eslesikTelefon)),
                     "firma", Sozluk("ad", "Deneme Firması"),

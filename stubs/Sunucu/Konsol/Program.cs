@@ -15,7 +15,7 @@ namespace SeldeTor.Sunucu
             {
                 sunucu.Gunluk += iz => Console.Error.WriteLine("  " + iz);
                 Console.WriteLine(sunucu.Kok);
-                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cikis");
+                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | duyuru <başlık> | <metin> | cikis");
                 string satir;
                 while ((satir = Console.ReadLine()) != null)
                 {
@@ -41,6 +41,10 @@ namespace SeldeTor.Sunucu
                                     ? SahteTelefon.BelgeYap(Path.GetFileNameWithoutExtension(arg), File.ReadAllBytes(arg)) : File.ReadAllBytes(arg);
                                 SkaOnayi a = telefon.SkaBekle(telefon.BelgeGonder(belge), 30000);
                                 Console.WriteLine(a == null ? "Yanıt gelmedi." : a.Durum == 1 ? "Belge alındı." : "Belge reddedildi (kod " + a.Kod + ").");
+                                break;
+                            case "duyuru":
+                                string[] d = arg.Split(new[] { '|' }, 2);
+                                Console.WriteLine("Duyuru " + sunucu.DuyuruEkle(d[0].Trim(), d.Length > 1 ? d[1].Trim() : "") + " eklendi.");
                                 break;
                             case "cikis":
                                 return 0;

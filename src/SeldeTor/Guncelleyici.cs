@@ -78,7 +78,7 @@ namespace SeldeTor
             if (imza.Length == 0) return "imza yok";
             try
             {
-                using (RSACng r = new RSACng())
+                using (RSA r = RSA.Create())
                 {
                     r.ImportParameters(anahtar);
                     if (!r.VerifyData(ImzaIletisi(surum, veri.LongLength, ozet), imza,

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using SeldeTor;
@@ -394,6 +396,57 @@ namespace SeldeTor.Tests
                     Assert.False(m.Eslesmis);
                 }
             }
+        }
+
+        [Fact]
+        public void Imzali_guncelleme_kurulur_bozulan_reddedilir()
+        {
+            string klasor = Path.Combine(Path.GetTempPath(), "SeldeTorGuncelleme" + Guid.NewGuid().ToString("N"));
+            string exe = Path.Combine(Directory.CreateDirectory(klasor).FullName, "SeldeTor.exe");
+            byte[] eski = Encoding.UTF8.GetBytes("eski sürüm");
+            byte[] yeni = Encoding.UTF8.GetBytes("yeni sürüm");
+            byte[] bozuk = (byte[])yeni.Clone();
+            bozuk[0] ^= 1;
+            try
+            {
+                using (RSA anahtar = RSA.Create())
+                {
+                    anahtar.KeySize = 2048;
+                    string imza = Convert.ToBase64String(anahtar.SignData(Encoding.UTF8.GetBytes("SELDETOR-GUNCELLEME-1\n1.0.1\n" + yeni.Length + "\n" + Ozet(yeni)),
+                        HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                    string baslatilan = null;
+                    File.WriteAllBytes(exe, eski);
+                    using (Guncelleyici g = GuncelleyiciKur(exe, anahtar, yeni, imza, (yol, arg) => { baslatilan = arg; return true; }))
+                        Assert.Equal(-1, g.Tur());
+                    Assert.Equal(yeni, File.ReadAllBytes(exe));
+                    Assert.Equal("--guncellendi 1.0.0 --tasindi", baslatilan);
+
+                    baslatilan = null;
+                    File.WriteAllBytes(exe, eski);
+                    using (Guncelleyici g = GuncelleyiciKur(exe, anahtar, bozuk, imza, (yol, arg) => { baslatilan = arg; return true; }))
+                    {
+                        Assert.Equal(Guncelleyici.DonguMs, g.Tur());
+                        Assert.Equal(Guncelleyici.HataOneki + "doğrulanamadı", g.Durum);
+                    }
+                    Assert.Equal(eski, File.ReadAllBytes(exe));
+                    Assert.Null(baslatilan);
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(klasor, true); } catch (Exception) { }
+            }
+        }
+
+        private static Guncelleyici GuncelleyiciKur(string exe, RSA anahtar, byte[] indirilen, string imza, Func<string, string, bool> baslat)
+        {
+            string json = "{\"program\":{\"surum\":\"1.0.1\",\"sha256\":\"" + Ozet(indirilen) + "\",\"boyut\":" + indirilen.Length + ",\"imza\":\"" + imza + "\"}}";
+            return new Guncelleyici(() => "https://seldetor.test", "1.0.0", exe, null, anahtar.ExportParameters(false), baslat, a => indirilen, a => json);
+        }
+
+        private static string Ozet(byte[] veri)
+        {
+            using (SHA256 h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(veri)).Replace("-", "").ToLowerInvariant();
         }
     }
 }

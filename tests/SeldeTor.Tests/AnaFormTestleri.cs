@@ -179,6 +179,8 @@ namespace SeldeTor.Tests
             {
                 Esle(t);
                 Assert.True(Bekle(() => Bul<Label>("Aboneliğiniz sona erdi") != null));
+                Assert.NotNull(Bul<Button>("Paneli aç"));
+                Assert.NotNull(Bul<Label>("Deneme Kullanıcı · Deneme Firması"));
             }
         }
 
@@ -254,6 +256,68 @@ namespace SeldeTor.Tests
                 if (!ilk.HasExited) ilk.Kill();
                 ilk.WaitForExit(5000);
                 ilk.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Telefon_istegi_eslesme_karekodunu_gosterir()
+        {
+            s.AbonelikAc("barkod");
+            Ac();
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                Esle(t);
+                Assert.True(Bekle(() => motor.Durum == MotorDurumu.Bagli && !KarekodGorunur()));
+                Assert.True(DisIstek.Gonder(klasor, new DisIstek(DisIstek.Telefon)));
+                form.DisIstekGeldi();
+                Assert.True(Bekle(() => KarekodGorunur() && motor.QrAdresi != null));
+            }
+        }
+
+        [Fact]
+        public void Duyuru_ana_ekranda_gosterilir_ve_kapatilinca_okundu_bildirilir()
+        {
+            s.AbonelikAc("barkod");
+            s.DuyuruEkle("Bakım", "Cumartesi 22:00'de sunucu bakımı yapılacak.");
+            int okundu = 0;
+            s.Gunluk += satir => { if (satir == "POST duyuru-okundu.php → 200") Interlocked.Increment(ref okundu); };
+            Ac();
+            using (SahteTelefon t = new SahteTelefon())
+            {
+                Esle(t);
+                Assert.True(Bekle(() => Bul<Label>("Bakım") != null));
+                Bul<Button>("×").PerformClick();
+                Assert.True(Bekle(() => Volatile.Read(ref okundu) == 1 && Bul<Label>("Bakım") == null));
+            }
+        }
+
+        [Fact]
+        public void Bilgisayarin_yeni_adi_ust_satirda_gosterilir()
+        {
+            s.AbonelikAc("barkod");
+            Ac();
+            using (SahteTelefon t = new SahteTelefon())
+            using (System.Windows.Forms.Timer zaman = new System.Windows.Forms.Timer())
+            {
+                Esle(t);
+                Assert.True(Bekle(() => motor.Durum == MotorDurumu.Bagli && motor.BuCihaz.Id != 0));
+                typeof(AnaForm).GetMethod("Git", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { "cihazlar" });
+                zaman.Interval = 100;
+                zaman.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms)
+                    {
+                        if (!(f is AdPenceresi)) continue;
+                        zaman.Stop();
+                        Hepsi(f, null, new List<TextBox>())[0].Text = "Kasa 2";
+                        ((Button)f.AcceptButton).PerformClick();
+                        return;
+                    }
+                };
+                zaman.Start();
+                Bul<SkButon>("Adı değiştir").PerformClick();
+                UstSatir ust = Bul<UstSatir>(null);
+                Assert.True(Bekle(() => ust.AccessibleName.EndsWith("Bu bilgisayar: Kasa 2", StringComparison.Ordinal)), ust.AccessibleName);
             }
         }
 

@@ -15,7 +15,7 @@ namespace SeldeTor.Sunucu
             {
                 sunucu.Gunluk += iz => Console.Error.WriteLine("  " + iz);
                 Console.WriteLine(sunucu.Kok);
-                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cek [dosya] | cikis");
+                Console.WriteLine("Komutlar: esle <karekod metni> | oku <metin> | belge [dosya] | cek [dosya] | duyuru <başlık> | <metin> | cikis");
                 string satir;
                 while ((satir = Console.ReadLine()) != null)
                 {
@@ -47,6 +47,10 @@ namespace SeldeTor.Sunucu
                                 byte[] gonderi = telefon.Cek(arg.Length == 0 ? null : File.ReadAllBytes(arg), 0);
                                 SkaOnayi c = gonderi != null ? telefon.SkaBekle(gonderi, 30000) : null;
                                 Console.WriteLine(gonderi == null ? "Açık çekim isteği yok." : c == null ? "Yanıt gelmedi." : c.Durum == 1 ? "Çekim alındı." : "Çekim reddedildi (kod " + c.Kod + ").");
+                                break;
+                            case "duyuru":
+                                string[] d = arg.Split(new[] { '|' }, 2);
+                                Console.WriteLine("Duyuru " + sunucu.DuyuruEkle(d[0].Trim(), d.Length > 1 ? d[1].Trim() : "") + " eklendi.");
                                 break;
                             case "cikis":
                                 return 0;

@@ -57,7 +57,7 @@ namespace SeldeTor
                 }
                 DogrudanKanal.YukleyiciKlasoru(klasor);
                 Directory.CreateDirectory(veriKlasoru);
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, veriKlasoru);
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, veriKlasoru, new CoreWebView2EnvironmentOptions(DogrudanKanal.TarayiciBayragi));
                 kontrol = await env.CreateCoreWebView2ControllerAsync(kap.Handle);
                 web = kontrol.CoreWebView2;
                 web.Settings.AreDevToolsEnabled = false;

@@ -54,7 +54,7 @@ namespace SeldeTor {
             if (mdPanel == null) {
                 mdPanel = new Panel { Dock = DockStyle.Fill, BackColor = Tasarim.BG, Visible = false };
                 orta.Controls.Add(mdPanel);
-                md = new DuzenleyiciGorunumu(mdPanel, Path.Combine(Ayarlar.Klasor, "WebView2"));
+                md = new DuzenleyiciGorunumu(mdPanel, Path.Combine(Ayarlar.Klasor, "webview2"));
                 md.IletiGeldi += MdIleti;
                 md.TusIste = MdTus;
                 if (menuCubugu != null) {

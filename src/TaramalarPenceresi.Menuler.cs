@@ -111,15 +111,16 @@ namespace SeldeTor
         {
             MenuyeEkle(d, -1, "Geri al", "Ctrl+Z", () =>
             {
+                if (MdKomut("geriAl")) return;
                 if (CopGeriAlinir()) SilmeyiGeriAl();
                 else DuzGeriAl();
-            }, () => CopGeriAlinir() || (DuzenlemeAcik() && duzGeri.Count > 0));
-            MenuyeEkle(d, -1, "Yinele", "Ctrl+Y", () => DuzYinele(),
-                () => DuzenlemeAcik() && duzIleri.Count > 0);
+            }, () => mdAcik || CopGeriAlinir() || (DuzenlemeAcik() && duzGeri.Count > 0));
+            MenuyeEkle(d, -1, "Yinele", "Ctrl+Y", () => { if (!MdKomut("yinele")) DuzYinele(); },
+                () => mdAcik || (DuzenlemeAcik() && duzIleri.Count > 0));
             d.Items.Add(new ToolStripSeparator());
-            MenuyeEkle(d, -1, KesMetni, "Ctrl+X", () => SayfaKes(), new Func<bool>(SayfaKopyalanir));
-            MenuyeEkle(d, -1, KopyalaMetni, "Ctrl+C", () => SayfaKopyala(), new Func<bool>(SayfaKopyalanir));
-            MenuyeEkle(d, -1, YapistirMetni, "Ctrl+V", () => YapistirKomutu(), new Func<bool>(YapistirOlur));
+            MenuyeEkle(d, -1, KesMetni, "Ctrl+X", () => { if (!MdKomut("kes")) SayfaKes(); }, () => mdAcik || SayfaKopyalanir());
+            MenuyeEkle(d, -1, KopyalaMetni, "Ctrl+C", () => { if (!MdKomut("kopyala")) SayfaKopyala(); }, () => mdAcik || SayfaKopyalanir());
+            MenuyeEkle(d, -1, YapistirMetni, "Ctrl+V", () => { if (!MdKomut("yapistir")) YapistirKomutu(); }, () => mdAcik || YapistirOlur());
             d.Items.Add(new ToolStripSeparator());
         }
 

@@ -176,6 +176,13 @@ namespace SeldeTor
 
         private bool MenuTusu(Keys tus)
         {
+            if (SekmeTusu(tus)) return true;
+            switch (mdAcik ? Keys.None : tus & ~Keys.Shift)
+            {
+                case Keys.Control | Keys.Oemplus: case Keys.Control | Keys.Add: goruntuleyici.ZoomAdimla(1); return true;
+                case Keys.Control | Keys.OemMinus: case Keys.Control | Keys.Subtract: goruntuleyici.ZoomAdimla(-1); return true;
+                case Keys.Control | Keys.D0: case Keys.Control | Keys.NumPad0: goruntuleyici.Zoom = 100; return true;
+            }
             if (menuCubugu == null) return false;
             string ad = tus == Keys.F1 ? "F1"
                 : tus == (Keys.Control | Keys.O) ? "Ctrl+O"

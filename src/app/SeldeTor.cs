@@ -566,9 +566,11 @@ namespace SeldeTor
                     liste.Tasi(1);
                     return true;
                 case Keys.Left:
+                case Keys.PageUp when !goruntuleyici.Focused:
                     YuzGit(-1);
                     return true;
                 case Keys.Right:
+                case Keys.PageDown when !goruntuleyici.Focused:
                     YuzGit(1);
                     return true;
                 default:

@@ -179,6 +179,10 @@ namespace SeldeTor
 
         public void UygulaIste()
         {
+            for (int i = 0; i < fotolar.Length; i++)
+                foreach (KirpmaCercevesi c in taslak.Cerceveler[i])
+                    for (int j = 0; j < 4; j++)
+                        c.P[j] = new PointF(Math.Max(0f, Math.Min(fotolar[i].Width, c.P[j].X)), Math.Max(0f, Math.Min(fotolar[i].Height, c.P[j].Y)));
             Olay(Uygulandi);
         }
 
@@ -518,7 +522,7 @@ namespace SeldeTor
                 if (c != null)
                 {
                     secili = c;
-                    tasiniyor = true;
+                    tasiniyor = arac != "secim";
                     Yenile();
                 }
             }

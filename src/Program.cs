@@ -450,6 +450,7 @@ namespace SeldeTor
             MakasPaneli p = kirp;
             kirp = null;
             p.Degisti -= KirpDegisti;
+            if (p.ContainsFocus) Focus();
             Controls.Remove(p);
             p.Dispose();
             bMetinSec.Enabled = true;

@@ -509,5 +509,110 @@ namespace SeldeTor.Tests
                 Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
             }
         }
+
+        // Sayfa kırpma, pencere kısayolları ve kesim panelinde geri alma
+        private TaramaKaydi SayfaKaydet()
+        {
+            byte[] jpeg;
+            using (var bmp = new Bitmap(1240, 1754))
+            using (var ms = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.White);
+                    g.FillRectangle(Brushes.Navy, 150, 500, 850, 400);
+                }
+                bmp.Save(ms, ImageFormat.Jpeg);
+                jpeg = ms.ToArray();
+            }
+            byte[] json = Encoding.UTF8.GetBytes("{\"tur\":\"belge\",\"ad\":\"Sayfa\",\"ogeler\":[{\"ad\":\"Sayfa\",\"tur\":\"belge\",\"boyut\":\"tam\",\"sayfalar\":["
+                + "{\"dosya\":0,\"rol\":\"sayfa\",\"koseler\":null,\"isaretli\":true}]}],\"dosyalar\":[" + jpeg.Length + "]}");
+            var paket = new MemoryStream();
+            paket.Write(new[] { (byte)(json.Length >> 24), (byte)(json.Length >> 16), (byte)(json.Length >> 8), (byte)json.Length }, 0, 4);
+            paket.Write(json, 0, json.Length);
+            paket.Write(jpeg, 0, jpeg.Length);
+            return TaramaDeposu.Kaydet(kok, TaramaDeposu.Coz(paket.ToArray(), 1700000200000L), Guid.NewGuid().ToByteArray());
+        }
+
+        private static void Fare(Control c, string olay, PointF p)
+        {
+            typeof(Control).GetMethod(olay, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0) });
+        }
+
+        [Fact]
+        public void SerbestKesimTekSayfaBirakirVeFotoIcindeKalir()
+        {
+            TaramaKaydi sayfa = SayfaKaydet();
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), sayfa))
+            {
+                Assert.True(Tus(pencere, Keys.F));
+                MakasPaneli makas = Denetim<BelgeGoruntuleyici>(pencere).Kirp;
+                RectangleF r = (RectangleF)typeof(MakasPaneli).GetProperty("ResimAlani", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(makas);
+                Fare(makas, "OnMouseDown", new PointF(r.Left + r.Width * 0.5f, r.Top + r.Height * 0.3f));
+                Fare(makas, "OnMouseMove", new PointF(r.Left + r.Width * 0.7f, r.Top + r.Height * 0.4f));
+                Fare(makas, "OnMouseMove", new PointF(r.Right + 40, r.Top + r.Height * 0.5f));
+                Fare(makas, "OnMouseUp", new PointF(r.Right + 40, r.Top + r.Height * 0.5f));
+                makas.KesimSil(1);
+
+                Assert.True(Tus(pencere, Keys.Enter));
+
+                TaramaIcerigi ic = TaramaDeposu.BaslikOku(sayfa.Klasor);
+                TaramaSayfasi kesim = Assert.Single(Assert.Single(ic.Ogeler).Sayfalar);
+                Assert.NotNull(kesim.Koseler);
+                for (int i = 0; i < 8; i += 2)
+                {
+                    Assert.InRange(kesim.Koseler[i], 0, 1240);
+                    Assert.InRange(kesim.Koseler[i + 1], 0, 1754);
+                }
+            }
+        }
+
+        [Fact]
+        public void CtrlTabSonrakiSekmeyeCtrlSifirYuzdeYuzeGecer()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            TaramaKaydi ali = Kaydet("Ali", 1700000100000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                pencere.KayitGoster(ali.Kimlik);
+                Assert.True(Hazir(pencere));
+                SekmeHesap d = SekmeHesap.Depo;
+                Assert.Equal(ali.Kimlik, d.Etkin);
+                int sonraki = (d.Yer(ali.Kimlik) + 1) % d.Sayi;
+
+                Assert.True(Tus(pencere, Keys.Control | Keys.Tab));
+
+                Assert.Equal(sonraki, d.Yer(d.Etkin));
+                Assert.True(Bekle(() => Denetim<TaramaListesi>(pencere).SeciliKayit.Kimlik == d.Etkin));
+                BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
+                Assert.True(Hazir(pencere));
+                Assert.True(Tus(pencere, Keys.Control | Keys.D0));
+                Assert.Equal(100, v.Zoom);
+            }
+        }
+
+        [Fact]
+        public void KesimKaydirmasiGeriAlininCerceveYerineDoner()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                MenuOgesi(pencere, "&Araçlar", "Kırp").PerformClick();
+                MakasPaneli makas = Denetim<BelgeGoruntuleyici>(pencere).Kirp;
+                PointF once = makas.Taslak.Cerceveler[0][0].P[0];
+                for (int tur = 0; tur < 2; tur++)
+                {
+                    makas.SecimSec(makas.Taslak.Cerceveler[0][0].No);
+                    Tus(pencere, Keys.Right);
+                    Tus(pencere, Keys.Down);
+                    Assert.NotEqual(once, makas.Taslak.Cerceveler[0][0].P[0]);
+
+                    Assert.True(Tus(pencere, Keys.Control | Keys.Z));
+
+                    Assert.Equal(once, makas.Taslak.Cerceveler[0][0].P[0]);
+                }
+            }
+        }
     }
 }

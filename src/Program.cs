@@ -1333,6 +1333,7 @@ namespace SeldeTor
             g.PixelOffsetMode = PixelOffsetMode.Half;
             g.CompositingMode = CompositingMode.SourceCopy;
             g.DrawImage(bmp, new Rectangle(r.X, r.Y, bmp.Width, bmp.Height), 0, 0, bmp.Width, bmp.Height, GraphicsUnit.Pixel);
+            g.CompositingMode = CompositingMode.SourceOver;
             g.Restore(durum);
         }
 

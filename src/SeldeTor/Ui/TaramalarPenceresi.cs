@@ -135,7 +135,7 @@ namespace SeldeTor
         private void MetinSecCiz(Graphics g, int i)
         {
             PointF[] dk = { new PointF(0, 0), new PointF(210, 297) };
-            g.TransformPoints(CoordinateSpace.Device, CoordinateSpace.World, dk);
+            AygitNoktalari(g, dk);
             float olcek = (dk[1].X - dk[0].X) / 210f;
             if (olcek <= 0) return;
             float ox = dk[0].X, oy = dk[0].Y;

@@ -527,6 +527,16 @@ namespace SeldeTor
             }
         }
 
+        // Graphics.TransformPoints(Device, World) gibi: dönüşüm, sayfa birimi ve ölçekle aygıt pikseline taşır.
+        private static void AygitNoktalari(System.Drawing.Graphics g, PointF[] p)
+        {
+            using (Matrix m = g.Transform) m.TransformPoints(p);
+            GraphicsUnit u = g.PageUnit;
+            float b = u == GraphicsUnit.Millimeter ? 25.4f : u == GraphicsUnit.Inch ? 1f : u == GraphicsUnit.Point ? 72f : u == GraphicsUnit.Document ? 300f : 0f;
+            float sx = b > 0f ? g.PageScale * g.DpiX / b : g.PageScale, sy = b > 0f ? g.PageScale * g.DpiY / b : g.PageScale;
+            for (int k = 0; k < p.Length; k++) p[k] = new PointF(p[k].X * sx, p[k].Y * sy);
+        }
+
         /// <summary>Düzen kutularını ve seçim çerçevelerini piksel biriminde sayfanın üstüne çizer;
         /// böylece çizgiler görünümün ölçeğinden bağımsız ince kalır.</summary>
         private void DuzUstCiz(System.Drawing.Graphics g, int i)
@@ -539,7 +549,7 @@ namespace SeldeTor
             }
             if (duzKutular == null || duzBaski == null || duzBaski != baski) return;
             PointF[] uc = { new PointF(0f, 0f), new PointF(210f, 297f) };
-            g.TransformPoints(CoordinateSpace.Device, CoordinateSpace.World, uc);
+            AygitNoktalari(g, uc);
             float s = (uc[1].X - uc[0].X) / 210f, ox = uc[0].X, oy = uc[0].Y;
             if (s <= 0f) return;
             duzPxMm = s;                        // mm başına piksel

@@ -514,20 +514,8 @@ namespace SeldeTor
             string baslik = snp.Baslik;
             int[] dpiler = (int[])PdfCozunurluk.Secenekler.Clone();
             this.tahminCalisiyor = true;
-            Task.Run(delegate
-            {
-                long[] boyutlar = new long[dpiler.Length];
-                try
-                {
-                    for (int i = 0; i < dpiler.Length; ++i)
-                    {
-                        if (this.kapandi || this.IsDisposed || this.isVar || this.yazdiriliyor) { this.Don(() => { this.tahminCalisiyor = false; }, () => { }); return; }
-                        boyutlar[i] = KopyaCikti.Tahmin(snp, katman, dpiler[i]);
-                    }
-                }
-                catch (Exception) { this.Don(() => { this.tahminCalisiyor = false; this.tahminHatali = imza; this.CozunurlukMetni(); }, () => { }); return; }
-                this.Don(() => { this.tahminCalisiyor = false; if (this.IsDisposed || imza != this.tahminIzlenen) return; this.tahminImza = imza; this.tahminBoyutlari = boyutlar; this.CozunurlukMetni(); }, () => { });
-            });
+            TahminIsi t = new TahminIsi { b = snp, yerler = yerler, katman = katman, baslik = baslik, dpiler = dpiler, pencere = this, imza = imza };
+            Task.Run(new Action(t.Calistir));
         }
 
         private Bitmap TahminKopyasi(KopyaBaskisi b, Image g)

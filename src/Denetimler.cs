@@ -449,6 +449,7 @@ namespace SeldeTor
 
         public void Goster(string baslik, string alt, string yol, bool hata, bool ilerleme)
         {
+            if (ilerleme && string.IsNullOrEmpty(baslik)) { saat.Stop(); Visible = false; return; }
             eylem = null;
             if (!string.IsNullOrEmpty(yol))
             {

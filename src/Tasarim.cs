@@ -103,6 +103,7 @@ namespace SeldeTor
             bool yeni = kip == "acik" || (kip == "sistem" && WindowsAcikMi());
             if (yeni == acik) return;
             acik = yeni;
+            foreach (Form f in Application.OpenForms) RenkleriGuncelle(f);
             Action h = TemaDegisti;
             if (h != null) h();
         }
@@ -145,10 +146,29 @@ namespace SeldeTor
             return BG;
         }
 
+        private static void RenkleriGuncelle(Control c)
+        {
+            ToolStrip s = c as ToolStrip;
+            if (s != null)
+                foreach (ToolStripItem t in s.Items)
+                {
+                    t.BackColor = Guncel(t.BackColor);
+                    t.ForeColor = Guncel(t.ForeColor);
+                    ToolStripDropDownItem d = t as ToolStripDropDownItem;
+                    if (d != null && d.HasDropDownItems) RenkleriGuncelle(d.DropDown);
+                }
+            foreach (Control a in c.Controls) RenkleriGuncelle(a);
+            Color b = Guncel(c.BackColor), o = Guncel(c.ForeColor);
+            if (b != c.BackColor) c.BackColor = b;
+            if (o != c.ForeColor) c.ForeColor = o;
+            c.Invalidate();
+        }
+
         public static Color Guncel(Color c)
         {
             Color[] eski = acik ? KoyuRenkler : AcikRenkler;
-            for (int i = TX_; i <= ER_; i++)
+            if (c.IsKnownColor) return c;
+            for (int i = TX_; i <= MARKAKOPI_; i++)
                 if (eski[i].ToArgb() == c.ToArgb()) return R(i);
             return c;
         }

@@ -509,5 +509,104 @@ namespace SeldeTor.Tests
                 Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
             }
         }
+
+        [Fact]
+        public void AranabilirPdfYazilincaIlerlemeKartiKapanir()
+        {
+            TaramaKaydi kayit = Kaydet("Fatura", 1700000000000L, Jpeg("Tarih: 12.03.2026"), DepoTestleri.Jpeg(Color.Blue));
+            string hedef = Path.Combine(kok, "pdf");
+            var ayarlar = new Ayarlar();
+            ayarlar.KaydedinceAc = false;
+            ayarlar.KayitYeriAyarla(1, hedef);
+            ayarlar.KayitYeriSecili = 1;
+            using (TaramalarPenceresi pencere = Ac(ayarlar, kayit))
+            {
+                Dugme(pencere, "Aranabilir PDF").PerformClick();
+
+                Assert.True(Bekle(() => Directory.Exists(hedef) && Directory.GetFiles(hedef, "*.pdf").Length == 1 && Hazir(pencere)), DurumSatiri(pencere).Text);
+                var kart = (Control)Alan(pencere, "kart");
+                Assert.False(kart != null && kart.Visible);
+            }
+        }
+
+        [Fact]
+        public void CanliKoyuTemayaGecinceAcikPencereninPanelleriKoyuOlur()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            Tasarim.TemaSec("acik");
+            var acikRenkler = new HashSet<int>();
+            foreach (Color c in new[] { Tasarim.BG, Tasarim.CARD, Tasarim.HALKA, Tasarim.MENU, Tasarim.SERIT, Tasarim.ORTA, Tasarim.UZER, Tasarim.TX, Tasarim.TX2, Tasarim.MU })
+            {
+                acikRenkler.Add(c.ToArgb());
+            }
+            try
+            {
+                using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+                {
+                    Cagir(pencere, "TemaSecimi", "koyu");
+
+                    var kalan = new List<string>();
+                    var sira = new Stack<Control>();
+                    sira.Push(pencere);
+                    while (sira.Count > 0)
+                    {
+                        Control c = sira.Pop();
+                        foreach (Control alt in c.Controls) sira.Push(alt);
+                        if (!c.BackColor.IsKnownColor && acikRenkler.Contains(c.BackColor.ToArgb())) kalan.Add(c.GetType().Name + " arka " + c.Text);
+                        if (!c.ForeColor.IsKnownColor && acikRenkler.Contains(c.ForeColor.ToArgb())) kalan.Add(c.GetType().Name + " yazı " + c.Text);
+                    }
+                    Assert.True(kalan.Count == 0, string.Join(", ", kalan));
+                    Assert.Equal(Tasarim.BG.ToArgb(), pencere.BackColor.ToArgb());
+                }
+            }
+            finally
+            {
+                Tasarim.TemaSec("acik");
+            }
+        }
+
+        [Fact]
+        public void PdfBoyutTahminiGorsellerePencereninIsParcacigindanErisir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                Assert.True(Bekle(() => Alan(pencere, "tahminBoyutlari") != null && !(bool)Alan(pencere, "tahminCalisiyor")));
+                var baski = (KopyaBaskisi)Alan(pencere, "baski");
+                YerlesimGorseli asil = baski.Gorsel;
+                var iplikler = new HashSet<int>();
+                baski.Gorsel = y =>
+                {
+                    lock (iplikler) iplikler.Add(System.Threading.Thread.CurrentThread.ManagedThreadId);
+                    return asil(y);
+                };
+                lock (baski.PdfJpegleri) baski.PdfJpegleri.Clear();
+                typeof(TaramalarPenceresi).GetField("tahminBoyutlari", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(pencere, null);
+
+                Cagir(pencere, "PdfTahminBaslat", Alan(pencere, "tahminImza"));
+
+                Assert.True(Bekle(() => Alan(pencere, "tahminBoyutlari") != null && !(bool)Alan(pencere, "tahminCalisiyor")));
+                Assert.All((long[])Alan(pencere, "tahminBoyutlari"), b => Assert.True(b > 0));
+                Assert.Equal(new[] { System.Threading.Thread.CurrentThread.ManagedThreadId }, iplikler);
+            }
+        }
+
+        [Fact]
+        public void SayfaUstuCizimiGoruntuleyicininOlceginde()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            {
+                BelgeGoruntuleyici v = Denetim<BelgeGoruntuleyici>(pencere);
+                Assert.True(Bekle(() => Alan(pencere, "duzKutular") != null));
+                v.Zoom = 50;
+                using (var bmp = new Bitmap(v.Width, v.Height))
+                {
+                    v.DrawToBitmap(bmp, new Rectangle(0, 0, v.Width, v.Height));
+                }
+
+                Assert.Equal(GoruntuleyiciHesap.SayfaGenisligi(50) / 210f, (float)Alan(pencere, "duzPxMm"), 2);
+            }
+        }
     }
 }

@@ -656,7 +656,10 @@ namespace SeldeTor {
     private void BasariGoster(string no) {
       formda = false;
       govde.SuspendLayout();
+      var eskiler = new List<Control>();
+      foreach (Control c in govde.Controls) eskiler.Add(c);
       govde.Controls.Clear();
+      foreach (var c in eskiler) c.Dispose();
       KucukleriBirak();
       ekler.Clear();
 

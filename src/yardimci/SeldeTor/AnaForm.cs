@@ -311,7 +311,7 @@ namespace SeldeTor
             QrGovdesi();
             KarekodAdimlari();
             LinkButton sifreyle = Baglanti("Kullanıcı adı ve şifreyle giriş");
-            sifreyle.Click += delegate { sifreEkrani = true; Ciz(); };
+            sifreyle.Click += delegate { sifreEkrani = true; BeginInvoke((Action)Ciz); };
             EkleOrtali(sifreyle);
         }
 
@@ -359,7 +359,7 @@ namespace SeldeTor
             akis.Controls.Add(giris);
             akis.Controls.Add(Bilgi("Bu yolla girişte telefon bağlanmaz. Girdikten sonra “Telefonu bağla” ile karekodu telefondan okutun."));
             LinkButton karekodla = Baglanti("Karekodla giriş");
-            karekodla.Click += delegate { sifreEkrani = false; Ciz(); };
+            karekodla.Click += delegate { sifreEkrani = false; BeginInvoke((Action)Ciz); };
             EkleOrtali(karekodla);
         }
 

@@ -26,6 +26,7 @@ namespace SeldeTor
         static void Main(string[] args)
         {
             bool tepsi = false, tasindi = false;
+            string sayfa = null;
             DisIstek istek = null;
             for (int i = 0; i < args.Length; i++)
             {
@@ -38,6 +39,7 @@ namespace SeldeTor
                 else if (a == "--guncellendi" && sonraki != null) { GuncellendiEskiSurum = sonraki; i++; }
                 else if (a == "--kuruldu" && sonraki != null) { KurulduEskiExe = sonraki; i++; }
                 else if (a == "--klasor" && sonraki != null) { Ayarlar.Klasor = Path.GetFullPath(sonraki); KlasorVerildi = true; i++; }
+                else if (a == "--sayfa" && sonraki != null) { sayfa = sonraki; i++; }
                 else if (komut != null)
                 {
                     if (istek == null || istek.Komut != komut) istek = new DisIstek(komut);
@@ -51,7 +53,11 @@ namespace SeldeTor
             if (kilit == null)
             {
                 if (istek != null) DisIstek.Gonder(Ayarlar.Klasor, istek);
-                else OlayKur(false);
+                else
+                {
+                    File.WriteAllText(Path.Combine(Directory.CreateDirectory(DisIstek.SiraKlasoru(Ayarlar.Klasor)).FullName, "goster"), "");
+                    OlayKur(false);
+                }
                 return;
             }
             if (istek != null) DisIstek.Yaz(Ayarlar.Klasor, istek, DateTime.UtcNow);
@@ -65,6 +71,7 @@ namespace SeldeTor
             if (sunucu != null) ayarlar.SunucuAdresi = sunucu;
             Tasarim.TemaSec(ayarlar.Tema);
             Yazici yazici = new Yazici(ayarlar);
+            yazici.Kuru = sayfa != null && sayfa.StartsWith("onizleme", StringComparison.Ordinal);
             Motor motor = new Motor(ayarlar, yazici);
             if (!KlasorVerildi)
             {
@@ -80,6 +87,12 @@ namespace SeldeTor
                 {
                     bool geldi = olay != null && olay.WaitOne(1000);
                     if (olay == null) Thread.Sleep(1000);
+                    string goster = Path.Combine(DisIstek.SiraKlasoru(Ayarlar.Klasor), "goster");
+                    if (File.Exists(goster))
+                    {
+                        try { File.Delete(goster); geldi = true; }
+                        catch (IOException) { }
+                    }
                     bool sirada = Directory.Exists(DisIstek.SiraKlasoru(Ayarlar.Klasor))
                         && Directory.GetFiles(DisIstek.SiraKlasoru(Ayarlar.Klasor), "*" + DisIstek.Uzanti).Length > 0;
                     if (!geldi && !sirada) continue;
@@ -96,8 +109,16 @@ namespace SeldeTor
             });
             dinle.IsBackground = true;
             dinle.Start();
+            if (sayfa != null) ana.GelistirmeSayfasi(sayfa);
             motor.Baslat();
-            Application.Run(ana);
+            if (tepsi)
+            {
+                ana.FormClosed += delegate { Application.ExitThread(); };
+                ana.Show();
+                ana.Hide();
+                Application.Run();
+            }
+            else Application.Run(ana);
             motor.Dispose();
             if (Guncelleyici != null) Guncelleyici.Dispose();
             kilit.Dispose();

@@ -2118,7 +2118,9 @@ namespace SeldeTor
 
         void GeriGetir()
         {
+            bool gizliydi = !Visible;
             Show();
+            if (gizliydi) Ciz();
             WindowState = FormWindowState.Normal;
             Activate();
             BringToFront();

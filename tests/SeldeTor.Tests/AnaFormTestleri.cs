@@ -161,8 +161,7 @@ namespace SeldeTor.Tests
         {
             Ac();
             Assert.True(Bekle(KarekodGorunur));
-            LinkButton sifreyle = Bul<LinkButton>("Kullanıcı adı ve şifreyle giriş");
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(sifreyle, new object[] { EventArgs.Empty });
+            Tikla(Bul<LinkButton>("Kullanıcı adı ve şifreyle giriş"));
             List<TextBox> kutular = null;
             Assert.True(Bekle(() => (kutular = Hepsi(form, null, new List<TextBox>())).Count == 2));
             kutular[0].Text = SahteSunucu.Eposta;
@@ -254,6 +253,110 @@ namespace SeldeTor.Tests
                 if (!ilk.HasExited) ilk.Kill();
                 ilk.WaitForExit(5000);
                 ilk.Dispose();
+            }
+        }
+
+        // Sol tuş basılıp bırakılır: Mono'da tıklama ve LinkLabel.OnMouseUp aynı iletide çalışır.
+        private static void Tikla(Control c)
+        {
+            MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+            IntPtr konum = (IntPtr)((c.Height / 2 << 16) | (c.Width / 2));
+            foreach (int ileti in new[] { 0x201, 0x202 })
+                wndProc.Invoke(c, new object[] { Message.Create(c.Handle, ileti, (IntPtr)(ileti == 0x201 ? 1 : 0), konum) });
+        }
+
+        [Fact]
+        public void Ekli_destek_talebi_gonderilir_ve_basari_ekrani_gosterilir()
+        {
+            s.AbonelikAc("barkod");
+            Ac();
+            motor.SifreyleGiris(SahteSunucu.Eposta, SahteSunucu.Sifre, delegate { });
+            Assert.True(Bekle(() => motor.Durum == MotorDurumu.Bagli));
+            string ek = Path.Combine(klasor, "ek.jpg");
+            File.WriteAllBytes(ek, SahteTelefon.OrnekJpeg("Ek"));
+            DestekPenceresi pencere = new DestekPenceresi(motor, form, null);
+            pencere.Show();
+            List<TextBox> kutular = Hepsi(pencere, null, new List<TextBox>());
+            kutular.Find(k => !k.Multiline).Text = "Yazma durdu";
+            kutular.Find(k => k.Multiline).Text = "Okunan kod yazılmıyor.";
+            typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pencere, new object[]
+            {
+                new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { ek }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy)
+            });
+            Assert.True(Bekle(() => Hepsi(pencere, null, new List<PictureBox>()).Exists(r => r.Image != null)));
+            Hepsi(pencere, "Gönder", new List<Button>())[0].PerformClick();
+            Assert.True(Bekle(() => Hepsi(pencere, "Talebiniz alındı (T-1)", new List<Label>()).Count == 1));
+            Stopwatch sure = Stopwatch.StartNew();
+            Bekle(() => sure.ElapsedMilliseconds > 1500);
+            Assert.False(pencere.IsDisposed);
+        }
+
+        private static HashSet<string> GorunenPencereler()
+        {
+            ProcessStartInfo b = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^SeldeTor$\"");
+            b.UseShellExecute = false;
+            b.RedirectStandardOutput = true;
+            using (Process p = Process.Start(b))
+            {
+                string cikti = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return new HashSet<string>(cikti.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            }
+        }
+
+        // Tepside başlayan ilk örnek: sunucuya ilk isteği geldikten sonra pencere gösterilmiş olurdu.
+        private Process TepsideBaslat(StringBuilder cikti)
+        {
+            int istekler = 0;
+            s.Gunluk += satir => Interlocked.Increment(ref istekler);
+            Process ilk = SeldeTorBaslat("--sunucu " + s.Kok + " --tepsi", cikti);
+            if (Bekle(() => istekler > 0)) Thread.Sleep(2000);
+            return ilk;
+        }
+
+        private static void Durdur(Process p)
+        {
+            if (!p.HasExited) p.Kill();
+            p.WaitForExit(5000);
+            p.Dispose();
+        }
+
+        [Fact]
+        public void Tepside_baslayan_pencere_gizli_kalir()
+        {
+            HashSet<string> once = GorunenPencereler();
+            StringBuilder cikti = new StringBuilder();
+            Process ilk = TepsideBaslat(cikti);
+            try
+            {
+                Assert.False(ilk.HasExited, cikti.ToString());
+                Assert.True(once.IsSupersetOf(GorunenPencereler()), cikti.ToString());
+            }
+            finally
+            {
+                Durdur(ilk);
+            }
+        }
+
+        [Fact]
+        public void Istegsiz_ikinci_acilis_gizli_pencereyi_geri_getirir()
+        {
+            HashSet<string> once = GorunenPencereler();
+            StringBuilder cikti = new StringBuilder();
+            Process ilk = TepsideBaslat(cikti);
+            try
+            {
+                Assert.True(once.IsSupersetOf(GorunenPencereler()), cikti.ToString());
+                using (Process ikinci = SeldeTorBaslat("", cikti))
+                {
+                    Assert.True(ikinci.WaitForExit(20000), cikti.ToString());
+                    Assert.Equal(0, ikinci.ExitCode);
+                }
+                Assert.True(Bekle(() => !once.IsSupersetOf(GorunenPencereler())), cikti.ToString());
+            }
+            finally
+            {
+                Durdur(ilk);
             }
         }
 

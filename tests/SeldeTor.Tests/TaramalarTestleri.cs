@@ -509,5 +509,56 @@ namespace SeldeTor.Tests
                 Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
             }
         }
+        [Fact]
+        public void TarayiciSecilipTarananSayfalarKayidaEklenir()
+        {
+            string sane = Path.Combine(kok, "sane");
+            Directory.CreateDirectory(sane);
+            File.WriteAllText(Path.Combine(sane, "dll.conf"), "test\n");
+            string eskiSane = Environment.GetEnvironmentVariable("SANE_CONFIG_DIR"), eskiKlasor = Ayarlar.Klasor;
+            Environment.SetEnvironmentVariable("SANE_CONFIG_DIR", sane);
+            Ayarlar.Klasor = kok;
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            try
+            {
+                using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+                using (var zaman = new Timer())
+                {
+                    DateTime son = DateTime.Now.AddSeconds(30);
+                    zaman.Interval = 100;
+                    zaman.Tick += delegate
+                    {
+                        foreach (Form f in Application.OpenForms)
+                        {
+                            var tamam = f.AcceptButton as Button;
+                            if (f is BelgeEklePenceresi) Denetim<ComboBox>(f).Text = "Tarama";
+                            if ((f is TarayiciSecPenceresi || f is BelgeEklePenceresi) && (tamam.Enabled || DateTime.Now > son))
+                            {
+                                if (tamam.Enabled) tamam.PerformClick();
+                                else f.Close();
+                                return;
+                            }
+                        }
+                    };
+                    zaman.Start();
+                    foreach (ToolStripItem o in ((ContextMenuStrip)Alan(pencere, "beMenu")).Items)
+                    {
+                        if (o.Text == "Tarayıcıdan")
+                        {
+                            o.PerformClick();
+                        }
+                    }
+
+                    Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
+                    Assert.Equal(10, TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler[1].Sayfalar.Count);
+                    Assert.True(Hazir(pencere));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SANE_CONFIG_DIR", eskiSane);
+                Ayarlar.Klasor = eskiKlasor;
+            }
+        }
     }
 }

@@ -39,24 +39,7 @@ namespace SeldeTor
                 string hata = null;
                 try
                 {
-                    WIA.Device aygit = null;
-                    foreach (WIA.DeviceInfo d in new WIA.DeviceManager().DeviceInfos)
-                        if (aygit == null && d.DeviceID == kimlik) aygit = d.Connect();
-                    if (aygit == null) { bitti(null, "Tarayıcı bulunamadı. Tarayıcının açık ve bağlı olduğunu denetleyin."); return; }
-                    bool besleyici = false;
-                    try { besleyici = (Convert.ToInt32(Ozellik(aygit.Properties, "3087").get_Value()) & 1) != 0; }
-                    catch (Exception) { }
-                    if (besleyici) Ayarla(aygit.Properties, "3088", 1);
-                    WIA.Item oge = aygit.Items[1];
-                    Ayarla(oge.Properties, "6146", 1);
-                    Ayarla(oge.Properties, "6147", 300);
-                    Ayarla(oge.Properties, "6148", 300);
-                    do
-                    {
-                        var dosya = (WIA.ImageFile)oge.Transfer(BicimPng);
-                        sayfalar.Add((byte[])dosya.FileData.get_BinaryData());
-                    }
-                    while (besleyici);
+                    hata = Tara(kimlik, sayfalar);
                 }
                 catch (COMException ex)
                 {
@@ -71,6 +54,29 @@ namespace SeldeTor
             arka.IsBackground = true;
             arka.SetApartmentState(ApartmentState.STA);
             arka.Start();
+        }
+
+        private static string Tara(string kimlik, List<byte[]> sayfalar)
+        {
+            WIA.Device aygit = null;
+            foreach (WIA.DeviceInfo d in new WIA.DeviceManager().DeviceInfos)
+                if (aygit == null && d.DeviceID == kimlik) aygit = d.Connect();
+            if (aygit == null) return "Tarayıcı bulunamadı. Tarayıcının açık ve bağlı olduğunu denetleyin.";
+            bool besleyici = false;
+            try { besleyici = (Convert.ToInt32(Ozellik(aygit.Properties, "3087").get_Value()) & 1) != 0; }
+            catch (Exception) { }
+            if (besleyici) Ayarla(aygit.Properties, "3088", 1);
+            WIA.Item oge = aygit.Items[1];
+            Ayarla(oge.Properties, "6146", 1);
+            Ayarla(oge.Properties, "6147", 300);
+            Ayarla(oge.Properties, "6148", 300);
+            do
+            {
+                var dosya = (WIA.ImageFile)oge.Transfer(BicimPng);
+                sayfalar.Add((byte[])dosya.FileData.get_BinaryData());
+            }
+            while (besleyici);
+            return null;
         }
 
         private static WIA.Property Ozellik(WIA.Properties ozellikler, object kimlik)

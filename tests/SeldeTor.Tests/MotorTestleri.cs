@@ -357,6 +357,22 @@ namespace SeldeTor.Tests
             }
         }
 
+        private static void ListeleriYenidenOku()
+        {
+            bool okundu = false;
+            EventHandler h = (o, e) => okundu = true;
+            HazirListeler.Degisti += h;
+            try
+            {
+                HazirListeler.Cekici();
+                Assert.True(Bekle(() => okundu && HazirListeler.Bul(1) != null));
+            }
+            finally
+            {
+                HazirListeler.Degisti -= h;
+            }
+        }
+
         [Fact]
         public void Listeye_kaydedilen_baski_ayari_sunucudan_yeniden_okunur()
         {
@@ -375,18 +391,7 @@ namespace SeldeTor.Tests
                     m.BaskiKaydet(1, b, (ok, hata) => kaydedildi = ok);
                     Assert.True(Bekle(() => kaydedildi.HasValue));
                     Assert.True(kaydedildi.Value);
-                    bool okundu = false;
-                    EventHandler h = (o, e) => okundu = true;
-                    HazirListeler.Degisti += h;
-                    try
-                    {
-                        HazirListeler.Cekici();
-                        Assert.True(Bekle(() => okundu && HazirListeler.Bul(1) != null));
-                    }
-                    finally
-                    {
-                        HazirListeler.Degisti -= h;
-                    }
+                    ListeleriYenidenOku();
                     Assert.Equal(3, HazirListeler.Bul(1).Baski.Nusha);
                 }
             }
@@ -411,18 +416,7 @@ namespace SeldeTor.Tests
                     m.SablonAta(sablon.Id, new List<long> { 1 }, (ok, hata) => atandi = ok);
                     Assert.True(Bekle(() => atandi.HasValue));
                     Assert.True(atandi.Value);
-                    bool okundu = false;
-                    EventHandler h = (o, e) => okundu = true;
-                    HazirListeler.Degisti += h;
-                    try
-                    {
-                        HazirListeler.Cekici();
-                        Assert.True(Bekle(() => okundu && HazirListeler.Bul(1) != null));
-                    }
-                    finally
-                    {
-                        HazirListeler.Degisti -= h;
-                    }
+                    ListeleriYenidenOku();
                     Assert.Equal(sablon.Id, HazirListeler.Bul(1).SablonId);
                     Assert.Equal(new List<long> { 1 }, HazirListeler.SablonBul(sablon.Id).Listeler);
                 }

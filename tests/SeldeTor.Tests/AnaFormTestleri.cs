@@ -386,23 +386,6 @@ namespace SeldeTor.Tests
         }
 
         [Fact]
-        public void Tepside_baslayan_pencere_gizli_kalir()
-        {
-            HashSet<string> once = GorunenPencereler();
-            StringBuilder cikti = new StringBuilder();
-            Process ilk = TepsideBaslat(cikti);
-            try
-            {
-                Assert.False(ilk.HasExited, cikti.ToString());
-                Assert.True(once.IsSupersetOf(GorunenPencereler()), cikti.ToString());
-            }
-            finally
-            {
-                Durdur(ilk);
-            }
-        }
-
-        [Fact]
         public void Istegsiz_ikinci_acilis_gizli_pencereyi_geri_getirir()
         {
             HashSet<string> once = GorunenPencereler();
@@ -410,6 +393,7 @@ namespace SeldeTor.Tests
             Process ilk = TepsideBaslat(cikti);
             try
             {
+                Assert.False(ilk.HasExited, cikti.ToString());
                 Assert.True(once.IsSupersetOf(GorunenPencereler()), cikti.ToString());
                 using (Process ikinci = SeldeTorBaslat("", cikti))
                 {

@@ -81,20 +81,20 @@ namespace SeldeTor
             }
             AnaForm ana = new AnaForm(ayarlar, motor, yazici, tepsi);
             EventWaitHandle olay = OlayKur(true);
+            string sira = DisIstek.SiraKlasoru(Ayarlar.Klasor);
             Thread dinle = new Thread(delegate()
             {
                 while (!ana.IsDisposed)
                 {
                     bool geldi = olay != null && olay.WaitOne(1000);
                     if (olay == null) Thread.Sleep(1000);
-                    string goster = Path.Combine(DisIstek.SiraKlasoru(Ayarlar.Klasor), "goster");
+                    string goster = Path.Combine(sira, "goster");
                     if (File.Exists(goster))
                     {
                         try { File.Delete(goster); geldi = true; }
                         catch (IOException) { }
                     }
-                    bool sirada = Directory.Exists(DisIstek.SiraKlasoru(Ayarlar.Klasor))
-                        && Directory.GetFiles(DisIstek.SiraKlasoru(Ayarlar.Klasor), "*" + DisIstek.Uzanti).Length > 0;
+                    bool sirada = Directory.Exists(sira) && Directory.GetFiles(sira, "*" + DisIstek.Uzanti).Length > 0;
                     if (!geldi && !sirada) continue;
                     try
                     {

@@ -145,7 +145,7 @@ namespace SeldeTor
         private const string YkDegismediMetni = "Değişiklik yok.";
         private const string YkEgikYazisi = "Köşeleri belgenin köşelerine sürükleyin";
         private const string YkKimlikYazisi = "Çerçeveyi kimlik kartının üstüne oturtun";
-        private const string YkKisayolYazisi = "Enter uygula · Esc vazgeç · R döndür";
+        private const string YkKisayolYazisi = "Enter uygula · Esc vazgeç";
         private const string YkSecimYazisi = "Seçmek istediğiniz alanı çizin";
         private const string YkSerbestYazisi = "Kırpılacak alanı çizin";
         private const string YkUygulandiMetni = "Kırpma uygulandı.";

@@ -336,6 +336,7 @@ namespace SeldeTor {
             if (!mdAcik || md == null) return false;
             System.Collections.Generic.Dictionary<string, object> c = new System.Collections.Generic.Dictionary<string, object>();
             c["t"] = "komut"; c["ad"] = ad;
+            if (ad == "yapistir" && Clipboard.ContainsText()) c["metin"] = Clipboard.GetText();
             md.Yolla(c); md.Odakla();
             return true;
         }

@@ -86,6 +86,15 @@ namespace SeldeTor
             Boyutla();
         }
 
+        protected override void OnPaintBackground(PaintEventArgs e)
+        {
+            using (Bitmap zemin = new Bitmap(Width, Height))
+            {
+                using (Graphics g = Graphics.FromImage(zemin)) base.OnPaintBackground(new PaintEventArgs(g, ClientRectangle));
+                e.Graphics.DrawImageUnscaled(zemin, 0, 0);
+            }
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;

@@ -304,7 +304,7 @@ namespace SeldeTor
             int bx = x;
             foreach (SkButon b in new[] { bDuzenle, bAdlandir, bAta, bCogalt, bSil })
             {
-                if (seciliHazir && b != bDuzenle && b != bAdlandir && b != bSil) continue;
+                if (seciliHazir && (b == bDuzenle || b == bAdlandir || b == bSil)) continue;
                 b.Location = new Point(bx, dugmeY);
                 bx = b.Right + 8;
             }

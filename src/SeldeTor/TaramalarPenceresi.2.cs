@@ -35,7 +35,7 @@ namespace SeldeTor
                     var kopya = DuzKutuKopyasi(eski);
                     foreach (YerlesimKutusu x in kopya)
                     {
-                        if (x.Sayfa == s) x.Sayfa = 20;
+                        if (x.Sayfa == s) x.Sayfa = -1;
                         else if (x.Sayfa > s) x.Sayfa--;
                     }
                     duzCikanKutular[o] = kopya;

@@ -243,7 +243,7 @@ namespace SeldeTor
             string once = DuzImza();
             List<YerlesimKutusu> kutu;
             if (!duzCikanKutular.TryGetValue(o, out kutu) || kutu.Count == 0
-                || kutu.Exists(delegate (YerlesimKutusu x) { return x.Sayfa >= duzSayfaSayisi; }))
+                || kutu.Exists(delegate (YerlesimKutusu x) { return x.Sayfa < 0 || x.Sayfa >= duzSayfaSayisi; }))
             {
                 SigdirSonuc tek = Sigdir.Yerlestir(new List<SigdirOge> { o }, duzDuzen);
                 Sigdir.Ortala(tek, duzDuzen);

@@ -149,7 +149,7 @@ namespace SeldeTor {
       uint sira, toplam;
       if (!GoruntuAktarim.ParcaYapisi(c, out sira, out toplam)) {
         byte[] g0 = null;
-        if (c.Length >= 4 + 16 && GoruntuAktarim.SihirMi(c, GoruntuAktarim.SihirP)) {
+        if (c.Length >= GoruntuAktarim.Baslik && GoruntuAktarim.SihirMi(c, GoruntuAktarim.SihirP) && GoruntuAktarim.ParcaMac(an, c)) {
           g0 = new byte[16]; Buffer.BlockCopy(c, 4, g0, 0, 16);
           AcikDusur(GoruntuAktarim.Hex(g0, 0, 16));
         }

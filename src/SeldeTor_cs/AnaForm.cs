@@ -22,12 +22,12 @@ namespace SeldeTor
 
         public void Ayarla(int kalan, int toplam)
         {
-            sn = kalan;
             int t = toplam > 0 ? toplam : 60;
             if (kalan > t)
                 t = kalan;
-            if (t > enCok)
+            if (t > enCok || kalan > sn)
                 enCok = t;
+            sn = kalan;
             Invalidate();
         }
 

@@ -492,7 +492,7 @@ namespace SeldeTor
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
-            if (kaydirma.Visible) KaymaYap(Kayma - e.Delta / 120 * SatirBoy);
+            if (kaydirma.Visible) KaymaYap(Kayma - e.Delta * SatirBoy / 120);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -248,7 +248,7 @@ namespace SeldeTor
                 return;
 
             ScrollableControl kap = (ScrollableControl)ust;
-            int adim = (e.Delta / 120) * Math.Max(1, SystemInformation.MouseWheelScrollLines) * 16;
+            int adim = e.Delta * Math.Max(1, SystemInformation.MouseWheelScrollLines) * 16 / 120;
             kap.AutoScrollPosition = new Point(-kap.AutoScrollPosition.X, Math.Max(0, -kap.AutoScrollPosition.Y - adim));
         }
     }

@@ -266,8 +266,8 @@ namespace SeldeTor
             {
                 File.WriteAllBytes(ara, uret(Path.GetFileName(yol)));
                 if (!gecici) return;
-                if (File.Exists(yol)) File.Delete(yol);
-                File.Move(ara, yol);
+                if (File.Exists(yol)) File.Replace(ara, yol, null);
+                else File.Move(ara, yol);
             }
             catch (Exception x)
             {

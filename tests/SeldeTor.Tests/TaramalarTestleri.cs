@@ -510,6 +510,40 @@ namespace SeldeTor.Tests
             }
         }
 
+        [Fact]
+        public void BilgisayardanSecilenPdfdenVazgecilinceYenisiEklenir()
+        {
+            TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
+            string pdf = Path.Combine(kok, "ek.pdf");
+            var sayfa = new PdfSayfa();
+            sayfa.Gorseller.Add(new PdfGorsel { Jpeg = DepoTestleri.Jpeg(Color.Green), XMm = 10, YMm = 10, GenislikMm = 100, YukseklikMm = 60 });
+            File.WriteAllBytes(pdf, PdfYazici.Yaz(new List<PdfSayfa> { sayfa }, "Ek"));
+            int acilan = 0;
+            using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
+            using (var zaman = new Timer())
+            {
+                zaman.Interval = 100;
+                zaman.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms)
+                    {
+                        if (f is BelgeEklePenceresi && f.Visible)
+                        {
+                            ((Button)(++acilan == 1 ? f.CancelButton : f.AcceptButton)).PerformClick();
+                            return;
+                        }
+                    }
+                };
+                zaman.Start();
+
+                Cagir(pencere, "DosyalariAl", new List<string> { pdf }, null);
+                Assert.True(Bekle(() => acilan == 1 && !(bool)Alan(pencere, "pdfIsliyor")), DurumSatiri(pencere).Text);
+                Cagir(pencere, "DosyalariAl", new List<string> { pdf }, null);
+
+                Assert.True(Bekle(() => TaramaDeposu.BaslikOku(ayse.Klasor).Ogeler.Count == 2), DurumSatiri(pencere).Text);
+            }
+        }
+
         // Sayfa kırpma, pencere kısayolları ve kesim panelinde geri alma
         private TaramaKaydi SayfaKaydet()
         {

@@ -428,13 +428,13 @@ namespace SeldeTor
                     byte[] veri = File.ReadAllBytes(yol);
                     if (kapandi || is_.PencereAcildi || pdfVazgecildi) return;
                     int sayfaSayisi = Pdf2Jpg.Cozumle(veri).Sayfalar;
-                    PdfSayisiBelli(is_, sayfaSayisi);
-                    if (kapandi || is_.Secim == null) return;
+                    Invoke((Action)(() => PdfSayisiBelli(is_, sayfaSayisi)));
+                    if (kapandi || is_.Secim == null) { Don(() => pdfIsliyor = false, () => pdfIsliyor = false); return; }
                     List<byte[]> sayfalar = Pdf2Jpg.DizeCoz(veri, PdfCozunurluk.Duzelt(ayarlar.PdfCozunurluk), null, ilerleme);
-                    PdfOkumaBitti(is_, sayfalar, null);
+                    Don(() => PdfOkumaBitti(is_, sayfalar, null), () => pdfIsliyor = false);
                 }
-                catch (PdfParolaliHatasi) { if (!pdfVazgecildi) PdfOkumaBitti(is_, null, "Parolalı PDF içe aktarılamaz."); }
-                catch (Exception ex) { if (!pdfVazgecildi) PdfOkumaBitti(is_, null, "PDF belgesi dosyadan okunamadı. " + KisaNeden(ex)); }
+                catch (PdfParolaliHatasi) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(is_, null, "Parolalı PDF içe aktarılamaz."), () => pdfIsliyor = false); }
+                catch (Exception ex) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(is_, null, "PDF belgesi dosyadan okunamadı. " + KisaNeden(ex)), () => pdfIsliyor = false); }
             });
         }
 

@@ -22,12 +22,12 @@ namespace SeldeTor
 
         public void Ayarla(int kalan, int toplam)
         {
-            sn = kalan;
             int t = toplam > 0 ? toplam : 60;
             if (kalan > t)
                 t = kalan;
-            if (t > enCok)
+            if (t > enCok || kalan > sn)
                 enCok = t;
+            sn = kalan;
             Invalidate();
         }
 
@@ -248,7 +248,7 @@ namespace SeldeTor
                 return;
 
             ScrollableControl kap = (ScrollableControl)ust;
-            int adim = (e.Delta / 120) * Math.Max(1, SystemInformation.MouseWheelScrollLines) * 16;
+            int adim = e.Delta * Math.Max(1, SystemInformation.MouseWheelScrollLines) * 16 / 120;
             kap.AutoScrollPosition = new Point(-kap.AutoScrollPosition.X, Math.Max(0, -kap.AutoScrollPosition.Y - adim));
         }
     }

@@ -151,8 +151,8 @@ namespace SeldeTor {
 
     // Cetvel: çentik ve sayı aralığı ölçeğe göre seyreltilir.
     public static double MmPx(int zoom) { return zoom / 100.0 * PxMm; }
-    public static int CetvelCentik(double mmPx) { return mmPx >= 3 ? 1 : (5 * mmPx >= 8 ? 5 : ZoomAdimi); }
-    public static int CetvelSayiAraligi(double mmPx) { return mmPx * ZoomAdimi >= 22 ? ZoomAdimi : (mmPx * 20 >= 22 ? 20 : 50); }
+    public static int CetvelCentik(double mmPx) { return mmPx >= 3 ? 1 : (5 * mmPx >= 8 ? 5 : 10); }
+    public static int CetvelSayiAraligi(double mmPx) { return mmPx * 10 >= 22 ? 10 : (mmPx * 20 >= 22 ? 20 : 50); }
 
     // Küçük resim şeridi dikdörtgenleri; genişlik 160 piksel, ortalı.
     public static Rectangle KucukDikdortgen(int i, int genislik) {

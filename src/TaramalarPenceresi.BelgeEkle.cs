@@ -311,14 +311,14 @@ namespace SeldeTor
             {
                 cekSatir.Bounds = new Rectangle(x, y, w, MenuSatiriY);
                 CekSatirYerlesim();
-                return y + MenuSatiriY + FormaBekleSn;
+                return y + MenuSatiriY + 10;
             }
             for (int i = 0; i < 3 && i < eksikler.Count; i++)
             {
                 if (eksikSatir[i] == null) continue;
                 int dugmeler = eksikDugme[i].Width + (eksikTelefon[i] != null ? eksikTelefon[i].Width + 6 : 0);
                 int metinGenisligi = TextRenderer.MeasureText(eksikYazi[i].Text, eksikYazi[i].Font).Width;
-                int h = FormaBekleSn + metinGenisligi + 6 + dugmeler + 5 <= w ? 38 : 70;
+                int h = 10 + metinGenisligi + 6 + dugmeler + 5 <= w ? 38 : 70;
                 eksikSatir[i].Bounds = new Rectangle(x, y, w, h);
                 EksikSatirYerlesim(i);
                 y += h + 6;
@@ -345,8 +345,8 @@ namespace SeldeTor
                 sonSol = telefon.Left;
             }
             metin.Bounds = tek
-                ? new Rectangle(FormaBekleSn, 0, Math.Max(FormaBekleSn, sonSol - 16), h)
-                : new Rectangle(FormaBekleSn, 0, Math.Max(FormaBekleSn, w - 20), dugmeY);
+                ? new Rectangle(10, 0, Math.Max(10, sonSol - 16), h)
+                : new Rectangle(10, 0, Math.Max(10, w - 20), dugmeY);
         }
 
         private void CekSatirYerlesim()
@@ -354,7 +354,7 @@ namespace SeldeTor
             Panel satir = cekSatir;
             if (satir == null || cekVazgec == null || cekYazi == null) return;
             cekVazgec.Location = new Point(satir.ClientSize.Width - 5 - cekVazgec.Width, (satir.ClientSize.Height - cekVazgec.Height) / 2);
-            cekYazi.Bounds = new Rectangle(FormaBekleSn, 0, Math.Max(FormaBekleSn, cekVazgec.Left - 16), satir.ClientSize.Height);
+            cekYazi.Bounds = new Rectangle(10, 0, Math.Max(10, cekVazgec.Left - 16), satir.ClientSize.Height);
         }
 
         private bool EklenebilirMi()

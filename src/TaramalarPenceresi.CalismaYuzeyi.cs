@@ -131,11 +131,11 @@ namespace SeldeTor
             int x = 16;
             bGeriDon.Location = new System.Drawing.Point(x, duz);
             x = bGeriDon.Right + 16;
-            if (sayfaKip) { bSayfaOnceki.Location = new System.Drawing.Point(x, duz); x = bSayfaOnceki.Right + FormaBekleSn; }
+            if (sayfaKip) { bSayfaOnceki.Location = new System.Drawing.Point(x, duz); x = bSayfaOnceki.Right + 10; }
             lSayfa.Location = new System.Drawing.Point(x, (yukseklik - lSayfa.Height) / 2);
-            x = lSayfa.Right + FormaBekleSn;
+            x = lSayfa.Right + 10;
             if (sayfaKip) { bSayfaSonraki.Location = new System.Drawing.Point(x, duz); x = bSayfaSonraki.Right + 16; }
-            lIpucu.Bounds = new System.Drawing.Rectangle(x, 0, Math.Max(FormaBekleSn, calismaUst.ClientSize.Width - 16 - x), yukseklik);
+            lIpucu.Bounds = new System.Drawing.Rectangle(x, 0, Math.Max(10, calismaUst.ClientSize.Width - 16 - x), yukseklik);
         }
 
         void SayfaGit(int d)
@@ -207,7 +207,7 @@ namespace SeldeTor
             int x = 16 + kay.X, w = Math.Max(160, alt.ClientSize.Width - 32), y = SagKenar + kay.Y;
             kBaslik.Location = new Point(x, y); y += 32;
             int h = Yukseklik(kDurum, w);
-            kDurum.Bounds = new Rectangle(x, y, w, h); y += h + FormaBekleSn;
+            kDurum.Bounds = new Rectangle(x, y, w, h); y += h + 10;
             for (int i = 0; i < 4; i++)
             {
                 kAd[i].Location = new Point(x, y);
@@ -247,7 +247,7 @@ namespace SeldeTor
             if (hedefZaman != null) { HedefBeklemeDur(); Durum("", Tasarim.TX2); return; }
             if (kimlikBilgi == null || MetinAraclariVeri.BilgiSayisi(kimlikBilgi) == 0) return;
             hedefIlk = MetinYerel.GetForegroundWindow(); hedefPencere = IntPtr.Zero;
-            hedefBitis = DateTime.UtcNow.AddSeconds(10);
+            hedefBitis = DateTime.UtcNow.AddSeconds(FormaBekleSn);
             bFormaYaz.Text = "Hedef forma tıklayın…"; Durum("Hedef forma tıklayın…", Tasarim.AC);
             hedefZaman = new Timer(); hedefZaman.Interval = 100;
             hedefZaman.Tick += delegate { HedefDenetle(); };
@@ -385,7 +385,7 @@ namespace SeldeTor
             if (bos) { h = Yukseklik(bBos, w); bBos.Bounds = new Rectangle(x, y, w, h); }
             else { h = Math.Min(bolgeler.Count, 5) * 40; bListe.Bounds = new Rectangle(x, y, w, h); }
             y += h + 8;
-            h = Yukseklik(bNot, w); bNot.Bounds = new Rectangle(x, y, w, h); y += h + FormaBekleSn;
+            h = Yukseklik(bNot, w); bNot.Bounds = new Rectangle(x, y, w, h); y += h + 10;
             bMetinEt.Location = new Point(x, y); y += 24;
             int sag = Math.Max(y + 122, alan - 16 - 34);
             int metinH = Math.Max(60, sag - 42 - SbKenar - y);

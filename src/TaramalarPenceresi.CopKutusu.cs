@@ -316,7 +316,7 @@ namespace SeldeTor {
                 satirlar[i].Size = satirlar[i].PreferredSize;
                 toplam += bosluk[i] + satirlar[i].Height;
             }
-            int dugmeler = karPdfAc.Width + (cop ? karGeriAl.Width + FormaBekleSn : 0);
+            int dugmeler = karPdfAc.Width + (cop ? karGeriAl.Width + 10 : 0);
             toplam += 22 + karPdfAc.Height;
             int y = Math.Max(12, (yuk - toplam) / 2 - 16);
             for (int i = 0; i < satirlar.Length; i++) {
@@ -327,7 +327,7 @@ namespace SeldeTor {
             }
             y += 22;
             int x = (gen - dugmeler) / 2;
-            if (cop) { karGeriAl.Location = new Point(x, y); x += karGeriAl.Width + FormaBekleSn; }
+            if (cop) { karGeriAl.Location = new Point(x, y); x += karGeriAl.Width + 10; }
             karPdfAc.Location = new Point(x, y);
         }
     }

@@ -336,7 +336,7 @@ namespace SeldeTor
                 int bw = Math.Min(w / 2,
                     TextRenderer.MeasureText(backK.Text, backK.Font).Width + SbKenar);
                 backK.Bounds = new Rectangle(x + w - bw, y, bw, 24);
-                lblK.Bounds = new Rectangle(x, y, Math.Max(FormaBekleSn, w - bw - 6), 24);
+                lblK.Bounds = new Rectangle(x, y, Math.Max(10, w - bw - 6), 24);
                 y += SbLejantH;
             }
             return duzCikarilanDenetimleri.Count > 0 ? y + 6 : y;
@@ -470,7 +470,7 @@ namespace SeldeTor
                 && anahtar != Keys.Up && anahtar != Keys.Down) return false;
             if (dty != Keys.None && dty != Keys.Shift) return false;
             if (duzSecili == null && duzYazi < 0) return false;
-            double adim = dty == Keys.Shift ? FormaBekleSn : 1;
+            double adim = dty == Keys.Shift ? 10 : 1;
             double dx = anahtar == Keys.Right ? adim : (anahtar == Keys.Left ? -adim : 0);
             double dy = anahtar == Keys.Down ? adim : (anahtar == Keys.Up ? -adim : 0);
             if (!duzOkVar) { duzOkVar = true; duzOkOnce = DuzImza(); duzOkYazi = duzSecili == null; }

@@ -399,7 +399,7 @@ namespace SeldeTor
                 for (int k = bas; k < i; k++)
                 {
                     int d = k == i - 1 ? (x + w - imlec) : DuzTercih(l[k]) + serbest / adet;
-                    l[k].Bounds = new Rectangle(imlec, y, Math.Max(FormaBekleSn, d), yuk);
+                    l[k].Bounds = new Rectangle(imlec, y, Math.Max(10, d), yuk);
                     imlec += d + bosluk;
                 }
                 bas = i; y += yuk + bosluk;

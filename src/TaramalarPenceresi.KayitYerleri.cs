@@ -188,7 +188,7 @@ namespace SeldeTor
             int dugmeEn = Math.Min(w / 2, TextRenderer.MeasureText(bKayitKlasorAc.Text, bKayitKlasorAc.Font).Width + 24);
             lKayitYeriYol.Bounds = new Rectangle(x, y, Math.Max(0, w - dugmeEn - 8), 28);
             bKayitKlasorAc.Bounds = new Rectangle(x + w - dugmeEn, y, dugmeEn, 28);
-            return y + 28 + FormaBekleSn;
+            return y + 28 + 10;
         }
 
         private int KaydedinceAcYerlesim(int x, int w, int y)

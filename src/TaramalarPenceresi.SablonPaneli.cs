@@ -426,7 +426,7 @@ namespace SeldeTor
             }
             lock (kayitTurleri)
             {
-                if (kayitTurleri.Count > AramaBekleme) kayitTurleri.Clear();
+                if (kayitTurleri.Count > 250) kayitTurleri.Clear();
                 kayitTurleri[kimlik] = ot;
             }
         }
@@ -570,7 +570,7 @@ namespace SeldeTor
             var n = sablonKartlari.Count;
             var baslik = SbBaslik;
             var istenen = baslik + (n > 0 ? SablonIcerikYuksekligi(n) + 6 + SbLejantH
-                : SablonBosYuksekligi() + FormaBekleSn);
+                : SablonBosYuksekligi() + 10);
             var tavan = Math.Max(baslik + SbLejantH + 60,
                 (int)(solSutun.ClientSize.Height * SbEnCokOran));
             var yeni = Math.Min(istenen, tavan);

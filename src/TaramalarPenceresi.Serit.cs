@@ -225,7 +225,7 @@ namespace SeldeTor
                 b.Yaricap = 7f;
                 b.Visible = true;
                 b.Sigdir();
-                b.Width -= FormaBekleSn;
+                b.Width -= 10;
                 renkKabi.Controls.Add(b);
             }
 
@@ -352,14 +352,14 @@ namespace SeldeTor
             bKoyulastir.Text = kisa ? "+" : "Koyulaştır";
             bAc.Sigdir();
             bKoyulastir.Sigdir();
-            bAc.Width -= FormaBekleSn;
-            bKoyulastir.Width -= FormaBekleSn;
+            bAc.Width -= 10;
+            bKoyulastir.Width -= 10;
             int gen = 0;
             foreach (int d in new[] { 0, 3, -3 })
             {
                 bKoyuluk.Text = KoyulukAdi(d, kisa);
                 bKoyuluk.Sigdir();
-                gen = Math.Max(gen, bKoyuluk.Width - FormaBekleSn);
+                gen = Math.Max(gen, bKoyuluk.Width - 10);
             }
             bKoyuluk.Width = gen;
             KoyulukDugmeleri();
@@ -789,7 +789,7 @@ namespace SeldeTor
             int sectGen = 160;
             for (int i = 0; i < plan.GetLength(0); i++)
             {
-                if (SeritDiz(plan[i, 0], plan[i, 1], plan[i, 2], secici[i], false) <= w - FormaBekleSn)
+                if (SeritDiz(plan[i, 0], plan[i, 1], plan[i, 2], secici[i], false) <= w - 10)
                 {
                     sectim = i;
                     sectGen = secici[i];
@@ -800,7 +800,7 @@ namespace SeldeTor
             if (sectim < 0)
             {
                 sectim = plan.GetLength(0) - 1;
-                int tasma = SeritDiz(plan[sectim, 0], plan[sectim, 1], plan[sectim, 2], 160, false) - (w - FormaBekleSn);
+                int tasma = SeritDiz(plan[sectim, 0], plan[sectim, 1], plan[sectim, 2], 160, false) - (w - 10);
                 sectGen = Math.Max(90, 160 - tasma);
             }
 
@@ -812,7 +812,7 @@ namespace SeldeTor
         private int SeritDiz(bool simgeli, bool grupAdi, bool kisa, int seciciEnCok, bool uygula)
         {
             int H = ust.ClientSize.Height - 1;
-            int x = FormaBekleSn;
+            int x = 10;
             int satirY = (H - 30) / 2;
 
             if (uygula)

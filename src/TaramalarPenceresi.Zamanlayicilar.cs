@@ -211,12 +211,12 @@ namespace SeldeTor
                 string uyari = null;
                 try
                 {
-                    if (p.Bayt > 100L * 1024 * 1024)
+                    if (p.Bayt > PdfOkuyucu.DosyaEnCokBayt)
                     {
                         throw new IOException(p.Ad + " çok büyük");
                     }
                     byte[] bayt = File.ReadAllBytes(yol);
-                    sayfalar = PdfOkuyucu.SayfalariJpeg(bayt, 50, TaramalarPenceresi.YkFotoEnCok,
+                    sayfalar = PdfOkuyucu.SayfalariJpeg(bayt, PdfOkuyucu.EnCokSayfa, PdfOkuyucu.UzunKenar,
                         delegate (int okunan, int toplam)
                         {
                             ilerleme(null, okunan, toplam);

@@ -402,7 +402,7 @@ namespace SeldeTor
             sag = new Panel();
             sag.BackColor = Tasarim.BG;
             // iç içe tablo değil, tek düzenli panel: yüksekliği elle biçilir
-            sag.Bounds = new Rectangle(0, 0, 300, OkSessizMs);
+            sag.Bounds = new Rectangle(0, 0, 300, 600);
             sag.Paint += delegate (object o, PaintEventArgs pe)
             {
                 using (Pen kalem = new Pen(Tasarim.AYRAC))

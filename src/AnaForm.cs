@@ -3183,7 +3183,7 @@ namespace SeldeTor
                     BeginInvoke((Action)delegate
                     {
                         TaramalarAc();
-                        if (taramalar != null && !taramalar.IsDisposed) taramalar.OnizlemeE3(alt);
+                        if (taramalar != null && !taramalar.IsDisposed) taramalar.OnizlemePenceresiAc(alt);
                     });
                 };
             }

@@ -108,7 +108,7 @@ namespace SeldeTor
             {
                 if (kullanilabilir < 0)
                 {
-                    string klasor = Wv2Yukleyici.Klasor();
+                    string klasor = WebView2Yukleyici.Klasor();
                     string calisma = null;
                     try { if (klasor != null) calisma = CalismaZamani(klasor); }
                     catch (Exception) { calisma = null; }
@@ -230,7 +230,7 @@ namespace SeldeTor
         {
             try
             {
-                string klasor = Wv2Yukleyici.Klasor();
+                string klasor = WebView2Yukleyici.Klasor();
                 if (klasor == null) { Bozul("SDK çıkarılamadı"); return; }
                 YukleyiciKlasoru(klasor);
                 Directory.CreateDirectory(veriKlasoru);

@@ -49,7 +49,7 @@ namespace SeldeTor
         {
             try
             {
-                string klasor = Wv2Yukleyici.Klasor();
+                string klasor = WebView2Yukleyici.Klasor();
                 if (klasor == null)
                 {
                     Bozul("SDK çıkarılamadı");

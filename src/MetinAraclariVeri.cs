@@ -366,7 +366,7 @@ namespace SeldeTor
                     MetinSayfasi sayfa = YerlesimEsi(sayfalar, alinan, ys);
                     if (sayfa == null) continue;
                     alinan.Add(sayfa);
-                    sayfa.Donus = MetinSecHesap.DokuzunKati(ys.Aci);
+                    sayfa.Donus = MetinSecHesap.DoksaninKati(ys.Aci);
                     sayfa.Mm = sayfa.Donus % 180 == 90 ? ys.YukseklikMm : ys.GenislikMm;
                     l.Add(sayfa);
                 }

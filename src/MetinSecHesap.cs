@@ -31,7 +31,7 @@ namespace SeldeTor
         }
 
         /// <summary>Açıya en yakın dik dönüş: 0/90/180/270.</summary>
-        public static int DokuzunKati(double aci)
+        public static int DoksaninKati(double aci)
         {
             double n = YerlesimHesap.Normal(aci);
             int q = (int)Math.Floor(n / 90.0 + 0.5) % 4;
@@ -68,7 +68,7 @@ namespace SeldeTor
             int gw, int gh, RectangleF bolge, out Rectangle alan, out int donus)
         {
             alan = Rectangle.Empty;
-            donus = DokuzunKati(aci);
+            donus = DoksaninKati(aci);
             if (w <= 0 || h <= 0 || gw <= 0 || gh <= 0 || bolge.Width <= 0 || bolge.Height <= 0)
                 return false;
             var kose = new[]

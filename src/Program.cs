@@ -62,7 +62,7 @@ namespace SeldeTor
             }
             if (istek != null) DisIstek.Yaz(Ayarlar.Klasor, istek, DateTime.UtcNow);
 
-            Wv2Yukleyici.Kur();
+            WebView2Yukleyici.Kur();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

@@ -202,7 +202,7 @@ namespace SeldeTor
         private SkButon bNushaEksi;
         private SkButon bPdf;
         private SkButon bPdfSag;
-        private SkButon bSablonKaydet;
+        private SkButon bSablonSecici;
         private SkButon bSayfaEkle;
         private SkButon bSayfaOnceki;
         private SkButon bSayfaSil;

@@ -353,12 +353,12 @@ namespace SeldeTor
             DuzCokluDenetle();
             KatmanlarYenile();
             YardimYenile();
-            if (bSablonKaydet == null || bSayfaEkle == null) return;
+            if (bSablonSecici == null || bSayfaEkle == null) return;
             bool acik = DuzenlemeOlur();
             List<int> bos = acik ? YerlesimHesap.BosSayfalar(duzKutular, duzSayfaSayisi) : new List<int>();
             bool kurulu = false;
             if (acik) lock (kayitYerlesimi) kurulu = kayitYerlesimi.ContainsKey(duzKimlik);
-            bSablonKaydet.Enabled = acik && !duzKaydediliyor;
+            bSablonSecici.Enabled = acik && !duzKaydediliyor;
             bSayfaEkle.Enabled = EklenebilirMi();
             bSayfaSil.Enabled = acik && DuzSayfaSilinir(MenuSayfasi());
             bSifirla.Enabled = acik && (kurulu || bos.Count > 0 || koyuluk != 0);

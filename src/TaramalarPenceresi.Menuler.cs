@@ -9,10 +9,10 @@ namespace SeldeTor
 {
     internal sealed partial class TaramalarPenceresi
     {
-        private sealed partial class gi
+        private sealed partial class KutuSuzgeci
         {
-            public SigdirOge once;
-            public int eski;
+            public SigdirOge oge;
+            public int sayfa;
         }
 
         private ContextMenuStrip UstMenu(string baslik, bool isaretli)

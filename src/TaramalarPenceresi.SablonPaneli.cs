@@ -322,9 +322,9 @@ namespace SeldeTor
         }
 
         /// <summary>
-        /// E3: önizleme sayfasını doğrudan açar. Arama için kutuya örnek bir sorgu yazılır.
+        /// Önizleme sayfasını doğrudan açar. Arama için kutuya örnek bir sorgu yazılır.
         /// </summary>
-        internal void OnizlemeE3(string sayfa)
+        internal void OnizlemePenceresiAc(string sayfa)
         {
             if (kapandi) return;
             if (sayfa == "arama")
@@ -393,7 +393,7 @@ namespace SeldeTor
             solSutun.Controls.Add(sablonBolumu);
             solSutun.Resize += delegate { SablonBolumuBoyu(); };
             liste.SecimDegisti += delegate { SablonPaneliYenile(); };
-            bSablonKaydet.EnabledChanged += delegate { SablonPaneliEtkinlik(); };
+            bSablonSecici.EnabledChanged += delegate { SablonPaneliEtkinlik(); };
         }
 
         /// <summary>
@@ -516,7 +516,7 @@ namespace SeldeTor
         void SablonPaneliEtkinlik()
         {
             if (sablonBolumu == null) return;
-            var iyi = bSablonKaydet != null && bSablonKaydet.Enabled && liste.SeciliKayit != null;
+            var iyi = bSablonSecici != null && bSablonSecici.Enabled && liste.SeciliKayit != null;
             foreach (var kart in sablonKartlari)
                 if (kart.Enabled != iyi) kart.Enabled = iyi;
             DagitDugmeleri();
@@ -525,7 +525,7 @@ namespace SeldeTor
         /// <summary>Dağıtma, seçili kayıt kaydedilebilir ve henüz dağıtılmamışken olur.</summary>
         bool DagitOlur()
         {
-            return liste != null && bSablonKaydet != null && bSablonKaydet.Enabled && liste.SeciliKayit != null
+            return liste != null && bSablonSecici != null && bSablonSecici.Enabled && liste.SeciliKayit != null
                 && SablonPaneliUygulanan(liste.SeciliKayit) != 0;
         }
 
@@ -534,7 +534,7 @@ namespace SeldeTor
         {
             dagitEtkin = DagitOlur();
             var ipucuM = dagitEtkin || liste == null || liste.SeciliKayit == null
-                || bSablonKaydet == null || !bSablonKaydet.Enabled ? DagitIpucu : DagitKapaliIpucu;
+                || bSablonSecici == null || !bSablonSecici.Enabled ? DagitIpucu : DagitKapaliIpucu;
             if (bDagit != null)
             {
                 bDagit.BackColor = dagitEtkin ? Tasarim.Kar(Tasarim.AC, Tasarim.BG, 0.16f)

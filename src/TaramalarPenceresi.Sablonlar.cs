@@ -215,10 +215,10 @@ namespace SeldeTor
         private void SablonKur()
         {
             // Seçici: uygulanan şablonun adı ve ▾ işareti.
-            bSablonKaydet = Dugme(SeciciMetni(null), DugmeBicimi.Ikincil);
-            bSablonKaydet.Enabled = false;
-            bSablonKaydet.Click += (s, e) => SablonMenusuAc();
-            sag.Controls.Add(bSablonKaydet);
+            bSablonSecici = Dugme(SeciciMetni(null), DugmeBicimi.Ikincil);
+            bSablonSecici.Enabled = false;
+            bSablonSecici.Click += (s, e) => SablonMenusuAc();
+            sag.Controls.Add(bSablonSecici);
             DuzenlemeKur();
 
             lSablonCip = Etiket("", 9f, Tasarim.AC, true);
@@ -298,8 +298,8 @@ namespace SeldeTor
 
         public void OnizlemeSablonSecici()
         {
-            OnizlemeSonra(() => !isVar && baski != null && bSablonKaydet != null
-                && bSablonKaydet.Enabled, SablonMenusuAc);
+            OnizlemeSonra(() => !isVar && baski != null && bSablonSecici != null
+                && bSablonSecici.Enabled, SablonMenusuAc);
         }
 
         /// <summary>Listeleme/yerleşim zaman uyumsuz olduğundan biraz
@@ -416,7 +416,7 @@ namespace SeldeTor
 
         private void SablonDugmeleri(TaramaKaydi k)
         {
-            if (bSablonKaydet == null) return;
+            if (bSablonSecici == null) return;
             DuzenlemeDugmeleri();
             bool duz = k != null;
             if (duz == duzenleGorunur) return;
@@ -493,24 +493,24 @@ namespace SeldeTor
 
         private void SeciciYazisi(string ad)
         {
-            if (bSablonKaydet == null) return;
+            if (bSablonSecici == null) return;
             string eski;
-            if (seritAdlari.TryGetValue(bSablonKaydet, out eski) && eski == SeciciMetni(ad)) return;
-            seritAdlari[bSablonKaydet] = SeciciMetni(ad);
-            if (ipucu != null) ipucu.SetToolTip(bSablonKaydet, SeciciMetni(ad).Replace(" ▾", ""));
+            if (seritAdlari.TryGetValue(bSablonSecici, out eski) && eski == SeciciMetni(ad)) return;
+            seritAdlari[bSablonSecici] = SeciciMetni(ad);
+            if (ipucu != null) ipucu.SetToolTip(bSablonSecici, SeciciMetni(ad).Replace(" ▾", ""));
             SeritYerlesim();
         }
 
         private void SablonMenusuAc()
         {
             TaramaKaydi k = liste.SeciliKayit;
-            if (k == null || bSablonKaydet == null || !bSablonKaydet.Enabled) return;
+            if (k == null || bSablonSecici == null || !bSablonSecici.Enabled) return;
             if (sablonMenusu != null) sablonMenusu.Dispose();
             sablonMenusu = KoyuMenu();
             sablonMenusu.Renderer = new MenuCubuguCizici();
             sablonMenusu.ShowCheckMargin = true;
             SablonMenusuKur(sablonMenusu, k);
-            Tasarim.MenuGoster(sablonMenusu, bSablonKaydet, new Point(0, bSablonKaydet.Height + 2));
+            Tasarim.MenuGoster(sablonMenusu, bSablonSecici, new Point(0, bSablonSecici.Height + 2));
         }
 
         /// <summary>Şablon seçici menüsünü kur.</summary>

@@ -201,7 +201,7 @@ namespace SeldeTor
         {
             lGrupSablon = SeritGrupAdi(SablonGrupMetni);
             lGrupStil = SeritGrupAdi(StilGrupMetni);
-            SeritDugmesi(bSablonKaydet, "sablon");
+            SeritDugmesi(bSablonSecici, "sablon");
 
             BelgeSilKur();
             BelgeSatiriKur();
@@ -822,9 +822,9 @@ namespace SeldeTor
             }
 
             x = SeritGrup(lGrupSablon, grupAdi, x, H, uygula);
-            if (bSablonKaydet != null)
+            if (bSablonSecici != null)
             {
-                x = SeritDugmeYerlesim(bSablonKaydet, simgeli, true, x, satirY, seciciEnCok, uygula, grupAdi) + 2;
+                x = SeritDugmeYerlesim(bSablonSecici, simgeli, true, x, satirY, seciciEnCok, uygula, grupAdi) + 2;
             }
 
             x = SeritAyrac(x, uygula);
@@ -934,7 +934,7 @@ namespace SeldeTor
             string simge;
             seritSimgeleri.TryGetValue(b, out simge);
 
-            bool secici = b == bSablonKaydet;
+            bool secici = b == bSablonSecici;
             if (secici && oneksiz && ad.StartsWith(SeciciOneki, StringComparison.Ordinal))
             {
                 ad = ad.Substring(SeciciOneki.Length);

@@ -9,16 +9,16 @@ namespace SeldeTor
 {
     internal sealed partial class TaramalarPenceresi : Form
     {
-        private sealed partial class gi
+        private sealed partial class KutuSuzgeci
         {
             public bool AyniOgeMi(YerlesimKutusu[] g)
             {
-                return (g[0] ?? g[1]).Oge == once;
+                return (g[0] ?? g[1]).Oge == oge;
             }
 
             public bool SayfadaMi(YerlesimKutusu k)
             {
-                return k.Sayfa == eski;
+                return k.Sayfa == sayfa;
             }
         }
 

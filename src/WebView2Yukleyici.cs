@@ -6,7 +6,7 @@ namespace SeldeTor
 {
     // WebView2 SDK'sı (core + loader) exe'ye gömülü kaynak olarak taşınıyor; çalışma anında
     // yerel uygulama verisi altındaki bir klasöre açılır ve oradan yüklenir.
-    internal static class Wv2Yukleyici
+    internal static class WebView2Yukleyici
     {
         public const string Surum = "1.0.4258.31";
 
@@ -87,7 +87,7 @@ namespace SeldeTor
 
         private static void Cikar(string kaynak, string hedef)
         {
-            using (Stream s = typeof(Wv2Yukleyici).Assembly.GetManifestResourceStream(kaynak))
+            using (Stream s = typeof(WebView2Yukleyici).Assembly.GetManifestResourceStream(kaynak))
             {
                 if (s == null) throw new FileNotFoundException(kaynak);
                 // Aynı boyutta zaten duruyorsa dokunma: başka bir SeldeTor süreci o dosyayı o an

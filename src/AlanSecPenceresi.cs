@@ -210,7 +210,7 @@ namespace SeldeTor
             if (a.Koseler != null && (a.S.Tur == "kimlik" || a.S.Tur == "kart")) k = AlanSecVeri.Yatayla(k);
             double uzun = (Uzaklik(k[0], k[1]) + Uzaklik(k[3], k[2])) / 2;
             double kisa = (Uzaklik(k[0], k[3]) + Uzaklik(k[1], k[2])) / 2;
-            if (a.S.Tur == "kimlik" && a.Koseler != null) { uzun = 85.6; kisa = 54; }
+            if (a.S.Tur == "kimlik" && a.Koseler != null) { uzun = KirpmaVeri.KimlikG; kisa = KirpmaVeri.KimlikY; }
             if (uzun < 1 || kisa < 1) return;
             bool dikey = a.Dondur == 90 || a.Dondur == 270;
             double olcek = Math.Min(KucukG / (dikey ? kisa : uzun), KucukY / (dikey ? uzun : kisa));
@@ -306,7 +306,7 @@ namespace SeldeTor
 
         bool KartEklenebilir()
         {
-            return foto >= 0 && foto < plan.Fotograflar.Count && taslak.Ic.Ogeler.Count < 40 &&
+            return foto >= 0 && foto < plan.Fotograflar.Count && taslak.Ic.Ogeler.Count < AlanSecVeri.EnCokOge &&
                    AlanSecVeri.Sablon(taslak, plan.Fotograflar[foto].Dosya) >= 0;
         }
 

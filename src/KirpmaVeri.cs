@@ -10,7 +10,7 @@ namespace SeldeTor
     {
         public const double KimlikG = 85.6;   // mm, ISO/IEC 7810 ID-1
         public const double KimlikY = 54.0;
-        public const double Oran = 85.6 / 54.0;
+        public const double Oran = KimlikG / KimlikY;
 
         private const double KoseEnCok = 3600d;
         private const int SayfaEnCok = 50;

@@ -230,7 +230,7 @@ namespace SeldeTor
                                 }
                                 var o = new SigdirOge { Ad = og.Ad, Tur = "belge", SablonOge = sablonOge, KayitOgesi = tekNo, KayitSayfasi = kayitSayfasi, Boy = string.IsNullOrEmpty(og.BelgeBoyut) ? "tam" : og.BelgeBoyut };
                                 var ozoz = new Dictionary<string, Bitmap>();
-                                Bitmap mevcut = IsleOranli(b, ic, sy, 210, 297, OgeFiltresi(ogeFiltreleri, no, filtre), ondanHazir);
+                                Bitmap mevcut = IsleOranli(b, ic, sy, Baski.SayfaGenisligi, Baski.SayfaYuksekligi, OgeFiltresi(ogeFiltreleri, no, filtre), ondanHazir);
                                 ozoz["belge"] = mevcut;
                                 o.Oran = (double)mevcut.Width / mevcut.Height;
                                 b.Gorseller[o] = ozoz;
@@ -252,8 +252,8 @@ namespace SeldeTor
                         }
                     }
                     bool kimlik = og.Tur == "kimlik";
-                    double kW = kimlik ? 85.6 : (og.KartBoyut != null && og.KartBoyut.Length == 2 ? og.KartBoyut[0] : 148);
-                    double kH = kimlik ? 54.0 : (og.KartBoyut != null && og.KartBoyut.Length == 2 ? og.KartBoyut[1] : 105);
+                    double kW = kimlik ? KirpmaVeri.KimlikG : (og.KartBoyut != null && og.KartBoyut.Length == 2 ? og.KartBoyut[0] : 148);
+                    double kH = kimlik ? KirpmaVeri.KimlikY : (og.KartBoyut != null && og.KartBoyut.Length == 2 ? og.KartBoyut[1] : 105);
                     var sig = new SigdirOge { Ad = og.Ad, Tur = kimlik ? "kimlik" : "kart", SablonOge = sablonOge, KayitOgesi = tekNo };
                     if (!kimlik)
                     {
@@ -475,7 +475,7 @@ namespace SeldeTor
                         continue;
                     }
                     double w, h;
-                    OranliBoy(ic, sy, 210, 297, out w, out h);
+                    OranliBoy(ic, sy, Baski.SayfaGenisligi, Baski.SayfaYuksekligi, out w, out h);
                     GorselKaynagi k = Kaynak(b, sy, w, h, true, OgeFiltresi(ogeFiltreleri, no + sayfaSirasi, filtre), 0, true);
                     sayfaSirasi++;
                     string anahtar = OnbellekAnahtari(ic, k) + "|belge";
@@ -822,7 +822,7 @@ namespace SeldeTor
 
         private static bool KimlikMi(GorselKaynagi k)
         {
-            return k.Olcekle && Math.Abs(k.GenislikMm - 85.6) < 0.01 && Math.Abs(k.YukseklikMm - 54) < 0.01;
+            return k.Olcekle && Math.Abs(k.GenislikMm - KirpmaVeri.KimlikG) < 0.01 && Math.Abs(k.YukseklikMm - KirpmaVeri.KimlikY) < 0.01;
         }
 
         internal static void BeyazZemin(RgbaGoruntu g, double wMm, double hMm, double payMm, double yaricapMm, double kenarMm)

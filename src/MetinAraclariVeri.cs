@@ -463,9 +463,9 @@ namespace SeldeTor
         // Sayfanın baskı genişliği (mm): kimlik kartı, kart boyutu ya da A4'e sığan genişlik.
         public static double GenislikMm(TaramaOgesi o, int g, int y)
         {
-            if (g <= 0 || y <= 0) return 210;
+            if (g <= 0 || y <= 0) return Baski.SayfaGenisligi;
             bool yatay = (g >= y);
-            if (o != null && o.Tur == "kimlik") return yatay ? 85.6 : 54;
+            if (o != null && o.Tur == "kimlik") return yatay ? KirpmaVeri.KimlikG : KirpmaVeri.KimlikY;
             if (o != null && o.Tur == "kart")
             {
                 double en = 148, boy = 105;
@@ -473,7 +473,7 @@ namespace SeldeTor
                 { en = o.KartBoyut[0]; boy = o.KartBoyut[1]; }
                 return yatay ? Math.Max(en, boy) : Math.Min(en, boy);
             }
-            return Math.Min(210, 297.0 * g / y);
+            return Math.Min(Baski.SayfaGenisligi, 297.0 * g / y);
         }
         public static MetinSayfasi KimlikArkaYuzu(List<MetinSayfasi> sayfalar)
         {

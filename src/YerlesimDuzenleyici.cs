@@ -238,16 +238,16 @@ namespace SeldeTor
 
 		private void YuvaEkle(string tur)
 		{
-			if (yuvalar.Count >= 20)
+			if (yuvalar.Count >= Sablon.EnCokYuva)
 			{
-				Durum("Bir şablonda en çok " + 20 + " yuva olur.", Tasarim.WA);
+				Durum("Bir şablonda en çok " + Sablon.EnCokYuva + " yuva olur.", Tasarim.WA);
 				return;
 			}
 			var y = new SablonYuvasi { Tur = tur };
 			if (tur == "kimlik")
 				y.Arka = true;
 			else if (tur == "kart")
-				y.KartBoyut = new double[] { 85.6, 54d };
+				y.KartBoyut = new double[] { KirpmaVeri.KimlikG, KirpmaVeri.KimlikY };
 			else
 			{
 				y.BelgeBoyut = "tam";
@@ -266,9 +266,9 @@ namespace SeldeTor
 			foreach (var k in eklenen)
 			{
 				int sayfa = enSon;
-				while (sayfa < 20 && !YerlesimHesap.BosYerBul(Kutular, k, sayfa, out yeniX, out yeniY))
+				while (sayfa < Sablon.EnCokSayfa && !YerlesimHesap.BosYerBul(Kutular, k, sayfa, out yeniX, out yeniY))
 					sayfa++;
-				if (sayfa >= 20) sayfa = enSon;
+				if (sayfa >= Sablon.EnCokSayfa) sayfa = enSon;
 				if (YerlesimHesap.BosYerBul(Kutular, k, sayfa, out yeniX, out yeniY))
 					YerlesimHesap.SayfayaTasi(k, sayfa, yeniX, yeniY);
 				else
@@ -629,7 +629,7 @@ namespace SeldeTor
 				int sayfa = 1;
 				foreach (var k in d.Kutular) sayfa = Math.Max(sayfa, k.Sayfa + 1);
 				if (d.duzen == SigdirDuzen.Ayri) sayfa = Math.Max(sayfa, 2);
-				sayfa = Math.Min(sayfa, 20);
+				sayfa = Math.Min(sayfa, Sablon.EnCokSayfa);
 				sayfaSayisi = sayfa;
 				float uygun = Math.Max(50f, ClientSize.Width - Ara * (sayfa + 1));
 				float yukseklik = Math.Max(50f, ClientSize.Height - Ust - 20f);

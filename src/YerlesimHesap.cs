@@ -275,7 +275,7 @@ namespace SeldeTor
 
         public static bool SayfaEkle(ref int sayfaSayisi)
         {
-            if (sayfaSayisi >= 20) return false;
+            if (sayfaSayisi >= Sablon.EnCokSayfa) return false;
             sayfaSayisi = Math.Max(0, sayfaSayisi) + 1; return true;
         }
 
@@ -422,7 +422,7 @@ namespace SeldeTor
             foreach (YerlesimKutusu k in sirali)
             {
                 int n;
-                if (k == null || k.Oge == null || !yuvaNo.TryGetValue(k.Oge.KayitOgesi, out n) || k.Sayfa < 0 || k.Sayfa >= 20) continue;
+                if (k == null || k.Oge == null || !yuvaNo.TryGetValue(k.Oge.KayitOgesi, out n) || k.Sayfa < 0 || k.Sayfa >= Sablon.EnCokSayfa) continue;
                 SablonYuvasi yuva = s.Yuvalar[n];
                 string yuz = k.Yuz == "belge" ? "sayfa" : k.Yuz;
                 bool uygun = yuva.Tur == "belge" ? yuz == "sayfa" : yuz == "on" || (yuz == "arka" && yuva.Arka);
@@ -461,7 +461,7 @@ namespace SeldeTor
             s.Yerlesim = yerlesim == "ayri" ? "ayri" : "alt";
             foreach (YerlesimKutusu k in kutular)
             {
-                if (k == null || k.Oge == null || k.Sayfa < 0 || k.Sayfa >= 20) continue;
+                if (k == null || k.Oge == null || k.Sayfa < 0 || k.Sayfa >= Sablon.EnCokSayfa) continue;
                 int oge = ogeler != null ? ogeler.IndexOf(k.Oge) : k.Oge.SablonOge;
                 if (oge < 0) continue;
                 var z = new SablonYuzu();

@@ -727,7 +727,7 @@ namespace SeldeTor
         }
 
         private bool Cift { get { return ikiSayfa && sayfaSayisi > 1; } }
-        private int SolSerit { get { return kucukResimler ? 240 : 0; } }
+        private int SolSerit { get { return kucukResimler ? GoruntuleyiciHesap.SeritG : 0; } }
         private int CetvelP { get { return cetvel ? CetvelK : 0; } }
         private int AlanX0 { get { return SolSerit + CetvelP; } }
         private int AlanY0 { get { return CubukY + CetvelP; } }
@@ -780,7 +780,7 @@ namespace SeldeTor
             MetinSeviyesi(metinSev[sec]);
             if (kirpVar) KirpSeviyesi(kirpSev[sec]);
             if (!ikiSatir) gerek += MetinGenisligi(metinSev[sec]) + (kirpVar ? KirpGenisligi(kirpSev[sec]) : 0);
-            int yeniY = ikiSatir ? 76 : CubukTek;
+            int yeniY = ikiSatir ? CubukTek + CubukIkinci : CubukTek;
             if (yeniY != CubukY)
             {
                 CubukY = yeniY;
@@ -886,7 +886,7 @@ namespace SeldeTor
                 sayfaSatiri.Visible = satirS > 0;
                 if (satirS > 0)
                 {
-                    sayfaSatiri.Bounds = new Rectangle(0, CubukY, 240, satirS);
+                    sayfaSatiri.Bounds = new Rectangle(0, CubukY, GoruntuleyiciHesap.SeritG, satirS);
                     int bx = 8;
                     foreach (SkButon b in sayfaDugmeleri)
                     {
@@ -895,7 +895,7 @@ namespace SeldeTor
                     }
                 }
             }
-            if (serit != null) serit.Bounds = new Rectangle(0, CubukY + satirS, 240, Math.Max(0, h - CubukY - satirS));
+            if (serit != null) serit.Bounds = new Rectangle(0, CubukY + satirS, GoruntuleyiciHesap.SeritG, Math.Max(0, h - CubukY - satirS));
         }
 
         private void Duzenle(bool kipUygula)
@@ -1050,8 +1050,8 @@ namespace SeldeTor
             bool var = sayfaSayisi > 0;
             bOnceki.Enabled = var && GoruntuleyiciHesap.KomsuSayfa(gecerli, sayfaSayisi, Cift, -1) >= 0;
             bSonraki.Enabled = var && GoruntuleyiciHesap.KomsuSayfa(gecerli, sayfaSayisi, Cift, 1) >= 0;
-            bUzak.Enabled = var && zoom > 25;
-            bYakin.Enabled = var && zoom < 400;
+            bUzak.Enabled = var && zoom > GoruntuleyiciHesap.ZoomEnAz;
+            bYakin.Enabled = var && zoom < GoruntuleyiciHesap.ZoomEnCok;
             bSayfaya.Enabled = var;
             bGenislige.Enabled = var;
         }
@@ -1177,8 +1177,8 @@ namespace SeldeTor
 
         private static void KenarBoya(Graphics g, Rectangle r, RectangleF k)
         {
-            float sx = r.Width / 210f;
-            float sy = r.Height / 297f;
+            float sx = r.Width / GoruntuleyiciHesap.A4G;
+            float sy = r.Height / GoruntuleyiciHesap.A4Y;
             Rectangle ic = Rectangle.Intersect(Rectangle.Round(new RectangleF(r.X + k.X * sx, r.Y + k.Y * sy, k.Width * sx, k.Height * sy)), r);
             using (Region bolge = new Region(r))
             {
@@ -1220,20 +1220,20 @@ namespace SeldeTor
                 if (vurgu)
                 {
                     Rectangle v = Ekranda(dik[vurguSayfa]);
-                    x1 = v.X + vurguMm.Left * v.Width / 210f;
-                    x2 = v.X + vurguMm.Right * v.Width / 210f;
-                    y1 = v.Y + vurguMm.Top * v.Height / 297f;
-                    y2 = v.Y + vurguMm.Bottom * v.Height / 297f;
+                    x1 = v.X + vurguMm.Left * v.Width / GoruntuleyiciHesap.A4G;
+                    x2 = v.X + vurguMm.Right * v.Width / GoruntuleyiciHesap.A4G;
+                    y1 = v.Y + vurguMm.Top * v.Height / GoruntuleyiciHesap.A4Y;
+                    y2 = v.Y + vurguMm.Bottom * v.Height / GoruntuleyiciHesap.A4Y;
                 }
                 GraphicsState durum = g.Save();
                 try
                 {
                     g.SetClip(ust, CombineMode.Intersect);
-                    CetvelSeridi(g, ust, true, r.X, r.Width, r.Width / 210d, 210f, vurgu, x1, x2);
+                    CetvelSeridi(g, ust, true, r.X, r.Width, r.Width / 210d, GoruntuleyiciHesap.A4G, vurgu, x1, x2);
                     g.Restore(durum);
                     durum = g.Save();
                     g.SetClip(yan, CombineMode.Intersect);
-                    CetvelSeridi(g, yan, false, r.Y, r.Height, r.Height / 297d, 297f, vurgu, y1, y2);
+                    CetvelSeridi(g, yan, false, r.Y, r.Height, r.Height / 297d, GoruntuleyiciHesap.A4Y, vurgu, y1, y2);
                 }
                 finally
                 {
@@ -1405,8 +1405,8 @@ namespace SeldeTor
                     g.PageUnit = GraphicsUnit.Millimeter;
                     g.PageScale = 1f;
                     g.TranslateTransform(r.X * mx, r.Y * my);
-                    g.ScaleTransform(r.Width * mx / 210f, r.Height * my / 297f);
-                    g.IntersectClip(new RectangleF(0f, 0f, 210f, 297f));
+                    g.ScaleTransform(r.Width * mx / GoruntuleyiciHesap.A4G, r.Height * my / GoruntuleyiciHesap.A4Y);
+                    g.IntersectClip(new RectangleF(0f, 0f, GoruntuleyiciHesap.A4G, GoruntuleyiciHesap.A4Y));
                     fn(g, i);
                 }
                 catch (Exception) { }
@@ -1748,7 +1748,7 @@ namespace SeldeTor
                 kd.ValueChanged += delegate { kay = kd.Value; Invalidate(); };
                 kd.HandleCreated += delegate { KoyuTema(kd); };
                 Controls.Add(kd);
-                kenarSaat.Interval = 60;
+                kenarSaat.Interval = GoruntuleyiciHesap.KenarSure;
                 kenarSaat.Tick += delegate { KenarTik(); };
             }
 
@@ -1780,8 +1780,8 @@ namespace SeldeTor
             public void GorunurYap(int i)
             {
                 if (i < 0 || !kd.Visible) return;
-                int ust = i * 256;
-                int alt = 12 + (i + 1) * 256;
+                int ust = i * GoruntuleyiciHesap.KucukAdim;
+                int alt = GoruntuleyiciHesap.KucukUst + (i + 1) * GoruntuleyiciHesap.KucukAdim;
                 int h = ClientSize.Height;
                 int yeni = kay;
                 if (ust < kay) yeni = ust;
@@ -1859,7 +1859,7 @@ namespace SeldeTor
                 Bitmap b;
                 if (resimler.TryGetValue(i, out b)) return b;
                 if (v.sayfaCiz == null) return null;
-                b = new Bitmap(160, 226, PixelFormat.Format32bppPArgb);
+                b = new Bitmap(GoruntuleyiciHesap.KucukG, GoruntuleyiciHesap.KucukY, PixelFormat.Format32bppPArgb);
                 b.SetResolution(96f, 96f);
                 using (Graphics g = Graphics.FromImage(b))
                 {
@@ -2015,7 +2015,7 @@ namespace SeldeTor
                         && (Math.Abs(e.X - basNokta.X) > esik.Width || Math.Abs(e.Y - basNokta.Y) > esik.Height))
                         SurukBasla();
                     if (!surukleniyor) return;
-                    if (!disariYok && GoruntuleyiciHesap.SeritDisinda(e.Location, ClientSize, 16) && DisariSurukle()) return;
+                    if (!disariYok && GoruntuleyiciHesap.SeritDisinda(e.Location, ClientSize, GoruntuleyiciHesap.DisariPay) && DisariSurukle()) return;
                     KenarKaydir(e.Location, false);
                     if (!SiraSurukle) return;
                     int y = GoruntuleyiciHesap.BirakmaYeri(e.Y + kay, v.sayfaSayisi);

@@ -102,7 +102,7 @@ namespace SeldeTor {
 
       Etiket(govde, "Konu", 9f, MU, true).Margin = new Padding(0, 4, 0, 2);
       konu = Kutu(false);
-      konu.MaxLength = 150;
+      konu.MaxLength = Destek.KonuEnCok;
       konu.HandleCreated += (s, e) => KonuIpucu();
       govde.Controls.Add(konu);
       konuHata = HataEtiketi(govde, "Konu gerekli.");
@@ -131,7 +131,7 @@ namespace SeldeTor {
 
       Etiket(govde, "Mesaj", 9f, MU, true);
       mesaj = Kutu(true);
-      mesaj.MaxLength = 4000;
+      mesaj.MaxLength = Destek.MetinEnCok;
       mesaj.Height = 110;
       govde.Controls.Add(mesaj);
       mesajHata = HataEtiketi(govde, "Mesaj gerekli.");
@@ -345,7 +345,7 @@ namespace SeldeTor {
       }
       ekKutusu.Visible = ekler.Count > 0;
       ekBaslik.Text = (tur == "barkod" ? "Örnek barkod ve veri giriş ekranı · en az 1, " : "Ekran görüntüsü · isteğe bağlı, ") + ekler.Count + "/3";
-      var acik = ekler.Count < 3 && !mesgul;
+      var acik = ekler.Count < Destek.EkEnCok && !mesgul;
       bPencere.Enabled = acik;
       bEkran.Enabled = acik;
       bDosya.Enabled = acik;
@@ -415,7 +415,7 @@ namespace SeldeTor {
     }
 
     private bool YerVar() {
-      if (ekler.Count < 3) return true;
+      if (ekler.Count < Destek.EkEnCok) return true;
       EkHatasi("En çok 3 görüntü eklenebilir.");
       return false;
     }
@@ -542,8 +542,8 @@ namespace SeldeTor {
         DestekEki ek = null;
         try {
           var fi = new FileInfo(yol);
-          if (ekler.Count >= 3) hata = "En çok 3 görüntü eklenebilir.";
-          else if (fi.Length > 5242880L) hata = fi.Name + " " + Destek.BoyMetni(fi.Length) + "; her görüntü en çok 5 MB.";
+          if (ekler.Count >= Destek.EkEnCok) hata = "En çok 3 görüntü eklenebilir.";
+          else if (fi.Length > Destek.EkEnCokBayt) hata = fi.Name + " " + Destek.BoyMetni(fi.Length) + "; her görüntü en çok 5 MB.";
           else ek = Destek.DosyaEki(fi.Name, File.ReadAllBytes(yol), ekler.Count, out hata);
         } catch (Exception) {
           hata = Destek.KisaAd(yol) + ": okunamadı.";

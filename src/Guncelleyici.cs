@@ -241,7 +241,7 @@ namespace SeldeTor
                 lock (kilit)
                 {
                     if (kapandi || kuruldu) return -1;
-                    denetlesin = bekleyenBayt == null || (DateTime.UtcNow - sonDenetimUtc).TotalMilliseconds >= 6 * 3600 * 1000;
+                    denetlesin = bekleyenBayt == null || (DateTime.UtcNow - sonDenetimUtc).TotalMilliseconds >= DonguMs;
                 }
                 if (denetlesin) Denetle();
 

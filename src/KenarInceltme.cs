@@ -506,7 +506,7 @@ namespace SeldeTor
                 double x = q[2 * i], y = q[2 * i + 1];
                 if (x < -2 || x > w + 2 || y < -2 || y > h + 2)
                 {
-                    if (x < -0.35 * w || x > 1.35 * w || y < -0.35 * h || y > 1.35 * h) return false;
+                    if (x < -DIS_EN_COK * w || x > 1.35 * w || y < -DIS_EN_COK * h || y > 1.35 * h) return false;
                     if (dis == 0) kucuk = i;
                     buyuk = i;
                     dis++;
@@ -1036,7 +1036,7 @@ namespace SeldeTor
                 double d = Math.Abs(p[k + 1] - p[k - 1]);
                 if (d > max) { max = d; ind = k; }
             }
-            if (ind < 0 || max < 6) return double.NaN;
+            if (ind < 0 || max < KART_EN_AZ_GECIS) return double.NaN;
             double ince = 0;
             if (ind >= 2 && ind <= n - 3 && !double.IsNaN(p[ind - 2]) && !double.IsNaN(p[ind + 2]))
             {

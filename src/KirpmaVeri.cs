@@ -264,7 +264,7 @@ namespace SeldeTor
 
         private static string EssizAd(string kok, HashSet<string> adlar)
         {
-            string ad = Kisalt(kok, 60);
+            string ad = Kisalt(kok, CekIstegi.OgeAdEnCok);
             int i = 2;
             while (adlar.Contains(ad)) ad = Sirali(kok, i++);
             adlar.Add(ad);
@@ -544,9 +544,9 @@ namespace SeldeTor
 
         private static string Sirali(string kok, int i)
         {
-            if (i <= 1) return Kisalt(kok, 60);
+            if (i <= 1) return Kisalt(kok, CekIstegi.OgeAdEnCok);
             string son = " " + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return Kisalt(kok, 60 - son.Length) + son;
+            return Kisalt(kok, CekIstegi.OgeAdEnCok - son.Length) + son;
         }
 
         private static string Kisalt(string s, int en)

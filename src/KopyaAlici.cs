@@ -177,9 +177,9 @@ namespace SeldeTor
         TaramaKaydi PdfKaydi(TaramaIcerigi icerik)
         {
             byte[] veri = icerik.Dosyalar[0];
-            if (veri.LongLength > 104857600L) throw new IcerikHatasi("PDF çok büyük.");
+            if (veri.LongLength > PdfOkuyucu.DosyaEnCokBayt) throw new IcerikHatasi("PDF çok büyük.");
             string hata;
-            List<byte[]> sayfalar = PdfOkuyucu.SayfalariJpeg(veri, 50, out hata);
+            List<byte[]> sayfalar = PdfOkuyucu.SayfalariJpeg(veri, PdfOkuyucu.EnCokSayfa, out hata);
             if (sayfalar == null) throw new IcerikHatasi(hata ?? "PDF açılamadı.");
             return TaramaDeposu.YerelKayit(kokKlasor, icerik.Ad, sayfalar);
         }
@@ -194,7 +194,7 @@ namespace SeldeTor
             Func<string, string> hedef = EkHedefi;
             if (hedef == null || icerik.EkIstek == null) return null;
             string klasor = hedef(icerik.EkIstek);
-            if (klasor == "*yeni-belge*") { yeniBelgeIstegi = true; return null; }
+            if (klasor == CekIstegi.YeniBelgeHedefi) { yeniBelgeIstegi = true; return null; }
             if (string.IsNullOrEmpty(klasor) || !Directory.Exists(klasor)) return null;
             try
             {

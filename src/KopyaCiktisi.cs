@@ -1441,16 +1441,16 @@ namespace SeldeTor
         internal static int SinirliDpi(double wMm, double hMm, int dpi)
         {
             long maks = (long)Piksel(wMm, dpi) * Piksel(hMm, dpi);
-            if (maks <= 60000000L)
+            if (maks <= PdfCozunurluk.PikselSiniri)
             {
                 return dpi;
             }
-            int s = (int)Math.Floor(dpi * Math.Sqrt(6e7 / maks));
-            while (s > 1 && (long)Piksel(wMm, s) * Piksel(hMm, s) > 6e7)
+            int s = (int)Math.Floor(dpi * Math.Sqrt((double)PdfCozunurluk.PikselSiniri / maks));
+            while (s > 1 && (long)Piksel(wMm, s) * Piksel(hMm, s) > PdfCozunurluk.PikselSiniri)
             {
                 s--;
             }
-            while (s + 1 < dpi && (long)Piksel(wMm, s + 1) * Piksel(hMm, s + 1) <= 6e7)
+            while (s + 1 < dpi && (long)Piksel(wMm, s + 1) * Piksel(hMm, s + 1) <= PdfCozunurluk.PikselSiniri)
             {
                 s++;
             }

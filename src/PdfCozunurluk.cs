@@ -53,8 +53,8 @@ namespace SeldeTor
             return Varsayilan;
         }
 
-        public static int Etkin(int dpi) { return dpi > 0 ? dpi : 200; }
-        public static bool Yuksek(int dpi) { return dpi > 200; }
+        public static int Etkin(int dpi) { return dpi > 0 ? dpi : KopyaCikti.Dpi; }
+        public static bool Yuksek(int dpi) { return dpi > KopyaCikti.Dpi; }
 
         public static int HedefPiksel(double mm, int dpi)
         {

@@ -74,7 +74,7 @@ namespace SeldeTor
             ust.Controls.Add(baslik); ust.Controls.Add(alt); ust.Controls.Add(tAra); ust.Controls.Add(bYeni);
 
             // Alt çubuk.
-            var alcubuk = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Tasarim.MENU,
+            var alcubuk = new Panel { Dock = DockStyle.Bottom, Height = AltYukseklik, BackColor = Tasarim.MENU,
                 Padding = new Padding(0, 10, 16, 10) };
             lSayac = Etiket("", 9, Tasarim.MU); lSayac.Dock = DockStyle.Left; lSayac.Width = 220;
             lSayac.TextAlign = ContentAlignment.MiddleLeft; lSayac.Padding = new Padding(16, 0, 0, 0);
@@ -326,7 +326,7 @@ namespace SeldeTor
 
             // Önizleme + sayfa grubu.
             int onizlemeGen = Math.Min(300, Math.Max(160, (w - 24) / 2));
-            int onizlemeYuk = Math.Max(120, Math.Min((int)(onizlemeGen * 297.0 / 210.0) + 26, bilgiY - y - 12));
+            int onizlemeYuk = Math.Max(120, Math.Min((int)(onizlemeGen * YerlesimHesap.SayfaY / YerlesimHesap.SayfaG) + 26, bilgiY - y - 12));
             onizleme.Bounds = new Rectangle(x, y, onizlemeGen, onizlemeYuk);
 
             int sx = x + onizlemeGen + 24, sw = Math.Max(120, w - onizlemeGen - 24), sy = y;

@@ -54,13 +54,13 @@ namespace SeldeTor
             return 1 + (durum ? 50 : 0) + 7 + (baslikli ? 19 : 0) + 25 * Math.Max(1, n) + 2 + 16 + 7 + 1;
         }
 
-        Int32 RdUst { get { return 1 + (DurumBolumu ? 50 : 0); } }
+        Int32 OkumalarUst { get { return 1 + (DurumBolumu ? 50 : 0); } }
 
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
             Tumu.Visible = Baslikli;
-            Tumu.Location = new Point(Width - 14 - Tumu.Width, RdUst + 6);
+            Tumu.Location = new Point(Width - 14 - Tumu.Width, OkumalarUst + 6);
         }
 
         public void Durum(String sunucu, Color sunucuRenk, String telAd, String telDurum, Color telRenk)
@@ -101,7 +101,7 @@ namespace SeldeTor
                 using (Pen kalem = new Pen(cizgi)) g.DrawLine(kalem, 1, 50, gn - 2, 50);
             }
 
-            Int32 yuk = RdUst + 7;
+            Int32 yuk = OkumalarUst + 7;
             if (Baslikli)
             {
                 TextRenderer.DrawText(g, "Son okumalar", Tasarim.Metin(9.5F, true), new Rectangle(14, yuk, 200, 17), Tasarim.TX,

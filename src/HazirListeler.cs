@@ -280,7 +280,7 @@ namespace SeldeTor
                 }
                 double sid; if (Sayi(Al(d, "sablon_id"), out sid) && sid >= 1 && sid == Math.Floor(sid)) l.SablonId = (long)sid;
                 string baskiHata;
-                object okabuk = Al(d, "baski"); if (okabuk != null) l.Baski = Baski.Coz(okabuk, out baskiHata);
+                object baskiVeri = Al(d, "baski"); if (baskiVeri != null) l.Baski = Baski.Coz(baskiVeri, out baskiHata);
                 liste.Add(l);
             }
             return liste;

@@ -229,11 +229,11 @@ namespace SeldeTor
                                     continue;
                                 }
                                 var o = new SigdirOge { Ad = og.Ad, Tur = "belge", SablonOge = sablonOge, KayitOgesi = tekNo, KayitSayfasi = kayitSayfasi, Boy = string.IsNullOrEmpty(og.BelgeBoyut) ? "tam" : og.BelgeBoyut };
-                                var ozoz = new Dictionary<string, Bitmap>();
+                                var yuzler = new Dictionary<string, Bitmap>();
                                 Bitmap mevcut = IsleOranli(b, ic, sy, Baski.SayfaGenisligi, Baski.SayfaYuksekligi, OgeFiltresi(ogeFiltreleri, no, filtre), ondanHazir);
-                                ozoz["belge"] = mevcut;
+                                yuzler["belge"] = mevcut;
                                 o.Oran = (double)mevcut.Width / mevcut.Height;
-                                b.Gorseller[o] = ozoz;
+                                b.Gorseller[o] = yuzler;
                                 uretildi++;
                                 OgeKaydet(b, o, no++, toplam > 1 ? (og.Ad ?? "") + " · " + uretildi + ". sayfa" : og.Ad, cikarilan, ogeler);
                             }
@@ -260,7 +260,7 @@ namespace SeldeTor
                         sig.GenislikMm = kW;
                         sig.YukseklikMm = kH;
                     }
-                    var olcekler = new Dictionary<string, Bitmap>();
+                    var gorseller = new Dictionary<string, Bitmap>();
                     string filtreyi = OgeFiltresi(ogeFiltreleri, no, filtre);
                     foreach (TaramaSayfasi sy in og.Sayfalar)
                     {
@@ -269,14 +269,14 @@ namespace SeldeTor
                             continue;
                         }
                         // "arka" olmayan ilk sayfa ön yüzdür, sonrakiler arka
-                        string soz = sy.Rol != "arka" && !olcekler.ContainsKey("on") ? "on" : "arka";
-                        if (!olcekler.ContainsKey(soz))
+                        string yuz = sy.Rol != "arka" && !gorseller.ContainsKey("on") ? "on" : "arka";
+                        if (!gorseller.ContainsKey(yuz))
                         {
-                            olcekler[soz] = Isle(b, ic, sy, kW, kH, kimlik, filtreyi, SayfaPayi(sig.Tur, sy, kW, kH));
+                            gorseller[yuz] = Isle(b, ic, sy, kW, kH, kimlik, filtreyi, SayfaPayi(sig.Tur, sy, kW, kH));
                         }
                     }
-                    sig.ArkaVar = !kimlik || olcekler.ContainsKey("arka");
-                    b.Gorseller[sig] = olcekler;
+                    sig.ArkaVar = !kimlik || gorseller.ContainsKey("arka");
+                    b.Gorseller[sig] = gorseller;
                     OgeKaydet(b, sig, no++, og.Ad, cikarilan, ogeler);
                 }
                 // belge tekrarlı şablon: belge öbekleri yuvalara dağıtılır
@@ -288,15 +288,15 @@ namespace SeldeTor
                 if (sablon != null)
                 {
                     b.Yerlesim = Sablon.Uygula(b.Yerlesim, ogeler, sablon);
-                    var sigilen = new HashSet<int>();
+                    var sablondaYok = new HashSet<int>();
                     foreach (SigdirOge o in ogeler)
                     {
                         if (o.SablonOge < 0 && o.KayitOgesi >= 0)
                         {
-                            sigilen.Add(o.KayitOgesi);
+                            sablondaYok.Add(o.KayitOgesi);
                         }
                     }
-                    b.SablondaYok = sigilen.Count;
+                    b.SablondaYok = sablondaYok.Count;
                 }
                 else
                 {
@@ -402,29 +402,29 @@ namespace SeldeTor
         // öğenin gerçek çekim oranı (4 köşeden): döndürme sonrası w,h takası + sığdır
         private static void OranliBoy(TaramaIcerigi ic, TaramaSayfasi sy, double kutuW, double kutuH, out double w, out double h)
         {
-            double oz, cz;
+            double en, boy;
             double[] kose = DuzCekim.Koseler(sy);
             if (kose != null && kose.Length == 8)
             {
                 // çarpık çekimin kenar uzunlukları (karşılıklı kenarların ortalaması)
-                oz = (Uzaklik(kose[0], kose[1], kose[2], kose[3]) + Uzaklik(kose[6], kose[7], kose[4], kose[5])) / 2;
-                cz = (Uzaklik(kose[0], kose[1], kose[6], kose[7]) + Uzaklik(kose[2], kose[3], kose[4], kose[5])) / 2;
+                en = (Uzaklik(kose[0], kose[1], kose[2], kose[3]) + Uzaklik(kose[6], kose[7], kose[4], kose[5])) / 2;
+                boy = (Uzaklik(kose[0], kose[1], kose[6], kose[7]) + Uzaklik(kose[2], kose[3], kose[4], kose[5])) / 2;
             }
             else
             {
                 using (var ms = new MemoryStream(ic.Dosyalar[sy.Dosya]))
                 using (Image img = Image.FromStream(ms, false, false))
                 {
-                    oz = img.Width;
-                    cz = img.Height;
+                    en = img.Width;
+                    boy = img.Height;
                 }
             }
-            if (oz > 0 && cz > 0)
+            if (en > 0 && boy > 0)
             {
                 bool d = sy.Dondur == 90 || sy.Dondur == 270;
-                double katsayi = d ? Math.Min(kutuW / cz, kutuH / oz) : Math.Min(kutuW / oz, kutuH / cz);
-                w = (d ? cz : oz) * katsayi;
-                h = (d ? oz : cz) * katsayi;
+                double katsayi = d ? Math.Min(kutuW / boy, kutuH / en) : Math.Min(kutuW / en, kutuH / boy);
+                w = (d ? boy : en) * katsayi;
+                h = (d ? en : boy) * katsayi;
             }
             else
             {
@@ -692,9 +692,9 @@ namespace SeldeTor
             double[] kose = DuzCekim.Koseler(sy);
             bool perspektif = kose != null && kose.Length == 8;
             bool kesilmis = kesir > 0 && kesir < 1;
-            bool beyazDesten = perspektif && !kesilmis && BeyazZeminli(k);
-            double[] kenar = beyazDesten ? KenarInceltme.KartKenari(kaynak, kose) : null;
-            if (beyazDesten && kenar == null)
+            bool beyazZemin = perspektif && !kesilmis && BeyazZeminli(k);
+            double[] kenar = beyazZemin ? KenarInceltme.KartKenari(kaynak, kose) : null;
+            if (beyazZemin && kenar == null)
             {
                 kenar = KenarInceltme.CizgiKenari(kaynak, kose);
             }
@@ -709,23 +709,23 @@ namespace SeldeTor
             int g = Piksel(wMm + 2 * payi, dpi);
             int h = Piksel(hMm + 2 * payi, dpi);
             // düz çekilmiş belgelerde yazı eğimi ölçülüp düzeltilir
-            double elTakip = 0;
+            double egim = 0;
             if (!perspektif && k.Belge && k.Olcekle)
             {
                 if (double.IsNaN(k.Egim))
                 {
                     k.Egim = YaziEgimi.Bul(ic.Dosyalar[sy.Dosya], kaynak);
                 }
-                elTakip = k.Egim;
+                egim = k.Egim;
             }
             double[] hedef = null;
             if (perspektif)
             {
                 hedef = payli ?? kose;
             }
-            else if (elTakip != 0)
+            else if (egim != 0)
             {
-                hedef = YaziEgimi.Dortgen(kaynak.Genislik, kaynak.Yukseklik, elTakip);
+                hedef = YaziEgimi.Dortgen(kaynak.Genislik, kaynak.Yukseklik, egim);
             }
             else if (k.Olcekle)
             {
@@ -742,7 +742,7 @@ namespace SeldeTor
                 h = Math.Max(1, (int)Math.Round(h * kesir));
             }
 
-            if (elTakip != 0)
+            if (egim != 0)
             {
                 kaynak = YaziEgimi.Ornekle(kaynak, hedef, g, h, YaziEgimi.KenarRengi(kaynak));
             }
@@ -755,7 +755,7 @@ namespace SeldeTor
                 kaynak = Goruntu.Dondur(kaynak, sy.Dondur);
             }
             kaynak = Goruntu.FiltreUygula(kaynak, k.Filtre, k.Parlaklik, 0, k.Belge);
-            if (beyazDesten && payi > 0)
+            if (beyazZemin && payi > 0)
             {
                 // kartın çevresindeki pay beyaza çekilir
                 bool kart = KimlikMi(k);
@@ -1175,7 +1175,7 @@ namespace SeldeTor
             var sonuc = new List<List<PdfYer>>();
             foreach (SigdirYuz yuz in b.Yerlesim.Yuzler)
             {
-                var izRota = new List<PdfYer>();
+                var sayfaYerleri = new List<PdfYer>();
                 foreach (SigdirYerlesim y in yuz.Yerlesimler)
                 {
                     Image gorsel = b.Gorsel != null ? b.Gorsel(y) : null;
@@ -1203,9 +1203,9 @@ namespace SeldeTor
                         yer.YMm = y.YMm + (y.YukseklikMm - yer.YukseklikMm) / 2;
                     }
                     yer.Aci = y.Aci;
-                    izRota.Add(yer);
+                    sayfaYerleri.Add(yer);
                 }
-                sonuc.Add(izRota);
+                sonuc.Add(sayfaYerleri);
             }
             return sonuc;
         }
@@ -1218,10 +1218,10 @@ namespace SeldeTor
         private static List<PdfSayfa> PdfSayfaListesi(KopyaBaskisi b, List<List<PdfYer>> yerler, IDictionary<Image, List<PdfKelime>> kelimeler, BaskiKatmani katman, int dpi, bool yalnizOnbellek)
         {
             var sayfalar = new List<PdfSayfa>();
-            foreach (List<PdfYer> izRota in yerler)
+            foreach (List<PdfYer> sayfaYerleri in yerler)
             {
-                var izRota2 = new PdfSayfa();
-                foreach (PdfYer y in izRota)
+                var sayfa = new PdfSayfa();
+                foreach (PdfYer y in sayfaYerleri)
                 {
                     int hdGenislik, hdYukseklik;
                     bool indirildi = PdfCozunurluk.Kucult(y.PikselGenislik, y.PikselYukseklik,
@@ -1242,10 +1242,10 @@ namespace SeldeTor
                             ? Olcekli(kelimeListesi, (double)hdGenislik / y.PikselGenislik, (double)hdYukseklik / y.PikselYukseklik)
                             : kelimeListesi;
                     }
-                    izRota2.Gorseller.Add(g);
+                    sayfa.Gorseller.Add(g);
                 }
-                izRota2.Katman = katman;
-                sayfalar.Add(izRota2);
+                sayfa.Katman = katman;
+                sayfalar.Add(sayfa);
             }
             return sayfalar;
         }
@@ -1466,21 +1466,21 @@ namespace SeldeTor
             }
             double[] kose = DuzCekim.Koseler(k.Sayfa);
             bool perspektif = kose != null && kose.Length == 8;
-            double oz = perspektif
+            double en = perspektif
                 ? (Uzaklik(kose[0], kose[1], kose[2], kose[3]) + Uzaklik(kose[6], kose[7], kose[4], kose[5])) / 2
                 : k.FotoGenislik;
-            double cz = perspektif
+            double boy = perspektif
                 ? (Uzaklik(kose[0], kose[1], kose[6], kose[7]) + Uzaklik(kose[2], kose[3], kose[4], kose[5])) / 2
                 : k.FotoYukseklik;
             bool d = k.Sayfa.Dondur == 90 || k.Sayfa.Dondur == 270;
             double wMm = d ? k.YukseklikMm : k.GenislikMm;
             double hMm = d ? k.GenislikMm : k.YukseklikMm;
-            if (oz <= 0 || cz <= 0 || wMm <= 0 || hMm <= 0)
+            if (en <= 0 || boy <= 0 || wMm <= 0 || hMm <= 0)
             {
                 return 0;
             }
             // perspektif ve ölçekli görseller sığdırılır, diğerleri taşar
-            double dpiX = oz / wMm * 25.4, dpiY = cz / hMm * 25.4;
+            double dpiX = en / wMm * 25.4, dpiY = boy / hMm * 25.4;
             return perspektif || k.Olcekle ? Math.Min(dpiX, dpiY) : Math.Max(dpiX, dpiY);
         }
 

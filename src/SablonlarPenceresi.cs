@@ -74,7 +74,7 @@ namespace SeldeTor
             ust.Controls.Add(baslik); ust.Controls.Add(alt); ust.Controls.Add(tAra); ust.Controls.Add(bYeni);
 
             // Alt çubuk.
-            var alcubuk = new Panel { Dock = DockStyle.Bottom, Height = AltYukseklik, BackColor = Tasarim.MENU,
+            var altCubuk = new Panel { Dock = DockStyle.Bottom, Height = AltYukseklik, BackColor = Tasarim.MENU,
                 Padding = new Padding(0, 10, 16, 10) };
             lSayac = Etiket("", 9, Tasarim.MU); lSayac.Dock = DockStyle.Left; lSayac.Width = 220;
             lSayac.TextAlign = ContentAlignment.MiddleLeft; lSayac.Padding = new Padding(16, 0, 0, 0);
@@ -84,7 +84,7 @@ namespace SeldeTor
             esc.TextAlign = ContentAlignment.MiddleRight; esc.Padding = new Padding(0, 0, 12, 0);
             var bKapat = Dugme("Kapat", DugmeBicimi.Ikincil); bKapat.Width = Math.Max(bKapat.Width, 100);
             bKapat.Dock = DockStyle.Right; bKapat.Click += delegate { Close(); };
-            alcubuk.Controls.Add(lDurum); alcubuk.Controls.Add(lSayac); alcubuk.Controls.Add(esc); alcubuk.Controls.Add(bKapat);
+            altCubuk.Controls.Add(lDurum); altCubuk.Controls.Add(lSayac); altCubuk.Controls.Add(esc); altCubuk.Controls.Add(bKapat);
             lDurum.BringToFront();
 
             // Sol sütun.
@@ -136,7 +136,7 @@ namespace SeldeTor
                 lSayfaB, lSayfa, lTarihB, lTarih, bDuzenle, bAdlandir, bAta, bCogalt, bSil, lSoru, lHazir, bEvet, bHayir });
             sag.Resize += delegate { SagYerlesim(); };
 
-            Controls.Add(sag); Controls.Add(sol); Controls.Add(ust); Controls.Add(alcubuk);
+            Controls.Add(sag); Controls.Add(sol); Controls.Add(ust); Controls.Add(altCubuk);
             sag.BringToFront();
 
             seciliId = seciliBaslangic;
@@ -249,20 +249,20 @@ namespace SeldeTor
         private void Goster()
         {
             KitaplikSablonu s = HazirListeler.SablonBul(seciliId);
-            bool s2 = s != null;
-            lBos.Visible = !s2;
+            bool seciliVar = s != null;
+            lBos.Visible = !seciliVar;
             foreach (Control c in new Control[] { lAd, onizleme, lOgelerB, cOgeler, lListelerB, cListeler, lSayfaB, lSayfa, lTarihB, lTarih })
-                c.Visible = s2;
-            bool duzenlenebilir = s2 && motor != null;
-            seciliHazir = s2 && s.Hazir;
-            seciliAcik = s2 && s.HerkeseAcik && !s.Hazir;
-            bDuzenle.Visible = bAdlandir.Visible = bSil.Visible = s2 && !silOnayi && !seciliHazir;
-            bAta.Visible = bCogalt.Visible = s2 && !silOnayi;
+                c.Visible = seciliVar;
+            bool duzenlenebilir = seciliVar && motor != null;
+            seciliHazir = seciliVar && s.Hazir;
+            seciliAcik = seciliVar && s.HerkeseAcik && !s.Hazir;
+            bDuzenle.Visible = bAdlandir.Visible = bSil.Visible = seciliVar && !silOnayi && !seciliHazir;
+            bAta.Visible = bCogalt.Visible = seciliVar && !silOnayi;
             lHazir.Text = seciliAcik ? HerkeseAcikNotu : HazirNotu;
             lHazir.Visible = (seciliHazir || seciliAcik) && !silOnayi;
             bDuzenle.Enabled = bAdlandir.Enabled = bAta.Enabled = bCogalt.Enabled = bSil.Enabled = duzenlenebilir;
-            lSoru.Visible = bEvet.Visible = bHayir.Visible = s2 && silOnayi;
-            if (s2)
+            lSoru.Visible = bEvet.Visible = bHayir.Visible = seciliVar && silOnayi;
+            if (seciliVar)
             {
                 lAd.Text = s.Ad;
                 onizleme.Kur(s.Sablon);

@@ -82,20 +82,20 @@ namespace SeldeTor
             cubuk.BackColor = Tasarim.MENU;
             cubuk.Paint += CubukBoya;
 
-            bOnceki = Dugme(K(8249), true);
-            bSonraki = Dugme(K(8250), true);
-            bGeriAl = Dugme(K(8630), true);
-            bYinele = Dugme(K(8631), true);
+            bOnceki = Dugme(Karakter(8249), true);
+            bSonraki = Dugme(Karakter(8250), true);
+            bGeriAl = Dugme(Karakter(8630), true);
+            bYinele = Dugme(Karakter(8631), true);
             bGeriAl.Visible = false;
             bYinele.Visible = false;
             bGeriAl.AccessibleName = "Geri al";
             bYinele.AccessibleName = "Yinele";
             bGeriAl.Click += delegate { if (kirp != null) { kirp.GeriAl(); kirp.Focus(); } else { Olay(GeriAlIstendi); Focus(); } };
             bYinele.Click += delegate { if (kirp != null) { kirp.Yinele(); kirp.Focus(); } else { Olay(YineleIstendi); Focus(); } };
-            bUzak = Dugme(K(0x2212), true);
+            bUzak = Dugme(Karakter(0x2212), true);
             bYakin = Dugme("+", true);
-            bSayfaya = Dugme(K(8597), true);       // tüm sayfa (iki ok)
-            bGenislige = Dugme(K(8596), true);     // geniş (yatay iki ok)
+            bSayfaya = Dugme(Karakter(8597), true);       // tüm sayfa (iki ok)
+            bGenislige = Dugme(Karakter(8596), true);     // geniş (yatay iki ok)
             bSayfaya.AccessibleName = "Sayfaya sığdır";
             bGenislige.AccessibleName = "Genişliğe sığdır";
             ipucu.SetToolTip(bSayfaya, bSayfaya.AccessibleName);
@@ -1607,14 +1607,14 @@ namespace SeldeTor
             Tasarim.KaydirmaTemasi(c);
         }
 
-        private static string K(int c) { return ((char)c).ToString(); }
+        private static string Karakter(int c) { return ((char)c).ToString(); }
 
         // Örnek sayfalarla görüntüleyiciyi deneme penceresi.
         internal static void OnizlemeAc(IWin32Window sahip)
         {
             using (Form f = new Form())
             {
-                f.Text = "Belge görüntüleyici " + K(183) + " önizleme";
+                f.Text = "Belge görüntüleyici " + Karakter(183) + " önizleme";
                 f.ClientSize = new Size(1100, 760);
                 f.StartPosition = sahip != null ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
                 f.BackColor = Tasarim.BG;
@@ -1629,8 +1629,8 @@ namespace SeldeTor
                 v.Bilgi = ozet;
                 v.FareHareket += delegate (int s, PointF mm, MouseEventArgs e)
                 {
-                    v.Bilgi = s < 0 ? ozet : "Sayfa " + (s + 1) + " " + K(183) + " "
-                        + mm.X.ToString("0", CultureInfo.InvariantCulture) + " " + K(215) + " "
+                    v.Bilgi = s < 0 ? ozet : "Sayfa " + (s + 1) + " " + Karakter(183) + " "
+                        + mm.X.ToString("0", CultureInfo.InvariantCulture) + " " + Karakter(215) + " "
                         + mm.Y.ToString("0", CultureInfo.InvariantCulture) + " mm";
                 };
                 v.FareAsagi += delegate (int s, PointF mm, MouseEventArgs e)

@@ -251,7 +251,7 @@ namespace SeldeTor
         {
             StringBuilder body = new StringBuilder();
             bool bosAlindi = true;
-            bool tumpEklendi = false;
+            bool sonTablo = false;
             int n = bloklar == null ? 0 : bloklar.Count;
             for (int i = 0; i < n; i++)
             {
@@ -268,13 +268,13 @@ namespace SeldeTor
                             body.Append("<w:p><w:pPr><w:spacing w:before=\"" + once + "\" w:after=\"0\" w:line=\"20\" " +
                                         "w:lineRule=\"exact\"/></w:pPr></w:p>");
                         }
-                        else if (tumpEklendi)
+                        else if (sonTablo)
                         {
                             body.Append("<w:p/>");
                         }
                         Tablo(body, h);
                         bosAlindi = false;
-                        tumpEklendi = true;
+                        sonTablo = true;
                     }
                     continue;
                 }
@@ -291,7 +291,7 @@ namespace SeldeTor
                 }
                 else if (tur == "sayfaSonu")
                 {
-                    if (tumpEklendi)
+                    if (sonTablo)
                     {
                         body.Append("<w:p/>");
                     }
@@ -302,9 +302,9 @@ namespace SeldeTor
                     continue;
                 }
                 bosAlindi = false;
-                tumpEklendi = false;
+                sonTablo = false;
             }
-            if (bosAlindi || tumpEklendi)
+            if (bosAlindi || sonTablo)
             {
                 body.Append("<w:p/>");
             }
@@ -572,11 +572,11 @@ namespace SeldeTor
                 sutun = Math.Max(sutun, k.Length);
             }
             int[] genislik = new int[sutun];
-            foreach (string[] htc in hucreler)
+            foreach (string[] satir in hucreler)
             {
-                for (int k = 0; k < htc.Length; k++)
+                for (int k = 0; k < satir.Length; k++)
                 {
-                    genislik[k] = Math.Max(genislik[k], Math.Max(3, EnUzunSatir(htc[k])));
+                    genislik[k] = Math.Max(genislik[k], Math.Max(3, EnUzunSatir(satir[k])));
                 }
             }
             int toplam = 0;
@@ -614,13 +614,13 @@ namespace SeldeTor
                 s.Append("<w:gridCol w:w=\"").Append(genislik[k]).Append("\"/>");
             }
             s.Append("</w:tblGrid>");
-            foreach (string[] htc in hucreler)
+            foreach (string[] satir in hucreler)
             {
                 s.Append("<w:tr>");
                 for (int k = 0; k < sutun; k++)
                 {
                     s.Append("<w:tc><w:tcPr><w:tcW w:w=\"").Append(genislik[k]).Append("\" w:type=\"dxa\"/></w:tcPr>");
-                    string icerik = k < htc.Length ? htc[k] : "";
+                    string icerik = k < satir.Length ? satir[k] : "";
                     foreach (string alt in icerik.Split('\n'))
                     {
                         Paragraf(s, alt);

@@ -55,13 +55,13 @@ namespace SeldeTor
                 : new double[] { 0, 0, w, 0, w, h, 0, h };
             if (!Gecerli(foto, kutu)) return null;
             byte[] L = Parlaklik(foto);
-            double zemin = YamaYuzdelik(L, w, h, kutu, ZEMIN_YUZDE, 0.75, 0.9);
+            double kagitTonu = YamaYuzdelik(L, w, h, kutu, ZEMIN_YUZDE, 0.75, 0.9);
             double kiyiZemin = KiyiYuzdeligi(L, w, h, kutu, 0.06, ZEMIN_YUZDE);
-            if (double.IsNaN(zemin) || double.IsNaN(kiyiZemin) || zemin - kiyiZemin < 30) return null;
-            double kagit = (zemin + kiyiZemin) / 2, yazi = zemin - YAZI_PAYI * (zemin - kiyiZemin);
+            if (double.IsNaN(kagitTonu) || double.IsNaN(kiyiZemin) || kagitTonu - kiyiZemin < 30) return null;
+            double esik = (kagitTonu + kiyiZemin) / 2, yazi = kagitTonu - YAZI_PAYI * (kagitTonu - kiyiZemin);
             // Yürüyüş önce belgenin ortasındaki bir kareden, olmazsa daha küçük bir kareden başlar.
-            double[] sinama = KagitYuru(L, w, h, kutu, Yama(kutu, 0.25, 0.75), kagit, yazi, kiyiZemin, zemin);
-            if (sinama == null) sinama = KagitYuru(L, w, h, kutu, Yama(kutu, 0.4, KART_IC_ORAN), kagit, yazi, kiyiZemin, zemin);
+            double[] sinama = KagitYuru(L, w, h, kutu, Yama(kutu, 0.25, 0.75), esik, yazi, kiyiZemin, kagitTonu);
+            if (sinama == null) sinama = KagitYuru(L, w, h, kutu, Yama(kutu, 0.4, KART_IC_ORAN), esik, yazi, kiyiZemin, kagitTonu);
             if (sinama == null) return null;
             return KagitKenariL(L, w, h, sinama, 0.03);
         }
@@ -104,14 +104,14 @@ namespace SeldeTor
         static double[] KagitKenariL(byte[] L, int w, int h, double[] kose8, double disOran)
         {
             double[][] d = new double[4][];
-            bool cekik = false;
+            bool degisti = false;
             for (int i = 0; i < 4; i++)
             {
                 int durum;
                 d[i] = KenarIncelt(L, w, h, GorunenKenar(KenarKur(kose8, i), w, h), disOran, out durum);
-                if (durum != 0) cekik = true;
+                if (durum != 0) degisti = true;
             }
-            if (!cekik) return (double[])kose8.Clone();
+            if (!degisti) return (double[])kose8.Clone();
             double[] k = Kesisimler(d);
             if (k == null || !Uygun(k, kose8, w, h, EN_AZ_ALAN, EN_COK_ALAN)) return (double[])kose8.Clone();
             return k;
@@ -291,11 +291,11 @@ namespace SeldeTor
                 // eşik, dizinin kendi ortanca farkına göre alınır
                 var yedek = (double[])yayin.Clone();
                 Array.Sort(yedek);
-                double tava = yedek[yedek.Length / 2] + CIZGI_TEPE;
+                double esik = yedek[yedek.Length / 2] + CIZGI_TEPE;
                 var tepe = new List<double[]>();
                 for (int k = 0; k < yayin.Length; k++)
                 {
-                    if (yayin[k] < tava) continue;
+                    if (yayin[k] < esik) continue;
                     // platoda en soldaki tepe kalır
                     bool uygun = true;
                     for (int o = Math.Max(0, k - 3); o <= Math.Min(yayin.Length - 1, k + 3) && uygun; o++)
@@ -386,13 +386,13 @@ namespace SeldeTor
             int w = foto.Genislik, h = foto.Yukseklik;
             double[] kutu = new double[] { 0, 0, w, 0, w, h, 0, h };
             byte[] L = Parlaklik(foto);
-            double zemin = YamaYuzdelik(L, w, h, kutu, ZEMIN_YUZDE, 0.75, 0.9);
+            double kagitTonu = YamaYuzdelik(L, w, h, kutu, ZEMIN_YUZDE, 0.75, 0.9);
             double kiyiZemin = KiyiYuzdeligi(L, w, h, kutu, 0.06, ZEMIN_YUZDE);
-            if (double.IsNaN(zemin) || double.IsNaN(kiyiZemin) || zemin - kiyiZemin < 30) return null;
-            double kagit = (zemin + kiyiZemin) / 2, yazi = zemin - YAZI_PAYI * (zemin - kiyiZemin);
+            if (double.IsNaN(kagitTonu) || double.IsNaN(kiyiZemin) || kagitTonu - kiyiZemin < 30) return null;
+            double esik = (kagitTonu + kiyiZemin) / 2, yazi = kagitTonu - YAZI_PAYI * (kagitTonu - kiyiZemin);
             foreach (double bant in new double[] { 0.25, BELGE_DIS, 0.05 })
             {
-                double[] sinama = KesikBul(L, w, h, kutu, Yama(kutu, bant, 1 - bant), kagit, yazi, kiyiZemin, zemin);
+                double[] sinama = KesikBul(L, w, h, kutu, Yama(kutu, bant, 1 - bant), esik, yazi, kiyiZemin, kagitTonu);
                 if (sinama != null) return sinama;
             }
             return null;
@@ -592,21 +592,21 @@ namespace SeldeTor
         {
             int b = (u + 1) % 4, k = (u + 2) % 4, c = (u + 3) % 4;
             if (d[b] == null || d[k] == null || d[c] == null) return null;
-            double[] Y = Kesisim(d[b], d[k]), bay = Kesisim(d[k], d[c]);
-            if (Y == null || bay == null) return null;
+            double[] koseBK = Kesisim(d[b], d[k]), koseKC = Kesisim(d[k], d[c]);
+            if (koseBK == null || koseKC == null) return null;
             Kenar_ U = KenarKur(bas, u), B = KenarKur(bas, k);
             double sdx = U.Ax + U.Ux * U.Uzunluk / 2 - (B.Ax + B.Ux * B.Uzunluk / 2);
             double sdy = U.Ay + U.Uy * U.Uzunluk / 2 - (B.Ay + B.Uy * B.Uzunluk / 2);
             double[] Uy1 = Yon(d[b], sdx, sdy), Uy2 = Yon(d[c], sdx, sdy);
             if (Uy1 == null || Uy2 == null) return null;
-            double neX = bay[0] - Y[0], neY = bay[1] - Y[1];
+            double neX = koseKC[0] - koseBK[0], neY = koseKC[1] - koseBK[1];
             double em = Math.Sqrt(neX * neX + neY * neY);
             if (em < 16) return null;
             neX /= em; neY /= em;
             double iX = -neY, iY = neX;
             if (iX * sdx + iY * sdy < 0) { iX = -iX; iY = -iY; }
-            double wB = Cikis(Y[0], Y[1], Uy1[0], Uy1[1], w, h);
-            double j3 = Cikis(bay[0], bay[1], Uy2[0], Uy2[1], w, h);
+            double cikisB = Cikis(koseBK[0], koseBK[1], Uy1[0], Uy1[1], w, h);
+            double cikisC = Cikis(koseKC[0], koseKC[1], Uy2[0], Uy2[1], w, h);
             double pay = 0.02 * Math.Max(w, h);
             double tav = BELGE_DIS * Math.Max(w, h);
             double k1 = double.NaN, skor = double.MaxValue;
@@ -614,47 +614,47 @@ namespace SeldeTor
             foreach (double oran in new double[] { A4_ORAN, 1 / A4_ORAN })
             {
                 double alt = 0.2 * em, ust = 4 * em;
-                double fAlt = KiyiOrani(Y, bay, Uy1, Uy2, neX, neY, em, alt, out r);
-                double fUst = KiyiOrani(Y, bay, Uy1, Uy2, neX, neY, em, ust, out r);
+                double fAlt = KiyiOrani(koseBK, koseKC, Uy1, Uy2, neX, neY, em, alt, out r);
+                double fUst = KiyiOrani(koseBK, koseKC, Uy1, Uy2, neX, neY, em, ust, out r);
                 if (!(fAlt < oran && fUst > oran)) continue;
                 for (int i = 0; i < 60; i++)
                 {
                     double orta = (alt + ust) / 2;
-                    double f = KiyiOrani(Y, bay, Uy1, Uy2, neX, neY, em, orta, out r);
+                    double f = KiyiOrani(koseBK, koseKC, Uy1, Uy2, neX, neY, em, orta, out r);
                     if (double.IsNaN(f)) break;
                     if (f < oran) alt = orta; else ust = orta;
                 }
                 double t = (alt + ust) / 2;
-                if (double.IsNaN(KiyiOrani(Y, bay, Uy1, Uy2, neX, neY, em, t, out r)) || r == null) continue;
-                double sin = Math.Max(t - wB, r[1] - j3);
-                if (sin > 2 && sin < skor) { skor = sin; k1 = (r[4] - Y[0]) * iX + (r[5] - Y[1]) * iY; }
+                if (double.IsNaN(KiyiOrani(koseBK, koseKC, Uy1, Uy2, neX, neY, em, t, out r)) || r == null) continue;
+                double tasma = Math.Max(t - cikisB, r[1] - cikisC);
+                if (tasma > 2 && tasma < skor) { skor = tasma; k1 = (r[4] - koseBK[0]) * iX + (r[5] - koseBK[1]) * iY; }
             }
             double kiyiT = double.NaN;
             double kiyiEn = double.NegativeInfinity;
             if (tNok != null && tNok.Count > 0)
             {
                 kiyiT = 0;
-                foreach (double[] dk in tNok) kiyiT += (dk[0] - Y[0]) * iX + (dk[1] - Y[1]) * iY;
+                foreach (double[] dk in tNok) kiyiT += (dk[0] - koseBK[0]) * iX + (dk[1] - koseBK[1]) * iY;
                 kiyiT /= tNok.Count;
             }
             if (kNok != null)
-                foreach (double[] dk in kNok) kiyiEn = Math.Max(kiyiEn, (dk[0] - Y[0]) * iX + (dk[1] - Y[1]) * iY - 2);
+                foreach (double[] dk in kNok) kiyiEn = Math.Max(kiyiEn, (dk[0] - koseBK[0]) * iX + (dk[1] - koseBK[1]) * iY - 2);
             double kc = !double.IsNaN(kiyiT) ? kiyiT : k1;
             if (double.IsNaN(kc)) kc = kiyiEn;
             if (double.IsNaN(kc) || double.IsInfinity(kc)) return null;
             kc = Math.Max(kc, kiyiEn);
-            double[] yeni = new double[] { Y[0] + iX * kc, Y[1] + iY * kc, neX, neY };
-            double[] P1 = Kesisim(yeni, new double[] { Y[0], Y[1], Uy1[0], Uy1[1] });
-            double[] P2 = Kesisim(yeni, new double[] { bay[0], bay[1], Uy2[0], Uy2[1] });
+            double[] yeni = new double[] { koseBK[0] + iX * kc, koseBK[1] + iY * kc, neX, neY };
+            double[] P1 = Kesisim(yeni, new double[] { koseBK[0], koseBK[1], Uy1[0], Uy1[1] });
+            double[] P2 = Kesisim(yeni, new double[] { koseKC[0], koseKC[1], Uy2[0], Uy2[1] });
             if (P1 == null || P2 == null) return null;
-            double yB = (P1[0] - Y[0]) * Uy1[0] + (P1[1] - Y[1]) * Uy1[1];
-            double yC = (P2[0] - bay[0]) * Uy2[0] + (P2[1] - bay[1]) * Uy2[1];
-            double tB = yB - wB, tC = yC - j3;
+            double yB = (P1[0] - koseBK[0]) * Uy1[0] + (P1[1] - koseBK[1]) * Uy1[1];
+            double yC = (P2[0] - koseKC[0]) * Uy2[0] + (P2[1] - koseKC[1]) * Uy2[1];
+            double tB = yB - cikisB, tC = yC - cikisC;
             double tas = Math.Max(tB, tC);
             if (!(yB > 0) || !(yC > 0) || tB < -pay || tC < -pay || tas <= 2 || tas > tav) return null;
             var q = new double[8];
-            q[2 * k] = Y[0]; q[2 * k + 1] = Y[1];
-            q[2 * c] = bay[0]; q[2 * c + 1] = bay[1];
+            q[2 * k] = koseBK[0]; q[2 * k + 1] = koseBK[1];
+            q[2 * c] = koseKC[0]; q[2 * c + 1] = koseKC[1];
             q[2 * b] = P1[0]; q[2 * b + 1] = P1[1];
             q[2 * u] = P2[0]; q[2 * u + 1] = P2[1];
             return q;

@@ -54,8 +54,8 @@ namespace SeldeTor
             if (this.Yuklenen != null)
             {
                 k.Yuklenen = new List<int[]>();
-                foreach (var ogE in this.Yuklenen)
-                    k.Yuklenen.Add((int[])ogE.Clone());
+                foreach (var yuklenen in this.Yuklenen)
+                    k.Yuklenen.Add((int[])yuklenen.Clone());
             }
             k.Cerceveler = new List<KirpmaCercevesi>[this.Cerceveler.Length];
             for (int i = 0; i < this.Cerceveler.Length; i++)

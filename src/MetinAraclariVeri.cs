@@ -297,8 +297,8 @@ namespace SeldeTor
                     {
                         TaramaSayfasi sp = o.Sayfalar[i];
                         if (sp == null || !sp.Isaretli) continue;
-                        int anz = sira++;
-                        if (cikarilan != null && cikarilan.Contains(anz)) continue;
+                        int no = sira++;
+                        if (cikarilan != null && cikarilan.Contains(no)) continue;
                         BaskiSayfasiEkle(l, oi, i, sp, false, false);
                     }
                     continue;
@@ -306,14 +306,14 @@ namespace SeldeTor
                 bool kimlik = o.Tur == "kimlik";
                 int ks = sira++;
                 if (cikarilan != null && cikarilan.Contains(ks)) continue;
-                bool ed = false, ad = false;
+                bool onAlindi = false, arkaAlindi = false;
                 for (int i = 0; i < o.Sayfalar.Count; i++)
                 {
                     TaramaSayfasi sp = o.Sayfalar[i];
                     if (sp == null || !sp.Isaretli) continue;
-                    bool arka = sp.Rol == "arka" || ed;
-                    if (arka ? ad : ed) continue;
-                    if (arka) ad = true; else ed = true;
+                    bool arka = sp.Rol == "arka" || onAlindi;
+                    if (arka ? arkaAlindi : onAlindi) continue;
+                    if (arka) arkaAlindi = true; else onAlindi = true;
                     BaskiSayfasiEkle(l, oi, i, sp, kimlik, arka);
                 }
             }
@@ -396,27 +396,27 @@ namespace SeldeTor
             if (b == null || b.Width < 2 || b.Height < 2) return 1;
             double oran = Math.Min(1.0, 1000.0 / Math.Max(b.Width, b.Height));
             int en = Math.Max(2, (int)Math.Round(b.Width * oran));
-            int yukstalik = Math.Max(2, (int)Math.Round(b.Height * oran));
-            long[] satirlar = new long[yukstalik];
+            int yukseklik = Math.Max(2, (int)Math.Round(b.Height * oran));
+            long[] satirlar = new long[yukseklik];
             long[] sutunlar = new long[en];
             long koyu = 0;
-            using (Bitmap hedef = new Bitmap(en, yukstalik, PixelFormat.Format24bppRgb))
+            using (Bitmap hedef = new Bitmap(en, yukseklik, PixelFormat.Format24bppRgb))
             {
                 using (Graphics cizim = System.Drawing.Graphics.FromImage(hedef))
                 {
                     cizim.Clear(Color.White);
                     cizim.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                     cizim.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
-                    cizim.DrawImage(b, new Rectangle(0, 0, en, yukstalik));
+                    cizim.DrawImage(b, new Rectangle(0, 0, en, yukseklik));
                 }
                 BitmapData kilit = hedef.LockBits(
-                    new Rectangle(0, 0, en, yukstalik),
+                    new Rectangle(0, 0, en, yukseklik),
                     ImageLockMode.ReadOnly,
                     PixelFormat.Format24bppRgb);
                 try
                 {
                     byte[] satir = new byte[en * 3];
-                    for (int y = 0; y < yukstalik; y++)
+                    for (int y = 0; y < yukseklik; y++)
                     {
                         Marshal.Copy(new IntPtr(kilit.Scan0.ToInt64() + (long)y * kilit.Stride), satir, 0, satir.Length);
                         for (int x = 0, p = 0; x < en; x++, p += 3)
@@ -431,7 +431,7 @@ namespace SeldeTor
                 }
                 finally { hedef.UnlockBits(kilit); }
             }
-            if (koyu * 1000L < (long)en * yukstalik) return 1;
+            if (koyu * 1000L < (long)en * yukseklik) return 1;
             double yatay = Dalga(satirlar), dikey = Dalga(sutunlar);
             return dikey <= 1e-9 ? (yatay > 1e-9 ? 100 : 1) : yatay / dikey;
         }

@@ -68,10 +68,10 @@ namespace SeldeTor
         public static string Normallestir(string s)
         {
             StringBuilder b = new StringBuilder();
-            string soyleri = (s ?? "").ToUpperInvariant();
-            for (int i = 0; i < soyleri.Length; i++)
+            string buyuk = (s ?? "").ToUpperInvariant();
+            for (int i = 0; i < buyuk.Length; i++)
             {
-                char c = soyleri[i];
+                char c = buyuk[i];
                 switch (c)
                 {
                     case 'İ': c = 'I'; break;
@@ -192,14 +192,14 @@ namespace SeldeTor
         {
             string h = new string(d, bas, adet).TrimEnd('<');
             if (h.Length != 11) return null;
-            char[] tipler = new char[11];
+            char[] rakamlar = new char[11];
             for (int i = 0; i < 11; i++)
             {
-                tipler[i] = Rakama(h[i]);
-                if (tipler[i] < '0' || tipler[i] > '9') return null;
+                rakamlar[i] = Rakama(h[i]);
+                if (rakamlar[i] < '0' || rakamlar[i] > '9') return null;
             }
-            for (int i = 0; i < 11; i++) d[bas + i] = tipler[i];
-            return new string(tipler);
+            for (int i = 0; i < 11; i++) d[bas + i] = rakamlar[i];
+            return new string(rakamlar);
         }
 
         static bool Hane(string veri, char hane, string ad, MrzSonucu r)

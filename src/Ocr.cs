@@ -765,13 +765,13 @@ namespace SeldeTor
                 }
                 int son = hucre.Length - 1;
                 while (son > 0 && hucre[son] == null) son--;
-                var cbirlestir = new StringBuilder();
+                var satirMetni = new StringBuilder();
                 for (int i = 0; i <= son; i++)
                 {
-                    if (i > 0) cbirlestir.Append('\t');
-                    cbirlestir.Append(hucre[i] ?? "");
+                    if (i > 0) satirMetni.Append('\t');
+                    satirMetni.Append(hucre[i] ?? "");
                 }
-                s.Metin = cbirlestir.ToString();
+                s.Metin = satirMetni.ToString();
             }
             return satirlar;
         }
@@ -826,13 +826,13 @@ namespace SeldeTor
 
             int birikim = 0;
             int t = 0;
-            var bosMu = new int[gen];
-            for (int i = 0; i < gen; i++) { birikim += fark[i]; bosMu[i] = birikim; }
+            var dolu = new int[gen];
+            for (int i = 0; i < gen; i++) { birikim += fark[i]; dolu[i] = birikim; }
             while (t < gen)
             {
-                if (bosMu[t] > cok) { t++; continue; }
+                if (dolu[t] > cok) { t++; continue; }
                 int b = t;
-                while (b + 1 < gen && bosMu[b + 1] <= cok) b++;
+                while (b + 1 < gen && dolu[b + 1] <= cok) b++;
                 if (t > 0 && b < gen - 1 && b - t + 1 >= h)
                     d.Add(L + (t + b + 1) / 2f);
                 t = b + 1;
@@ -929,8 +929,8 @@ namespace SeldeTor
         {
             float orta = g1;
             float girenToplam = 0f;
-            RectangleF sag = RectangleF.Empty, solTek = RectangleF.Empty;
-            int sagAdet = 0, soltekAdet = 0;
+            RectangleF sag = RectangleF.Empty, sol = RectangleF.Empty;
+            int sagAdet = 0, solAdet = 0;
             foreach (var b in bantlar)
             {
                 if (Kesiyor(b, g0, g1, h))
@@ -941,14 +941,14 @@ namespace SeldeTor
                 foreach (var k in b)
                 {
                     bool solda = Merkez(k) < orta;
-                    if (solda) solTek = soltekAdet++ == 0 ? k.Kutu : RectangleF.Union(solTek, k.Kutu);
+                    if (solda) sol = solAdet++ == 0 ? k.Kutu : RectangleF.Union(sol, k.Kutu);
                     else sag = sagAdet++ == 0 ? k.Kutu : RectangleF.Union(sag, k.Kutu);
                 }
             }
             return girenToplam <= 0.5f * toplam
-                && soltekAdet >= 2 && sagAdet >= 2
-                && solTek.Height >= 1.8f * h && sag.Height >= 1.8f * h
-                && solTek.Width >= 4f * h && sag.Width >= 4f * h;
+                && solAdet >= 2 && sagAdet >= 2
+                && sol.Height >= 1.8f * h && sag.Height >= 1.8f * h
+                && sol.Width >= 4f * h && sag.Width >= 4f * h;
         }
 
         // Bant oluğu kesiyor mu?

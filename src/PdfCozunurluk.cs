@@ -225,15 +225,15 @@ namespace SeldeTor
             for (int y = 0; y < h; y++)
             {
                 long satirBaslangic = (long)y * w;
-                long cı = (long)y * (bytesPerRow + 1) + 1;
+                long satirYeri = (long)y * (bytesPerRow + 1) + 1;
                 if (bit == 8)
                 {
-                    Array.Copy(gri, satirBaslangic, raw, cı, w); // filtre baytı 0 (None)
+                    Array.Copy(gri, satirBaslangic, raw, satirYeri, w); // filtre baytı 0 (None)
                 }
                 else
                 {
                     for (int x = 0; x < w; x++)
-                        if (gri[satirBaslangic + x] != 0) raw[cı + (x >> 3)] |= (byte)(0x80 >> (x & 7));
+                        if (gri[satirBaslangic + x] != 0) raw[satirYeri + (x >> 3)] |= (byte)(0x80 >> (x & 7));
                 }
             }
             byte[] veri;
@@ -316,16 +316,16 @@ namespace SeldeTor
             try
             {
                 using (Graphics g = Graphics.FromImage(sonuc))
-                using (ImageAttributes atanScanleri = new ImageAttributes())
+                using (ImageAttributes ozellikler = new ImageAttributes())
                 {
                     g.CompositingMode = CompositingMode.SourceCopy;
                     g.CompositingQuality = CompositingQuality.HighQuality;
                     g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                     g.SmoothingMode = SmoothingMode.None;
-                    atanScanleri.SetWrapMode(WrapMode.TileFlipXY);
+                    ozellikler.SetWrapMode(WrapMode.TileFlipXY);
                     g.DrawImage(kaynak, new Rectangle(0, 0, genislik, yukseklik),
-                        0, 0, kaynak.Width, kaynak.Height, GraphicsUnit.Pixel, atanScanleri);
+                        0, 0, kaynak.Width, kaynak.Height, GraphicsUnit.Pixel, ozellikler);
                 }
                 return sonuc;
             }

@@ -128,20 +128,20 @@ namespace SeldeTor
                 Color zemin = buSecili ? Tasarim.Kar(Tasarim.PR, Tasarim.CARD, 0.16f) : (i == ustteki ? Tasarim.Kar(Tasarim.KONTRAST, Tasarim.CARD, 0.04f) : Tasarim.CARD);
                 Tasarim.YuvarlakDoldur(g, r, 9, zemin);
                 if (buSecili) Tasarim.YuvarlakCiz(g, r, 9, Tasarim.PR, 1f);
-                int dus = 14, gen = Width - 28;
+                int sol = 14, gen = Width - 28;
                 int ad = gen;
                 if (s.Hazir || s.HerkeseAcik)
                 {
                     Size ds = TextRenderer.MeasureText(g, "Hazır", kck, new Size(200, 20), TextFormatFlags.NoPadding);
-                    RectangleF dr = new RectangleF(dus + gen - ds.Width - 14, y + 12, ds.Width + 14, 19);
+                    RectangleF dr = new RectangleF(sol + gen - ds.Width - 14, y + 12, ds.Width + 14, 19);
                     Tasarim.YuvarlakDoldur(g, dr, 9, Tasarim.Kar(Tasarim.AC, Tasarim.CARD, 0.18f));
                     TextRenderer.DrawText(g, "Hazır", kck, Rectangle.Round(dr), Tasarim.AC, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                    ad = Math.Max(20, (int)dr.X - dus - 8);
+                    ad = Math.Max(20, (int)dr.X - sol - 8);
                 }
-                TextRenderer.DrawText(g, s.Ad, bas, new Rectangle(dus, y + 10, ad, 22), Tasarim.TX, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, s.Ad, bas, new Rectangle(sol, y + 10, ad, 22), Tasarim.TX, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 int sayi = s.Listeler == null ? 0 : s.Listeler.Count;
-                TextRenderer.DrawText(g, kullanim == null ? "" : kullanim(sayi), kck, new Rectangle(dus, y + 32, gen, 18), sayi > 0 ? Tasarim.AC : Tasarim.MU, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                TextRenderer.DrawText(g, "Son değişiklik " + (tarih == null ? "" : tarih(s.Guncelleme)), kck, new Rectangle(dus, y + 50, gen, 18), Tasarim.MU, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, kullanim == null ? "" : kullanim(sayi), kck, new Rectangle(sol, y + 32, gen, 18), sayi > 0 ? Tasarim.AC : Tasarim.MU, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, "Son değişiklik " + (tarih == null ? "" : tarih(s.Guncelleme)), kck, new Rectangle(sol, y + 50, gen, 18), Tasarim.MU, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             if (ogeler.Count == 0) TextRenderer.DrawText(g, "Şablon bulunamadı.", kck, new Rectangle(4, 8, Width - 8, 20), Tasarim.MU, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             if (Focused && ShowFocusCues) using (Pen p = new Pen(Tasarim.ODAK, 1f)) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);

@@ -296,18 +296,18 @@ namespace SeldeTor
 
 		private void YerTutuculariYenile()
 		{
-			var serv = YerlesimHesap.YuvaOgeleri(yuvalar);
-			for (int i = 0; i < serv.Count; i++)
+			var yeniOgeler = YerlesimHesap.YuvaOgeleri(yuvalar);
+			for (int i = 0; i < yeniOgeler.Count; i++)
 			{
 				if (i < ogeler.Count)
 				{
-					ogeler[i].Ad = serv[i].Ad;
+					ogeler[i].Ad = yeniOgeler[i].Ad;
 					ogeler[i].SablonOge = i;
 				}
 				else
-					ogeler.Add(serv[i]);
+					ogeler.Add(yeniOgeler[i]);
 			}
-			while (ogeler.Count > serv.Count) ogeler.RemoveAt(ogeler.Count - 1);
+			while (ogeler.Count > yeniOgeler.Count) ogeler.RemoveAt(ogeler.Count - 1);
 		}
 
 		private void AltYerlesim()
@@ -375,8 +375,8 @@ namespace SeldeTor
 		private void Kaydet()
 		{
 			if (kaydet == null) return;
-			var duzlemler = Kutular.OrderBy(Sira).ToList();
-			var sablon = YerlesimHesap.SablonaCevir(duzlemler, duzen == SigdirDuzen.Ayri ? "ayri" : "alt", yuvalar);
+			var sirali = Kutular.OrderBy(Sira).ToList();
+			var sablon = YerlesimHesap.SablonaCevir(sirali, duzen == SigdirDuzen.Ayri ? "ayri" : "alt", yuvalar);
 			if (yuvalar.Count == 0)
 			{
 				Durum(YuvaYokMetni, Tasarim.WA);
@@ -772,7 +772,7 @@ namespace SeldeTor
 				var k = d.secili;
 				if (kip == Kip.Yok || k == null) { Imlec(e.Location); return; }
 				Olc();
-				bool opt = (ModifierKeys & Keys.Alt) != 0;
+				bool altBasili = (ModifierKeys & Keys.Alt) != 0;
 				if (kip == Kip.Tasi)
 				{
 					int sayfa = SayfaBul(e.Location);
@@ -782,7 +782,7 @@ namespace SeldeTor
 					k.X = x - ofX;
 					k.Y = y - ofY;
 					YerlesimHesap.Kistir(k);
-					YerlesimHesap.Yapistir(k, d.Kutular, opt, out kilX, out kilY);
+					YerlesimHesap.Yapistir(k, d.Kutular, altBasili, out kilX, out kilY);
 					YerlesimHesap.Kistir(k);
 					etiket = null;
 				}
@@ -798,7 +798,7 @@ namespace SeldeTor
 				{
 					double x, y;
 					Noktadan(e.Location, k.Sayfa, out x, out y);
-					k.Aci = YerlesimHesap.AciYapistir(Math.Round(YerlesimHesap.FareAcisi(k.OrtaX, k.OrtaY, x, y)), opt);
+					k.Aci = YerlesimHesap.AciYapistir(Math.Round(YerlesimHesap.FareAcisi(k.OrtaX, k.OrtaY, x, y)), altBasili);
 					YerlesimHesap.OlcekAyarla(k, k.Olcek);
 					YerlesimHesap.Kistir(k);
 					etiket = Derece(k.Aci) + "°";

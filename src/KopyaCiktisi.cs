@@ -143,8 +143,7 @@ namespace SeldeTor
             {
                 duzen = SigdirDuzen.Toplu;
             }
-            long zamanMs = ic.ZamanMs;
-            DateTime yerel = Epok.AddMilliseconds(zamanMs).ToLocalTime();
+            DateTime yerel = Epok.AddMilliseconds(ic.ZamanMs).ToLocalTime();
             string baslikTarih = yerel.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
             bool kartVar = false;

@@ -654,8 +654,7 @@ namespace SeldeTor
             var sag = new List<OcrKelimesi>();
             foreach (var b in Bantlar(ks, h))
             {
-                bool kesiyor = Kesiyor(b, ol0, ol1, h);
-                if (kesiyor)
+                if (Kesiyor(b, ol0, ol1, h))
                 {
                     // Oluğu kesen bant (örneğin tam genişlik başlık) kendi başına bölünür.
                     Bosalt(sol, sag, h, derinlik, tabloAra, bloklar);

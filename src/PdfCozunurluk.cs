@@ -339,7 +339,7 @@ namespace SeldeTor
             Bitmap kopya = null;
             if (src != null && (src.PixelFormat & PixelFormat.Indexed) == 0)
             {
-                try { kopya = (Bitmap)src.Clone(new Rectangle(0, 0, src.Width, src.Height), src.PixelFormat); }
+                try { kopya = src.Clone(new Rectangle(0, 0, src.Width, src.Height), src.PixelFormat); }
                 catch (Exception) { kopya = null; }
             }
             if (kopya == null) kopya = new Bitmap(img);

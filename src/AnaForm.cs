@@ -1970,9 +1970,9 @@ namespace SeldeTor
             if (ad != sonTepsiMetin) { tepsi.Text = ad; sonTepsiMetin = ad; }
             if (renk != sonTepsiRenk)
             {
-                Icon neu = IkonCiz(renk), eski = sonIkon;
-                sonIkon = neu;
-                tepsi.Icon = neu;
+                Icon yeni = IkonCiz(renk), eski = sonIkon;
+                sonIkon = yeni;
+                tepsi.Icon = yeni;
                 sonTepsiRenk = renk;
                 if (eski != null)
                 {
@@ -2676,7 +2676,7 @@ namespace SeldeTor
             int yuk = ClientSize.Height;
             ortu = new Panel();
             ortu.SetBounds(0, 0, gen, yuk);
-            ortu.BackgroundImage = Goruntu();
+            ortu.BackgroundImage = MenuArkaPlani();
             ortu.BackgroundImageLayout = ImageLayout.None;
             ortu.Click += delegate { MenuKapat(true); };
 
@@ -2776,7 +2776,7 @@ namespace SeldeTor
             menuOgeleri[odak].Focus();
         }
 
-        Bitmap Goruntu()
+        Bitmap MenuArkaPlani()
         {
             int gen = ClientSize.Width;
             int yuk = ClientSize.Height;
@@ -3466,16 +3466,16 @@ namespace SeldeTor
 
         List<string> VarOlanlar(List<string> liste)
         {
-            List<string> var = new List<string>();
+            List<string> varOlanlar = new List<string>();
             foreach (string yol in liste)
             {
                 string tam;
                 try { tam = Path.GetFullPath(yol); }
                 catch (Exception) { continue; }
-                if (File.Exists(tam)) var.Add(tam);
+                if (File.Exists(tam)) varOlanlar.Add(tam);
                 else BildirimGoster("wa", "Dosya bulunamadı", Path.GetFileName(yol));
             }
-            return var;
+            return varOlanlar;
         }
 
         static bool WordDosyasiMi(string yol)

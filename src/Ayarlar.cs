@@ -338,8 +338,8 @@ namespace SeldeTor
         private void Oku(Dictionary<string, object> d)
         {
             object o;
-            int b = 0;
-        if (d.TryGetValue("AyarSurumu", out o) && o is int) b = (int)o;
+            int okunanSurum = 0;
+        if (d.TryGetValue("AyarSurumu", out o) && o is int) okunanSurum = (int)o;
 
         if (d.TryGetValue("SunucuAdresi", out o) && o is string) SunucuAdresi = (string)o;
         if (d.TryGetValue("WindowsIleBaslat", out o) && o is bool) WindowsIleBaslat = (bool)o;
@@ -474,7 +474,7 @@ namespace SeldeTor
                     }
                     HazirYazilar = h;
                 }
-                    if (b < 2)
+                    if (okunanSurum < 2)
                     {
                         WindowsIleBaslat = true;
                         Yukseltildi = true;

@@ -274,8 +274,8 @@ namespace SeldeTor {
         }
 
         void Temizle(long simdiMs) {
-            // kaza = simdi − eklenme: > 10 dk eski ya da > 60 sn gelecekte olanlar atılır.
-            liste.RemoveAll(k => { long kaza = unchecked(simdiMs - k.EklenmeMs); return kaza > CekIstegi.SureMs || kaza < -CekIstegi.GelecekPayiMs; });
+            // gecenMs = simdi − eklenme: > 10 dk eski ya da > 60 sn gelecekte olanlar atılır.
+            liste.RemoveAll(k => { long gecenMs = unchecked(simdiMs - k.EklenmeMs); return gecenMs > CekIstegi.SureMs || gecenMs < -CekIstegi.GelecekPayiMs; });
         }
     }
 }

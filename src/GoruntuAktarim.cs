@@ -178,11 +178,11 @@ namespace SeldeTor {
       if (acg.Sonraki == acg.Toplam) {
         acik.Remove(acg);
         defter[anahtar] = s; defterSira.Enqueue(new KeyValuePair<string, long>(anahtar, s));
-        byte[] resimMeta = new byte[acg.Boy];
+        byte[] birlesik = new byte[acg.Boy];
         int o = 0;
-        foreach (byte[] p in acg.Parcalar) { Buffer.BlockCopy(p, 0, resimMeta, o, p.Length); o += p.Length; }
+        foreach (byte[] p in acg.Parcalar) { Buffer.BlockCopy(p, 0, birlesik, o, p.Length); o += p.Length; }
         acg.Parcalar = null;
-        return new AktarimSonucu("tamam", acg.Gonderi) { Deger = acg.Toplam, Veri = resimMeta,
+        return new AktarimSonucu("tamam", acg.Gonderi) { Deger = acg.Toplam, Veri = birlesik,
           Alindi = GoruntuAktarim.Alindi(an, acg.Gonderi, GoruntuAktarim.DurumTamam, acg.Toplam, 0) };
       }
       if (acg.Sonraki % GoruntuAktarim.OnayAraligi == 0)

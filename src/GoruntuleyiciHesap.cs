@@ -102,10 +102,10 @@ namespace SeldeTor {
     public static int EnYakinSayfa(Rectangle[] d, int x, int y) {
       int satir = EnYakinSayfa(d, y);
       if (satir < 0) return -1;
-      int en = satir; long enUzak = long.MaxValue;
+      int en = satir; long enKisa = long.MaxValue;
       for (int i = 0; i < d.Length; i++) if (d[i].Top == d[satir].Top) {
         long dx = x < d[i].Left ? d[i].Left - x : (x >= d[i].Right ? x - d[i].Right + 1 : 0);
-        if (dx < enUzak) { enUzak = dx; en = i; }
+        if (dx < enKisa) { enKisa = dx; en = i; }
       }
       return en;
     }

@@ -307,17 +307,17 @@ namespace SeldeTor
         internal static List<object> HazirKelimeJson(SayfaOkumasi s, MetinAlani a, IDictionary<string, object> h, string sira, int g, int y)
         {
             if (s == null || a == null || h == null || a.Tur == "resim") return null;
-            List<string> kayıt = KayitKelimeleri(h);
-            List<string> sınanan = new List<string>();
+            List<string> kayit = KayitKelimeleri(h);
+            List<string> sinanan = new List<string>();
             List<string> adaylar = new List<string>();
             adaylar.Add(sira ?? "oto");
             adaylar.AddRange(Siralar);
             foreach (string aday in adaylar)
             {
-                if (sınanan.Contains(aday)) continue;
-                sınanan.Add(aday);
+                if (sinanan.Contains(aday)) continue;
+                sinanan.Add(aday);
                 List<object> liste = KelimeJson(s, a, aday, false, g, y);
-                if (liste != null && KelimelerUyar(liste, kayıt)) return liste;
+                if (liste != null && KelimelerUyar(liste, kayit)) return liste;
                 if (a.Tur == "tablo") break;
             }
             return null;
@@ -325,7 +325,7 @@ namespace SeldeTor
         static bool KelimelerUyar(List<object> l, List<string> kayit)
         {
             List<string> m = new List<string>();
-            foreach (object parça in l) m.AddRange(Bosluksuz((string)((List<object>)parça)[0]));
+            foreach (object parca in l) m.AddRange(Bosluksuz((string)((List<object>)parca)[0]));
             if (m.Count > kayit.Count || (l.Count < KelimeSiniri && m.Count != kayit.Count)) return false;
             for (int i = 0; i < m.Count; i++) if (m[i] != kayit[i]) return false;
             return true;
@@ -410,14 +410,14 @@ namespace SeldeTor
         {
             if (s == null) throw new ArgumentNullException("s");
             float h = Boy(s);
-            RectangleF haric = RectangleF.Empty, ink = RectangleF.Empty;
+            RectangleF yaziAlani = RectangleF.Empty, ink = RectangleF.Empty;
             if (tur != "resim")
             {
                 List<OcrKelimesi> kapsayan = Icindekiler(s.Kelimeler, kutu);
                 for (int tur2 = 0; tur2 < OturtmaTuru && kapsayan.Count > 0; tur2++)
                 {
-                    haric = RectangleF.Inflate(Birlesim(kapsayan), YaziPayi * h, YaziPayi * h);
-                    List<OcrKelimesi> o = Icindekiler(s.Kelimeler, haric);
+                    yaziAlani = RectangleF.Inflate(Birlesim(kapsayan), YaziPayi * h, YaziPayi * h);
+                    List<OcrKelimesi> o = Icindekiler(s.Kelimeler, yaziAlani);
                     if (o.Count == kapsayan.Count) break;
                     kapsayan = o;
                 }
@@ -431,7 +431,7 @@ namespace SeldeTor
                     ink = RectangleF.Intersect(RectangleF.Inflate(m, ResimPayi * h, ResimPayi * h), kutu);
                 }
             }
-            RectangleF son = haric.IsEmpty ? ink : ink.IsEmpty ? haric : RectangleF.Union(haric, ink);
+            RectangleF son = yaziAlani.IsEmpty ? ink : ink.IsEmpty ? yaziAlani : RectangleF.Union(yaziAlani, ink);
             if (son.IsEmpty) return kutu;
             son = RectangleF.Intersect(son, new RectangleF(0, 0, s.Genislik, s.Yukseklik));
             return son.IsEmpty ? kutu : son;
@@ -494,13 +494,13 @@ namespace SeldeTor
                 }
             }
             finally { sayfa.UnlockBits(kb); }
-            int ilt = Math.Max(2, (int)(MurekkepGurultusu * r.Width)),
-                iyt = Math.Max(2, (int)(MurekkepGurultusu * r.Height));
+            int satirEsigi = Math.Max(2, (int)(MurekkepGurultusu * r.Width)),
+                sutunEsigi = Math.Max(2, (int)(MurekkepGurultusu * r.Height));
             int ust = 0, alt = r.Height - 1, sol = 0, sag = r.Width - 1;
-            while (ust <= alt && yat[ust] < ilt) ust++;
-            while (alt >= ust && yat[alt] < ilt) alt--;
-            while (sol <= sag && dik[sol] < iyt) sol++;
-            while (sag >= sol && dik[sag] < iyt) sag--;
+            while (ust <= alt && yat[ust] < satirEsigi) ust++;
+            while (alt >= ust && yat[alt] < satirEsigi) alt--;
+            while (sol <= sag && dik[sol] < sutunEsigi) sol++;
+            while (sag >= sol && dik[sag] < sutunEsigi) sag--;
             if (ust > alt || sol > sag) return RectangleF.Empty;
             return RectangleF.FromLTRB(r.X + sol, r.Y + ust, r.X + sag + 1, r.Y + alt + 1);
         }
@@ -584,9 +584,9 @@ namespace SeldeTor
                 {
                     float mrk = (s.Kutu.Left + s.Kutu.Right) / 2;
                     if (!(Math.Abs(mrk - orta) <= pay && s.Kutu.Left >= L + 3f * h && s.Kutu.Right <= R - 3f * h)) eslenik = false;
-                    bool iz = s.Kutu.Right >= R - AltIcGenislik * h && s.Kutu.Left >= L + 8f * h;
-                    bool ak = b.Satirlar.Count <= 4 && s.Kutu.Left >= orta - 0.5f * h;
-                    if (!iz && !ak) saga = false;
+                    bool sagaYasli = s.Kutu.Right >= R - AltIcGenislik * h && s.Kutu.Left >= L + 8f * h;
+                    bool kisaSag = b.Satirlar.Count <= 4 && s.Kutu.Left >= orta - 0.5f * h;
+                    if (!sagaYasli && !kisaSag) saga = false;
                 }
                 bool ara = b.Satirlar.Count >= 2;
                 foreach (OcrSatiri s in b.Satirlar) if (s.Kutu.Width >= 0.6f * (R - L)) ara = false;
@@ -604,11 +604,11 @@ namespace SeldeTor
             float sl = float.MaxValue, sh = float.MinValue;
             foreach (OcrSatiri s in b.Satirlar)
             { sl = Math.Min(sl, s.Kutu.Left); sh = Math.Max(sh, s.Kutu.Right); }
-            int boy = 0;
+            int tamSatir = 0;
             foreach (OcrSatiri s in b.Satirlar)
                 if (s.Kutu.Left <= sl + AltIcGenislik * h && s.Kutu.Right >= sh - AltIcGenislik * h
-                    && s.Kutu.Width >= GovdeEnAz * h) boy++;
-            return boy >= 2;
+                    && s.Kutu.Width >= GovdeEnAz * h) tamSatir++;
+            return tamSatir >= 2;
         }
         static OcrParagrafi SatirParagrafi(OcrSatiri s, string hiza)
         {

@@ -293,11 +293,11 @@ namespace SeldeTor
                     {
                         await IkiliGonder(bag, cerceve, ct);
                     }
-                    List<string> uid = acikIstekler.Yanitsizlar(SifreliIleti.SimdiMs());
-                    foreach (string reid in uid)
+                    List<string> yanitsizlar = acikIstekler.Yanitsizlar(SifreliIleti.SimdiMs());
+                    foreach (string istek in yanitsizlar)
                     {
                         Iz("Telefonla çek: telefon 10 sn içinde yanıt vermedi.");
-                        CekOlayi(CekYanitsiz, reid);
+                        CekOlayi(CekYanitsiz, istek);
                     }
                 }
             }

@@ -56,18 +56,18 @@ namespace SeldeTor
                     {
                         throw;
                     }
-                    catch (Exception falha)
+                    catch (Exception ex)
                     {
-                        Iz("duyurular.php: " + falha.Message);
+                        Iz("duyurular.php: " + ex.Message);
                     }
                 }
             }
             catch (OperationCanceledException)
             {
             }
-            catch (Exception falha)
+            catch (Exception ex)
             {
-                Iz("Duyuru döngüsü durdu: " + falha.Message);
+                Iz("Duyuru döngüsü durdu: " + ex.Message);
             }
         }
 
@@ -96,9 +96,9 @@ namespace SeldeTor
             {
                 throw;
             }
-            catch (Exception falha)
+            catch (Exception ex)
             {
-                Iz("duyurular.php: " + falha.Message + " (duyuru satırı gizlendi)");
+                Iz("duyurular.php: " + ex.Message + " (duyuru satırı gizlendi)");
             }
             DuyurulariYaz(nesil, liste);
         }
@@ -127,11 +127,11 @@ namespace SeldeTor
                         Iz("hazir-listeler.php: " + yanit.Durum);
                     }
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
                     HazirListeler.Basarisiz();
                     HazirListeler.HataYaz("ag");
-                    Iz("hazir-listeler.php: " + falha.Message);
+                    Iz("hazir-listeler.php: " + ex.Message);
                 }
             }
             finally
@@ -188,9 +188,9 @@ namespace SeldeTor
                         }
                     }
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
-                    Iz(uc + ": " + falha.Message);
+                    Iz(uc + ": " + ex.Message);
                 }
             }
 
@@ -200,9 +200,9 @@ namespace SeldeTor
                 {
                     sonuc(basarili, hata);
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
-                    Iz(uc + " sonucu: " + falha.Message);
+                    Iz(uc + " sonucu: " + ex.Message);
                 }
             }
         }
@@ -252,9 +252,9 @@ namespace SeldeTor
                         }
                     }
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
-                    Iz("hazir-liste-baski-kaydet.php: " + falha.Message);
+                    Iz("hazir-liste-baski-kaydet.php: " + ex.Message);
                 }
             }
 
@@ -264,9 +264,9 @@ namespace SeldeTor
                 {
                     sonuc(basarili, hata);
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
-                    Iz("Baskı ayarı sonucu: " + falha.Message);
+                    Iz("Baskı ayarı sonucu: " + ex.Message);
                 }
             }
         }
@@ -296,9 +296,9 @@ namespace SeldeTor
                         }
                     }
                 }
-                catch (Exception falha)
+                catch (Exception ex)
                 {
-                    Iz("tanimlar.php: " + falha.Message + " (okumalarda kod görünür)");
+                    Iz("tanimlar.php: " + ex.Message + " (okumalarda kod görünür)");
                     lock (kilit)
                     {
                         sonTanimMs = 0;

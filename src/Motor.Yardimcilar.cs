@@ -194,10 +194,10 @@ namespace SeldeTor
 
         static int KalanSn(long hedefMs) { long k = hedefMs - SifreliIleti.SimdiMs(); return k > 0 ? (int)((k + 999) / 1000) : 0; }
 
-        void Bildir(Action is_)
+        void Bildir(Action eylem)
         {
-            if (baglam != null) { try { baglam.Post(_ => is_(), null); return; } catch (Exception) { } }
-            try { is_(); } catch (Exception e) { Iz("Olay işleyicisi hata verdi: " + e.Message); }
+            if (baglam != null) { try { baglam.Post(_ => eylem(), null); return; } catch (Exception) { } }
+            try { eylem(); } catch (Exception e) { Iz("Olay işleyicisi hata verdi: " + e.Message); }
         }
         void DurumBildir()
         {

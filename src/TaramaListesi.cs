@@ -305,11 +305,11 @@ namespace SeldeTor
         private void CokluBuda()
         {
             if (coklu.Count == 0) return;
-            HashSet<string> var = new HashSet<string>();
+            HashSet<string> kalan = new HashSet<string>();
             foreach (TaramaKaydi k in kayitlar)
-                if (coklu.Contains(k.Kimlik)) var.Add(k.Kimlik);
+                if (coklu.Contains(k.Kimlik)) kalan.Add(k.Kimlik);
             coklu.Clear();
-            coklu.UnionWith(var);
+            coklu.UnionWith(kalan);
         }
 
         internal static DateTime Yerel(DateTime z)
@@ -457,16 +457,16 @@ namespace SeldeTor
             int pdfG = pdf == null ? 0 : TextRenderer.MeasureText(g, pdf, f, sinir, bayrak).Width + 14;
             if (k.Yazdirildi)
             {
-                int sigma = sag - sol - (pdf != null ? pdfG + 6 : 0);
+                int sigacakGen = sag - sol - (pdf != null ? pdfG + 6 : 0);
                 string metin = null;
                 int gen2 = 0;
                 for (int deneme = 0; deneme < 3; deneme++)
                 {
                     metin = TaramalarPenceresi.YazdirildiRozetMetni(k, deneme);
                     gen2 = TextRenderer.MeasureText(g, metin, f, sinir, bayrak).Width + 14;
-                    if (gen2 <= sigma) break;
+                    if (gen2 <= sigacakGen) break;
                 }
-                gen2 = Math.Max(0, Math.Min(gen2, sigma));
+                gen2 = Math.Max(0, Math.Min(gen2, sigacakGen));
                 Rozet(g, metin, f, new Rectangle(sol, y, gen2, 18));
                 sol += gen2 + 6;
             }
@@ -584,8 +584,8 @@ namespace SeldeTor
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
             Size boyut = new Size(int.MaxValue, r.Height);
             int son = TextRenderer.MeasureText(g, metin.Substring(0, e.Baslangic + e.Uzunluk), f, boyut, bayrak).Width;
-            int onceki = TextRenderer.MeasureText(g, metin.Substring(e.Baslangic, e.Uzunluk), f, boyut, bayrak).Width;
-            float bas = r.X + son - onceki - 2;
+            int eslesmeGen = TextRenderer.MeasureText(g, metin.Substring(e.Baslangic, e.Uzunluk), f, boyut, bayrak).Width;
+            float bas = r.X + son - eslesmeGen - 2;
             float bit = Math.Min(r.Right, r.X + son + 2);
             if (bit - bas < 4f) return true;
             float yukseklik = Math.Min(r.Height, f.Height + 2);
@@ -653,8 +653,8 @@ namespace SeldeTor
                     continue;
                 }
                 RectangleF kart = new RectangleF(12.5f, y + 0.5f, genislik - 25f, satir.H - 1);
-                bool okl = coklu.Count > 0 ? coklu.Contains(satir.Kayit.Kimlik) : satir.Kayit == secili;
-                Tasarim.YuvarlakDoldur(g, kart, 8, okl
+                bool vurgulu = coklu.Count > 0 ? coklu.Contains(satir.Kayit.Kimlik) : satir.Kayit == secili;
+                Tasarim.YuvarlakDoldur(g, kart, 8, vurgulu
                     ? Tasarim.Kar(Tasarim.PR, Tasarim.BG, 0.22f) : Tasarim.CARD);
                 if (satir.Kayit == secili)
                     Tasarim.YuvarlakCiz(g, kart, 8, Focused ? Tasarim.PR : Tasarim.A(Tasarim.PR, 0.55f), 1.5f);

@@ -97,14 +97,14 @@ namespace SeldeTor
                     { xs[n] = xx - ox; ys[n] = yy - oy; n++; }
 
             double D = Math.Ceiling(Math.Sqrt((double)w * w + (double)h * h) / 2.0) + 2.0;
-            int zet = (int)Math.Ceiling(2.0 * D) + 3;
-            double[] zemin = new double[zet], tavan = new double[zet];
+            int kovaSayisi = (int)Math.Ceiling(2.0 * D) + 3;
+            double[] satirKovalari = new double[kovaSayisi], sutunKovalari = new double[kovaSayisi];
             int kademe = (int)Math.Round(2 * AramaDerece / KabaAdim) + 1;
             double[] kabaP1 = new double[kademe], kabaP2 = new double[kademe];
             for (int a = 0; a < kademe; a++)
             {
                 double s1, s2;
-                Puan(xs, ys, n, -AramaDerece + a * KabaAdim, zemin, tavan, D, out s1, out s2);
+                Puan(xs, ys, n, -AramaDerece + a * KabaAdim, satirKovalari, sutunKovalari, D, out s1, out s2);
                 kabaP1[a] = s1; kabaP2[a] = s2;
             }
             int e1, e2;
@@ -122,7 +122,7 @@ namespace SeldeTor
             for (int a = 0; a < adet; a++)
             {
                 double s1, s2;
-                Puan(xs, ys, n, baz - KabaAdim + a * InceAdim, zemin, tavan, D, out s1, out s2);
+                Puan(xs, ys, n, baz - KabaAdim + a * InceAdim, satirKovalari, sutunKovalari, D, out s1, out s2);
                 ince[a] = dikey ? s2 : s1;
                 if (ince[a] > ince[enIyi]) enIyi = a;
             }

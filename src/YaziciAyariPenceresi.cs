@@ -192,7 +192,7 @@ namespace SeldeTor
             basiliyor = true;
             Guncelle();
             string ad = yazici;
-            var is_ = new Thread(() =>
+            var evre = new Thread(() =>
             {
                 string neden = null;
                 try
@@ -209,9 +209,9 @@ namespace SeldeTor
                 }
                 Bitti(neden);
             });
-            is_.IsBackground = true;
-            is_.SetApartmentState(ApartmentState.STA);
-            is_.Start();
+            evre.IsBackground = true;
+            evre.SetApartmentState(ApartmentState.STA);
+            evre.Start();
         }
 
         private void Bitti(string neden)

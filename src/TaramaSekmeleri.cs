@@ -112,7 +112,7 @@ namespace SeldeTor
             Rectangle[] dikdortgenler = new Rectangle[sayi];
             if (sayi == 0) return dikdortgenler;
 
-            int serbest = ClientSize.Width - Son - (sayi >= 10 ? SinirGenisligi() + 4 : 0);
+            int serbest = ClientSize.Width - Son - (sayi >= SekmeHesap.Sinir ? SinirGenisligi() + 4 : 0);
             int sabit = 0;
             foreach (Sekme s in liste) if (s.Sabit) sabit++;
             int serbestSayi = sayi - sabit;
@@ -193,20 +193,20 @@ namespace SeldeTor
             }
 
             Rectangle[] yerler = Yerler();
-            int under = hesap.Yer(hesap.Etkin);
-            int over = hesap.Yer(uzerinde);
-            int muh = surukluyor ? hesap.Yer(basilan) : -1;
+            int etkinNo = hesap.Yer(hesap.Etkin);
+            int uzerindekiNo = hesap.Yer(uzerinde);
+            int surukNo = surukluyor ? hesap.Yer(basilan) : -1;
 
             // Ayraçlar etkin, üzerindeki ve sürüklenen sekmenin yanında çizilmez.
             using (SolidBrush fir = new SolidBrush(Cizgi))
                 for (int i = 0; i < sayi - 1; i++)
-                    if (i != under && i + 1 != under && i != over && i + 1 != over && i != muh && i + 1 != muh)
+                    if (i != etkinNo && i + 1 != etkinNo && i != uzerindekiNo && i + 1 != uzerindekiNo && i != surukNo && i + 1 != surukNo)
                         g.FillRectangle(fir, yerler[i].Right - 1, yerler[i].Y + 9, 1, 16);
 
             for (int i = 0; i < sayi; i++)
-                if (i != under && i != muh) SekmeCiz(g, liste[i], yerler[i], false, i == over);
-            if (under >= 0 && under != muh)
-                SekmeCiz(g, liste[under], yerler[under], true, under == over);
+                if (i != etkinNo && i != surukNo) SekmeCiz(g, liste[i], yerler[i], false, i == uzerindekiNo);
+            if (etkinNo >= 0 && etkinNo != surukNo)
+                SekmeCiz(g, liste[etkinNo], yerler[etkinNo], true, etkinNo == uzerindekiNo);
 
             // Bırakma hedefi olan sekmenin çerçevesi.
             int iz = birakmaHedefi != null ? hesap.Yer(birakmaHedefi) : -1;
@@ -215,14 +215,14 @@ namespace SeldeTor
                     g.DrawRectangle(halka, yerler[iz].X + 1, yerler[iz].Y + 1,
                         yerler[iz].Width - 3, yerler[iz].Height - 3);
 
-            if (muh >= 0)
+            if (surukNo >= 0)
             {
-                Rectangle r = yerler[muh];
+                Rectangle r = yerler[surukNo];
                 r.X = surukX;
-                SekmeCiz(g, liste[muh], r, muh == under, true);
+                SekmeCiz(g, liste[surukNo], r, surukNo == etkinNo, true);
             }
 
-            if (sayi >= 10)
+            if (sayi >= SekmeHesap.Sinir)
             {
                 int sGen = SinirGenisligi();
                 TextRenderer.DrawText(g, SinirMetni, fKucuk,

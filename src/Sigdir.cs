@@ -229,27 +229,27 @@ namespace SeldeTor
             }
             foreach (double y in hizalar)
             {
-                double a = double.MaxValue;
-                double az = double.MinValue;
-                double asg = y;
-                bool bosA = false;
+                double sol = double.MaxValue;
+                double sag = double.MinValue;
+                double alt = y;
+                bool arkaliyaBiniyor = false;
                 foreach (Yer g in yz.Yerler)
                 {
                     if (!ArkaliMi(g.Oge) && g.Y == y)
                     {
-                        a = Math.Min(a, g.X);
-                        az = Math.Max(az, g.X + g.W);
-                        asg = Math.Max(asg, g.Y + g.H);
+                        sol = Math.Min(sol, g.X);
+                        sag = Math.Max(sag, g.X + g.W);
+                        alt = Math.Max(alt, g.Y + g.H);
                     }
                 }
                 foreach (Yer g in yz.Yerler)
                 {
-                    if (ArkaliMi(g.Oge) && g.Y < asg - Pay && g.Y + g.H > y + Pay)
+                    if (ArkaliMi(g.Oge) && g.Y < alt - Pay && g.Y + g.H > y + Pay)
                     {
-                        bosA = true;
+                        arkaliyaBiniyor = true;
                     }
                 }
-                if (bosA)
+                if (arkaliyaBiniyor)
                 {
                     continue;
                 }
@@ -268,7 +268,7 @@ namespace SeldeTor
                     mn = 0.0;
                     mx = AlanGenislik;
                 }
-                double dx = (mn + mx) / 2.0 - (a + az) / 2.0;
+                double dx = (mn + mx) / 2.0 - (sol + sag) / 2.0;
                 foreach (Yer g in yz.Yerler)
                 {
                     if (!ArkaliMi(g.Oge) && g.Y == y)
@@ -298,8 +298,8 @@ namespace SeldeTor
                 c = Math.Max(c, y.XMm + y.GenislikMm);
                 d = Math.Max(d, y.YMm + y.YukseklikMm);
             }
-            dx = (210.0 - (a + c)) / 2.0;
-            dy = (297.0 - (b + d)) / 2.0;
+            dx = (YerlesimHesap.SayfaG - (a + c)) / 2.0;
+            dy = (YerlesimHesap.SayfaY - (b + d)) / 2.0;
             return true;
         }
 
@@ -353,8 +353,8 @@ namespace SeldeTor
                         sx = Math.Max(sx, y.XMm + y.GenislikMm);
                         sy = Math.Max(sy, y.YMm + y.YukseklikMm);
                     }
-                    double dx = (210.0 - (mx + sx)) / 2.0;
-                    double dy = (297.0 - (my + sy)) / 2.0;
+                    double dx = (YerlesimHesap.SayfaG - (mx + sx)) / 2.0;
+                    double dy = (YerlesimHesap.SayfaY - (my + sy)) / 2.0;
                     foreach (SigdirYerlesim y in kume)
                     {
                         y.XMm += dx;
@@ -412,13 +412,13 @@ namespace SeldeTor
                 return;
             }
             double wx, by;
-            IcYuz dene = null;
-            double blok = 2.0 * w + 4.0;
+            IcYuz hedefYuz = null;
+            double blok = 2.0 * w + BlokAra;
             if (blok <= AlanGenislik + Pay)
             {
                 if (tercih >= 0 && SatirKoy(YuzAl(yuzler, tercih), h, out by))
                 {
-                    dene = yuzler[tercih];
+                    hedefYuz = yuzler[tercih];
                 }
                 else
                 {
@@ -427,13 +427,13 @@ namespace SeldeTor
                     {
                         i++;
                     }
-                    dene = yuzler[i];
+                    hedefYuz = yuzler[i];
                 }
-                Ekle(dene, o, "on", 0.0, by, w, h);
-                Ekle(dene, o, "arka", w + 4.0, by, w, h);
+                Ekle(hedefYuz, o, "on", 0.0, by, w, h);
+                Ekle(hedefYuz, o, "arka", w + BlokAra, by, w, h);
                 return;
             }
-            double ykh = 2.0 * h + 4.0;
+            double ykh = 2.0 * h + BlokAra;
             if (ykh > AlanYukseklik + Pay)
             {
                 // Ön ve arka üst üste bir yüze sığmıyorsa ayrı ayrı yerleştirilir.
@@ -454,7 +454,7 @@ namespace SeldeTor
             }
             if (tercih >= 0 && Koy(YuzAl(yuzler, tercih), w, ykh, out wx, out by))
             {
-                dene = yuzler[tercih];
+                hedefYuz = yuzler[tercih];
             }
             else
             {
@@ -463,10 +463,10 @@ namespace SeldeTor
                 {
                     i++;
                 }
-                dene = yuzler[i];
+                hedefYuz = yuzler[i];
             }
-            Ekle(dene, o, "on", wx, by, w, h);
-            Ekle(dene, o, "arka", wx, by + h + 4.0, w, h);
+            Ekle(hedefYuz, o, "on", wx, by, w, h);
+            Ekle(hedefYuz, o, "arka", wx, by + h + BlokAra, w, h);
         }
 
         /// <summary>Yüzün son rafının altına (Ara mm boşlukla) tam genişlikte yeni
@@ -573,8 +573,8 @@ namespace SeldeTor
         {
             if (o.Tur == "kimlik")
             {
-                w = 85.6;
-                h = 54.0;
+                w = KirpmaVeri.KimlikG;
+                h = KirpmaVeri.KimlikY;
                 return;
             }
             if (o.Tur == "kart")

@@ -594,9 +594,9 @@ namespace SeldeTor
                 {
                     DosyaYaz(klasor, dosyaSayisi + i, dosyalar[i]);
                 }
-                bool tekti = ic.Ogeler.Count == 0;
+                bool bostu = ic.Ogeler.Count == 0;
                 ic.Ogeler.AddRange(OgeKopyalari(ogeler, dosyaSayisi));
-                if (!(tekti && ic.Ogeler.Count == 1 && ic.Ogeler[0].Tur == ic.Tur))
+                if (!(bostu && ic.Ogeler.Count == 1 && ic.Ogeler[0].Tur == ic.Tur))
                 {
                     ic.Tur = "dosya";
                 }
@@ -648,7 +648,7 @@ namespace SeldeTor
             if (tur == "kart")
             {
                 double[] b = boyut as double[];
-                og.KartBoyut = b != null && b.Length == 2 ? new double[] { b[0], b[1] } : new double[] { 85.6, 54 };
+                og.KartBoyut = b != null && b.Length == 2 ? new double[] { b[0], b[1] } : new double[] { KirpmaVeri.KimlikG, KirpmaVeri.KimlikY };
             }
             else if (tur == "belge")
             {

@@ -53,10 +53,10 @@ namespace SeldeTor {
                         int i = 0; foreach (KatmanYuzu q in s.Yuzler) if (q.Resim != null) i = Math.Max(i, q.Resim.Height);
                         if (i == 0) i = 36; ong = 4 + i + 12 + 1;
                     }
-                    int e = 7 + 18 + 14 + ong + 7;
+                    int e = Pay + 18 + 14 + ong + Pay;
                     s.R = new Rectangle(0, y, w, e);
-                    s.Goz = s.Eksik ? Rectangle.Empty : new Rectangle(w - YeniBoy, y + 7 - 2, BaslikBoy, BaslikBoy);
-                    int x = 40, i2 = y + 7 + 18 + 14 + 4;
+                    s.Goz = s.Eksik ? Rectangle.Empty : new Rectangle(w - YeniBoy, y + Pay - 2, BaslikBoy, BaslikBoy);
+                    int x = 40, i2 = y + Pay + 18 + 14 + 4;
                     foreach (KatmanYuzu q in s.Yuzler) {
                         int iw = q.Resim != null ? q.Resim.Width : 56, ih = q.Resim != null ? q.Resim.Height : 36;
                         q.R = new Rectangle(x, i2, iw, ih); x += iw + 8;
@@ -112,8 +112,8 @@ namespace SeldeTor {
                 g.DrawPath(kal, yol);
             }
             float sc = r.Disari ? 0.5f : 1f;
-            Color tx = Tasarim.A(Tasarim.TX, sc), muµ = Tasarim.A(Tasarim.MU, sc);
-            int y = r.R.Y + 7;
+            Color tx = Tasarim.A(Tasarim.TX, sc), soluk = Tasarim.A(Tasarim.MU, sc);
+            int y = r.R.Y + Pay;
             if (!r.Eksik) TextRenderer.DrawText(g, "⋮⋮", Tasarim.Metin(8f, true), new Rectangle(r.R.X + 4, y, 12, 18), Tasarim.A(Tasarim.MU, 0.7f * sc), TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);
             var daire = new Rectangle(r.R.X + 17, y, 18, 18);
             using (var fc = new SolidBrush(r.Eksik ? Tasarim.A(Tasarim.MU, 0.45f) : Tasarim.A(Tasarim.PR, sc))) g.FillEllipse(fc, daire);
@@ -131,7 +131,7 @@ namespace SeldeTor {
             var ad = new Rectangle(r.R.X + 40, y, Math.Max(10, etR.X - 4 - (r.R.X + 40)), 18);
             var alt = new Rectangle(r.R.X + 40, y + 18, r.R.Width - 48, 14);
             TextRenderer.DrawText(g, r.Ad ?? "", AdYazisi, ad, tx, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, r.Alt ?? "", AltYazi, alt, muµ, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, r.Alt ?? "", AltYazi, alt, soluk, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             if (!r.Goz.IsEmpty) {
                 if (ReferenceEquals(r, ustSatir) && ustGoz) Tasarim.YuvarlakDoldur(g, r.Goz, 6f, Tasarim.A(Tasarim.TX, 0.08f));
                 Simge.Ciz(g, r.Simge ?? (r.Disari ? "gozKapali" : "goz"), new RectangleF(r.Goz.X + 4, r.Goz.Y + 4, 16, 16), Tasarim.TX2, 1.75f, 24f);
@@ -146,12 +146,12 @@ namespace SeldeTor {
                     if (r.Disari) using (var sol = new SolidBrush(Tasarim.A(Tasarim.CARD, 0.5f))) g.FillRectangle(sol, p.R);
                 }
                 using (var kal = new Pen(p.Secili ? Tasarim.PR : Tasarim.KENAR, p.Secili ? 2f : 1f)) g.DrawRectangle(kal, p.Secili ? Rectangle.Inflate(p.R, 1, 1) : p.R);
-                TextRenderer.DrawText(g, p.Etiket, Tasarim.Metin(7.5f, false), new Rectangle(p.R.X - 6, p.R.Bottom + 1, p.R.Width + 12, 12), muµ, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, p.Etiket, Tasarim.Metin(7.5f, false), new Rectangle(p.R.X - 6, p.R.Bottom + 1, p.R.Width + 12, 12), soluk, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);
                 ox = p.R.Right + 8;
             }
             if (r.ArkaYok && !r.Eksik) {
                 int ih = r.Yuzler.Count > 0 && r.Yuzler[0].Resim != null ? r.Yuzler[0].Resim.Height : 36;
-                int iy = r.Yuzler.Count > 0 ? r.Yuzler[0].R.Y : r.R.Y + 7 + 18 + 14 + 4;
+                int iy = r.Yuzler.Count > 0 ? r.Yuzler[0].R.Y : r.R.Y + Pay + 18 + 14 + 4;
                 var kut = new Rectangle(ox, iy, 58, ih);
                 using (var kal = new Pen(Tasarim.A(Tasarim.WA, 0.8f), 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash }) g.DrawRectangle(kal, kut);
                 TextRenderer.DrawText(g, "arka yok", Tasarim.Metin(7.5f, false), kut, Tasarim.WA, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);

@@ -70,8 +70,8 @@ namespace SeldeTor
             {
                 AlanSecSatiri s = satirlar[i];
                 if (i >= alanlar.Count) { s.Visible = false; continue; }
-                s.Ayarla(alanlar[i], alanlar[i].Foto != foto, (object)alanlar[i] == (object)aktif, genislik);
-                if ((object)alanlar[i] == (object)aktif) gorunen = s;
+                s.Ayarla(alanlar[i], alanlar[i].Foto != foto, alanlar[i] == aktif, genislik);
+                if (alanlar[i] == aktif) gorunen = s;
             }
             ResumeLayout(true);
             if (gorunen != null) ScrollControlIntoView(gorunen);

@@ -90,7 +90,7 @@ namespace SeldeTor
             y += 42;
             Label lSablon = Satir("Dosya adı şablonu", y + 5);
             kutuSablon = Kutu("Dosya adı şablonu");
-            kutuSablon.MaxLength = 120;
+            kutuSablon.MaxLength = Baski.SablonUzunlugu;
             kutuSablon.Text = this.baski.DosyaAdi ?? "{ad soyad} — {liste} — {tarih}";
             kutuSablon.SetBounds(KutuX, y + 1, KutuW, 26);
             kutuSablon.TextChanged += delegate { OrnekGuncelle(); };
@@ -168,7 +168,7 @@ namespace SeldeTor
             nusha = YaziFiligranHesap.NushaSinirla(n);
             lNushaSayi.Text = nusha.ToString(System.Globalization.CultureInfo.InvariantCulture);
             bEksi.Enabled = nusha > 1;
-            bArti.Enabled = nusha < 99;
+            bArti.Enabled = nusha < Baski.EnCokNusha;
         }
 
         // Kurulu yazıcılar listelenir. Kayıtlı yazıcı bilgisayarda bulunmasa da listenin

@@ -81,8 +81,8 @@ namespace SeldeTor
         public static void Kutu(BaskiYazisi y, DateTime simdi, out double x, out double ust, out double w, out double h)
         {
             Olcu(y, simdi, out w, out h);
-            x = Kistir(y == null ? 0.0 : y.X, 210.0 - w);
-            ust = Kistir(y == null ? 0.0 : y.Y, 297.0 - h);
+            x = Kistir(y == null ? 0.0 : y.X, Baski.SayfaGenisligi - w);
+            ust = Kistir(y == null ? 0.0 : y.Y, Baski.SayfaYuksekligi - h);
         }
 
         public static double Kistir(double v, double enCok)
@@ -112,8 +112,8 @@ namespace SeldeTor
 
         public static void Surukle(double basX, double basY, double dxMm, double dyMm, double w, double h, out double x, out double y)
         {
-            x = Yuvarla(basX + dxMm, 210.0 - w);
-            y = Yuvarla(basY + dyMm, 297.0 - h);
+            x = Yuvarla(basX + dxMm, Baski.SayfaGenisligi - w);
+            y = Yuvarla(basY + dyMm, Baski.SayfaYuksekligi - h);
         }
 
         // Bir ondalığa yuvarlar; üst sınır da aşağı doğru bir ondalığa indirilir.
@@ -123,7 +123,7 @@ namespace SeldeTor
             return Kistir(Math.Round(v, 1, MidpointRounding.AwayFromZero), sinir);
         }
 
-        public static double Olcek(double sayfaGenislikPx) { return sayfaGenislikPx / 210.0; }
+        public static double Olcek(double sayfaGenislikPx) { return sayfaGenislikPx / Baski.SayfaGenisligi; }
 
         public static double PxdenMm(double px, double solPx, double olcek)
         {
@@ -170,7 +170,7 @@ namespace SeldeTor
             if (a == null || h == null || !YeniYaziGecerli(h.Metin)) return false;
             if (a.Yazilar == null) a.Yazilar = new List<BaskiYazisi>();
             if (SayfadaIndeks(a, h) >= 0) return true;
-            if (a.Yazilar.Count >= 8) return false;
+            if (a.Yazilar.Count >= Baski.EnCokYazi) return false;
             int sira = 0;
             foreach (BaskiYazisi y in a.Yazilar)
                 if (y != null && !y.Damga) sira++;
@@ -186,8 +186,8 @@ namespace SeldeTor
                     if (o != null && o.Damga) alt++;
                 yy -= alt * (h2 + 4.0);
             }
-            yeni.X = Yuvarla(x, 210.0 - w);
-            yeni.Y = Yuvarla(yy, 297.0 - h2);
+            yeni.X = Yuvarla(x, Baski.SayfaGenisligi - w);
+            yeni.Y = Yuvarla(yy, Baski.SayfaYuksekligi - h2);
             a.Yazilar.Add(yeni);
             return true;
         }
@@ -210,7 +210,7 @@ namespace SeldeTor
             if (metin == null) return false;
             string t = Baski.PhpTrim(metin);
             int k = Baski.KodNoktasi(t);
-            return k >= 1 && k <= 60 && !Baski.DenetimKarakteriVar(t);
+            return k >= 1 && k <= Baski.YaziUzunlugu && !Baski.DenetimKarakteriVar(t);
         }
 
         public static string Ornek(string sablon, string adSoyad, string liste, DateTime zaman)
@@ -229,13 +229,13 @@ namespace SeldeTor
         }
 
         // 1..99
-        public static int NushaSinirla(int n) { return Math.Max(1, Math.Min(99, n)); }
+        public static int NushaSinirla(int n) { return Math.Max(1, Math.Min(Baski.EnCokNusha, n)); }
 
         // 5'in katına yuvarlanır, 10..80 aralığında kalır.
         public static int SaydamAdim(int v)
         {
             int a = (int)Math.Round(v / 5.0, MidpointRounding.AwayFromZero) * 5;
-            return Math.Max(10, Math.Min(80, a));
+            return Math.Max(Baski.SaydamEnAz, Math.Min(Baski.SaydamEnCok, a));
         }
     }
 }

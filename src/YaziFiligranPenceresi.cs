@@ -82,7 +82,7 @@ namespace SeldeTor
 
             lYazi = BelgeEklePenceresi.Etiket("Filigran yazısı", false, Tasarim.TX);
             kutuYazi = new TextBox();
-            kutuYazi.MaxLength = 120;
+            kutuYazi.MaxLength = Baski.FiligranUzunlugu;
             kutuYazi.BorderStyle = BorderStyle.FixedSingle;
             kutuYazi.BackColor = Tasarim.HALKA;
             kutuYazi.ForeColor = Tasarim.TX;
@@ -97,8 +97,8 @@ namespace SeldeTor
 
             lSaydam = BelgeEklePenceresi.Etiket("", false, Tasarim.TX);
             kaydirici = new TrackBar();
-            kaydirici.Minimum = 10;
-            kaydirici.Maximum = 80;
+            kaydirici.Minimum = Baski.SaydamEnAz;
+            kaydirici.Maximum = Baski.SaydamEnCok;
             kaydirici.SmallChange = kaydirici.LargeChange = 5;
             kaydirici.TickFrequency = 5;
             kaydirici.TickStyle = TickStyle.None;
@@ -296,7 +296,7 @@ namespace SeldeTor
             {
                 g.PageUnit = GraphicsUnit.Millimeter;
                 g.ScaleTransform((float)(olcek * 25.4 / g.DpiX), (float)(olcek * 25.4 / g.DpiY));
-                g.SetClip(new RectangleF(0f, 0f, 210f, 297f)); // sayfa dışına taşanlar önizlemede görünmez
+                g.SetClip(new RectangleF(0f, 0f, Baski.SayfaGenisligi, Baski.SayfaYuksekligi)); // sayfa dışına taşanlar önizlemede görünmez
                 if (sayfaCiz != null) { GraphicsState d = g.Save(); try { sayfaCiz(g); } catch { } finally { g.Restore(d); } }
                 BaskiCizim.Ciz(g, BaskiCizim.Duzen(calisan, simdi), 0, 0);
                 int sec = surukle >= 0 ? surukle : ustte;
@@ -396,7 +396,7 @@ namespace SeldeTor
                 Durum(null);
             }
             else if (YaziFiligranHesap.Ekle(calisan, h, simdi)) Durum(null);
-            else Durum(calisan.Yazilar.Count >= 8 ? DoluIleti : null);
+            else Durum(calisan.Yazilar.Count >= Baski.EnCokYazi ? DoluIleti : null);
             surukle = ustte = -1;
             CipleriYenile();
             tuval.Invalidate();
@@ -545,7 +545,7 @@ namespace SeldeTor
             ust.Location = new Point(20, 14);
 
             kutu = new TextBox();
-            kutu.MaxLength = 60;
+            kutu.MaxLength = Baski.YaziUzunlugu;
             kutu.BorderStyle = BorderStyle.FixedSingle;
             kutu.BackColor = Tasarim.HALKA;
             kutu.ForeColor = Tasarim.TX;

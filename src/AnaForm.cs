@@ -875,7 +875,7 @@ namespace SeldeTor
 
                 kutu = GirisKutu(false);
                 kutu.Width = w;
-                kutu.MaxLength = 100;
+                kutu.MaxLength = Ayarlar.TusCevirmeSozcukEnCok;
                 kutu.Font = Yazi(9.5f, false);
                 kutu.Margin = new Padding(0, 0, 0, 4);
                 kutu.Text = k.PencereIcerir ?? "";
@@ -924,7 +924,7 @@ namespace SeldeTor
             }
             if (kurallar.Count == 0)
                 kart.Controls.Add(Metin("Kural yok: tuşlar telefonun istediği gibi basılır.", 8.5f, MU));
-            if (kurallar.Count < 20)
+            if (kurallar.Count < Ayarlar.TusCevirmeEnCok)
             {
                 Button ekle = Dugme("Kural ekle", BTN, TX, w);
                 ekle.Margin = new Padding(0, 10, 0, 0);
@@ -3730,7 +3730,7 @@ namespace SeldeTor
                 {
                     bool pdf = string.Equals(Path.GetExtension(yol), ".pdf", StringComparison.OrdinalIgnoreCase);
                     long boyut = new FileInfo(yol).Length;
-                    if (boyut > (pdf ? 100L * 1024 * 1024 : 50L * 1024 * 1024))
+                    if (boyut > (pdf ? PdfOkuyucu.DosyaEnCokBayt : 50L * 1024 * 1024))
                         throw new IOException("dosya çok büyük");
                     byte[] veri = File.ReadAllBytes(yol);
                     List<byte[]> sayfalar;
@@ -3738,7 +3738,7 @@ namespace SeldeTor
                     if (pdf)
                     {
                         string pdfHata;
-                        sayfalar = PdfOkuyucu.SayfalariJpeg(veri, 50, 2400, null, null, out pdfHata);
+                        sayfalar = PdfOkuyucu.SayfalariJpeg(veri, PdfOkuyucu.EnCokSayfa, PdfOkuyucu.UzunKenar, null, null, out pdfHata);
                         if (sayfalar == null) throw new IOException(pdfHata ?? "PDF açılamadı.");
                         pdfSayfalari = new HashSet<byte[]>(sayfalar);
                     }

@@ -556,7 +556,7 @@ namespace SeldeTor
                                 olcekler[az.Key] = az.Value;
                     YaziciOlcekleri = olcekler;
                 }
-            if (Array.IndexOf(SaklamaGunleri, SaklamaGun) < 0) SaklamaGun = SaklamaGunleri[2];
+            if (Array.IndexOf(SaklamaGunleri, SaklamaGun) < 0) SaklamaGun = VarsayilanSaklamaGun;
             if (HazirYazilar == null) HazirYazilar = VarsayilanHazirYazilar();
             List<HazirYazi>
                 temiz = new List<HazirYazi>();
@@ -568,7 +568,7 @@ namespace SeldeTor
                     m = Baski.PhpTrim(y.Metin);
                 int
                     u = Baski.KodNoktasi(m);
-                if (u < 1 || u > 60 || Baski.DenetimKarakteriVar(m)) continue;
+                if (u < 1 || u > Baski.YaziUzunlugu || Baski.DenetimKarakteriVar(m)) continue;
                 temiz.Add(new HazirYazi { Metin = m, Damga = y.Damga });
             }
             HazirYazilar = temiz;

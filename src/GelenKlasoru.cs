@@ -486,7 +486,7 @@ namespace SeldeTor
             secim.AccessibleName = "Gün";
             secim.Items.AddRange(Adlar);
             int sira = Array.IndexOf(Gunler, gun);
-            secim.SelectedIndex = sira >= 0 ? sira : Array.IndexOf(Gunler, 7);
+            secim.SelectedIndex = sira >= 0 ? sira : Array.IndexOf(Gunler, Ayarlar.VarsayilanSaklamaGun);
 
             lSon = Etiket("", 10f, Tasarim.TX);
             lNot = Etiket("", 9.25f, Tasarim.MU);
@@ -517,7 +517,7 @@ namespace SeldeTor
             get
             {
                 int sira = secim.SelectedIndex;
-                if (sira < 0 || sira >= Gunler.Length) return 7;
+                if (sira < 0 || sira >= Gunler.Length) return Ayarlar.VarsayilanSaklamaGun;
                 return Gunler[sira];
             }
         }
@@ -562,7 +562,7 @@ namespace SeldeTor
 
         internal static void OnizlemeAc(IWin32Window sahip)
         {
-            using (GizlilikPenceresi pencere = new GizlilikPenceresi(7))
+            using (GizlilikPenceresi pencere = new GizlilikPenceresi(Ayarlar.VarsayilanSaklamaGun))
             {
                 pencere.ShowDialog(sahip);
             }

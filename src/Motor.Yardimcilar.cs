@@ -374,8 +374,7 @@ namespace SeldeTor
             }
             double v;
             try { v = Convert.ToDouble(o, CultureInfo.InvariantCulture); } catch (Exception) { return null; }
-            var tarih = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (v > 1e11 ? tarih.AddMilliseconds(v) : tarih.AddSeconds(v)).ToLocalTime();
+            return (v > 1e11 ? UnixSifir.AddMilliseconds(v) : UnixSifir.AddSeconds(v)).ToLocalTime();
         }
         static int? TamSayi(Dictionary<string, object> d, string ad)
         {

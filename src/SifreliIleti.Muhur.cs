@@ -57,7 +57,7 @@ namespace SeldeTor
             if (o is double) d = (double)o;
             else if (o is decimal) d = (double)(decimal)o;
             else return false;
-            if (double.IsNaN(d) || double.IsInfinity(d) || d != Math.Floor(d) || Math.Abs(d) > 9007199254740991.0) return false;
+            if (double.IsNaN(d) || double.IsInfinity(d) || d != Math.Floor(d) || Math.Abs(d) > CekIstegi.GuvenliTamSayiEnCok) return false;
             sonuc = (long)d;
             return true;
         }

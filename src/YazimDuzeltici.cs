@@ -342,7 +342,7 @@ namespace SeldeTor
 
         private static CekOgesi OgeKur(TaramaOgesi og)
         {
-            if (!CekIstegi.AdGecerli(og.Ad, 60)) return null;
+            if (!CekIstegi.AdGecerli(og.Ad, CekIstegi.OgeAdEnCok)) return null;
             if (og.Tur == "kimlik") return CekOgesi.Kimlik(og.Ad);
             if (og.KartBoyut == null || og.KartBoyut.Length != 2) return null;
             bool arka = false;

@@ -194,10 +194,10 @@ namespace SeldeTor
 
         static int KalanSn(long hedefMs) { long k = hedefMs - SifreliIleti.SimdiMs(); return k > 0 ? (int)((k + 999) / 1000) : 0; }
 
-        void Bildir(Action is_)
+        void Bildir(Action eylem)
         {
-            if (baglam != null) { try { baglam.Post(_ => is_(), null); return; } catch (Exception) { } }
-            try { is_(); } catch (Exception e) { Iz("Olay işleyicisi hata verdi: " + e.Message); }
+            if (baglam != null) { try { baglam.Post(_ => eylem(), null); return; } catch (Exception) { } }
+            try { eylem(); } catch (Exception e) { Iz("Olay işleyicisi hata verdi: " + e.Message); }
         }
         void DurumBildir()
         {
@@ -374,8 +374,7 @@ namespace SeldeTor
             }
             double v;
             try { v = Convert.ToDouble(o, CultureInfo.InvariantCulture); } catch (Exception) { return null; }
-            var tarih = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (v > 1e11 ? tarih.AddMilliseconds(v) : tarih.AddSeconds(v)).ToLocalTime();
+            return (v > 1e11 ? UnixSifir.AddMilliseconds(v) : UnixSifir.AddSeconds(v)).ToLocalTime();
         }
         static int? TamSayi(Dictionary<string, object> d, string ad)
         {

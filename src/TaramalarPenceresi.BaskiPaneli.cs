@@ -156,7 +156,7 @@ namespace SeldeTor
         tFiligran = new System.Windows.Forms.TextBox();
         tFiligran.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         tFiligran.BackColor = Tasarim.HALKA; tFiligran.ForeColor = Tasarim.TX;
-        tFiligran.Font = Tasarim.Metin(9.75f, false); tFiligran.MaxLength = 120;
+        tFiligran.Font = Tasarim.Metin(9.75f, false); tFiligran.MaxLength = Baski.FiligranUzunlugu;
         tFiligran.AccessibleName = "Filigran yazısı";
         bYaziFiligran = Dugme("Yazı ve filigran…", DugmeBicimi.Baglanti); bYaziFiligran.Height = 28;
         lArkaliOnlu = Etiket(ArkaliOnluMetni, 9f, Tasarim.MU, true);
@@ -218,7 +218,7 @@ namespace SeldeTor
         if (lNusha == null) return;
         bool h = BaskiHazir(k);
         bNushaEksi.Enabled = h && panelNusha > 1;
-        bNushaArti.Enabled = h && panelNusha < 99;
+        bNushaArti.Enabled = h && panelNusha < Baski.EnCokNusha;
         aArkaliOnlu.Enabled = h;
         aFiligran.Enabled = h;
         tFiligran.ReadOnly = !h;
@@ -283,7 +283,7 @@ namespace SeldeTor
 
       internal void BaskiDegisti()
       {
-        panelNusha = Math.Max(1, Math.Min(99, panelNusha));
+        panelNusha = Math.Max(1, Math.Min(Baski.EnCokNusha, panelNusha));
         if (panelFiligran == null) panelFiligran = new BaskiFiligran();
         BaskiPaneliGoster();
         BaskiPaneliEsle(liste.SeciliKayit);
@@ -294,14 +294,14 @@ namespace SeldeTor
       void PanelSifirla(TaramaKaydi k)
       {
         BaskiAyari ayar = ListeBaskisi(k);
-        panelNusha = Math.Max(1, Math.Min(99, ayar.Nusha));
+        panelNusha = Math.Max(1, Math.Min(Baski.EnCokNusha, ayar.Nusha));
         panelFiligran = FiligranKopya(ayar.Filigran);
         BaskiPaneliGoster();
       }
 
       void NushaDegistir(int d)
       {
-        int n = Math.Max(1, Math.Min(99, panelNusha + d));
+        int n = Math.Max(1, Math.Min(Baski.EnCokNusha, panelNusha + d));
         if (n == panelNusha) return;
         panelNusha = n; BaskiPaneliGoster();
         var sec = liste.SeciliKayit; BaskiDugmeleri(sec);
@@ -347,7 +347,7 @@ namespace SeldeTor
         BaskiAyari liste = ListeBaskisi(k);
         BaskiAyari ayar = new BaskiAyari();
         ayar.DosyaAdi = liste.DosyaAdi;
-        ayar.Nusha = Math.Max(1, Math.Min(99, panelNusha));
+        ayar.Nusha = Math.Max(1, Math.Min(Baski.EnCokNusha, panelNusha));
         ayar.Filigran = FiligranKopya(panelFiligran);
         List<BaskiYazisi> yaz = null;
         if (k != null) kayitYazilari.TryGetValue(k.Kimlik, out yaz);

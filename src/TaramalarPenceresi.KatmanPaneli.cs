@@ -203,7 +203,7 @@ namespace SeldeTor
             orta.Controls.Add(isKarti);
             orta.Resize += delegate { IsKartiYerlestir(); };
             isKartiGecikme = new Timer();
-            isKartiGecikme.Interval = 350;   // eşik: bu sürede bitenlere kart çıkmaz
+            isKartiGecikme.Interval = IsKartiHesap.GecikmeMs;   // eşik: bu sürede bitenlere kart çıkmaz
             isKartiGecikme.Tick += delegate {
                 isKartiGecikme.Stop();
                 if (isKartiAcik && !kapandi) { IsKartiYerlestir(); isKarti.Visible = true; isKarti.BringToFront(); }

@@ -441,7 +441,7 @@ namespace SeldeTor
             double olcek = ayarlar.YaziciOlcegi(string.IsNullOrEmpty(yazici) ? VarsayilanYazici() : yazici);
             var plan = KopyaYazdirma.Planla(b.Yerlesim, KopyaYazdirma.CiftYuzBasarMi(yazici), ayarlar.ArkaliOnlu);
             if (plan.Isler.Count == 0) { b.Dispose(); t.Atlanan++; t.Sira++; TopluSonraki(t); return; }
-            TopluBas(t, k, b, yazici, plan, 0, Math.Max(1, Math.Min(99, ayar.Nusha)), katman, olcek);
+            TopluBas(t, k, b, yazici, plan, 0, Math.Max(1, Math.Min(Baski.EnCokNusha, ayar.Nusha)), katman, olcek);
         }
         /// <summary>Planın bir işindeki yüzleri arka planda yazıcıya gönderir; bitince TopluBasildi sürdürür</summary>
         private void TopluBas(TopluIs t, TaramaKaydi k, KopyaBaskisi b, string yazici, YazdirmaPlani plan, int sira, int nusha, BaskiKatmani katman, double olcek)

@@ -189,7 +189,7 @@ namespace SeldeTor
                 if (yazdirma)
                 {
                     h.YazdirmaZamani = zaman;
-                    h.YazdirmaNusha = Math.Max(1, Math.Min(99, nusha));
+                    h.YazdirmaNusha = Math.Max(1, Math.Min(Baski.EnCokNusha, nusha));
                 }
                 else h.PdfZamani = zaman;
             }

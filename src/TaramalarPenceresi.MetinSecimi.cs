@@ -349,7 +349,7 @@ namespace SeldeTor
         }
         private static RectangleF MsKutuDegis(RectangleF k, int t, float dx, float dy, float enAz)
         {
-            const float w = 210, h = 297;
+            const float w = MetinSecHesap.SayfaG, h = MetinSecHesap.SayfaY;
             if (t < 0)
                 return new RectangleF(Math.Max(0, Math.Min(w - k.Width, k.X + dx)),
                     Math.Max(0, Math.Min(h - k.Height, k.Y + dy)), k.Width, k.Height);

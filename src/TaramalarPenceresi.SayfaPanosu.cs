@@ -456,7 +456,7 @@ namespace SeldeTor
             if (!YuzSayfalari(k, out on, out arka)) { return false; }
             bool arkayiAl = kutu.Yuz == "arka";
             double[] boyut = k.Tur == "kart" && k.KartBoyut != null && k.KartBoyut.Length == 2
-                ? new[] { k.KartBoyut[0], k.KartBoyut[1] } : new[] { 85.6, 54.0 };
+                ? new[] { k.KartBoyut[0], k.KartBoyut[1] } : new[] { KirpmaVeri.KimlikG, KirpmaVeri.KimlikY };
             var dizi = new List<TaramaOgesi>(ic.Ogeler.Count + 1);
             for (int i = 0; i < ic.Ogeler.Count; i++)
             {
@@ -471,7 +471,7 @@ namespace SeldeTor
             ad = ad + (arkayiAl ? " · arka" : " · ön");
             dizi.Add(new TaramaOgesi
             {
-                Ad = ad.Length > 60 ? ad.Substring(0, 60) : ad, Tur = "kart", KartBoyut = new[] { boyut[0], boyut[1] },
+                Ad = ad.Length > CekIstegi.OgeAdEnCok ? ad.Substring(0, CekIstegi.OgeAdEnCok) : ad, Tur = "kart", KartBoyut = new[] { boyut[0], boyut[1] },
                 Sayfalar = new List<TaramaSayfasi> { YuzKopyasi(k.Sayfalar[arkayiAl ? arka : on]) }
             });
             int yeniNo = duzBaski.OgeNolari.Count;

@@ -216,7 +216,7 @@ namespace SeldeTor
                 {
                     y.Boy = ham.Size;
                     int en = Math.Max(ham.Width, ham.Height);
-                    y.FotoOlcek = en > YkFotoEnCok ? 2400f / en : 1f;
+                    y.FotoOlcek = en > YkFotoEnCok ? (float)YkFotoEnCok / en : 1f;
                     y.Foto = new Bitmap(ham,
                         Math.Max(1, (int)Math.Round(ham.Width * y.FotoOlcek)),
                         Math.Max(1, (int)Math.Round(ham.Height * y.FotoOlcek)));
@@ -307,7 +307,7 @@ namespace SeldeTor
                     YkDikdortgen(y, y.F);
                     y.F = null;
                 }
-                if (yeni == "kimlik") y.H = y.W / 1.585185185185185;
+                if (yeni == "kimlik") y.H = y.W / KirpmaVeri.Oran;
             }
             y.Arac = yeni;
             y.Degisti = true;
@@ -421,8 +421,8 @@ namespace SeldeTor
             h = Math.Max(8, sh * (-vx * sa + vy * ca));
             if (kimlik)
             {
-                w = Math.Max(w, h * 1.585185185185185);
-                h = w / 1.585185185185185;
+                w = Math.Max(w, h * KirpmaVeri.Oran);
+                h = w / KirpmaVeri.Oran;
             }
             c = new PointF((float)(caputu.X + ca * sw * w / 2 - sa * sh * h / 2),
                 (float)(caputu.Y + sa * sw * w / 2 + ca * sh * h / 2));
@@ -569,7 +569,7 @@ namespace SeldeTor
             y.W = w;
             y.H = h;
             y.A = a;
-            if (y.Arac == "kimlik") y.H = y.W / 1.585185185185185;
+            if (y.Arac == "kimlik") y.H = y.W / KirpmaVeri.Oran;
         }
 
         private static PointF[] YkKoseler(YerindeKirpma y)

@@ -22,13 +22,13 @@ namespace SeldeTor
         string sAd = sec != null ? sec.Ad : KendiligindenYerlesimMetni;
         Durum(SablonUygulandiMetni + sAd, Tasarim.OK);
         // Son taramanın listesi başka bir şablon kullanıyorsa, seçimi o listeye de atamak önerilir.
-        TaramaIcerigi sicS = sonIc;
-        HazirListe sicListe = sicS != null && sicS.ListeId > 0 ? HazirListeler.Bul(sicS.ListeId) : null;
-        if (sicListe != null && sicListe.SablonId != id && SablonMotoru != null && (id > 0 || sicListe.SablonId > 0))
+        TaramaIcerigi sonIcerik = sonIc;
+        HazirListe sonListe = sonIcerik != null && sonIcerik.ListeId > 0 ? HazirListeler.Bul(sonIcerik.ListeId) : null;
+        if (sonListe != null && sonListe.SablonId != id && SablonMotoru != null && (id > 0 || sonListe.SablonId > 0))
         {
-          long bilgiListe = sicListe.Id;
+          long bilgiListe = sonListe.Id;
           Kart().GosterEylem(SablonUygulandiMetni.TrimEnd(' ', ':'), sAd,
-            sicListe.Ad + " listesine de ata", delegate { ListeyeAta(bilgiListe, id); });
+            sonListe.Ad + " listesine de ata", delegate { ListeyeAta(bilgiListe, id); });
           KartYeri();
           kart.BringToFront();
         }

@@ -120,12 +120,12 @@ namespace SeldeTor
             Rectangle r = lKayitAd.Bounds;
             kk.Bounds = new Rectangle(r.X - 3, r.Y - 2, r.Width + 6, kk.PreferredHeight);
             string kimlik = k.Kimlik;
-            kk.Bitti += (durum, kaydet) =>
+            kk.Bitti += (kutu, kaydet) =>
             {
-                if (!ReferenceEquals(durum, panelAdKutusu)) return;
+                if (!ReferenceEquals(kutu, panelAdKutusu)) return;
                 panelAdKutusu = null;
-                string sonuc = durum.Text;
-                durum.Kaldir(liste);
+                string sonuc = kutu.Text;
+                kutu.Kaldir(liste);
                 if (kaydet)
                 {
                     TaramaKaydi h = Bul(kimlik);
@@ -442,9 +442,9 @@ namespace SeldeTor
             if (bMetinDuzenleyici != null) bMetinDuzenleyici.Enabled = mdAcik || MdOlur();
             if (bAraPdf != null && bWord != null)
             {
-                bool caba = serbest && !isVar && HazirMi(secili) && baski != null && !baski.Isaretlenecek;
-                bAraPdf.Enabled = caba;
-                bWord.Enabled = caba;
+                bool kaydedilebilir = serbest && !isVar && HazirMi(secili) && baski != null && !baski.Isaretlenecek;
+                bAraPdf.Enabled = kaydedilebilir;
+                bWord.Enabled = kaydedilebilir;
             }
             AracDugmeleri();
         }

@@ -479,7 +479,7 @@ namespace SeldeTor
 
         private List<OkumaKirpigi> KirpiklariHazirla(TaramaIcerigi ic, List<KirpikIstegi> istekler)
         {
-            List<OkumaKirpigi> sendika = new List<OkumaKirpigi>();
+            List<OkumaKirpigi> kirpiklar = new List<OkumaKirpigi>();
             foreach (KirpikIstegi r in istekler)
             {
                 Bitmap kirpik = r.Kirpik;
@@ -490,18 +490,18 @@ namespace SeldeTor
                     Bitmap kaynak = OkumaGorseli(ic, r);
                     if (kaynak != null) lock (kaynak) try
                     {
-                        double goruldu = r.G - 2 * r.PayX, firtina = r.Y - 2 * r.PayY;
-                        if (goruldu < 1.0 || firtina < 1.0) continue;
-                        double enOl = kaynak.Width / goruldu;
-                        double boyOl = kaynak.Height / firtina;
+                        double icGenislik = r.G - 2 * r.PayX, icYukseklik = r.Y - 2 * r.PayY;
+                        if (icGenislik < 1.0 || icYukseklik < 1.0) continue;
+                        double enOl = kaynak.Width / icGenislik;
+                        double boyOl = kaynak.Height / icYukseklik;
                         RectangleF taslak = RectangleF.FromLTRB(
                             (float)((r.Alan.Left - r.PayX) * enOl),
                             (float)((r.Alan.Top - r.PayY) * boyOl),
                             (float)((r.Alan.Right - r.PayX) * enOl),
                             (float)((r.Alan.Bottom - r.PayY) * boyOl));
-                        Rectangle el;
-                        if (MetinSecHesap.PayliAlan(taslak, kaynak.Width, kaynak.Height, out el, out yer))
-                            kirpik = Kirp(kaynak, el);
+                        Rectangle alan;
+                        if (MetinSecHesap.PayliAlan(taslak, kaynak.Width, kaynak.Height, out alan, out yer))
+                            kirpik = Kirp(kaynak, alan);
                     } catch (ArgumentException)
                     { kirpik = null; }
                     if (kirpik != null)
@@ -510,9 +510,9 @@ namespace SeldeTor
                         Dondur(kirpik, r.Donus);
                     }
                 }
-                if (kirpik != null) sendika.Add(new OkumaKirpigi { Resim = kirpik, Tutulan = yer });
+                if (kirpik != null) kirpiklar.Add(new OkumaKirpigi { Resim = kirpik, Tutulan = yer });
             }
-            return sendika;
+            return kirpiklar;
         }
     }
 }

@@ -447,7 +447,7 @@ namespace SeldeTor
                 bos = hata != null ? SablonlarPenceresi.AlinamadiMetni(hata)
                     : !HazirListeler.Yuklendi ? "Şablonlar yükleniyor…" : SablonYokMetni;
             }
-            var boskapat = !ayni || lSablonBos.Text != bos;
+            var boyDegisir = !ayni || lSablonBos.Text != bos;
             lSablonBos.Text = bos;
             var secili = liste.SeciliKayit;
             OgeTurleri tur = null;
@@ -467,7 +467,7 @@ namespace SeldeTor
                 kart.Uygulandi = kart.Kaynak.Id == ana;
             }
             SablonPaneliEtkinlik();
-            if (boskapat) SablonBolumuBoyu();
+            if (boyDegisir) SablonBolumuBoyu();
         }
 
         static bool AyniSablon(KitaplikSablonu a, KitaplikSablonu b)

@@ -23,7 +23,7 @@ namespace SeldeTor
             var gidecek = new List<int>(sayfalar);
             gidecek.Sort();
             gidecek.Reverse(); // sondan başa
-            bool baski = false;
+            bool cikarilanVar = false;
             foreach (int s in gidecek)
             {
                 if (s < 0 || s >= duzSayfaSayisi) continue;
@@ -43,7 +43,7 @@ namespace SeldeTor
                     duzOgeler.Remove(o);
                     duzBaski.Cikarilan.Add(o);
                     DuzCikarilanYaz(oNo, true);
-                    baski = true;
+                    cikarilanVar = true;
                 }
                 YerlesimHesap.SayfaSil(duzKutular, ref duzSayfaSayisi, s);
             }
@@ -52,7 +52,7 @@ namespace SeldeTor
             duzAdimAdi = adim;
             DuzSayfalariYenile();
             DuzBitir(imza);
-            if (baski) DuzCikarilanSatirlari();
+            if (cikarilanVar) DuzCikarilanSatirlari();
             goruntuleyici.SayfaSeciminiTemizle();
             goruntuleyici.SayfayaGit(duzSayfa);
             DuzBelgeDenetle();

@@ -178,7 +178,7 @@ namespace SeldeTor
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             // Fotoğrafın dört köşesi ekranda
-            var köşe = new PointF[]
+            var fotoKoseleri = new PointF[]
             {
                 YkEkran(YkUyg(y.T, new PointF(0, 0))),
                 YkEkran(YkUyg(y.T, new PointF(y.Boy.Width, 0))),
@@ -187,7 +187,7 @@ namespace SeldeTor
             };
             g.InterpolationMode = y.Is != null
                 ? InterpolationMode.Bilinear : InterpolationMode.HighQualityBilinear;
-            g.DrawImage(y.Foto, new[] { köşe[0], köşe[1], köşe[3] });
+            g.DrawImage(y.Foto, new[] { fotoKoseleri[0], fotoKoseleri[1], fotoKoseleri[3] });
 
             // Kırpma dörtgeninin ekran köşeleri
             var f = YkKoseler(y);
@@ -198,7 +198,7 @@ namespace SeldeTor
             using (var yol = new GraphicsPath(FillMode.Alternate))
             using (var b = new SolidBrush(Color.FromArgb(148, 20, 24, 36)))
             {
-                yol.AddPolygon(köşe); yol.AddPolygon(fq); g.FillPath(b, yol);
+                yol.AddPolygon(fotoKoseleri); yol.AddPolygon(fq); g.FillPath(b, yol);
             }
             using (var p = new Pen(Color.FromArgb(217, 20, 24, 36), 4f) { LineJoin = LineJoin.Round })
                 g.DrawPolygon(p, fq);
@@ -217,9 +217,9 @@ namespace SeldeTor
                 }
             g.Restore(eski);
 
-            var erk = Color.FromArgb(108, 92, 231);
+            var vurguRengi = Color.FromArgb(108, 92, 231);
             using (var beyaz = new SolidBrush(Color.White))
-            using (var p = new Pen(erk, 2f))
+            using (var p = new Pen(vurguRengi, 2f))
             {
                 // Döndürme tutamacı dikdörtgende ve serbest seçimde çizilir.
                 if (y.F == null || y.Arac == SerbestSecAraci)
@@ -254,7 +254,7 @@ namespace SeldeTor
                     }
             }
             // Köşe ya da kenar sürüklenirken büyüteç
-            if (y.Is == "kose" || y.Is == "kenar") YkBuyutec(g, köşe);
+            if (y.Is == "kose" || y.Is == "kenar") YkBuyutec(g, fotoKoseleri);
 
             if (y.Serit != null && y.Is == null)
             {
@@ -374,8 +374,8 @@ namespace SeldeTor
                     d.UseEXDialog = true; d.AllowSomePages = false;
                     d.AllowSelection = false; d.AllowPrintToFile = false;
                     var bs = new PrinterSettings();
-                    string sonOla = ayarlar.ListeYazicisi(ListeNo(t.Kayitlar[0]));
-                    if (!string.IsNullOrEmpty(sonOla)) bs.PrinterName = sonOla;
+                    string listeYazicisi = ayarlar.ListeYazicisi(ListeNo(t.Kayitlar[0]));
+                    if (!string.IsNullOrEmpty(listeYazicisi)) bs.PrinterName = listeYazicisi;
                     d.PrinterSettings = bs;
                     if (d.ShowDialog(this) != DialogResult.OK) return;
                     t.Yazici = d.PrinterSettings.PrinterName;
@@ -399,10 +399,10 @@ namespace SeldeTor
             if (!t.Pdf) yazdiriliyor = true;
             if (t.Sira >= t.Kayitlar.Count) { TopluBitir(t); return; }
             var k = t.Kayitlar[t.Sira];
-            string hedef = t.Pdf ? "PDF hazırlanıyor… " : "Yazdırılıyor… ";
+            string ileti = t.Pdf ? "PDF hazırlanıyor… " : "Yazdırılıyor… ";
             string sf = (t.Sira + 1).ToString(CultureInfo.InvariantCulture) + "/" + t.Kayitlar.Count.ToString(CultureInfo.InvariantCulture);
-            Durum(hedef + sf, Tasarim.TX2);
-            Ilerleme(hedef + sf);
+            Durum(ileti + sf, Tasarim.TX2);
+            Ilerleme(ileti + sf);
             Dugmeler();
             string kimlik = k.Kimlik, klasor = k.Klasor;
             bool gorunen = kimlik == t.GorunenKimlik; // Görünen belge araç çubuğunun şu anki ayarlarıyla basılır

@@ -143,11 +143,11 @@ namespace SeldeTor
             g.ResetTransform();
             g.PageUnit = GraphicsUnit.Pixel;
             g.PageScale = 1f;
-            using (Region bulutak = new Region(goruntuleyici.ClientRectangle))
+            using (Region kirpmaAlani = new Region(goruntuleyici.ClientRectangle))
             {
                 foreach (Control kk in goruntuleyici.Controls)
-                    if (kk.Visible) bulutak.Exclude(kk.Bounds);
-                g.Clip = bulutak;
+                    if (kk.Visible) kirpmaAlani.Exclude(kk.Bounds);
+                g.Clip = kirpmaAlani;
             }
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Font font = Tasarim.Metin(9f, true);
@@ -564,13 +564,13 @@ namespace SeldeTor
                 ogeler.Add(o);
             }
             m.Items.Add(new ToolStripSeparator());
-            ToolStripMenuItem yenile = MenuOgesi(YeniSablonOlarakKaydetMetni, null);
-            yenile.Enabled = DuzenlemeOlur() && !duzKaydediliyor && SablonMotoru != null;
-            yenile.Click += delegate { YeniSablonOlarakKaydet(); };
+            ToolStripMenuItem yeniKaydet = MenuOgesi(YeniSablonOlarakKaydetMetni, null);
+            yeniKaydet.Enabled = DuzenlemeOlur() && !duzKaydediliyor && SablonMotoru != null;
+            yeniKaydet.Click += delegate { YeniSablonOlarakKaydet(); };
             ToolStripMenuItem tumu = MenuOgesi(SablonlarMetni, null);
             tumu.Click += delegate { SablonlariAc(); };
 
-            m.Items.Add(yenile);
+            m.Items.Add(yeniKaydet);
             m.Items.Add(tumu);
         }
     }

@@ -251,9 +251,9 @@ namespace SeldeTor
                     try
                     {
                         OlcumFotografi fo = OlcumFotografi.Yap(Goruntu.BitmapOku(y.Foto));
-                        PointF en = YkOrta(F0);
+                        PointF orta = YkOrta(F0);
                         PointF[] ham = KirpmaOlcum.Nesne(fo,
-                            new PointF(en.X * y.FotoOlcek, en.Y * y.FotoOlcek), true);
+                            new PointF(orta.X * y.FotoOlcek, orta.Y * y.FotoOlcek), true);
                         if (ham != null)
                         {
                             nesne = new PointF[4];
@@ -413,10 +413,10 @@ namespace SeldeTor
             float dx, float dy, bool kimlik, out PointF c, out double w, out double h)
         {
             PointF[] F0 = KirpmaVeri.Dikdortgen(c0, w0, h0, a0);
-            PointF caputu = F0[(i + 2) % 4];
+            PointF karsiKose = F0[(i + 2) % 4];
             double ca = Math.Cos(a0), sa = Math.Sin(a0);
             int sw = (i == 0 || i == 3) ? -1 : 1, sh = i < 2 ? -1 : 1;
-            double vx = F0[i].X + dx - caputu.X, vy = F0[i].Y + dy - caputu.Y;
+            double vx = F0[i].X + dx - karsiKose.X, vy = F0[i].Y + dy - karsiKose.Y;
             w = Math.Max(8, sw * (vx * ca + vy * sa));
             h = Math.Max(8, sh * (-vx * sa + vy * ca));
             if (kimlik)
@@ -424,8 +424,8 @@ namespace SeldeTor
                 w = Math.Max(w, h * KirpmaVeri.Oran);
                 h = w / KirpmaVeri.Oran;
             }
-            c = new PointF((float)(caputu.X + ca * sw * w / 2 - sa * sh * h / 2),
-                (float)(caputu.Y + sa * sw * w / 2 + ca * sh * h / 2));
+            c = new PointF((float)(karsiKose.X + ca * sw * w / 2 - sa * sh * h / 2),
+                (float)(karsiKose.Y + sa * sw * w / 2 + ca * sh * h / 2));
         }
 
         // Afin dönüşümü bir noktaya uygular.
@@ -648,19 +648,19 @@ namespace SeldeTor
             PointF yu = new PointF((F0[1].X - F0[0].X) / pu, (F0[1].Y - F0[0].Y) / pu);
             PointF ye = new PointF((F0[3].X - F0[0].X) / fi, (F0[3].Y - F0[0].Y) / fi);
 
-            PointF kapu = F0[(i + 2) % 4];
-            float vx = F0[i].X + dx - kapu.X, vy = F0[i].Y + dy - kapu.Y;
+            PointF karsiKose = F0[(i + 2) % 4];
+            float vx = F0[i].X + dx - karsiKose.X, vy = F0[i].Y + dy - karsiKose.Y;
             int sw = (i == 0 || i == 3) ? -1 : 1, sh = i < 2 ? -1 : 1;
-            float kod = Math.Max(2, sw * (vx * yu.X + vy * yu.Y));
-            float kyε = Math.Max(2, sh * (vx * ye.X + vy * ye.Y));
-            PointF kc = new PointF(kapu.X + yu.X * sw * kod / 2 + ye.X * sh * kyε / 2,
-                kapu.Y + yu.Y * sw * kod / 2 + ye.Y * sh * kyε / 2);
-            int[,] isarets = { { -1, -1 }, { 1, -1 }, { 1, 1 }, { -1, 1 } };
+            float en = Math.Max(2, sw * (vx * yu.X + vy * yu.Y));
+            float boy = Math.Max(2, sh * (vx * ye.X + vy * ye.Y));
+            PointF kc = new PointF(karsiKose.X + yu.X * sw * en / 2 + ye.X * sh * boy / 2,
+                karsiKose.Y + yu.Y * sw * en / 2 + ye.Y * sh * boy / 2);
+            int[,] isaretler = { { -1, -1 }, { 1, -1 }, { 1, 1 }, { -1, 1 } };
             PointF[] dtr = new PointF[4];
             for (int b = 0; b < 4; b++)
                 dtr[b] = new PointF(
-                    kc.X + yu.X * isarets[b, 0] * kod / 2 + ye.X * isarets[b, 1] * kyε / 2,
-                    kc.Y + yu.Y * isarets[b, 0] * kod / 2 + ye.Y * isarets[b, 1] * kyε / 2);
+                    kc.X + yu.X * isaretler[b, 0] * en / 2 + ye.X * isaretler[b, 1] * boy / 2,
+                    kc.Y + yu.Y * isaretler[b, 0] * en / 2 + ye.Y * isaretler[b, 1] * boy / 2);
             return dtr;
         }
 

@@ -202,13 +202,13 @@ namespace SeldeTor
         }
         static string CfHtml(string parca)
         {
-            string basluk = "Version:0.9" + Sl + "StartHTML:{0:D10}" + Sl + "EndHTML:{1:D10}"
+            string baslikKalibi = "Version:0.9" + Sl + "StartHTML:{0:D10}" + Sl + "EndHTML:{1:D10}"
                           + Sl + "StartFragment:{2:D10}" + Sl + "EndFragment:{3:D10}" + Sl;
-            int baslik = string.Format(System.Globalization.CultureInfo.InvariantCulture, basluk, 0, 0, 0, 0).Length;
+            int baslik = string.Format(System.Globalization.CultureInfo.InvariantCulture, baslikKalibi, 0, 0, 0, 0).Length;
             int d1 = baslik + System.Text.Encoding.UTF8.GetByteCount("<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->");
             int d2 = d1 + System.Text.Encoding.UTF8.GetByteCount(parca);
             int d3 = d2 + System.Text.Encoding.UTF8.GetByteCount("<!--EndFragment--></body></html>");
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, basluk, baslik, d3, d1, d2)
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, baslikKalibi, baslik, d3, d1, d2)
                  + "<html><head><meta charset=\"utf-8\"></head><body><!--StartFragment-->" + parca + "<!--EndFragment--></body></html>";
         }
 
@@ -416,9 +416,9 @@ namespace SeldeTor
             if (kapandi) return;
             if (pdfIsliyor) { Durum(PdfAciliyor, Tasarim.TX2); return; }
             if (!yeni && !EklenebilirMi()) return;
-            PdfIsi is_ = new PdfIsi();
-            is_.Ad = Path.GetFileName(yol); is_.Yeni = yeni; is_.Oneri = oneri; is_.Kayit = yeni ? null : liste.SeciliKayit;
-            try { is_.Bayt = new FileInfo(yol).Length; } catch (Exception) { }
+            PdfIsi pdfIsi = new PdfIsi();
+            pdfIsi.Ad = Path.GetFileName(yol); pdfIsi.Yeni = yeni; pdfIsi.Oneri = oneri; pdfIsi.Kayit = yeni ? null : liste.SeciliKayit;
+            try { pdfIsi.Bayt = new FileInfo(yol).Length; } catch (Exception) { }
             pdfIsliyor = true;
             Durum(PdfAciliyor, Tasarim.TX2);
             object ilerleme = PdfOkumaBasla(new List<string> { yol });
@@ -426,15 +426,15 @@ namespace SeldeTor
                 try
                 {
                     byte[] veri = File.ReadAllBytes(yol);
-                    if (kapandi || is_.PencereAcildi || pdfVazgecildi) return;
+                    if (kapandi || pdfIsi.PencereAcildi || pdfVazgecildi) return;
                     int sayfaSayisi = Pdf2Jpg.Cozumle(veri).Sayfalar;
-                    Invoke((Action)(() => PdfSayisiBelli(is_, sayfaSayisi)));
-                    if (kapandi || is_.Secim == null) { Don(() => pdfIsliyor = false, () => pdfIsliyor = false); return; }
+                    Invoke((Action)(() => PdfSayisiBelli(pdfIsi, sayfaSayisi)));
+                    if (kapandi || pdfIsi.Secim == null) { Don(() => pdfIsliyor = false, () => pdfIsliyor = false); return; }
                     List<byte[]> sayfalar = Pdf2Jpg.DizeCoz(veri, PdfCozunurluk.Duzelt(ayarlar.PdfCozunurluk), null, ilerleme);
-                    Don(() => PdfOkumaBitti(is_, sayfalar, null), () => pdfIsliyor = false);
+                    Don(() => PdfOkumaBitti(pdfIsi, sayfalar, null), () => pdfIsliyor = false);
                 }
-                catch (PdfParolaliHatasi) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(is_, null, "Parolalı PDF içe aktarılamaz."), () => pdfIsliyor = false); }
-                catch (Exception ex) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(is_, null, "PDF belgesi dosyadan okunamadı. " + KisaNeden(ex)), () => pdfIsliyor = false); }
+                catch (PdfParolaliHatasi) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(pdfIsi, null, "Parolalı PDF içe aktarılamaz."), () => pdfIsliyor = false); }
+                catch (Exception ex) { if (!pdfVazgecildi) Don(() => PdfOkumaBitti(pdfIsi, null, "PDF belgesi dosyadan okunamadı. " + KisaNeden(ex)), () => pdfIsliyor = false); }
             });
         }
 

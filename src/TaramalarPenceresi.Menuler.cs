@@ -248,7 +248,7 @@ namespace SeldeTor
             z.zaman.Start();
         }
 
-        private void AktifAcTikle(TaramaKaydi k)
+        private void MetinDuzenleyiciyiHazirdaAc(TaramaKaydi k)
         {
             if (kapandi || k == null || liste.SeciliKayit != k) return;
             MetinDuzenleyiciZamani z = new MetinDuzenleyiciZamani();

@@ -155,16 +155,16 @@ namespace SeldeTor {
         }
         internal void OnizlemeMetinDuzenleyici() {
             System.Windows.Forms.Timer bekle = new System.Windows.Forms.Timer();
-            int hazir = 0;
+            int deneme = 0;
             bekle.Interval = 400;
             bekle.Tick += (s, e) => {
                 TaramaKaydi kayit = liste.SeciliKayit;
                 if (kayit != null && HazirMi(kayit)) {
                     bekle.Stop();
-                    AktifAcTikle(kayit);
-                } else if (++hazir > 150) {
+                    MetinDuzenleyiciyiHazirdaAc(kayit);
+                } else if (++deneme > 150) {
                     bekle.Stop();
-                    if (kayit != null) AktifAcTikle(kayit);
+                    if (kayit != null) MetinDuzenleyiciyiHazirdaAc(kayit);
                 }
             };
             bekle.Start();

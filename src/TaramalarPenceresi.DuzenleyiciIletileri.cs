@@ -32,21 +32,20 @@ namespace SeldeTor
                         using (bmp) okuma = MetinAlanlari.Hazirla(bmp, Ocr.Oku(bmp, "oto"));
                     }
                     catch (Exception e) { hata = e; }
-                    MdSayfa mc = m;
                     Don(() => {
-                        mc.Okunuyor = false;
+                        m.Okunuyor = false;
                         if (kapandi || !mdAcik || nesil != mdNesil) return;
                         if (hata != null)
                         {
-                            mc.Hata = hata is OcrDilYokHatasi
+                            m.Hata = hata is OcrDilYokHatasi
                                 ? "Windows'ta Türkçe yazı okuma paketi yüklü değil. Ayarlar › Zaman ve dil › Dil'den Türkçe'yi ekleyin."
                                 : "Okunamadı: " + KisaNeden(hata);
-                            MdDurum(mc.Hata);
-                            MdYolla(mc);
+                            MdDurum(m.Hata);
+                            MdYolla(m);
                             return;
                         }
-                        mc.Okuma = okuma;
-                        MdAlanlariOku(mc, null, true);
+                        m.Okuma = okuma;
+                        MdAlanlariOku(m, null, true);
                     }, () => { });
                 }
             });

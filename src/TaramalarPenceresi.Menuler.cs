@@ -128,7 +128,7 @@ namespace SeldeTor
         {
             SekmeMenusuEkle(g);
             g.Items.Add(new ToolStripSeparator());
-            AltMenu(g, "Tema", null, true, new Action<ContextMenuStrip>(TemaOgeleri));
+            AltMenu(g, "Tema", null, true, TemaOgeleri);
         }
 
         private void AraclarMenusu(ContextMenuStrip a)
@@ -136,7 +136,7 @@ namespace SeldeTor
             MenuyeEkle(a, -1, "Kırp", "K", () => KirpmaAc("kimlik"),
                 () => liste.SeciliKayit != null && goruntuleyici.Visible && goruntuleyici.KirpVar);
             MenuyeEkle(a, -1, "Alan seç…", null, () => AlanSecAc(), () => bAlanSec != null && bAlanSec.Enabled);
-            MenuyeEkle(a, -1, MdMenuMetni, "Ctrl+E", () => MetinDuzenleyiciAc(), new Func<bool>(MdOlur));
+            MenuyeEkle(a, -1, MdMenuMetni, "Ctrl+E", () => MetinDuzenleyiciAc(), MdOlur);
             a.Items.Add(new ToolStripSeparator());
         }
 

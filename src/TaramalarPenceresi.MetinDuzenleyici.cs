@@ -81,12 +81,11 @@ namespace SeldeTor {
             md.Baslat(); MdTemaYolla(); md.Odakla();
             MdSayfalariBirak();
             Durum("Metin düzenleyici: sayfalar hazırlanıyor…", Tasarim.TX2);
-            TaramalarPenceresi d2 = this;
             string klasor = kayit.Klasor, ad = kayit.Ad ?? "";
-            System.Collections.Generic.HashSet<int> cikarilan = d2.MdBaskiDisi(kayit.Kimlik);
-            SigdirSonuc yerlesim = d2.MdYerlesim();
-            d2.MdOturumKapat();
-            if (d2.mdKapanan != null && d2.mdKapanan.Kirli) d2.MdKaydet(d2.mdKapanan, true);
+            System.Collections.Generic.HashSet<int> cikarilan = MdBaskiDisi(kayit.Kimlik);
+            SigdirSonuc yerlesim = MdYerlesim();
+            MdOturumKapat();
+            if (mdKapanan != null && mdKapanan.Kirli) MdKaydet(mdKapanan, true);
             System.Threading.Tasks.Task.Run(() => {
                 System.Collections.Generic.List<MdSayfa> yeni = new System.Collections.Generic.List<MdSayfa>();
                 System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> veri =
@@ -123,8 +122,8 @@ namespace SeldeTor {
                         veri.Add(js);
                     }
                 } catch (Exception ex) { hata = ex; }
-                d2.Don(() => {
-                    if (d2.kapandi || !d2.mdAcik || nesil != d2.mdNesil) {
+                Don(() => {
+                    if (kapandi || !mdAcik || nesil != mdNesil) {
                         foreach (MdSayfa sizan in yeni) if (sizan.Gorsel != null) sizan.Gorsel.Dispose();
                         return;
                     }
@@ -133,20 +132,20 @@ namespace SeldeTor {
                         MetinDuzenleyiciKapat();
                         return;
                     }
-                    d2.mdSayfalar.AddRange(yeni);
+                    mdSayfalar.AddRange(yeni);
                     MdOturum oturum = new MdOturum();
                     oturum.No = nesil;
                     oturum.Klasor = okunamadi ? null : klasor;   // okunamadıysa üstüne yazılmaz
                     oturum.Sayfalar = yeni;
                     oturum.Eski = kayitli;
-                    d2.mdOturum = oturum;
+                    mdOturum = oturum;
                     Dictionary<string, object> cerceve = new Dictionary<string, object>();
                     cerceve["t"] = "yukle"; cerceve["dil"] = "Türkçe"; cerceve["sayfalar"] = veri;
                     cerceve["oturum"] = nesil;   // yanıt geldiğinde hangi oturuma ait olduğu burada anlaşılır
                     cerceve["kayit"] = new Dictionary<string, object> { { "ad", ad } };
-                    d2.md.Yolla(cerceve);
-                    d2.Durum("", Tasarim.TX2);
-                    d2.MdSayfalariOku(new System.Collections.Generic.List<MdSayfa>(d2.mdSayfalar));
+                    md.Yolla(cerceve);
+                    Durum("", Tasarim.TX2);
+                    MdSayfalariOku(new System.Collections.Generic.List<MdSayfa>(mdSayfalar));
                 }, () => {
                     // Elden çıkarma başladıysa gelenler artık kimsenin değil; sızdırmayalım.
                     foreach (MdSayfa sizan in yeni) if (sizan.Gorsel != null) sizan.Gorsel.Dispose();
@@ -301,7 +300,7 @@ namespace SeldeTor {
                 foreach (MetinAlani a in m.Alanlar) k.Alanlar.Add(MdAlanJson(m, a, true, null));
                 hepsi[m.Anahtar] = k;
             }
-            MdOturum o2 = o; int no = ++o2.YazimNo;
+            int no = ++o.YazimNo;
             if (hemen) { MdDosyaYaz(o, no, hepsi, !kapandi); return; }
             System.Threading.Tasks.Task.Run(() => MdDosyaYaz(o, no, hepsi, true));
         }

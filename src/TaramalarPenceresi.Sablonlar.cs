@@ -62,8 +62,7 @@ namespace SeldeTor
                 {
                     RectangleF f = layout[k2];
                     if (f.Top < etki.Top - 2f) { k2++; continue; }
-                    RectangleF g = layout[k2];
-                    if (Math.Abs(g.Top - etki.Top) <= 2f) if (layout[k2].Left <= etki.Left) { k2++; continue; }
+                    if (Math.Abs(f.Top - etki.Top) <= 2f) if (f.Left <= etki.Left) { k2++; continue; }
                     break;
                 }
                 layout.Insert(k2, etki); r.Insert(k2, iz);

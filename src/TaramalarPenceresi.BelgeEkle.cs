@@ -93,7 +93,7 @@ namespace SeldeTor
             });
             beMenu.Opening += delegate
             {
-                mBos.Enabled = DuzenlemeAcik() && duzSayfaSayisi < 20;
+                mBos.Enabled = DuzenlemeAcik() && duzSayfaSayisi < Sablon.EnCokSayfa;
                 mTelefon.Enabled = !CekVar(liste.SeciliKayit);
                 mTarama.Enabled = tum.Count > 1;
                 mTarayici.Enabled = !taraniyor;
@@ -587,10 +587,7 @@ namespace SeldeTor
                 {
                     if (iptal != null && iptal()) { hata = "Vazgeçildi."; break; }
                     bool pdfMi = DosyaPdfMi(yol);
-                    {
-                        long e = pdfMi ? 104857600L : DosyaEnCokBayt;
-                        if (new FileInfo(yol).Length > e) throw new IOException(Path.GetFileName(yol) + " çok büyük");
-                    }
+                    if (new FileInfo(yol).Length > (pdfMi ? PdfOkuyucu.DosyaEnCokBayt : DosyaEnCokBayt)) throw new IOException(Path.GetFileName(yol) + " çok büyük");
                     byte[] veri = File.ReadAllBytes(yol);
                     if (!pdfMi) veriler.Add(veri);
                     else
@@ -602,7 +599,7 @@ namespace SeldeTor
                             sayfaIlerleme = (okunan, toplam) => ilerleme(dosya, okunan, toplam);
                         }
                         string pdfUyari;
-                        List<byte[]> okunanlar = PdfOkuyucu.SayfalariJpeg(veri, 50, YkFotoEnCok, sayfaIlerleme, iptal, out pdfUyari);
+                        List<byte[]> okunanlar = PdfOkuyucu.SayfalariJpeg(veri, PdfOkuyucu.EnCokSayfa, YkFotoEnCok, sayfaIlerleme, iptal, out pdfUyari);
                         if (okunanlar == null) { hata = pdfUyari; break; }
                         if (pdfUyari != null) uyari = pdfUyari;
                         veriler.AddRange(okunanlar);

@@ -194,7 +194,7 @@ namespace SeldeTor
                 try
                 {
                     long boyut = new FileInfo(yol).Length;
-                    if (boyut > (pdf ? 104857600L : DosyaEnCokBayt))
+                    if (boyut > (pdf ? PdfOkuyucu.DosyaEnCokBayt : DosyaEnCokBayt))
                         throw new IOException(Path.GetFileName(yol) + " çok büyük");
                     byte[] okunan = File.ReadAllBytes(yol);
                     List<byte[]> sayfalar = null;
@@ -202,7 +202,7 @@ namespace SeldeTor
                     if (pdf)
                     {
                         sayfalar = PdfOkuyucu.SayfalariJpeg(
-                            okunan, 50, YkFotoEnCok,
+                            okunan, PdfOkuyucu.EnCokSayfa, YkFotoEnCok,
                             (okunan2, toplam2) => ilerleme(null, okunan2, toplam2),
                             PdfVazgecildiMi, out uyari);
                         if (sayfalar == null)
@@ -416,7 +416,7 @@ namespace SeldeTor
             HazirListe hl = ic != null ? HazirListeler.Bul(ic.ListeId) : null;
             List<SigdirOge> ogeler = BaskiOgeleri(ss);
             Sablon sb = UygulananSablon(k.Kimlik, ic);
-            SigdirDuzen duzen = sb != null ? (SigdirDuzen)sb.Duzen : SigdirDuzen.Siki;
+            SigdirDuzen duzen = sb != null ? sb.Duzen : SigdirDuzen.Siki;
             if (k.Tur == "kimlik" || k.Tur == "belge") duzen = SigdirDuzen.Siki;
             if (ic != null && ic.Toplu && sb == null) duzen = SigdirDuzen.Toplu;
             duzBaski = ss;
@@ -507,8 +507,8 @@ namespace SeldeTor
                 return true;
             }
             KopyaYazdirma.YuzCiz(g, su.Yuzler[i], ss.Gorsel, 0f, 0f);
-            BaskiKatmani ok = onizlemeKatmani;
-            if (ok != null) { try { BaskiCizim.Ciz(g, ok, 0f, 0f); } catch (Exception) { } }
+            BaskiKatmani katman = onizlemeKatmani;
+            if (katman != null) { try { BaskiCizim.Ciz(g, katman, 0f, 0f); } catch (Exception) { } }
             return true;
         }
 

@@ -378,7 +378,7 @@ namespace SeldeTor
             long anaId = KayitListesi(k, out anaListe);
             string tur = o.Tur == "kimlik" || o.Tur == "kart" ? o.Tur : "belge";
             object boyut = null;
-            if (tur == "kart") boyut = o.KartBoyut != null && o.KartBoyut.Length == 2 ? new double[] { o.KartBoyut[0], o.KartBoyut[1] } : new double[] { 85.6, 54 };
+            if (tur == "kart") boyut = o.KartBoyut != null && o.KartBoyut.Length == 2 ? new double[] { o.KartBoyut[0], o.KartBoyut[1] } : new double[] { KirpmaVeri.KimlikG, KirpmaVeri.KimlikY };
             else if (tur == "belge") boyut = o.BelgeBoyut ?? "tam";
             CekGonder(k.Klasor, anaId, anaListe, ad, tur, o.Arka, boyut, false);
         }
@@ -408,7 +408,7 @@ namespace SeldeTor
         private static CekOgesi CekOgesiYap(string ad, string tur, bool arka, object boyut)
         {
             if (tur == "kimlik") return CekOgesi.Kimlik(ad);
-            if (tur == "kart") { var b = boyut as double[]; if (b == null || b.Length != 2) b = new double[] { 85.6, 54 }; return CekOgesi.Kart(ad, b[0], b[1], arka); }
+            if (tur == "kart") { var b = boyut as double[]; if (b == null || b.Length != 2) b = new double[] { KirpmaVeri.KimlikG, KirpmaVeri.KimlikY }; return CekOgesi.Kart(ad, b[0], b[1], arka); }
             var s = boyut as string;
             return CekOgesi.Belge(ad, s == "yarim" || s == "ceyrek" ? s : "tam");
         }
@@ -527,12 +527,11 @@ namespace SeldeTor
                 TaramaKaydi yeni = null;
                 string hata = null, uyari = null;
                 int n = 0;
-                try { const int Gb = 100 * 1024 * 1024; if (new FileInfo(yol).Length > Gb) throw new IOException(Path.GetFileName(yol) + " çok büyük"); veri = File.ReadAllBytes(yol); }
+                try { if (new FileInfo(yol).Length > PdfOkuyucu.DosyaEnCokBayt) throw new IOException(Path.GetFileName(yol) + " çok büyük"); veri = File.ReadAllBytes(yol); }
                 catch (Exception ex) { hata = "Dosya okunamadı: " + KisaNeden(ex); }
                 if (veri != null)
                 {
-                    var vv = veri;
-                    sayfalar = PdfOkuyucu.SayfalariJpeg(vv, 50, YkFotoEnCok, delegate(int okunan, int toplam) { ilerleme(null, okunan, toplam); }, PdfVazgecildiMi, out uyari);
+                    sayfalar = PdfOkuyucu.SayfalariJpeg(veri, PdfOkuyucu.EnCokSayfa, YkFotoEnCok, delegate(int okunan, int toplam) { ilerleme(null, okunan, toplam); }, PdfVazgecildiMi, out uyari);
                     if (sayfalar == null) { hata = uyari; uyari = null; }
                     else
                     {

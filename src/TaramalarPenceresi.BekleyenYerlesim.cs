@@ -331,24 +331,24 @@ namespace SeldeTor
             string baslik = eklenenSayfa > 1
                 ? (konum + 1).ToString(CultureInfo.InvariantCulture) + "–" + (konum + eklenenSayfa).ToString(CultureInfo.InvariantCulture)
                 : (konum + 1).ToString(CultureInfo.InvariantCulture);
-            var taslar = new List<SigdirOge>();
+            var eklenenOgeler = new List<SigdirOge>();
             foreach (YerlesimKutusu kutu in yeni)
-                if (kutu.Oge != null && !taslar.Contains(kutu.Oge))
-                    taslar.Add(kutu.Oge);
+                if (kutu.Oge != null && !eklenenOgeler.Contains(kutu.Oge))
+                    eklenenOgeler.Add(kutu.Oge);
             if (bekleyen.YeniBelge)
             {
-                Durum(YeniBelgeAcildiMetni + (bekleyen.Kip == "oge" ? BelgeSayiMetni(taslar.Count) : SayfaSayiMetni(eklenenSayfa)) + ".", Tasarim.OK);
+                Durum(YeniBelgeAcildiMetni + (bekleyen.Kip == "oge" ? BelgeSayiMetni(eklenenOgeler.Count) : SayfaSayiMetni(eklenenSayfa)) + ".", Tasarim.OK);
                 return;
             }
             if (bekleyen.Kip == "oge" && ciftBolundu)
-                Durum(BelgeSayiMetni(taslar.Count) + " yapıştırıldı: Sayfa " + baslik
+                Durum(BelgeSayiMetni(eklenenOgeler.Count) + " yapıştırıldı: Sayfa " + baslik
                     + ". Sayfa " + konum.ToString(CultureInfo.InvariantCulture)
                     + " doluydu; arkasına yeni sayfa açıldı.", Tasarim.WA);
             else if (bekleyen.Kip == "oge" && sayfaAcildi)
-                Durum(BelgeSayiMetni(taslar.Count) + " yapıştırıldı: Sayfa " + baslik
+                Durum(BelgeSayiMetni(eklenenOgeler.Count) + " yapıştırıldı: Sayfa " + baslik
                     + ". Sayfada yer kalmadı; kalanı yeni sayfaya kondu.", Tasarim.WA);
             else if (bekleyen.Kip == "oge")
-                Durum(BelgeSayiMetni(taslar.Count) + " yapıştırıldı: Sayfa " + baslik + ". Geri almak için Ctrl+Z.", Tasarim.OK);
+                Durum(BelgeSayiMetni(eklenenOgeler.Count) + " yapıştırıldı: Sayfa " + baslik + ". Geri almak için Ctrl+Z.", Tasarim.OK);
             else if (bekleyen.Kip == "yapistir")
                 Durum(SayfaSayiMetni(eklenenSayfa) + " yapıştırıldı: Sayfa " + baslik + ". Geri almak için Ctrl+Z.", Tasarim.OK);
             else if (yerKalmadi)

@@ -372,8 +372,8 @@ namespace SeldeTor
 
         private bool SablonSecimiAyni(DuzAnlik a, string kimlik)
         {
-            bool var; long no; lock (kayitSablonu) var = kayitSablonu.TryGetValue(kimlik, out no);
-            return var == a.SablonVar && (!var || no == a.SablonId);
+            bool sablonVar; long no; lock (kayitSablonu) sablonVar = kayitSablonu.TryGetValue(kimlik, out no);
+            return sablonVar == a.SablonVar && (!sablonVar || no == a.SablonId);
         }
 
         private void SablonSecimiYukle(DuzAnlik a, string kimlik)

@@ -21,11 +21,10 @@ namespace SeldeTor
             foreach (var hy in kayitli)
             {
                 if (hy == null || !YaziFiligranHesap.YeniYaziGecerli(hy.Metin)) continue;
-                var ogeHy = hy;
                 var m = new ToolStripMenuItem(YaziFiligranHesap.GorunenMetin(hy.Metin, hy.Damga, an));
                 m.ForeColor = Tasarim.TX;
                 if (hy.Damga) m.Font = Tasarim.Metin(9.5f, true);
-                m.Click += delegate { DuzYaziEkle(ogeHy.Metin, ogeHy.Damga); };
+                m.Click += delegate { DuzYaziEkle(hy.Metin, hy.Damga); };
                 duzYaziEkleMenu.DropDownItems.Add(m);
             }
             if (duzYaziEkleMenu.DropDownItems.Count > 0) duzYaziEkleMenu.DropDownItems.Add(new ToolStripSeparator());
@@ -39,7 +38,7 @@ namespace SeldeTor
         {
             if (!DuzenlemeAcik() || duzMenuSayfa < 0 || !YaziFiligranHesap.YeniYaziGecerli(metin)) return;
             var gorunur = DuzYazilari();
-            if (gorunur != null && gorunur.Count >= 8)
+            if (gorunur != null && gorunur.Count >= Baski.EnCokYazi)
             {
                 Durum(YaziDoluMetni, Tasarim.WA);
                 return;
@@ -76,7 +75,7 @@ namespace SeldeTor
             if (!YaziFiligranHesap.YeniYaziGecerli(metin)) return;
             var kayitli = ayarlar.HazirYazilar;
             if (kayitli == null) { kayitli = new List<HazirYazi>(); ayarlar.HazirYazilar = kayitli; }
-            if (kayitli.Count < 20
+            if (kayitli.Count < Ayarlar.HazirYaziEnCok
                 && !kayitli.Exists(delegate (HazirYazi v)
                 {
                     return v != null && v.Damga == damga
@@ -310,19 +309,18 @@ namespace SeldeTor
             string ad;
             foreach (var r in rows)
             {
-                var ogeR = r;
                 if (!duzBaski.OgeAdlari.TryGetValue(r, out ad)) ad = r.Ad ?? "";
-                var lblK = Etiket(BaskiDisiMetni + ad, 9, Tasarim.WA, false);
-                lblK.AutoSize = false;
-                lblK.AutoEllipsis = true;
-                lblK.TextAlign = ContentAlignment.MiddleLeft;
-                var backK = Dugme(CopGeriAlMetni, DugmeBicimi.Baglanti);
-                backK.AccessibleName = "Baskıya geri al: " + ad;
-                backK.Click += delegate { DuzBaskiyaEkle(ogeR); };
-                sag.Controls.Add(lblK);
-                sag.Controls.Add(backK);
-                duzCikarilanDenetimleri.Add(lblK);
-                duzCikarilanDenetimleri.Add(backK);
+                var etiket = Etiket(BaskiDisiMetni + ad, 9, Tasarim.WA, false);
+                etiket.AutoSize = false;
+                etiket.AutoEllipsis = true;
+                etiket.TextAlign = ContentAlignment.MiddleLeft;
+                var geriAl = Dugme(CopGeriAlMetni, DugmeBicimi.Baglanti);
+                geriAl.AccessibleName = "Baskıya geri al: " + ad;
+                geriAl.Click += delegate { DuzBaskiyaEkle(r); };
+                sag.Controls.Add(etiket);
+                sag.Controls.Add(geriAl);
+                duzCikarilanDenetimleri.Add(etiket);
+                duzCikarilanDenetimleri.Add(geriAl);
             }
             SagYerlesim();
         }
@@ -332,11 +330,11 @@ namespace SeldeTor
         {
             for (int i = 0; i + 1 < duzCikarilanDenetimleri.Count; i += 2)
             {
-                Control lblK = duzCikarilanDenetimleri[i], backK = duzCikarilanDenetimleri[i + 1];
+                Control etiket = duzCikarilanDenetimleri[i], geriAl = duzCikarilanDenetimleri[i + 1];
                 int bw = Math.Min(w / 2,
-                    TextRenderer.MeasureText(backK.Text, backK.Font).Width + SbKenar);
-                backK.Bounds = new Rectangle(x + w - bw, y, bw, 24);
-                lblK.Bounds = new Rectangle(x, y, Math.Max(10, w - bw - 6), 24);
+                    TextRenderer.MeasureText(geriAl.Text, geriAl.Font).Width + SbKenar);
+                geriAl.Bounds = new Rectangle(x + w - bw, y, bw, 24);
+                etiket.Bounds = new Rectangle(x, y, Math.Max(10, w - bw - 6), 24);
                 y += SbLejantH;
             }
             return duzCikarilanDenetimleri.Count > 0 ? y + 6 : y;
@@ -465,12 +463,12 @@ namespace SeldeTor
         // art arda basışlar tek geri alma adımı olarak işlenir.
         private bool DuzOkTusu(Keys tus)
         {
-            Keys anahtar = tus & Keys.KeyCode, dty = tus & Keys.Modifiers;
+            Keys anahtar = tus & Keys.KeyCode, degistirici = tus & Keys.Modifiers;
             if (anahtar != Keys.Left && anahtar != Keys.Right
                 && anahtar != Keys.Up && anahtar != Keys.Down) return false;
-            if (dty != Keys.None && dty != Keys.Shift) return false;
+            if (degistirici != Keys.None && degistirici != Keys.Shift) return false;
             if (duzSecili == null && duzYazi < 0) return false;
-            double adim = dty == Keys.Shift ? 10 : 1;
+            double adim = degistirici == Keys.Shift ? 10 : 1;
             double dx = anahtar == Keys.Right ? adim : (anahtar == Keys.Left ? -adim : 0);
             double dy = anahtar == Keys.Down ? adim : (anahtar == Keys.Up ? -adim : 0);
             if (!duzOkVar) { duzOkVar = true; duzOkOnce = DuzImza(); duzOkYazi = duzSecili == null; }

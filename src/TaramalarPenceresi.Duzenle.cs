@@ -243,7 +243,7 @@ namespace SeldeTor
 
         private void DuzSayfaDegisti()
         {
-            if (duzKutular == null || duzSurukluyor || duzIs != 0 || duzSayfaKuruluyor) return;
+            if (duzKutular == null || duzSurukluyor || duzIs != DuzIs.Yok || duzSayfaKuruluyor) return;
             int s = goruntuleyici.GecerliSayfa;
             if (s >= 0 && duzSayfa >= 0 && duzSayfa != s)
             {
@@ -334,8 +334,8 @@ namespace SeldeTor
                             DuzenKirli(kimlik);
                             if (ata && listeId > 0L) ListeyeAta(listeId, ks.Id);
                         }
-                        TaramaKaydi az = liste.SeciliKayit;
-                        if (az != null && az.Kimlik == kimlik) { DuzModelBirak(); hazirKimlik = null; HazirlikIste(); }
+                        TaramaKaydi secili = liste.SeciliKayit;
+                        if (secili != null && secili.Kimlik == kimlik) { DuzModelBirak(); hazirKimlik = null; HazirlikIste(); }
                         Durum(SablonKaydedildiMetni + ad, Tasarim.OK);
                     }, delegate() { duzKaydediliyor = false; });
                 });

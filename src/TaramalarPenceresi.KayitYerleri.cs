@@ -119,7 +119,7 @@ namespace SeldeTor
             lKayitYeri = Etiket("Kayıt yeri", 9f, Tasarim.MU, false);
             lKayitYeri.AutoSize = false;
             lKayitYeri.TextAlign = ContentAlignment.MiddleLeft;
-            bKayitYerleri = new SkButon[5];
+            bKayitYerleri = new SkButon[Ayarlar.KayitYeriSayisi];
             for (int i = 0; i < bKayitYerleri.Length; i++)
             {
                 int yuva = i;
@@ -166,15 +166,15 @@ namespace SeldeTor
         {
             if (bKayitYerleri == null) return y;
             int adet = bKayitYerleri.Length;
-            int solGrup = adet * 30 + (adet - 1) * 6;
+            int yuvaGrubu = adet * 30 + (adet - 1) * 6;
             Size en = TextRenderer.MeasureText(lKayitYeri.Text, lKayitYeri.Font);
             int etiketEn = en.Width + 8;
             // Dar panelde yuvalar etikete değmesin: etiket kendi satırına geçer.
             int sag;
-            if (etiketEn + solGrup <= w)
+            if (etiketEn + yuvaGrubu <= w)
             {
-                lKayitYeri.Bounds = new Rectangle(x, y, w - solGrup, 28);
-                sag = x + w - solGrup;
+                lKayitYeri.Bounds = new Rectangle(x, y, w - yuvaGrubu, 28);
+                sag = x + w - yuvaGrubu;
             }
             else
             {
@@ -240,7 +240,7 @@ namespace SeldeTor
 
         private bool KayitYeriDegistir(int yuva)
         {
-            if (yuva <= 0 || yuva >= 5) return false;
+            if (yuva <= 0 || yuva >= Ayarlar.KayitYeriSayisi) return false;
             string yol;
             using (FolderBrowserDialog fb = new FolderBrowserDialog())
             {

@@ -159,7 +159,7 @@ namespace SeldeTor
                 {
                     gosterilenKimlik = k.Kimlik;
                     gosterilenSayfa = sayfa;
-                    goruntuleyici.Ayarla(sayfa, new Action<Graphics, int>(GoruntuSayfasiCiz));
+                    goruntuleyici.Ayarla(sayfa, GoruntuSayfasiCiz);
                     goruntuleyici.SigdirKip = SigdirKipi.Sayfa;
                     yuzSira = 0;
                     SekmeGorunumuYukle(k.Kimlik);
@@ -667,15 +667,15 @@ namespace SeldeTor
         private void DosyaMenusu(ContextMenuStrip d)
         {
             MenuyeEkle(d, -1, "PDF aç…", "Ctrl+O", () => PdfAc(), () => !pdfIsliyor);
-            AltMenu(d, BelgeEkleAdi, () => !isVar, false, new Action<ContextMenuStrip>(YeniBelgeAltMenusu));
+            AltMenu(d, BelgeEkleAdi, () => !isVar, false, YeniBelgeAltMenusu);
             d.Items.Add(new ToolStripSeparator());
-            MenuyeEkle(d, -1, "PDF kaydet", "Ctrl+S", () => PdfKomutu(), new Func<bool>(PdfKomutuOlur));
+            MenuyeEkle(d, -1, "PDF kaydet", "Ctrl+S", () => PdfKomutu(), PdfKomutuOlur);
             Tasi(bAraPdf, d);
             Tasi(bWord, d);
-            MenuyeEkle(d, -1, "E-postayla gönder", null, () => EpostaKomutu(), new Func<bool>(EpostaOlur));
-            AltMenu(d, "Çözünürlük", null, true, new Action<ContextMenuStrip>(CozunurlukAltMenusu));
+            MenuyeEkle(d, -1, "E-postayla gönder", null, () => EpostaKomutu(), EpostaOlur);
+            AltMenu(d, "Çözünürlük", null, true, CozunurlukAltMenusu);
             d.Items.Add(new ToolStripSeparator());
-            MenuyeEkle(d, -1, "Yazdır", "Ctrl+P", () => YazdirKomutu(), new Func<bool>(YazdirKomutuOlur));
+            MenuyeEkle(d, -1, "Yazdır", "Ctrl+P", () => YazdirKomutu(), YazdirKomutuOlur);
             var yazdirmaAyarlari = AltMenu(d, "Yazdırma ayarları", null, false, null);
             MenuyeEkle(yazdirmaAyarlari, -1, "Yazıcı seçimi…", null, () => YaziciAyari(), null);
             Tasi(Al(ayarlarMenusu, ""), yazdirmaAyarlari);

@@ -276,7 +276,7 @@ internal sealed partial class TaramalarPenceresi : Form {
         if (k.Kimlik == t.GorunenKimlik && t.GorunenBaski != null) return t.GorunenBaski;
         BaskiAyari s = ListeBaskisi(k);
         BaskiAyari b = new BaskiAyari();
-        b.DosyaAdi = s.DosyaAdi; b.Nusha = Math.Max(1, Math.Min(99, s.Nusha)); b.Filigran = FiligranKopya(s.Filigran);
+        b.DosyaAdi = s.DosyaAdi; b.Nusha = Math.Max(1, Math.Min(Baski.EnCokNusha, s.Nusha)); b.Filigran = FiligranKopya(s.Filigran);
         List<BaskiYazisi> y;
         kayitYazilari.TryGetValue(k.Kimlik, out y);
         b.Yazilar = new List<BaskiYazisi>(y ?? s.Yazilar ?? new List<BaskiYazisi>());

@@ -329,7 +329,7 @@ namespace SeldeTor
             {
                 Exception hata = null;
                 string yol = null;
-                try { int sinir; byte[] veri = KopyaCikti.Pdf(o, null, katman, dpi, (i, n) => this.PdfIlerleme(i, n), out sinir); pdfSinir = sinir; yol = hedef.Yol(); File.WriteAllBytes(yol, veri); bayt = veri.LongLength; }
+                try { byte[] veri = KopyaCikti.Pdf(o, null, katman, dpi, (i, n) => this.PdfIlerleme(i, n), out pdfSinir); yol = hedef.Yol(); File.WriteAllBytes(yol, veri); bayt = veri.LongLength; }
                 catch (Exception ex) { hata = ex; }
                 this.Don(delegate
                 {

@@ -233,8 +233,8 @@ namespace SeldeTor
                         else
                         {
                             yerKalmadi = true;
-                            kutu.X = (210 - kutu.G) / 2;
-                            kutu.Y = (297 - kutu.H) / 2;
+                            kutu.X = (YerlesimHesap.SayfaG - kutu.G) / 2;
+                            kutu.Y = (YerlesimHesap.SayfaY - kutu.H) / 2;
                         }
                         yerlesik.Add(kutu);
                     }
@@ -274,8 +274,8 @@ namespace SeldeTor
                     else
                     {
                         yerKalmadi = true;
-                        kutu.X = (210 - kutu.G) / 2;
-                        kutu.Y = (297 - kutu.H) / 2;
+                        kutu.X = (YerlesimHesap.SayfaG - kutu.G) / 2;
+                        kutu.Y = (YerlesimHesap.SayfaY - kutu.H) / 2;
                     }
                     yerlesik.Add(kutu);
                 }

@@ -46,8 +46,8 @@ namespace SeldeTor {
         }
         private void DuzCokluCiz(Graphics g, float s, float ox, float oy) {
             using (var k = new Pen(Tasarim.AC, 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash }) {
-                if (!double.IsNaN(duzKilX)) { float x = ox + (float)duzKilX * s; g.DrawLine(k, x, oy, x, oy + 297 * s); }
-                if (!double.IsNaN(duzKilY)) { float y = oy + (float)duzKilY * s; g.DrawLine(k, ox, y, ox + 210 * s, y); }
+                if (!double.IsNaN(duzKilX)) { float x = ox + (float)duzKilX * s; g.DrawLine(k, x, oy, x, oy + GoruntuleyiciHesap.A4Y * s); }
+                if (!double.IsNaN(duzKilY)) { float y = oy + (float)duzKilY * s; g.DrawLine(k, ox, y, ox + GoruntuleyiciHesap.A4G * s, y); }
             }
             foreach (var b in duzCoklu) {
                 var st = g.Save();
@@ -75,7 +75,7 @@ namespace SeldeTor {
             if (secili.Count == 0) return;
             RectangleF gr = DuzGrupAlani(secili);
             float mx = gr.Left + gr.Width / 2f, my = gr.Top + gr.Height / 2f;
-            float sayfaG = 210f, sayfaY = 297f;
+            float sayfaG = GoruntuleyiciHesap.A4G, sayfaY = GoruntuleyiciHesap.A4Y;
             var renk = Color.FromArgb(230, 214, 69, 69);
             using (var k = new Pen(renk, 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash }) {
                 g.DrawLine(k, ox, oy + my * s, ox + gr.Left * s, oy + my * s);

@@ -161,10 +161,10 @@ namespace SeldeTor
 
         private double DuzSayfaAdimMm()
         {
-            double px = Math.Max(0.01, duzPxMm), varsayilan = 297d + 22d / px;
+            double px = Math.Max(0.01, duzPxMm), varsayilan = YerlesimHesap.SayfaY + GoruntuleyiciHesap.Aralik / px;
             if (goruntuleyici.SayfaSayisi < 2 || goruntuleyici.IkiSayfa) return varsayilan;
             double gercek = goruntuleyici.NoktaSayfaMm(0, Point.Empty).Y - goruntuleyici.NoktaSayfaMm(1, Point.Empty).Y;
-            return gercek > 297d ? gercek : varsayilan;
+            return gercek > YerlesimHesap.SayfaY ? gercek : varsayilan;
         }
 
         private YerlesimKutusu DuzUsttekiKutu(int sayfa, PointF mm)
@@ -180,8 +180,8 @@ namespace SeldeTor
 
         private double DuzEsikliOrta(YerlesimKutusu k)
         {
-            double orta = k.OrtaY, ara = Math.Max(0, DuzSayfaAdimMm() - 297d);
-            if (orta > 297d) return orta - ara / 2;
+            double orta = k.OrtaY, ara = Math.Max(0, DuzSayfaAdimMm() - YerlesimHesap.SayfaY);
+            if (orta > YerlesimHesap.SayfaY) return orta - ara / 2;
             if (orta < 0) return orta + ara / 2;
             return orta;
         }
@@ -235,7 +235,7 @@ namespace SeldeTor
 
         private static void DuzSayfayaOrtala(YerlesimKutusu k)
         {
-            k.X = (210d - k.G) / 2; k.Y = (297d - k.H) / 2; YerlesimHesap.Kistir(k);
+            k.X = (YerlesimHesap.SayfaG - k.G) / 2; k.Y = (YerlesimHesap.SayfaY - k.H) / 2; YerlesimHesap.Kistir(k);
         }
 
         private void DuzBitir(string once)

@@ -523,7 +523,7 @@ namespace SeldeTor
             {
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
-                g.DrawString(BosSayfaMetni, duzBosFont, f, new RectangleF(0f, 0f, 210f, 297f), sf);
+                g.DrawString(BosSayfaMetni, duzBosFont, f, new RectangleF(0f, 0f, GoruntuleyiciHesap.A4G, GoruntuleyiciHesap.A4Y), sf);
             }
         }
 
@@ -548,9 +548,9 @@ namespace SeldeTor
                 return;
             }
             if (duzKutular == null || duzBaski == null || duzBaski != baski) return;
-            PointF[] uc = { new PointF(0f, 0f), new PointF(210f, 297f) };
+            PointF[] uc = { new PointF(0f, 0f), new PointF(GoruntuleyiciHesap.A4G, GoruntuleyiciHesap.A4Y) };
             AygitNoktalari(g, uc);
-            float s = (uc[1].X - uc[0].X) / 210f, ox = uc[0].X, oy = uc[0].Y;
+            float s = (uc[1].X - uc[0].X) / GoruntuleyiciHesap.A4G, ox = uc[0].X, oy = uc[0].Y;
             if (s <= 0f) return;
             duzPxMm = s;                        // mm başına piksel
             g.ResetTransform();

@@ -125,7 +125,7 @@ namespace SeldeTor
             DuzOkBitir();
             string imza = DuzImza();
             RectangleF alan = DuzGrupAlani(secilen);
-            double kenar = 8d;
+            double kenar = YerlesimHesap.Kenar;
             double dx = 0d;
             double dy = 0d;
             double ortaX = alan.Left + alan.Width / 2d;
@@ -138,11 +138,11 @@ namespace SeldeTor
                     mesaj = "Sayfanın soluna yaslandı";
                     break;
                 case "yorta":
-                    dx = 105d - ortaX;
+                    dx = YerlesimHesap.SayfaG / 2 - ortaX;
                     mesaj = "Sayfada yatayda ortalandı";
                     break;
                 case "sag":
-                    dx = 210d - kenar - alan.Right;
+                    dx = YerlesimHesap.SayfaG - kenar - alan.Right;
                     mesaj = "Sayfanın sağına yaslandı";
                     break;
                 case "ust":
@@ -150,16 +150,16 @@ namespace SeldeTor
                     mesaj = "Sayfanın üstüne yaslandı";
                     break;
                 case "dorta":
-                    dy = 148.5 - ortaY;
+                    dy = YerlesimHesap.SayfaY / 2 - ortaY;
                     mesaj = "Sayfada dikeyde ortalandı";
                     break;
                 case "alt":
-                    dy = 297d - kenar - alan.Bottom;
+                    dy = YerlesimHesap.SayfaY - kenar - alan.Bottom;
                     mesaj = "Sayfanın altına yaslandı";
                     break;
                 default:
-                    dx = 105d - ortaX;
-                    dy = 148.5 - ortaY;
+                    dx = YerlesimHesap.SayfaG / 2 - ortaX;
+                    dy = YerlesimHesap.SayfaY / 2 - ortaY;
                     mesaj = secilen.Count > 1
                         ? secilen.Count.ToString(CultureInfo.InvariantCulture) + " belge sayfada ortalandı"
                         : "Sayfada ortalandı";
@@ -293,7 +293,7 @@ namespace SeldeTor
             for (int i = 0; i < l.Count; i++)
             {
                 RectangleF r1 = DuzKutuAlani(l[i]);
-                if (r1.Left < -0.5f || r1.Top < -0.5f || r1.Right > 210.5 || r1.Bottom > 297.5)
+                if (r1.Left < -0.5f || r1.Top < -0.5f || r1.Right > YerlesimHesap.SayfaG + 0.5 || r1.Bottom > YerlesimHesap.SayfaY + 0.5)
                     return true;
                 for (int j = i + 1; j < l.Count; j++)
                 {
@@ -372,8 +372,8 @@ namespace SeldeTor
                 kalinliklar.Add(kalinlik);
                 toplam += kalinlik + 8d;
             }
-            double satirYonu = sutun ? 297d : 210d;
-            double dikYon = sutun ? 210d : 297d;
+            double satirYonu = sutun ? YerlesimHesap.SayfaY : YerlesimHesap.SayfaG;
+            double dikYon = sutun ? YerlesimHesap.SayfaG : YerlesimHesap.SayfaY;
             double konum = (dikYon - toplam) / 2d;
             for (int i = 0; i < satirlar.Count; i++)
             {
@@ -529,8 +529,8 @@ namespace SeldeTor
                 return false;
             bool tasti = ust - 8d > 289d;
             RectangleF alan = DuzGrupAlani(dizilen);
-            double dx = 105d - (alan.Left + alan.Width / 2d);
-            double dy = 148.5 - (alan.Top + alan.Height / 2d);
+            double dx = YerlesimHesap.SayfaG / 2 - (alan.Left + alan.Width / 2d);
+            double dy = YerlesimHesap.SayfaY / 2 - (alan.Top + alan.Height / 2d);
             foreach (YerlesimKutusu k in dizilen)
             {
                 k.X += dx;
@@ -564,8 +564,8 @@ namespace SeldeTor
             if (l.Count == 0)
                 return;
             RectangleF alan = DuzGrupAlani(l);
-            double dx = DuzIter(alan.Left, alan.Right, 210d);
-            double dy = DuzIter(alan.Top, alan.Bottom, 297d);
+            double dx = DuzIter(alan.Left, alan.Right, YerlesimHesap.SayfaG);
+            double dy = DuzIter(alan.Top, alan.Bottom, YerlesimHesap.SayfaY);
             if (dx == 0d && dy == 0d)
                 return;
             foreach (YerlesimKutusu k in l)

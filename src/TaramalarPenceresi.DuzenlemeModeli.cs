@@ -194,7 +194,7 @@ namespace SeldeTor
                 try
                 {
                     long boyut = new FileInfo(yol).Length;
-                    if (boyut > (pdf ? 104857600L : DosyaEnCokBayt))
+                    if (boyut > (pdf ? PdfOkuyucu.DosyaEnCokBayt : DosyaEnCokBayt))
                         throw new IOException(Path.GetFileName(yol) + " çok büyük");
                     byte[] okunan = File.ReadAllBytes(yol);
                     List<byte[]> sayfalar = null;
@@ -202,7 +202,7 @@ namespace SeldeTor
                     if (pdf)
                     {
                         sayfalar = PdfOkuyucu.SayfalariJpeg(
-                            okunan, 50, YkFotoEnCok,
+                            okunan, PdfOkuyucu.EnCokSayfa, YkFotoEnCok,
                             (okunan2, toplam2) => ilerleme(null, okunan2, toplam2),
                             PdfVazgecildiMi, out uyari);
                         if (sayfalar == null)
@@ -416,7 +416,7 @@ namespace SeldeTor
             HazirListe hl = ic != null ? HazirListeler.Bul(ic.ListeId) : null;
             List<SigdirOge> ogeler = BaskiOgeleri(ss);
             Sablon sb = UygulananSablon(k.Kimlik, ic);
-            SigdirDuzen duzen = sb != null ? (SigdirDuzen)sb.Duzen : SigdirDuzen.Siki;
+            SigdirDuzen duzen = sb != null ? sb.Duzen : SigdirDuzen.Siki;
             if (k.Tur == "kimlik" || k.Tur == "belge") duzen = SigdirDuzen.Siki;
             if (ic != null && ic.Toplu && sb == null) duzen = SigdirDuzen.Toplu;
             duzBaski = ss;
@@ -507,8 +507,8 @@ namespace SeldeTor
                 return true;
             }
             KopyaYazdirma.YuzCiz(g, su.Yuzler[i], ss.Gorsel, 0f, 0f);
-            BaskiKatmani ok = onizlemeKatmani;
-            if (ok != null) { try { BaskiCizim.Ciz(g, ok, 0f, 0f); } catch (Exception) { } }
+            BaskiKatmani katman = onizlemeKatmani;
+            if (katman != null) { try { BaskiCizim.Ciz(g, katman, 0f, 0f); } catch (Exception) { } }
             return true;
         }
 
@@ -523,7 +523,7 @@ namespace SeldeTor
             {
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
-                g.DrawString(BosSayfaMetni, duzBosFont, f, new RectangleF(0f, 0f, 210f, 297f), sf);
+                g.DrawString(BosSayfaMetni, duzBosFont, f, new RectangleF(0f, 0f, GoruntuleyiciHesap.A4G, GoruntuleyiciHesap.A4Y), sf);
             }
         }
 
@@ -548,9 +548,9 @@ namespace SeldeTor
                 return;
             }
             if (duzKutular == null || duzBaski == null || duzBaski != baski) return;
-            PointF[] uc = { new PointF(0f, 0f), new PointF(210f, 297f) };
+            PointF[] uc = { new PointF(0f, 0f), new PointF(GoruntuleyiciHesap.A4G, GoruntuleyiciHesap.A4Y) };
             AygitNoktalari(g, uc);
-            float s = (uc[1].X - uc[0].X) / 210f, ox = uc[0].X, oy = uc[0].Y;
+            float s = (uc[1].X - uc[0].X) / GoruntuleyiciHesap.A4G, ox = uc[0].X, oy = uc[0].Y;
             if (s <= 0f) return;
             duzPxMm = s;                        // mm başına piksel
             g.ResetTransform();

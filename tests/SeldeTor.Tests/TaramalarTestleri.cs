@@ -514,14 +514,14 @@ namespace SeldeTor.Tests
         public void BilgisayardanSecilenPdfdenVazgecilinceYenisiEklenir()
         {
             TaramaKaydi ayse = Kaydet("Ayşe", 1700000000000L);
-            string pdf = Path.Combine(kok, "ek.pdf");
-            var sayfa = new PdfSayfa();
-            sayfa.Gorseller.Add(new PdfGorsel { Jpeg = DepoTestleri.Jpeg(Color.Green), XMm = 10, YMm = 10, GenislikMm = 100, YukseklikMm = 60 });
-            File.WriteAllBytes(pdf, PdfYazici.Yaz(new List<PdfSayfa> { sayfa }, "Ek"));
             int acilan = 0;
             using (TaramalarPenceresi pencere = Ac(new Ayarlar(), ayse))
             using (var zaman = new Timer())
             {
+                string pdf = Path.Combine(kok, "ek.pdf");
+                var sayfa = new PdfSayfa();
+                sayfa.Gorseller.Add(new PdfGorsel { Jpeg = DepoTestleri.Jpeg(Color.Green), XMm = 10, YMm = 10, GenislikMm = 100, YukseklikMm = 60 });
+                File.WriteAllBytes(pdf, PdfYazici.Yaz(new List<PdfSayfa> { sayfa }, "Ek"));
                 zaman.Interval = 100;
                 zaman.Tick += delegate
                 {
